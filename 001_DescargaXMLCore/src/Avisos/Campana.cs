@@ -1,0 +1,13 @@
+using DescargaXML.Core.Pendientes;
+
+namespace DescargaXML.Core.Avisos;
+
+/// <summary>
+/// Total counts every visible item before the cut, so it can exceed Avisos.Count.
+/// </summary>
+public sealed record Campana(int Total, IReadOnlyList<AvisoCampana> Avisos)
+{
+    // Las instalaciones van SEPARADAS (PL-1.6): jamás se mezclan en la cuenta ni en
+    // `Avisos` — son reinstalaciones, MAESTROS no «pendientes» (PL-§6.3 · ARCH-1).
+    public IReadOnlyList<AvisoInstalacion> Instalacion { get; init; } = Array.Empty<AvisoInstalacion>();
+}

@@ -1,0 +1,4 @@
+namespace DescargaXML.Core.Contabilizacion;
+
+/// <summary>Un impuesto local trasladado de un CFDI.</summary>
+public sealed record ImpuestoLocalTrasladado(string Nombre, decimal Importe);

@@ -1,0 +1,6 @@
+namespace DescargaXML.Core.Migrations
+{
+    public partial class AgregarCertificadoHttps : Microsoft.EntityFrameworkCore.Migrations.Migration
+    {
+    }
+}

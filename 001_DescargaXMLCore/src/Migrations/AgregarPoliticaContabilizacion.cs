@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace DescargaXML.Core.Migrations
+{
+    /// <inheritdoc />
+
+    public partial class AgregarPoliticaContabilizacion : Migration
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace DescargaXML.Web;
+
+/// <summary>
+/// Reinicia la aplicación web.
+/// </summary>
+public interface IReiniciadorApp
+{
+    /// <summary>Programa el reinicio.</summary>
+    void Programar();
+}

@@ -1,0 +1,6 @@
+namespace Pelterio.Actualizaciones.Cliente.Equipo;
+
+public interface IAutoconfiguracionServicio
+{
+    Task AutoconfigurarAsync();
+}

@@ -1,0 +1,6 @@
+namespace Pelterio.Actualizaciones.Cliente.Equipo;
+
+public interface IHerramientaCertificados
+{
+    Task RegistrarSiHaceFaltaAsync();
+}
