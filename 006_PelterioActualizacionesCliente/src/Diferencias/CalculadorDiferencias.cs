@@ -80,7 +80,7 @@ public static class CalculadorDiferencias
     /// Only the first path segment is checked: "Config/a.txt" tests "Config".
     /// </summary>
     private static bool EsPreservado(DestinoArchivo destino, string ruta) =>
-        destino == DestinoArchivo.Infoplus &&
+        destino == DestinoArchivo.Sitio &&
         Preservados.EsPreservado(ruta.Split('/')[0]);
 
     private static bool ContieneRuta(

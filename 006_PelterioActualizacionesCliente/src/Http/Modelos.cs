@@ -47,7 +47,7 @@ public static class RutasApi
     public static string Reportes(string version) => $"api/v1/actualizaciones/{version}/reportes";
 }
 
-public sealed record ResultadoServidor<T>(T? Valor, ErrorApi? Rechazo, string? ErrorRed, DateTimeOffset? FechaServidor)
+public sealed record ResultadoServidor<T>(T? Valor, ErrorApi? Rechazo, string? ErrorRed, DateTimeOffset? FechaServidor = null)
     where T : class
 {
     /// <summary>
