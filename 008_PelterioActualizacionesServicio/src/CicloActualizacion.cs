@@ -161,9 +161,9 @@ public sealed class CicloActualizacion : ICicloActualizacion
         if (nuevo is null || motivoRechazo is not null)
         {
             _logger.LogWarning("Se rechaza la versión {Version}: {Motivo}", destino.Version, motivoRechazo);
-            // The rejection is reported as Cancelado. Nothing has been downloaded or copied at
+            // The rejection is reported as Rechazada. Nothing has been downloaded or copied at
             // this point.
-            await EncolarYEnviarAsync(estado, credencial, destino.Version, EstadoReporte.Cancelado,
+            await EncolarYEnviarAsync(estado, credencial, destino.Version, EstadoReporte.Rechazada,
                 CodigosReporte.Mensaje("manifiesto-invalido"), ct);
             return;
         }
@@ -177,13 +177,13 @@ public sealed class CicloActualizacion : ICicloActualizacion
             .Distinct(StringComparer.Ordinal)
             .ToList();
 
-        // El espacio se evalúa con lo que se va a reemplazar, sin los ejecutables.
-        var bytesArchivos = diferencias.Reemplazar.Where(a => a.Destino != DestinoArchivo.Ejecutables).Sum(a => a.Tamano);
+        // El espacio se evalúa con lo que se va a reemplazar, sin los archivos del Aplicador.
+        var bytesArchivos = diferencias.Reemplazar.Where(a => a.Destino != DestinoArchivo.Aplicador).Sum(a => a.Tamano);
         var motivoPrevio = await _comprobaciones.EvaluarAsync(_raizDatos, bytesArchivos, ct);
         if (motivoPrevio is not null)
         {
             _logger.LogWarning("La versión {Version} no puede aplicarse todavía: {Detalle}", nuevo.Version, motivoPrevio.Detalle);
-            await EncolarYEnviarAsync(estado, credencial, nuevo.Version, EstadoReporte.Pospuesto,
+            await EncolarYEnviarAsync(estado, credencial, nuevo.Version, EstadoReporte.Pospuesta,
                 CodigosReporte.Mensaje(motivoPrevio.Codigo), ct);
             return;
         }
@@ -200,12 +200,12 @@ public sealed class CicloActualizacion : ICicloActualizacion
         estado = Guardar(estado with { VersionPreparada = nuevo.Version });
 
         // Se decide sobre lo que dcal responde; la aplicación automática solo vale para
-        // versiones normales.
+        // versiones opcionales.
         var pendiente = new DestinoPendiente(
             VersionProducto.Parse(nuevo.Version),
-            Automatica: destino.Automatica && nuevo.Tipo == TipoVersion.Normal,
+            Automatica: destino.Automatica && nuevo.Tipo == TipoVersion.Opcional,
             Inmediata: destino.Inmediata,
-            Responde: true);
+            Preparada: true);
 
         await DecidirAsync(estado, pendiente, nuevo, sobre, diferencias, instalado, credencial, ct);
     }
@@ -316,12 +316,12 @@ public sealed class CicloActualizacion : ICicloActualizacion
             {
                 case AccionAplicacion.Aplicar:
                     break;
-                case AccionAplicacion.Pospuesta:
+                case AccionAplicacion.Posponer:
                 {
                     _logger.LogInformation("Se pospone la aplicación de {Version}: jobs en curso.", nuevo.Version);
                     // A postponement ends the wait, so the next cycle starts a fresh wait.
                     await EncolarYEnviarAsync(estado with { EsperandoJobsDesde = null }, credencial, nuevo.Version,
-                        EstadoReporte.Pospuesto, CodigosReporte.Mensaje("jobs-en-curso"), ct);
+                        EstadoReporte.Pospuesta, CodigosReporte.Mensaje("jobs-en-curso"), ct);
                     return;
                 }
                 case AccionAplicacion.EsperarJobs:
@@ -359,7 +359,7 @@ public sealed class CicloActualizacion : ICicloActualizacion
         // Reportar antes que aplicar: el reporte queda en cola aunque el envío falle
         // y va en el siguiente ciclo.
         await EncolarYEnviarAsync(estado with { EsperandoJobsDesde = null }, credencial, nuevo.Version,
-            EstadoReporte.Iniciado, null, ct);
+            EstadoReporte.Aplicando, null, ct);
 
         _lanzador.Lanzar(plan);
     }
@@ -374,11 +374,11 @@ public sealed class CicloActualizacion : ICicloActualizacion
         return new PlanAplicacion(
             Version: nuevo.Version,
             VersionAnterior: instalado.Version,
-            Manifiesto: sobre,
-            RutaPreparacion: _rutas.CarpetaPreparacion(nuevo.Version),
-            Reemplazar: diferencias.Reemplazar.Where(a => a.Destino != DestinoArchivo.Ejecutables).ToList(),
-            Eliminar: diferencias.Eliminar.Where(a => a.Destino != DestinoArchivo.Ejecutables).ToList(),
-            PasosPendientes: nuevo.Pasos,
+            SobreManifiestoNuevo: sobre,
+            CarpetaPreparacion: _rutas.CarpetaPreparacion(nuevo.Version),
+            Reemplazar: diferencias.Reemplazar.Where(a => a.Destino != DestinoArchivo.Aplicador).ToList(),
+            Eliminar: diferencias.Eliminar.Where(a => a.Destino != DestinoArchivo.Aplicador).ToList(),
+            Pasos: nuevo.Pasos,
             CreadoUtc: _reloj.GetUtcNow(),
             Reanudar: false);
     }
@@ -434,7 +434,7 @@ public sealed class CicloActualizacion : ICicloActualizacion
 
         // Con el resultado correcto ya reportado y sin plan, la preparación y los respaldos
         // de las versiones anteriores ya no sirven.
-        if (resultado.Estado == EstadoReporte.Ok)
+        if (resultado.Estado == EstadoReporte.Aplicada)
         {
             LimpiarTrasAplicar(resultado.Version);
         }

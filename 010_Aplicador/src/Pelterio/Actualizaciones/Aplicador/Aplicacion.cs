@@ -46,7 +46,7 @@ public static class Aplicacion
             var naturaleza = ex is InvalidDataException ? "archivo-corrupto" : "reemplazo";
             resultado = new ResultadoAplicacion(
                 plan?.Version ?? "desconocida",
-                Cliente.Http.EstadoReporte.Fallido,
+                Cliente.Http.EstadoReporte.Revertida,
                 CodigosReporte.Mensaje(naturaleza),
                 null,
                 plan is null ? null : rutas.CarpetaRespaldos(plan.Version),
@@ -65,8 +65,8 @@ public static class Aplicacion
             IniciarServicio(efectos, crearEfectos, config?.NombreServicio ?? "PelterioControlAgent Actualizador");
         }
 
-        // Exit code 0 only when the result is Exitoso. Every other outcome exits with 1.
-        return resultado?.Estado == Cliente.Http.EstadoReporte.Exitoso ? 0 : 1;
+        // Exit code 0 only when the result is Aplicada. Every other outcome exits with 1.
+        return resultado?.Estado == Cliente.Http.EstadoReporte.Aplicada ? 0 : 1;
     }
 
     private static void EscribirResultado(RutasActualizador rutas, ResultadoAplicacion resultado)

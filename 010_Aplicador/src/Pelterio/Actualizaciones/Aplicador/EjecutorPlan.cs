@@ -31,14 +31,14 @@ public sealed class EjecutorPlan(ConfiguracionActualizador config, string raizDa
             // A postponement is a normal outcome: the pool and site were never stopped, so there
             // is nothing to revert.
             if (pospuesto is not null)
-                return Resultado(plan, EstadoReporte.Pospuesto, CodigosReporte.Mensaje(pospuesto.Codigo),
+                return Resultado(plan, EstadoReporte.Pospuesta, CodigosReporte.Mensaje(pospuesto.Codigo),
                     progreso, pospuesto.Detalle);
         }
         catch (Exception ex)
         {
             // Nothing has changed yet, so a failing check only reports. No progress file exists at
             // this point.
-            return Resultado(plan, EstadoReporte.Fallido, CodigosReporte.Mensaje("comprobacion-previa"),
+            return Resultado(plan, EstadoReporte.Revertida, CodigosReporte.Mensaje("comprobacion-previa"),
                 progreso, $"Comprobaciones previas: {ex.Message}");
         }
 
@@ -114,7 +114,7 @@ public sealed class EjecutorPlan(ConfiguracionActualizador config, string raizDa
         // interruption.
         BorrarProgreso(plan);
         // The registry update runs after success, and its failure becomes detail only.
-        return Resultado(plan, EstadoReporte.Actualizado, null, progreso, ActualizarEntrada(plan));
+        return Resultado(plan, EstadoReporte.Aplicada, null, progreso, ActualizarEntrada(plan));
     }
     /// <summary>Actualiza la versión de la entrada de Aplicaciones instaladas. Sin registro no hace nada; si la escritura
     /// falla devuelve el motivo como detalle, sin deshacer la actualización ya aplicada.</summary>
@@ -147,18 +147,18 @@ public sealed class EjecutorPlan(ConfiguracionActualizador config, string raizDa
                 // Se retoma levantando lo que siguiera abajo: jamás se reemplaza el sitio de vuelta.
                 efectos.Iis.IniciarAppPool(config.AppPool);
                 efectos.Iis.IniciarSitio(config.Sitio);
-                // Even when the site answers, the result is Fallido, because the update was not
+                // Even when the site answers, the result is Revertida, because the update was not
                 // applied.
                 if (await efectos.Sitio.RespondeAsync(UrlLogin, EsperaSitio))
-                    return Resultado(plan, EstadoReporte.Fallido, CodigosReporte.Mensaje("interrumpido"),
+                    return Resultado(plan, EstadoReporte.Revertida, CodigosReporte.Mensaje("interrumpido"),
                         new Progreso(), InterrumpidaAntesDeCambiar);
             }
             catch (Exception ex)
             {
-                return Resultado(plan, EstadoReporte.Error, CodigosReporte.Mensaje("sitio-no-responde"),
+                return Resultado(plan, EstadoReporte.Fallida, CodigosReporte.Mensaje("sitio-no-responde"),
                     new Progreso(), $"El Aplicador se interrumpió antes de cambiar archivos. El sitio no arrancó: {ex.Message}");
             }
-            return Resultado(plan, EstadoReporte.Error, CodigosReporte.Mensaje("sitio-no-responde"),
+            return Resultado(plan, EstadoReporte.Fallida, CodigosReporte.Mensaje("sitio-no-responde"),
                 new Progreso(), "El Aplicador se interrumpió antes de cambiar archivos. El sitio no respondió en /Login.");
         }
         // The run may have stopped after starting the pool without saving that. To stay
@@ -174,21 +174,21 @@ public sealed class EjecutorPlan(ConfiguracionActualizador config, string raizDa
             efectos.Iis.IniciarAppPool(config.AppPool);
             efectos.Iis.IniciarSitio(config.Sitio);
             if (!await efectos.Sitio.RespondeAsync(UrlLogin, EsperaSitio))
-                return Resultado(plan, EstadoReporte.Error, CodigosReporte.Mensaje("sitio-no-responde"),
+                return Resultado(plan, EstadoReporte.Fallida, CodigosReporte.Mensaje("sitio-no-responde"),
                     progreso, $"{detalle} El sitio no respondió en /Login.");
         }
         catch (Exception ex)
         {
-            return Resultado(plan, EstadoReporte.Error, CodigosReporte.Mensaje("sitio-no-responde"),
+            return Resultado(plan, EstadoReporte.Fallida, CodigosReporte.Mensaje("sitio-no-responde"),
                 progreso, $"{detalle} El sitio no arrancó: {ex.Message}");
         }
         // Progress is deleted only if the site answered; otherwise it stays for a later resume.
         BorrarProgreso(plan);
-        return Resultado(plan, EstadoReporte.Fallido, CodigosReporte.Mensaje(codigo), progreso, detalle);
+        return Resultado(plan, EstadoReporte.Revertida, CodigosReporte.Mensaje(codigo), progreso, detalle);
     }
     /// <summary>
     /// Restores the files, then the database if needed, then starts the site. Any failure ends as
-    /// Error with the backup paths and keeps the progress file, so a later resume can retry.
+    /// Fallida with the backup paths and keeps the progress file, so a later resume can retry.
     /// </summary>
     private async Task<ResultadoAplicacion> RevertirAsync(PlanAplicacion plan, Progreso progreso, string mensaje, string detalle, CancellationToken ct)
     {
@@ -208,12 +208,12 @@ public sealed class EjecutorPlan(ConfiguracionActualizador config, string raizDa
         }
         catch (Exception ex)
         {
-            return Resultado(plan, EstadoReporte.Error, CodigosReporte.Mensaje("restauracion"), progreso,
+            return Resultado(plan, EstadoReporte.Fallida, CodigosReporte.Mensaje("restauracion"), progreso,
                 $"{detalle} | La reversión falló: {ex.Message} Respaldo de la base: {progreso.RutaBak ?? "ninguno"}. " +
                 $"Carpeta de respaldos: {_rutas.CarpetaRespaldos(plan.Version)}.");
         }
         BorrarProgreso(plan);
-        return Resultado(plan, EstadoReporte.Fallido, mensaje, progreso, detalle);
+        return Resultado(plan, EstadoReporte.Revertida, mensaje, progreso, detalle);
     }
     private static bool Cambia(PlanAplicacion plan, DestinoArchivo destino)
         => plan.Reemplazar.Any(archivo => archivo.Destino == destino) || plan.Eliminar.Any(archivo => archivo.Destino == destino);

@@ -1,12 +1,12 @@
 using Pelterio.Actualizaciones.Cliente.Contrato;
 using Pelterio.Actualizaciones.Cliente.Equipo;
 namespace Pelterio.Actualizaciones.Aplicador;
-/// <summary>Ejecuta los pasos con código que declara el manifiesto. Hoy solo <see cref="TipoPaso.HostingBundle"/>; un tipo ajeno aborta la corrida.</summary>
+/// <summary>Ejecuta los pasos con código que declara el manifiesto. Hoy solo <see cref="TipoPaso.InstalarHostingBundle"/>; un tipo ajeno aborta la corrida.</summary>
 public sealed class PasosEspeciales(IProcesos procesos, string carpetaTrabajo)
 {
     public async Task EjecutarAsync(PasoEspecial paso, string carpetaPreparacion)
     {
-        if (paso.Tipo == TipoPaso.HostingBundle)
+        if (paso.Tipo == TipoPaso.InstalarHostingBundle)
         {
             await InstalarHostingBundleAsync(paso.Archivo, carpetaPreparacion);
             return;
