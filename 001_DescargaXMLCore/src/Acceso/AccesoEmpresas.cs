@@ -126,6 +126,6 @@ public sealed class AccesoEmpresas
         return await _db.Empresas
             .AsNoTracking()
             .Where(e => permitidas.Contains(e.Id) && (incluirInactivas || e.Activa))
-            .OrderBy(e => e.Nombre).ThenBy(e => e.Rfc).ToListAsync(ct);
+            .OrderBy(e => e.RazonSocial).ThenBy(e => e.Rfc).ToListAsync(ct);
     }
 }

@@ -7,8 +7,11 @@ namespace DescargaXML.Core.Acceso;
 /// <summary>Reglas de visibilidad de datos por usuario.</summary>
 public static class ReglaVisibilidad
 {
-    /// <summary>Rol y personas visibles del usuario (él + su equipo si es Supervisor).</summary>
-    public static async Task<(RolUsuario Rol, HashSet<int> Personas)?> CalcularAsync(AppDbContext db, int usuarioId, CancellationToken ct)
+    /// <summary>
+    /// Rol y empresas visibles del usuario: todas si es Administrador; si no, las que atienden,
+    /// como responsable o apoyo, él y su equipo si es Supervisor.
+    /// </summary>
+    public static async Task<(RolUsuario Rol, HashSet<int> Empresas)?> CalcularAsync(AppDbContext db, int usuarioId, CancellationToken ct)
     {
         var u = await db.Usuarios.AsNoTracking()
             .Where(x => x.Id == usuarioId)
@@ -16,7 +19,19 @@ public static class ReglaVisibilidad
             .FirstOrDefaultAsync(ct);
         // Missing or inactive users get null rather than an empty set.
         if (u is null || !u.Activo) return null;
-        return (u.Rol, await PersonasAsync(db, usuarioId, u.Rol, ct));
+        return (u.Rol, await EmpresasAsync(db, usuarioId, u.Rol, ct));
+    }
+
+    private static async Task<HashSet<int>> EmpresasAsync(AppDbContext db, int usuarioId, RolUsuario rol, CancellationToken ct)
+    {
+        if (rol == RolUsuario.Administrador)
+            return (await db.Empresas.AsNoTracking().Select(e => e.Id).ToListAsync(ct)).ToHashSet();
+        var personas = (await PersonasAsync(db, usuarioId, rol, ct)).ToList();
+        return (await db.Empresas.AsNoTracking()
+            .Where(e => (e.ResponsableId != null && personas.Contains(e.ResponsableId.Value))
+                        || e.Apoyos.Any(a => personas.Contains(a.UsuarioId)))
+            .Select(e => e.Id)
+            .ToListAsync(ct)).ToHashSet();
     }
 
     public static async Task<HashSet<int>> PersonasAsync(AppDbContext db, int usuarioId, RolUsuario rol, CancellationToken ct)

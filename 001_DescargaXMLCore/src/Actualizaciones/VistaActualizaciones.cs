@@ -81,11 +81,11 @@ public sealed record VistaActualizaciones(
             return new VistaActualizaciones(instalada, servicioTexto, ServicioActualizacionesAgente.MensajeSinRed, [], motivo);
         }
 
-        // Installed versions and those already downloaded and ready are never listed.
+        // Installed versions are never listed.
         List<FilaActualizacion> filas =
         [
             .. respuesta.Disponibles
-                .Where(v => v.Estado is not (EstadoActualizacion.Instalada or EstadoActualizacion.DescargadaLista))
+                .Where(v => v.Estado is not EstadoActualizacion.Aplicada)
                 .Select(v => Fila(v, respuesta.Destino, servicio, procesarJobs)),
         ];
 
@@ -130,7 +130,7 @@ public sealed record VistaActualizaciones(
 
         // This reads as (failed or auto-rejected) and the same version as the target. A null
         // target never allows a retry.
-        bool reintentable = v.Estado is EstadoActualizacion.Fallida or EstadoActualizacion.RechazadaAutomatica
+        bool reintentable = v.Estado is EstadoActualizacion.Fallida or EstadoActualizacion.Revertida
             && destino?.Version == v.Version;
         // An approved or applying version can never be applied again. Applying also needs live job
         // processing and a running service.
@@ -158,7 +158,7 @@ public sealed record VistaActualizaciones(
         EstadoActualizacion.Aprobada => "Aprobada",
         EstadoActualizacion.Aplicando => "Aplicándose",
         EstadoActualizacion.Fallida => "No se aplicó",
-        EstadoActualizacion.RechazadaAutomatica => "No se aplicó",
+        EstadoActualizacion.Revertida => "No se aplicó",
         _ => "Sin información",
     };
 }

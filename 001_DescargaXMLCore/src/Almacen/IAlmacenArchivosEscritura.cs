@@ -6,6 +6,9 @@ public interface IAlmacenArchivosEscritura : Servicios.IAlmacenArchivos
     /// <summary>Indica si el archivo ya existe en el almacén</summary>
     Task<bool> ExisteAsync(string rutaRelativa, CancellationToken ct);
 
+    /// <summary>Datos del archivo si está en el almacén; null si no está</summary>
+    Task<Encontrado?> Stat(string rutaRelativa, CancellationToken ct);
+
     /// <summary>Borra el archivo</summary>
     Task BorrarAsync(string rutaRelativa, CancellationToken ct);
 

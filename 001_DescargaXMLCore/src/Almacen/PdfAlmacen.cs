@@ -49,7 +49,7 @@ public static class ReglasPdfAlmacen
                     var imss = o.Institucion == InstitucionOpinion.Imss;
                     var tipo = imss ? "OpinionIMSS" : "Opinion32D";
                     return new DestinoPdf(o.EmpresaId,
-                        imss ? TipoArchivoAlmacen.OpinionImss : TipoArchivoAlmacen.OpinionInfonavit,
+                        imss ? TipoArchivoAlmacen.OpinionImss : TipoArchivoAlmacen.OpinionSat,
                         RutasAlmacen.CarpetaMes(o.Mes / 100, o.Mes % 100),
                         $"{tipo}_{rfc}_{o.Mes / 100:0000}-{o.Mes % 100:00}_{o.Sentido}.pdf");
                 });

@@ -1,3 +1,4 @@
+using DescargaXML.Core.Correo;
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
@@ -65,8 +66,8 @@ public sealed class AvisosCorreoJob(
             // SoloAltos is recorded under its own type, so it is guarded separately from
             // ResumenDiario.
             TipoEnvioAviso tipo = que == QueTocaHoy.SoloAltos
-                ? TipoEnvioAviso.RecordatorioUsuarioVacio
-                : TipoEnvioAviso.ResumenDiario;
+                ? TipoEnvioAviso.SoloAltos
+                : TipoEnvioAviso.Resumen;
 
             // Only an Enviado row blocks a resend. Fallido and Omitido rows for today let the next
             // run try again, and RegistrarAsync overwrites that same row.

@@ -52,16 +52,3 @@ public sealed record ResumenAvisos(
     /// homónimos de varias cuentas); cero si no hay cierre personal (lo calcula el resolvedor, pasa 6.4.3).</summary>
     public int PendientesDistintos { get; init; }
 }
-
-/// <summary>Un registro de pendiente inmediato del admin/manager (M7.6/M7.7.2). Vencimiento, severidad,
-/// ejercicio y periodo viajan SEPARADOS del texto; la descripción queda para la primera columna.</summary>
-public sealed record AvisoCampana(
-    int PendienteId,
-    int EmpresaId,
-    string RazonSocial,
-    string Descripcion,
-    SeveridadPendiente Severidad,
-    DateOnly? Vencimiento,
-    bool Vencio,
-    int? Ejercicio,
-    int? Periodo);

@@ -1,3 +1,5 @@
+using DescargaXML.Core.Correo;
+
 namespace DescargaXML.Core.Avisos;
 
 /// <summary>Manda un correo con los datos de conexión que indique <see cref="DatosCorreo"/></summary>

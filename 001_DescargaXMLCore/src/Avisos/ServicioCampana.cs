@@ -93,7 +93,7 @@ public sealed class ServicioCampana
 
     private async Task<Campana> CalcularAsync(int usuarioId, CancellationToken ct)
     {
-        var hoy = CatalogoPendientes.Hoy(_reloj);
+        var hoy = VentanaPendientes.HoyMexico(_reloj);
 
         var u = await _db.Usuarios.AsNoTracking().FirstOrDefaultAsync(x => x.Id == usuarioId, ct);
         // With no user row or no mark yet, desde is DateTime.MinValue, so every installation
@@ -103,18 +103,18 @@ public sealed class ServicioCampana
         // All unresolved items are loaded and visibility is decided in memory, because Visible
         // uses local functions that the database query cannot run.
         var pendientes = await _db.Pendientes.AsNoTracking()
-            .Where(p => p.Resuelto == null)
+            .Where(p => p.Estado == EstadoPendiente.Abierto)
             .Select(p => new Fila(
-                p.Id, p.EmpresaId, p.Empresa!.RazonSocial, p.MotivoTexto, p.Titulo,
+                p.Id, p.EmpresaId, p.Empresa!.RazonSocial, p.Motivo, p.Titulo ?? "",
                 p.Severidad, p.Vencimiento, p.PrimeraVezUtc, p.Ejercicio, p.Periodo,
                 p.Empresa!.ResponsableId))
             .ToListAsync(ct);
 
         // When no role is resolved, the user is treated as an operator with an empty team and sees
         // only items they are responsible for.
-        var (rol, equipo) = await CatalogoPendientes.ResolverAsync(_db, usuarioId, ct) ?? (RolUsuario.Operador, new HashSet<int>());
+        var (rol, equipo) = await CatalogoPendientes.ResolverAsync(_db, usuarioId, ct) ?? (RolUsuario.Contador, new HashSet<int>());
 
-        var esAdmin = rol == RolUsuario.Admin;
+        var esAdmin = rol == RolUsuario.Administrador;
 
         // EL UMBRAL del usuario (PL-4.3) — acota la CUENTA y la LISTA por igual.
         bool CuentaUmbral(Fila f) => f.Severidad switch
@@ -166,24 +166,15 @@ public sealed class ServicioCampana
         // JAMÁS se mezcla en `Total` ni en `avisos` — son reinstalaciones, MAESTROS no
         // «pendientes». Cuentan las posteriores a la última marca de vistos y las filtra
         // el umbral de severidad del usuario.
-        var instalacionQ = _db.AvisosInstalacion.AsNoTracking().AsQueryable();
-        // Admins see installation notices for every company, including those with no responsible
-        // user.
-        if (!esAdmin)
-        {
-            instalacionQ = equipo is { Count: > 0 }
-                ? instalacionQ.Where(a => a.Empresa!.ResponsableId == usuarioId
-                                       || (a.Empresa!.ResponsableId != null && equipo.Contains(a.Empresa.ResponsableId.Value)))
-                : instalacionQ.Where(a => a.Empresa!.ResponsableId == usuarioId);
-        }
-        var instalacion = await instalacionQ
+        // Los de la instalación no son de una empresa: los acota el rol.
+        var instalacion = (await ConsultaPendientesInstalacion.AbiertosAsync(_db, rol, ct))
             .Where(a => a.PrimeraVezUtc > desde)
             .Where(a => a.Severidad == SeveridadPendiente.Alta
                      || (a.Severidad == SeveridadPendiente.Media && u!.AvisosMedia)
                      || (a.Severidad == SeveridadPendiente.Baja && u!.AvisosBaja))
             .OrderBy(a => a.PrimeraVezUtc).ThenBy(a => a.Id)
             .Take(Maximo)
-            .ToListAsync(ct);
+            .ToList();
 
         // Total is counted before Take(Maximo): with 25 visible items the bell shows 25 but lists
         // only 10.

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using DescargaXML.Core.Correo;
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Security;

@@ -39,7 +39,7 @@ public sealed record PdfsBuzon(
 /// <param name="YaGuardados">Documentos ya bajados antes, por folio.</param>
 public sealed record ConsultaBuzon(
     DateOnly Desde,
-    IReadOnlyDictionary<string, DocumentosBuzon?> YaGuardados);
+    IReadOnlyDictionary<string, DocumentosBuzon> YaGuardados);
 
 /// <summary>
 /// Resultado de consultar el buzón y extraer sus tablas.

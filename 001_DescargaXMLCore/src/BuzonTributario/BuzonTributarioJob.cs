@@ -1,4 +1,6 @@
+using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
+using Hangfire;
 
 namespace DescargaXML.Core.BuzonTributario;
 
@@ -15,5 +17,39 @@ public sealed class BuzonTributarioJob
     {
         _servicio = servicio;
         _intentos = intentos;
+    }
+
+    /// <summary>
+    /// Revisa, una tras otra, las empresas que hoy no se han revisado: a cada una le crea un intento automático
+    /// y lo corre aquí mismo; se detiene si el portal responde su página de error en la entrada en empresas
+    /// seguidas.
+    /// </summary>
+    [Queue(ServicioIntentosPortalSat.Cola)]
+    [AutomaticRetry(Attempts = 0)]
+    public async Task EjecutarAsync(CancellationToken ct)
+    {
+        var corte = new CorteErroresEntrada();
+        foreach (var empresaId in await _servicio.EmpresasPorRevisarAsync(ct))
+        {
+            var intentoId = await _intentos.EnCandadoAsync(async () => await _servicio.DebeRevisarseAsync(empresaId, ct)
+                ? await _intentos.CrearIntentoAsync(empresaId, _servicio.Tipo, OrigenLote.Automatico, EstadoIntentoPortalSat.Pendiente, ct)
+                : (int?)null, ct);
+            if (intentoId is null) continue;
+
+            try
+            {
+                await _servicio.EjecutarIntentoAsync(intentoId.Value, ct);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                await _intentos.MarcarFallidoInesperadoAsync(intentoId.Value, ex, ct);
+            }
+
+            if (await _intentos.DebeCortarTrasAsync(intentoId.Value, corte, ct))
+            {
+                await _intentos.RegistrarCorteAutomaticoAsync(ct);
+                return;
+            }
+        }
     }
 }

@@ -45,8 +45,8 @@ public static class LectorAcuseContabilidadPdf
         // Anything without "acuse de recibo" counts as a rejection, including any other "Acuse de"
         // wording.
         datos.TipoAcuse = norm.Contains("acuse de recibo")
-            ? Dominio.TipoAcuseContabilidad.Recibo
-            : Dominio.TipoAcuseContabilidad.Rechazo;
+            ? Dominio.TipoAcuseContabilidad.Recepcion
+            : Dominio.TipoAcuseContabilidad.Procesamiento;
 
         var f = Folio.Match(texto);
         if (f.Success) datos.Folio = f.Groups[1].Value;

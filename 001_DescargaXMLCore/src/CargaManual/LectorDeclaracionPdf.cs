@@ -56,10 +56,10 @@ public static class LectorDeclaracionPdf
 
         var datos = new DatosDocumento
         {
-            Tipo = esPago ? TipoDocumentoCargado.DeclaracionDePagos
+            Tipo = esPago ? TipoDocumentoCargado.Diot
                  : esAnual ? TipoDocumentoCargado.DeclaracionAnual
                  : TipoDocumentoCargado.DeclaracionMensual,
-            DocumentoDeclaracion = norm.Contains("informacion registrada de pagos") ? TipoDocumentoDeclaracion.RegistroPago
+            DocumentoDeclaracion = norm.Contains("informacion registrada de pagos") ? TipoDocumentoDeclaracion.Pago
                 : norm.Contains("acuse de recibo") ? TipoDocumentoDeclaracion.Acuse
                 : TipoDocumentoDeclaracion.Declaracion,
         };

@@ -206,7 +206,7 @@ public sealed class ServicioCargaManual
             // Only the monthly return also feeds the compliance alerts. DIOT and annual returns
             // refresh declarations only.
             fuentes = tipo == TipoDocumentoCargado.DeclaracionMensual
-                ? FuentePendientes.Declaraciones | FuentePendientes.Cumplimiento
+                ? FuentePendientes.Declaraciones | FuentePendientes.IngresosDeclarados
                 : FuentePendientes.Declaraciones;
         }
         else if (tipo == TipoDocumentoCargado.AcuseContabilidad)
@@ -394,7 +394,7 @@ public sealed class ServicioCargaManual
                 EstadoPago = familia == FamiliaDeclaracion.Diot ? EstadoPagoDeclaracion.NoAplica
                     : doc == TipoDocumentoDeclaracion.Pago ? EstadoPagoDeclaracion.Pagado
                     : Declaraciones.ServicioDeclaracionesPortal.EstadoSinPagar(importe,
-                        sinMontoConocido: datos.ImporteACargo is null, linea)
+                        importeIlegible: datos.ImporteACargo is null, linea)
             };
 
             decl.Documentos.Add(documento);
@@ -432,7 +432,7 @@ public sealed class ServicioCargaManual
             if (decl.EstadoPago != EstadoPagoDeclaracion.Pagado)
             {
                 decl.EstadoPago = Declaraciones.ServicioDeclaracionesPortal
-                    .EstadoSinPagar(rescatado, sinMontoConocido: false, decl.LineaCaptura);
+                    .EstadoSinPagar(rescatado, importeIlegible: false, decl.LineaCaptura);
             }
         }
 
@@ -499,7 +499,7 @@ public sealed class ServicioCargaManual
         }
         else if (tipoAcuse == TipoAcuseContabilidad.Procesamiento &&
                  envio.Estatus == EstatusEnvioContabilidad.Recibido &&
-                 estatus is EstatusEnvioContabilidad.AceptadoPorSat or EstatusEnvioContabilidad.Rechazado)
+                 estatus is EstatusEnvioContabilidad.Aceptado or EstatusEnvioContabilidad.Rechazado)
         {
             // Status only moves from Recibido to a final status, and only through a processing
             // acuse. A reception acuse never changes it, and the old status text is cleared.
@@ -622,7 +622,7 @@ public sealed class ServicioCargaManual
             // Once an envío is final, a processing acuse is a duplicate if one is stored.
             // Otherwise it is refused when its status differs from the envío's.
             if (tipoAcuse == TipoAcuseContabilidad.Procesamiento &&
-                estatusEnvio is EstatusEnvioContabilidad.AceptadoPorSat or EstatusEnvioContabilidad.Rechazado)
+                estatusEnvio is EstatusEnvioContabilidad.Aceptado or EstatusEnvioContabilidad.Rechazado)
             {
                 return fila is not null
                     ? $"El envío {folio} ya tiene su acuse de procesamiento."

@@ -35,7 +35,7 @@ public static class TextoPdf
     /// <summary>Índice 1-12 de un mes en español, tildes y mayúsculas incluidas.</summary>
     public static int? Mes(string nombre)
     {
-        var i = Array.IndexOf(Meses, Plano(nombre.Trim(), sinAcentos: true));
+        var i = Array.IndexOf(Meses, Plano(nombre.Trim(), quitarAcentos: true));
         return i < 0 ? null : i + 1;
     }
 
@@ -53,10 +53,10 @@ public static class TextoPdf
     }
 
     /// <summary>
-    /// Texto plano de un nombre cualquiera, todo en minúsculas; con sinAcentos se retiran
+    /// Texto plano de un nombre cualquiera, todo en minúsculas; con quitarAcentos se retiran
     /// las marcas diacríticas (tildes, diéresis, la tilde de la ñ). Para comparar.
     /// </summary>
-    public static string Plano(string texto, bool sinAcentos)
+    public static string Plano(string texto, bool quitarAcentos)
     {
         var sb = new StringBuilder(texto.Length);
         foreach (var c in texto)
@@ -64,7 +64,7 @@ public static class TextoPdf
             var d = c.ToString().Normalize(NormalizationForm.FormD);
             // FormD splits "ñ" into "n" plus a combining tilde, and only the base letter d[0] is
             // kept.
-            sb.Append(sinAcentos && CharUnicodeInfo.GetUnicodeCategory(d[0]) != UnicodeCategory.NonSpacingMark
+            sb.Append(quitarAcentos && CharUnicodeInfo.GetUnicodeCategory(d[0]) != UnicodeCategory.NonSpacingMark
                 ? d[0] : c);
         }
         return sb.ToString().ToLowerInvariant();

@@ -131,26 +131,26 @@ public static partial class CfdiParser
                 DateTimeStyles.None),
             Total: total,
             TipoComprobante: tipoComprobante,
-            SubTotal: subTotal,
-            TotalImpuestosTrasladados: totalTraslados,
-            TotalImpuestosRetenidos: DecimalOpcional(impuestos, "TotalImpuestosRetenidos"),
+            Subtotal: subTotal,
+            ImpuestosTrasladados: totalTraslados,
+            ImpuestosRetenidos: DecimalOpcional(impuestos, "TotalImpuestosRetenidos"),
             FormaPago: formaPago,
             MetodoPago: AtributoOpcional(raiz, "MetodoPago"),
             Moneda: moneda,
-            EmisorNombre: AtributoOpcional(emisor, "Nombre"),
-            ReceptorNombre: AtributoOpcional(receptor, "Nombre"),
+            NombreEmisor: AtributoOpcional(emisor, "Nombre"),
+            NombreReceptor: AtributoOpcional(receptor, "Nombre"),
             TipoCambio: tipoCambio,
-            TotalPercepciones: DecimalTolerante(nomina, "TotalPercepciones"),
-            TotalOtrosPagos: DecimalTolerante(nomina, "TotalOtrosPagos"),
-            TotalDeducciones: DecimalTolerante(nomina, "TotalDeducciones"),
-            TotalImporteAcumulado: pagos,
-            TotalTrasladosPagos: montoTotalTraslados,
+            NominaPercepciones: DecimalTolerante(nomina, "TotalPercepciones"),
+            NominaOtrosPagos: DecimalTolerante(nomina, "TotalOtrosPagos"),
+            NominaDeducciones: DecimalTolerante(nomina, "TotalDeducciones"),
+            PagoMontoMxn: pagos,
+            PagoIvaTrasladadoMxn: montoTotalTraslados,
             Impuestos: desglose,
             Serie: serie,
             Folio: folio,
             Relaciones: LectorRelaciones.Leer(raiz),
             Pago: pago,
-            FechaPagoNomina: LeerFechaPagoNomina(raiz),
+            NominaFechaPago: LeerFechaPagoNomina(raiz),
             UsoCfdi: Recortar(AtributoOpcional(receptor, "UsoCFDI"), 10),
             EsAnticipo: esAnticipo,
             RegimenFiscalEmisor: Recortar(AtributoOpcional(emisor, "RegimenFiscal"), 3),
@@ -163,8 +163,8 @@ public static partial class CfdiParser
             RegistroPatronal: tipoComprobante == "N"
                 ? Recortar(Vacio(nomina?.Element(Nomina12 + "Emisor")?.Attribute("RegistroPatronal")?.Value?.Trim()), 20)
                 : null,
-            NumeroCertificado: certificado.Numero,
-            CertificadoFecha: certificado.Fecha);
+            NoCertificado: certificado.Numero,
+            CertificadoVenceUtc: certificado.Fecha);
     }
 
     /// <summary>
@@ -208,6 +208,12 @@ public static partial class CfdiParser
             return false;
         }
     }
+
+    /// <summary>
+    /// Conceptos de ingresos, egresos y traslados; los de pagos y nóminas no se guardan.
+    /// </summary>
+    private static IReadOnlyList<ConceptoCfdi> LeerConceptos(XElement raiz, string tipoComprobante) =>
+        tipoComprobante is "I" or "E" or "T" ? LectorConceptos.Leer(raiz) : [];
 
     /// <summary>
     /// La nómina guarda la fecha de pago por recibo: va la máxima de los recibos.

@@ -14,7 +14,9 @@ public enum OrigenImpuesto
 public enum OrigenRelacion
 {
     Pago = 0,
-    Relacionado = 1
+    Relacionado = 1,
+    /// <summary>Liga de la cadena armada del otro lado, sin fila propia.</summary>
+    Implicita = 2
 }
 
 /// <summary>El tipo de impuesto del que se habla</summary>

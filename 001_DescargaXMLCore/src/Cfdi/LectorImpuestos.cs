@@ -273,7 +273,7 @@ public static class LectorImpuestos
                     continue;
 
                 filas.Add(new ImpuestoLeido(
-                    OrigenImpuesto.Pagos,
+                    OrigenImpuesto.Pago,
                     TipoImpuesto.Traslado,
                     impuesto,
                     factorTraslado,
@@ -295,7 +295,7 @@ public static class LectorImpuestos
                     continue;
 
                 filas.Add(new ImpuestoLeido(
-                    OrigenImpuesto.Pagos,
+                    OrigenImpuesto.Pago,
                     TipoImpuesto.Retencion,
                     impuesto,
                     null,

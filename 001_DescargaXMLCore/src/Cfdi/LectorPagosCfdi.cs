@@ -52,9 +52,9 @@ internal static class LectorPagosCfdi
         // A missing FechaPago becomes 0001-01-01 and a missing Monto becomes 0.
         var lista = pagos.Elements(ns + "Pago").Select(p => new PagoCfdi(
             FechaPago: DateTime.Parse(Opt(p, "FechaPago") ?? "0001-01-01", CultureInfo.InvariantCulture),
-            FormaDePagoP: Opt(p, "FormaDePagoP"),
-            MonedaP: Opt(p, "MonedaP"),
-            TipoCambioP: Dec(p, "TipoCambioP"),
+            FormaDePago: Opt(p, "FormaDePagoP"),
+            Moneda: Opt(p, "MonedaP"),
+            TipoCambio: Dec(p, "TipoCambioP"),
             Monto: Dec(p, "Monto") ?? 0m,
             NumOperacion: Opt(p, "NumOperacion"),
             RfcEmisorCtaOrd: Opt(p, "RfcEmisorCtaOrd"),
@@ -62,7 +62,7 @@ internal static class LectorPagosCfdi
             CtaOrdenante: Opt(p, "CtaOrdenante"),
             RfcEmisorCtaBen: Opt(p, "RfcEmisorCtaBen"),
             CtaBeneficiario: Opt(p, "CtaBeneficiario"),
-            ImpuestosP: Impuestos(p.Element(ns + "ImpuestosP"), ns, "P"),
+            Impuestos: Impuestos(p.Element(ns + "ImpuestosP"), ns, "P"),
             Documentos: p.Elements(ns + "DoctoRelacionado").Select(d =>
             {
                 // NumParcialidad stays null when absent. A non-integer value makes int.Parse
@@ -71,18 +71,18 @@ internal static class LectorPagosCfdi
                 // A missing IdDocumento gives an empty Uuid. EquivalenciaDR wins over TipoCambioDR
                 // when both are present.
                 return new DocumentoPagadoCfdi(
-                    Uuid: (Opt(d, "IdDocumento") ?? "").ToUpperInvariant(),
+                    IdDocumento: (Opt(d, "IdDocumento") ?? "").ToUpperInvariant(),
                     Serie: Opt(d, "Serie"),
                     Folio: Opt(d, "Folio"),
                     Moneda: Opt(d, "MonedaDR"),
-                    TipoCambio: Dec(d, "EquivalenciaDR") ?? Dec(d, "TipoCambioDR"),
-                    MetodoDePago: Opt(d, "MetodoDePagoDR"),
+                    Equivalencia: Dec(d, "EquivalenciaDR") ?? Dec(d, "TipoCambioDR"),
+                    MetodoPago: Opt(d, "MetodoDePagoDR"),
                     NumParcialidad: parcialidad is null ? null : int.Parse(parcialidad, CultureInfo.InvariantCulture),
-                    ImpSaldoAnt: Dec(d, "ImpSaldoAnt"),
-                    ImpPagado: Dec(d, "ImpPagado"),
-                    ImpSaldoInsoluto: Dec(d, "ImpSaldoInsoluto"),
-                    ObjetoImpDR: Opt(d, "ObjetoImpDR"),
-                    ImpuestosDR: Impuestos(d.Element(ns + "ImpuestosDR"), ns, "DR"));
+                    SaldoAnterior: Dec(d, "ImpSaldoAnt"),
+                    ImportePagado: Dec(d, "ImpPagado"),
+                    SaldoInsoluto: Dec(d, "ImpSaldoInsoluto"),
+                    ObjetoImp: Opt(d, "ObjetoImpDR"),
+                    Impuestos: Impuestos(d.Element(ns + "ImpuestosDR"), ns, "DR"));
             }).ToList())).ToList();
 
         // Version is empty when the attribute is missing. MontoTotalPagos is null without a
@@ -90,7 +90,7 @@ internal static class LectorPagosCfdi
         return new PagosCfdi(
             Version: Opt(pagos, "Version") ?? "",
             MontoTotalPagos: totales is null ? null : Dec(totales, "MontoTotalPagos"),
-            TotalesPago: totalesPago,
+            Totales: totalesPago,
             Pagos: lista);
     }
 

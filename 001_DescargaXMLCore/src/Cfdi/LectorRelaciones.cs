@@ -71,7 +71,7 @@ public static class LectorRelaciones
             {
                 var uuid = Uuid(Texto(rel, "UUID"));
                 if (uuid is null) continue;
-                relaciones.Add(new RelacionLeida(OrigenRelacion.CfdiRelacionado, uuid, tipo, null, null, null, null, null, null, null));
+                relaciones.Add(new RelacionLeida(OrigenRelacion.Relacionado, uuid, tipo, null, null, null, null, null, null, null));
             }
         }
 

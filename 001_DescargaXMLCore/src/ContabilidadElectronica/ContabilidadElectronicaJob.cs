@@ -1,6 +1,7 @@
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
+using Hangfire;
 using Microsoft.EntityFrameworkCore;
 
 namespace DescargaXML.Core.ContabilidadElectronica;
@@ -65,5 +66,39 @@ public sealed class ContabilidadElectronicaJob
                 && i.Estado == EstadoIntentoPortalSat.Exitoso && i.Mensaje == null
                 && i.TerminadoUtc >= inicio && i.TerminadoUtc < fin, ct);
         return !yaHecha;
+    }
+
+    /// <summary>
+    /// Pide la contabilidad, una tras otra, a las empresas a las que todavía les toca una pasada este mes;
+    /// se detiene si el portal responde su página de error en la entrada en empresas seguidas.
+    /// </summary>
+    [Queue(ServicioIntentosPortalSat.Cola)]
+    [AutomaticRetry(Attempts = 0)]
+    public async Task EjecutarAsync(CancellationToken ct)
+    {
+        var empresas = await ConEfirma().OrderBy(e => e.Id).Select(e => e.Id).ToListAsync(ct);
+        var corte = new CorteErroresEntrada();
+        foreach (var empresaId in empresas)
+        {
+            var intentoId = await _intentos.EnCandadoAsync(async () => await DebeIntentarseAsync(empresaId, ct)
+                ? await _intentos.CrearIntentoAsync(empresaId, _portal.Tipo, OrigenLote.Automatico, EstadoIntentoPortalSat.Pendiente, ct)
+                : (int?)null, ct);
+            if (intentoId is null) continue;
+
+            try
+            {
+                await _portal.EjecutarIntentoAsync(intentoId.Value, ct);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                await _intentos.MarcarFallidoInesperadoAsync(intentoId.Value, ex, ct);
+            }
+
+            if (await _intentos.DebeCortarTrasAsync(intentoId.Value, corte, ct))
+            {
+                await _intentos.RegistrarCorteAutomaticoAsync(ct);
+                return;
+            }
+        }
     }
 }

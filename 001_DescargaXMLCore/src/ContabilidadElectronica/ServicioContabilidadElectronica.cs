@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using DescargaXML.Core.Almacen;
 using DescargaXML.Core.Datos;
-using DescargaXML.Core.Descarga;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Facilidades;
 using DescargaXML.Core.PortalSat;
@@ -77,7 +76,7 @@ public class ServicioContabilidadElectronica(
         // el intento más reciente de tipo Contabilidad.
         var ultimaConexion = await _db.IntentosPortalSat.AsNoTracking()
             .Where(i => ids.Contains(i.EmpresaId)
-                     && i.TipoDocumento == TipoSolicitudSat.Contabilidad)
+                     && i.TipoDocumento == TipoDocumentoPortalSat.ContabilidadElectronica)
             .ToListAsync(ct);
         // Attempts that have not finished sort by CreadoUtc. Ties go to the highest Id, so the
         // choice is stable. Companies with no attempt get no entry.

@@ -64,7 +64,7 @@ public static class AgrupadorPolizas
     {
         var grupos = new List<List<PolizaArmada>>();
         // With no grouping every group has one member, so Unir is never reached.
-        if (agrupacion == AgrupacionPolizas.Ninguna)
+        if (agrupacion == AgrupacionPolizas.PorUuid)
         {
             foreach (var p in polizas)
             {
@@ -183,8 +183,8 @@ public static class AgrupadorPolizas
     /// fecha — el mes con su año en la mensual, el día en la diaria.</summary>
     public static string ConceptoDelGrupo(AgrupacionPolizas agrupacion, FormaPoliza forma, DateTime fecha)
     {
-        // Any form other than ConProvision is treated as payment.
-        string origen = forma == FormaPoliza.ConProvision ? ConceptoProvision : ConceptoPagos;
+        // Any form without a provision is treated as payment.
+        string origen = forma is FormaPoliza.Provision or FormaPoliza.ProvisionYPago ? ConceptoProvision : ConceptoPagos;
         // The invariant culture keeps "/" as the separator whatever the machine's culture. For
         // example, a daily payment group on 5 March 2024 reads "PAGOS DEL DÍA 05/03/2024".
         return agrupacion == AgrupacionPolizas.PorDia

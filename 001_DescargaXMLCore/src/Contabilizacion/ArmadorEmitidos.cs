@@ -239,7 +239,7 @@ public static class ArmadorEmitidos
 
         // El cliente cierra la poliza por el total, al cargo; en la nota de
         // credito la forma del precedente ajusta los renglones.
-        ArmadoComun.AgregarSiHay(renglones, ArmadoComun.Codigo(p, PapelContable.Cliente), PapelContable.Cliente, cargo: true, x.Imp.Total, cierre: true);
+        ArmadoComun.AgregarSiHay(renglones, ArmadoComun.Codigo(p, PapelContable.Cliente), PapelContable.Cliente, cargo: true, x.Imp.Total, total: true);
 
         // This runs after all rows, including the client, so the credit note's sign or side flip
         // covers the whole entry. The precedent is never null here, because ValidarPeticion
@@ -287,7 +287,7 @@ public static class ArmadorEmitidos
 
         // The bank is debited for the full total and closes the entry, taking the client's place
         // in the sale.
-        ArmadoComun.AgregarSiHay(renglones, banco, PapelContable.Banco, cargo: true, x.Imp.Total, cierre: true);
+        ArmadoComun.AgregarSiHay(renglones, banco, PapelContable.Banco, cargo: true, x.Imp.Total, total: true);
 
         var spec = new ArmadoComun.Spec(fecha, tipo, p.Concepto ?? ConceptoCobro, FormaPoliza.PagoDirecto, banco, true);
         var movs = ArmadoComun.Movimientos(x, renglones, fecha);
@@ -332,7 +332,7 @@ public static class ArmadorEmitidos
         // credited into "collected", so every pair balances. Example: total 116 with IVA 16 gives
         // bank debit 116, client credit 116, IVA not collected debit 16 and IVA collected credit
         // 16.
-        ArmadoComun.AgregarSiHay(renglones, banco, PapelContable.Banco, cargo: true, x.Imp.Total, cierre: true);
+        ArmadoComun.AgregarSiHay(renglones, banco, PapelContable.Banco, cargo: true, x.Imp.Total, total: true);
         ArmadoComun.AgregarSiHay(renglones, ArmadoComun.Codigo(p, PapelContable.Cliente), PapelContable.Cliente, cargo: false, x.Imp.Total);
         ArmadoComun.AgregarSiHay(renglones, ArmadoComun.Codigo(p, PapelContable.IvaTrasladadoNoCobrado), PapelContable.IvaTrasladadoNoCobrado, cargo: true, x.Imp.Iva);
         ArmadoComun.AgregarSiHay(renglones, ArmadoComun.Codigo(p, PapelContable.IvaTrasladadoCobrado), PapelContable.IvaTrasladadoCobrado, cargo: false, x.Imp.Iva);
@@ -354,9 +354,9 @@ public static class ArmadorEmitidos
     // INGRESO: subtotal en pesos menos descuento, repartido por concepto.
     private static ArmadoComun.Res<List<ArmadoComun.Renglon>> RenglonesDeIngreso(
         ArmadoComun.Contexto x) => ArmadoComun.RenglonesDeResultado(x,
-        PapelContable.Ingreso, sonCosto: false,
-        total: x.Imp.Subtotal - x.Imp.Descuento,
-        producto: c => c.Importe - (c.Descuento ?? 0));
+        PapelContable.Ingreso, cargo: false,
+        importeTotal: x.Imp.Subtotal - x.Imp.Descuento,
+        importeDeConcepto: c => c.Importe - (c.Descuento ?? 0));
 
     // RETENCIONES: IVA e ISR retenidos, al cargo.
     private static void AgregarRetenciones(List<ArmadoComun.Renglon> renglones, ArmadoComun.Contexto x)
@@ -365,7 +365,7 @@ public static class ArmadorEmitidos
         {
             // Anything that is not IVA is booked as ISR withheld. This holds only because
             // LeerImportes already rejected withholdings other than 001 and 002.
-            var papel = r.Impuesto == "002" ? PapelContable.IvaRetenido : PapelContable.IsrRetenido;
+            var papel = r.Impuesto == "002" ? PapelContable.IvaRetenidoAFavor : PapelContable.IsrRetenidoAFavor;
             ArmadoComun.AgregarSiHay(renglones, ArmadoComun.Codigo(x.Peticion, papel), papel, cargo: true, r.Importe);
         }
     }

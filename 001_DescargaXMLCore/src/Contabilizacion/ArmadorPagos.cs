@@ -132,10 +132,10 @@ public static class ArmadorPagos
 
         var poliza = new PolizaArmada(
             Fecha: ctx.Fecha, TipoPoliza: e.Peticion.TipoPoliza, Concepto: Concepto(ctx),
-            Guid: e.NuevoGuid(), Forma: FormaPoliza.Pago, Banco: banco, UuidsPoliza: uuids,
+            Guid: e.NuevoGuid(), Forma: FormaPoliza.Pago, CodigoBanco: banco, Uuids: uuids,
             Movimientos: movimientos.Valor!, Impuestos: fiscal.Valor!.Impuestos,
-            Devoluciones: fiscal.Valor!.Devoluciones, Causacion: fiscal.Valor!.Causacion,
-            AsociacionesPago: asociacion, DocumentoBancario: documentoBancario, Faltantes: faltantes);
+            DevolucionesIva: fiscal.Valor!.Devoluciones, Causacion: fiscal.Valor!.Causacion,
+            NodosPagoPoliza: asociacion, DocumentoBancario: documentoBancario, Faltantes: faltantes);
         // A payment always yields exactly one entry or a rejection.
         return new ResultadoArmado([poliza], []);
     }
@@ -417,10 +417,10 @@ public static class ArmadorPagos
                     [new FaltanteContabilizacion(papel, $"la petición no la trae y el pago tiene importe en ese papel; no se supone")]));
             }
             movimientos.Add(new MovimientoArmado(
-                Papel: l.Papel, Cuenta: codigo, Cargo: l.Cargo,
-                Mxn: l.Mxn, Me: MeDeCuenta(codigo, l.Me, x),
-                Concepto: l.Referencia, Beneficiario: cliente, ConceptoDeAuxiliar: null,
-                Guid: x.E.NuevoGuid(), Fecha: x.Fecha, Uuids: l.Uuids, Nodo: nodo));
+                Papel: l.Papel, CodigoCuenta: codigo, Cargo: l.Cargo,
+                Importe: l.Mxn, ImporteME: MeDeCuenta(codigo, l.Me, x),
+                Referencia: l.Referencia, Concepto: cliente, Segmento: null,
+                Guid: x.E.NuevoGuid(), FechaAplicacion: x.Fecha, UuidsAsociados: l.Uuids, NodosPago: nodo));
         }
         var debe = movimientos.Where(m => m.Cargo).Sum(m => m.Importe);
         var haber = movimientos.Where(m => !m.Cargo).Sum(m => m.Importe);
@@ -502,16 +502,16 @@ public static class ArmadorPagos
             var tasaMayor = traslados.Where(i => i.TipoFactor != "Exento").OrderByDescending(i => i.ImporteMxn).FirstOrDefault();
             var retenidoIva = d.Impuestos.Where(i => i.Tipo == TipoImpuesto.Traslado && i.Impuesto == "003").Sum(i => i.ImporteMxn);
             devoluciones.Add(new DevolucionIvaArmada(
-                Acreedor: prov, Base: baseIva + sumaIva, TasaOCuota: tasaMayor?.Tasa ?? 0m,
-                BaseIva: baseIva, Iva: sumaIva, IvaCausa: true,
-                Exento: traslados.All(i => i.TipoFactor == "Exento"),
+                CodigoProveedor: prov, ImpTotal: baseIva + sumaIva, PorIva: tasaMayor?.Tasa ?? 0m,
+                ImpBase: baseIva, ImpIva: sumaIva, CausaIva: true,
+                ExentoIva: traslados.All(i => i.TipoFactor == "Exento"),
                 Serie: d.Serie, Folio: d.Folio,
-                SerieFolio: d.Referencia, UuidFactura: d.Uuid,
-                IsrRetenido: 0m, IvaRetenido: baseIva + sumaIva,
-                IvaRetenidoAcreditable: RetenidoMxn(d, "002"), IsrRetenidoAcreditable: RetenidoMxn(d, "001"),
-                ImportePago: d.Mxn, Anio: x.Fecha.Year, Mes: x.Fecha.Month, Banco: x.Banco,
-                Nombre: 0m, Pais: (d.Factura?.RfcEmisor ?? x.E.Pago.RfcEmisor).Trim(),
-                RetIvaAcreditable: retenidoIva, IvaTasaCompleta: baseIva));
+                Referencia: d.Referencia, Uuid: d.Uuid,
+                OtrosImptos: 0m, ImpSinRet: baseIva + sumaIva,
+                IvaRetenido: RetenidoMxn(d, "002"), IsrRetenido: RetenidoMxn(d, "001"),
+                GranTotal: d.Mxn, Ejercicio: x.Fecha.Year, Periodo: x.Fecha.Month, CodigoCuenta: x.Banco,
+                IvaPagNoAcred: 0m, Rfc: (d.Factura?.RfcEmisor ?? x.E.Pago.RfcEmisor).Trim(),
+                Ieps: retenidoIva, IetuDeducible: baseIva));
         }
         return ArmadoComun.Res<Fiscal>.Ok(new Fiscal(impuestos, devoluciones, null, faltantes));
     }
@@ -536,7 +536,7 @@ public static class ArmadorPagos
             haceIva = true;
             var acumulado = porTasa.GetValueOrDefault(casilla);
             // Amounts are accumulated per box. For example, a base of 1,000.00 at 16 with IVA
-            // 160.00 gives Base16 1,160.00, Posterior16 1,000.00 and Iva16 160.00.
+            // 160.00 gives TotTasa16 1,160.00, BaseTasa16 1,000.00 and IvaTasa16 160.00.
             porTasa[casilla] = (acumulado.Posterior + i.BaseMxn, acumulado.Iva + i.ImporteMxn);
             impuestos.Add(ImpuestoDeCobro(x, d, i, x.E.NuevoGuid()));
         }
@@ -549,10 +549,10 @@ public static class ArmadorPagos
             var a0 = porTasa.GetValueOrDefault("0"); var ae = porTasa.GetValueOrDefault("exento");
             causacion = new CausacionIvaArmada(
                 Ejercicio: x.Fecha.Year, Periodo: x.Fecha.Month,
-                Base16: a16.Posterior + a16.Iva, Posterior16: a16.Posterior, Iva16: a16.Iva,
-                Base8: a8.Posterior + a8.Iva, Posterior8: a8.Posterior, Iva8: a8.Iva,
-                Base0: a0.Posterior + a0.Iva, Posterior0: a0.Posterior,
-                BaseExento: ae.Posterior + ae.Iva, PosteriorExento: ae.Posterior);
+                TotTasa16: a16.Posterior + a16.Iva, BaseTasa16: a16.Posterior, IvaTasa16: a16.Iva,
+                TotTasa8: a8.Posterior + a8.Iva, BaseTasa8: a8.Posterior, IvaTasa8: a8.Iva,
+                TotTasa0: a0.Posterior + a0.Iva, BaseTasa0: a0.Posterior,
+                TotTasaExento: ae.Posterior + ae.Iva, BaseTasaExento: ae.Posterior);
         }
         return ArmadoComun.Res<Fiscal>.Ok(new Fiscal(impuestos, [], causacion, []));
     }
@@ -606,26 +606,26 @@ public static class ArmadorPagos
     private static ImpuestoArmado ImpuestoDePago(Ctx x, ArmadorPagos.DocumentoPagado d, string? proveedor,
         int impuesto, int tipoMovimiento, int tipoFactor, decimal tasa, decimal baseMxn, decimal importe,
         Guid guid, Guid? padre, string concepto, string subconcepto, int deducible, decimal ietu) => new(
-            Proveedor: proveedor, Anio: x.Fecha.Year, Mes: x.Fecha.Month, Banco: x.Banco,
-            EsFactura: true, Serie: d.Serie, Folio: d.Folio, Referencia: d.Referencia, UuidFactura: d.Uuid,
-            TipoDeCambio: 2, Recalcular: true, TipoMovimiento: tipoMovimiento, TipoFactor: tipoFactor,
-            Impuesto: impuesto, TipoConcepto: 0, Ubicacion: null, Tasa: tasa, Base: baseMxn,
-            ImporteSolo: importe, ImporteConIva: importe, EvaluarBase: true, Predial: 0m, ImporteMe: 0m,
-            Ietu: ietu, Guid: guid, GuidPadre: padre,
-            Concepto: concepto, Subconcepto: subconcepto, TieneRetencion: "0",
-            FactorExportacion: 100m, Deducible: deducible);
+            CodigoPersona: proveedor, Ejercicio: x.Fecha.Year, Periodo: x.Fecha.Month, CodigoCuenta: x.Banco,
+            AplicaImpuesto: true, Serie: d.Serie, Folio: d.Folio, Referencia: d.Referencia, Uuid: d.Uuid,
+            Origen: 2, Computable: true, TipoMovimiento: tipoMovimiento, TipoFactor: tipoFactor,
+            Impuesto: impuesto, ObjetoImpuesto: 0, NombreImpLocal: null, TasaOCuota: tasa, ImpBase: baseMxn,
+            ImpImpuesto: importe, ImpTotal: importe, Desglosado: true, IvaNoAcred: 0m, AcumulaIetu: 0m,
+            IetuDeducible: ietu, GuidMov: guid, GuidMovPadre: padre,
+            ConceptoIva: concepto, SubconceptoIva: subconcepto, ClasificadorIva: "0",
+            ProporcionDiot: 100m, DeducibleDiot: deducible);
 
     /// <summary>Partida de IVA trasladado de un documento de un pago emitido.</summary>
     private static ImpuestoArmado ImpuestoDeCobro(Ctx x, ArmadorPagos.DocumentoPagado d, ImpuestoDocumento t,
         Guid guid) => new(
-            Proveedor: null, Anio: x.Fecha.Year, Mes: x.Fecha.Month, Banco: null,
-            EsFactura: true, Serie: d.Serie, Folio: d.Folio, Referencia: d.Referencia, UuidFactura: d.Uuid,
-            TipoDeCambio: 1, Recalcular: true, TipoMovimiento: 1, TipoFactor: FactorDe(t.TipoFactor),
-            Impuesto: 2, TipoConcepto: 2, Ubicacion: null, Tasa: t.Tasa,
-            Base: t.BaseMxn, ImporteSolo: t.ImporteMxn, ImporteConIva: t.BaseMxn + t.ImporteMxn,
-            EvaluarBase: false, Predial: 0m, ImporteMe: t.BaseMxn, Ietu: 0m,
-            Guid: guid, GuidPadre: null, Concepto: "0", Subconcepto: "0",
-            TieneRetencion: "0", FactorExportacion: 100m, Deducible: 0);
+            CodigoPersona: null, Ejercicio: x.Fecha.Year, Periodo: x.Fecha.Month, CodigoCuenta: null,
+            AplicaImpuesto: true, Serie: d.Serie, Folio: d.Folio, Referencia: d.Referencia, Uuid: d.Uuid,
+            Origen: 1, Computable: true, TipoMovimiento: 1, TipoFactor: FactorDe(t.TipoFactor),
+            Impuesto: 2, ObjetoImpuesto: 2, NombreImpLocal: null, TasaOCuota: t.Tasa,
+            ImpBase: t.BaseMxn, ImpImpuesto: t.ImporteMxn, ImpTotal: t.BaseMxn + t.ImporteMxn,
+            Desglosado: false, IvaNoAcred: 0m, AcumulaIetu: t.BaseMxn, IetuDeducible: 0m,
+            GuidMov: guid, GuidMovPadre: null, ConceptoIva: "0", SubconceptoIva: "0",
+            ClasificadorIva: "0", ProporcionDiot: 100m, DeducibleDiot: 0);
 
     /// <summary>
     /// Papeles para reclasificar en el pago la pasiva de una retención: la «pendiente» es la retenida en la

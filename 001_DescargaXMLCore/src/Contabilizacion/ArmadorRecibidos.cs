@@ -276,14 +276,14 @@ public static class ArmadorRecibidos
             false, x.Imp.RetIsr);
 
         ArmadoComun.AgregarSiHay(renglones, ArmadoComun.Codigo(p, PapelContable.Proveedor), PapelContable.Proveedor,
-            false, x.Imp.Total, abono: true);
+            false, x.Imp.Total, total: true);
 
         // The note's sign or side swap runs after every line exists, so it reaches the supplier,
         // tax and retention lines alike.
         if (x.EsNota)
             renglones = ArmadoComun.AplicarNota(renglones, x.Precedente.ImportesNegativos);
 
-        var spec = new ArmadoComun.Spec(fecha, p.TipoPoliza, concepto, FormaPoliza.Provision);
+        var spec = new ArmadoComun.Spec(fecha, p.TipoPoliza, concepto, FormaPoliza.Provision, null, false);
 
         return ArmarPoliza(x, renglones, spec);
     }
@@ -340,7 +340,7 @@ public static class ArmadorRecibidos
         ArmadoComun.AgregarSiHay(renglones, ArmadoComun.Codigo(p, PapelContable.IsrRetenidoPorPagar),
             PapelContable.IsrRetenidoPorPagar, false, x.Imp.RetIsr);
 
-        ArmadoComun.AgregarSiHay(renglones, banco, PapelContable.Banco, false, x.Imp.Total, abono: true);
+        ArmadoComun.AgregarSiHay(renglones, banco, PapelContable.Banco, false, x.Imp.Total, total: true);
 
         var spec = new ArmadoComun.Spec(fecha, p.TipoPoliza,
             p.Concepto ?? ArmadoComun.ConceptoConNombre(PrefijoPago, x.NombreCorto), FormaPoliza.PagoDirecto, banco, true);
@@ -371,7 +371,7 @@ public static class ArmadorRecibidos
 
         var renglones = new List<ArmadoComun.Renglon>();
         ArmadoComun.AgregarSiHay(renglones, ArmadoComun.Codigo(p, PapelContable.Proveedor), PapelContable.Proveedor,
-            true, x.Imp.Total, abono: true);
+            true, x.Imp.Total, total: true);
         ArmadoComun.AgregarSiHay(renglones, banco, PapelContable.Banco, false, x.Imp.Total);
 
         // The same IVA amount is charged to paid and credited to pending, moving it between
@@ -458,7 +458,7 @@ public static class ArmadorRecibidos
         // − 1600 = 10000. Charges and the bank credit then balance by construction.
         ArmadoComun.AgregarSiHay(renglones, ArmadoComun.Codigo(p, PapelContable.Gasto), PapelContable.Gasto,
             true, x.Imp.Total - ivaPedimento);
-        ArmadoComun.AgregarSiHay(renglones, banco, PapelContable.Banco, false, x.Imp.Total, abono: true);
+        ArmadoComun.AgregarSiHay(renglones, banco, PapelContable.Banco, false, x.Imp.Total, total: true);
 
         var fecha = (p.Fecha ?? x.Cfdi.Fecha).Date;
         var spec = new ArmadoComun.Spec(fecha, p.TipoPoliza,
@@ -472,7 +472,7 @@ public static class ArmadorRecibidos
             return ArmadoComun.Res<PolizaArmada>.Mal(movs.Error);
 
         return ArmadoComun.Res<PolizaArmada>.Ok(ArmadoComun.Poliza(x, spec, movs.Valor!,
-            Array.Empty<ImpuestoArmado>(), Array.Empty<DevolucionIvaArmada>(),
+            Array.Empty<ImpuestoArmado>(), Array.Empty<DevolucionIvaArmada>(), null,
             faltantes: [new FaltanteContabilizacion("documento bancario (EG/CH)",
                 "el armado no recibe el documento de muestra de Bancos; la póliza sale sin EG/CH")]));
     }
@@ -514,7 +514,7 @@ public static class ArmadorRecibidos
             faltantesCompletos.Add(new FaltanteContabilizacion("documento bancario (EG/CH)",
                 "el armado no recibe el documento de muestra de Bancos; la póliza sale sin EG/CH"));
 
-        return ArmadoComun.Res<PolizaArmada>.Ok(ArmadoComun.Poliza(x, spec, movs.Valor!, impuestos, devoluciones, faltantes: faltantesCompletos));
+        return ArmadoComun.Res<PolizaArmada>.Ok(ArmadoComun.Poliza(x, spec, movs.Valor!, impuestos, devoluciones, null, faltantes: faltantesCompletos));
     }
 
     /// <summary>
@@ -571,7 +571,7 @@ public static class ArmadorRecibidos
                 // The 2 marks IVA and the 1 marks a transfer. The IVA row also carries its base as
                 // the last figure.
                 impuestos.Add(ImpuestoI(x, spec, proveedor, banco, 2, 1, ArmadoComun.FactorImpuesto(t), ArmadoComun.Pct(t),
-                    baseCifra, valor, guidIva, null, concepto.Value.Concepto, concepto.Value.Subconcepto, 1, baseCifra));
+                    baseCifra, valor, guidIva, null, concepto.Value.Codigo, concepto.Value.Concepto, 1, baseCifra));
             }
             else if (t.Impuesto == "003")
             {

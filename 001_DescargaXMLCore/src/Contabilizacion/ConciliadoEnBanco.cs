@@ -1,6 +1,3 @@
-using DescargaXML.Conciliacion.Contabilidad;
-using DescargaXML.Conciliacion.Repositorio;
-
 namespace DescargaXML.Core.Contabilizacion;
 
 /// <summary>

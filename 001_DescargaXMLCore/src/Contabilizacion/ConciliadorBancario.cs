@@ -201,7 +201,7 @@ public static class ConciliadorBancario
         int dias = fechaBanco.DayNumber - c.Fecha.DayNumber;
         return c.Tipo switch
         {
-            TipoPago.Desconocido => Math.Abs(dias) <= DiasComplemento,
+            TipoPagoCfdi.Complemento => Math.Abs(dias) <= DiasComplemento,
             _ => dias >= -DiasPueAntes && dias <= DiasPueDespues
         };
     }

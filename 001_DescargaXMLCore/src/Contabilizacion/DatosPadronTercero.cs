@@ -105,12 +105,12 @@ public static class DatosPadronTercero
             var persona = ResolverPersona(rfcN, personas, planPersonas);
 
             return new DatosPadronProveedor(Rfc: rfcN, Nombre: nombreN, CodigoPersona: persona.Codigo,
-                Reusada: persona.Reusada, Tipo: tipo, TipoOperacion: tipoOperacion,
-                NumIdFiscal: numIdFiscal, NombreExtranjero: nombreExtranjero, PaisExtranjero: isoPais,
-                Tasa16: Tiene(tasas, TasaIvaPadron.Tasa16), Tasa8: Tiene(tasas, TasaIvaPadron.Tasa8),
-                Tasa0: Tiene(tasas, TasaIvaPadron.Tasa0), Exento: Tiene(tasas, TasaIvaPadron.Exento),
-                TasaAsumida: TasaAsumida(tasas), Motivo: persona.Motivo,
-                CodigoPostalProveedor: CodigoPostalValido(codigoPostal));
+                PersonaExistente: persona.Reusada, TipoTercero: tipo, TipoOperacion: tipoOperacion,
+                IdFiscal: numIdFiscal, NombreExtranjero: nombreExtranjero, Pais: isoPais,
+                TasaIva16: Tiene(tasas, TasaIvaPadron.Tasa16), TasaIva8: Tiene(tasas, TasaIvaPadron.Tasa8),
+                TasaIva0: Tiene(tasas, TasaIvaPadron.Tasa0), TasaIvaExento: Tiene(tasas, TasaIvaPadron.Exento),
+                TasaAsumida: TasaAsumida(tasas), Faltante: persona.Motivo,
+                CodigoPostal: CodigoPostalValido(codigoPostal));
         }
 
         return Sin(rfcN, nombreN, tipo, faltante);

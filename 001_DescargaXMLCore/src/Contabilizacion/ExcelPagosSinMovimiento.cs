@@ -68,7 +68,7 @@ public static class ExcelPagosSinMovimiento
         foreach (var pago in ordenados)
         {
             hoja.Cell(fila, 1).SetValue(pago.Uuid);
-            hoja.Cell(fila, 2).SetValue(pago.Tipo == TipoPago.Complemento ? "Complemento" : "PUE");
+            hoja.Cell(fila, 2).SetValue(pago.Tipo == TipoPagoCfdi.Complemento ? "Complemento" : "PUE");
 
             var fecha = hoja.Cell(fila, 3);
             // Converting the date to midnight stores a real Excel date, so the yyyy-mm-dd format

@@ -33,7 +33,7 @@ public static class PapelesRequeridos
 
     private static PapelesCfdi IngresoEgreso(CfdiDescargado cfdi, FormaPoliza? forma, bool emitido)
     {
-        // Only concept-level taxes are summed here; tax entries at any other level are ignored.
+        // Only comprobante-level taxes are summed here; payment-level entries are ignored.
         var iva = Suma(cfdi, TipoImpuesto.Traslado, "002");
         var ieps = Suma(cfdi, TipoImpuesto.Traslado, "003");
         var retIva = Suma(cfdi, TipoImpuesto.Retencion, "002");
@@ -266,7 +266,7 @@ public static class PapelesRequeridos
     }
 
     private static decimal Suma(CfdiDescargado cfdi, TipoImpuesto tipo, string impuesto)
-        => cfdi.Impuestos.Where(i => i.Origen == NivelImpuesto.Concepto && i.Tipo == tipo && i.Impuesto == impuesto)
+        => cfdi.Impuestos.Where(i => i.Origen == OrigenImpuesto.Comprobante && i.Tipo == tipo && i.Impuesto == impuesto)
                .Sum(i => i.Importe);
 
     /// <summary>

@@ -439,8 +439,8 @@ public sealed partial class PrecedentesContables
         foreach (var (papel, cuenta) in armado.Cuentas)
         {
             // Estos papeles no se propagan desde otro RFC.
-            var noPropagable = papel.Papel is PapelContable.Proveedor or PapelContable.Acreedor or PapelContable.Deudor
-                or PapelContable.Local or PapelContable.Redondeo or PapelContable.DiferenciaObservada;
+            var noPropagable = papel.Papel is PapelContable.Proveedor or PapelContable.Acreedor or PapelContable.Cliente
+                or PapelContable.ImpuestosLocales or PapelContable.DiferenciaCambiaria;
             if (noPropagable) continue;
             cuentas[papel] = cuenta with { Origen = OrigenParecido };
         }
@@ -467,7 +467,7 @@ public sealed partial class PrecedentesContables
         .ToDictionary(g => g.Key, g => g.First().Item2, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Cuenta del padrón contable para la contraparte de un pendiente: Emitida → deudor;
+    /// Cuenta del padrón contable para la contraparte de un pendiente: Emitida → cliente;
     /// Recibida → acreedor si la cuenta se clasifica así, si no proveedor. Vacío si el RFC no
     /// tiene código o el código no está en el catálogo.
     /// </summary>
@@ -481,9 +481,9 @@ public sealed partial class PrecedentesContables
         if (!codigosPorRfc.TryGetValue(p.Contraparte, out var codigo)) return cuentas;
         if (!porCodigo.TryGetValue(codigo, out var cuenta)) return cuentas;
 
-        // Emitida is always Deudor whatever the agrupador. Only Recibida looks at the
+        // Emitida is always Cliente whatever the agrupador. Only Recibida looks at the
         // classification.
-        var papel = p.Sentido == Emitida ? PapelContable.Deudor : PapelesContables.Clasificar(cuenta.CodigoAgrupador) == PapelContable.Acreedor ? PapelContable.Acreedor : PapelContable.Proveedor;
+        var papel = p.Sentido == Emitida ? PapelContable.Cliente : PapelesContables.Clasificar(cuenta.CodigoAgrupador) == PapelContable.Acreedor ? PapelContable.Acreedor : PapelContable.Proveedor;
         cuentas[new PapelAsignado(papel)] = new CuentaPrecedente(
             cuenta.Codigo.Trim(), cuenta.Nombre, cuenta.CodigoAgrupador, null, cuenta.MonedaSat, null, OrigenPadron);
         return cuentas;

@@ -55,7 +55,7 @@ public static class PropuestaCuentaSuperior
         string? estructura = null,
         IEnumerable<string>? codigosRegistrados = null)
     {
-        var grupos = papel == PapelAltaTercero.ClienteCobro ? new[] { "105" } : new[] { "201", "202", "205" };
+        var grupos = papel == PapelAltaTercero.Cliente ? new[] { "105" } : new[] { "201", "202", "205" };
         // This list is materialized once because every layer reads it.
         var registradas = codigosRegistrados?.ToList() ?? [];
 
@@ -130,7 +130,7 @@ public static class PropuestaCuentaSuperior
         {
             // Misma moneda que el documento y el grupo preferido del papel; gana
             // la de más hijas recientes y, ante un empate, el código.
-            var grupo_preferido = papel == PapelAltaTercero.ClienteCobro ? "105" : "201";
+            var grupo_preferido = papel == PapelAltaTercero.Cliente ? "105" : "201";
             // Only layers whose majority group is 105 (customers) or 201 (everyone else) compete,
             // so a layer made up mostly of 202 or 205 children is listed but never auto-suggested.
             // A missing document currency leaves nothing here.

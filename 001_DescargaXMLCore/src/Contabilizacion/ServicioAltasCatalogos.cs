@@ -428,7 +428,7 @@ public sealed class ServicioAltasCatalogos
         var superior = propuesta.Elegida;
         // Origin is null when no parent was proposed. Otherwise it records whether the proposal
         // came from a similar account or from the currency.
-        var origen = propuesta.Elegida is null ? null : propuesta.Origen == OrigenPropuestaCuentaSuperior.Parecido ? "parecido" : "moneda";
+        var origen = propuesta.Elegida is null ? null : propuesta.Origen == OrigenCuentaSuperior.Parecido ? "parecido" : "moneda";
         // An account chosen by the accountant replaces the proposal only if it appears in this
         // role's menu. Otherwise the row is rejected as not matching the role, even when the
         // proposal had found a parent.
@@ -626,7 +626,7 @@ public sealed class ServicioAltasCatalogos
 
     private static IReadOnlyList<CandidataCuentaSuperior> MenuDe(Contexto ctx, PapelAltaTercero papel)
         => PropuestaCuentaSuperior.Proponer(
-            ctx.Cuentas, papel, moneda: null, parecido: null, ctx.Hoy, ctx.Estructura, ctx.Recientes.Cuentas).Menu;
+            ctx.Cuentas, papel, monedaSat: null, codigoSuperiorParecido: null, ctx.Hoy, ctx.Estructura, ctx.Recientes.Cuentas).Menu;
 
     /// <summary>
     /// Null becomes empty. Every RFC comparison relies on trimmed, invariant upper-case values with

@@ -1,9 +1,4 @@
 using System.Text.Json;
-using DescargaXML.Conciliacion;
-using DescargaXML.Conciliacion.Contabilidad;
-using DescargaXML.Conciliacion.Contabilidad.Combos;
-using DescargaXML.Conciliacion.Repositorio;
-using DescargaXML.Conciliacion.Rechazo;
 
 namespace DescargaXML.Core.Contabilizacion;
 

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Servicios;
-using DescargaXML.Core.Utilitarios;
 
 namespace DescargaXML.Core.Contabilizacion;
 

@@ -274,7 +274,9 @@ public sealed class ServicioPorContabilizar
         // Withholding roles stay in queFalta even when the precedent has accounts for them.
         return precedente.Cuentas.Keys
             .Select(k => k.Papel)
-            .Where(p => p is not (PapelContable.RetencionIva or PapelContable.RetencionIsr))
+            .Where(p => p is not (PapelContable.IvaRetenidoPorPagar or PapelContable.IsrRetenidoPorPagar
+                or PapelContable.IvaRetenidoPendiente or PapelContable.IsrRetenidoPendiente
+                or PapelContable.IvaRetenidoAFavor or PapelContable.IsrRetenidoAFavor))
             .ToHashSet();
     }
 

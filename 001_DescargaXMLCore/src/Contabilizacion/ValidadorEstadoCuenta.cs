@@ -46,7 +46,7 @@ public static class ValidadorEstadoCuenta
 
         if (movimientos.Count > MaximoMovimientos)
         {
-            errores.Add(FormattableString.Invariant(
+            errores.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"La extracción trae {movimientos.Count:N0} movimientos; el máximo es {MaximoMovimientos:N0}. " +
                 $"Pide el estado de cuenta por partes."));
         }
@@ -65,7 +65,7 @@ public static class ValidadorEstadoCuenta
                 MovimientoEstadoCuenta movimiento = movimientos[indice];
                 if (movimiento.Fecha.Year != estado.Anio || movimiento.Fecha.Month != estado.Mes)
                 {
-                    errores.Add(FormattableString.Invariant(
+                    errores.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"El movimiento {indice + 1} ({movimiento.Fecha:yyyy-MM-dd}, \"{movimiento.Descripcion}\") " +
                         $"cae fuera del periodo {estado.Mes:00}/{estado.Anio}."));
                     // Only the first movement outside the period is reported.
@@ -120,7 +120,7 @@ public static class ValidadorEstadoCuenta
             if (primerRenglonQueNoCuadra == null && Redondeo(saldoRenglon) != Redondeo(saldoCorrido))
             {
                 primerRenglonQueNoCuadra = indice + 1;
-                errores.Add(FormattableString.Invariant(
+                errores.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"El saldo del movimiento {indice + 1} debería ser {Pesos(saldoCorrido)}, pero el estado trae " +
                     $"{Pesos(saldoRenglon)}. Revisa ese renglón."));
             }

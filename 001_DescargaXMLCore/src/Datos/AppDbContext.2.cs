@@ -6,6 +6,26 @@ namespace DescargaXML.Core.Datos;
 
 public partial class AppDbContext : DbContext, IDataProtectionKeyContext
 {
+    // Sobrescribir el método de guardado para actualizar RowVersion automáticamente
+    public override int SaveChanges(bool acceptAllChangesOnSuccess)
+    {
+        // Only the synchronous path runs this. SaveChanges() arrives here through
+        // SaveChanges(true), but EF Core's SaveChangesAsync overloads don't call this method,
+        // so an async save gets no new RowVersion from here. Entries<Usuario>() runs
+        // DetectChanges first when auto-detect is on, so users edited through tracked
+        // properties already show as Modified in this loop.
+        foreach (var entry in ChangeTracker.Entries<Usuario>())
+        {
+            // Only Modified users get a fresh 16-byte value. Added users keep whatever
+            // RowVersion they already carry, and Deleted users are left alone.
+            if (entry.State == EntityState.Modified)
+                entry.Entity.RowVersion = Guid.NewGuid().ToByteArray();
+        }
+        // RowVersion is assigned before this call, so the same save writes it with the rest of
+        // the user's changes.
+        return base.SaveChanges(acceptAllChangesOnSuccess);
+    }
+
     /// <summary>
     /// Entity&lt;T&gt; may be called more than once for the same type, and EF merges the calls.
     /// ConstanciaFiscal, OpinionCumplimiento, DocumentoDeclaracion, AcuseContabilidad,
@@ -15,6 +35,11 @@ public partial class AppDbContext : DbContext, IDataProtectionKeyContext
     /// </summary>
     protected override void OnModelCreating(ModelBuilder modelo)
     {
+        base.OnModelCreating(modelo);
+        // Tablas de OpenIddict en este mismo contexto; IDataProtectionKeyContext aporta además
+        // la entidad DataProtectionKey.
+        modelo.UseOpenIddict();
+
         modelo.Entity<Empresa>(e =>
         {
             e.Property(x => x.Rfc).HasMaxLength(13).IsRequired();
@@ -918,10 +943,10 @@ public partial class AppDbContext : DbContext, IDataProtectionKeyContext
             e.ToTable("VisorNominaAnual");
             foreach (var prop in new[]
             {
-                nameof(VisorNominaAnual.TotalSalarios), nameof(VisorNominaAnual.TotalAsimilados),
-                nameof(VisorNominaAnual.TotalExento), nameof(VisorNominaAnual.SubsidioCausado),
-                nameof(VisorNominaAnual.SubsidioEntregado), nameof(VisorNominaAnual.IsrRetenido),
-                nameof(VisorNominaAnual.IsrEnterado)
+                nameof(Dominio.VisorNominaAnual.TotalSalarios), nameof(Dominio.VisorNominaAnual.TotalAsimilados),
+                nameof(Dominio.VisorNominaAnual.TotalExento), nameof(Dominio.VisorNominaAnual.SubsidioCausado),
+                nameof(Dominio.VisorNominaAnual.SubsidioEntregado), nameof(Dominio.VisorNominaAnual.IsrRetenido),
+                nameof(Dominio.VisorNominaAnual.IsrEnterado)
             })
             {
                 e.Property(prop).HasColumnType("decimal(18,2)");

@@ -112,6 +112,8 @@ public partial class AppDbContext : DbContext, IDataProtectionKeyContext
     public DbSet<GeneracionAltasCodigo> GeneracionesAltasCodigos => Set<GeneracionAltasCodigo>();
     public DbSet<ConciliacionBancaria> ConciliacionesBancarias => Set<ConciliacionBancaria>();
     public DbSet<MovimientoConciliacion> MovimientosConciliacion => Set<MovimientoConciliacion>();
+    public DbSet<EmpresaFirma> EmpresaFirmas => Set<EmpresaFirma>();
+    public DbSet<ReporteFinalizado> ReportesFinalizados => Set<ReporteFinalizado>();
     /// <summary>
     /// IDataProtectionKeyContext requires this property, so its name and type are fixed. When keys
     /// are persisted to this context, ASP.NET Core Data Protection reads and writes its key ring

@@ -1,6 +1,7 @@
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
+using Hangfire;
 using Microsoft.EntityFrameworkCore;
 
 namespace DescargaXML.Core.Declaraciones;
@@ -21,6 +22,48 @@ public sealed class DeclaracionAnualJob
         _portal = portal;
         _intentos = intentos;
         _db = db;
+    }
+
+    /// <summary>
+    /// Consulta en el portal la declaración anual del ejercicio anterior: primero las personas morales (RFC de
+    /// 12), luego las físicas (13); la celda decide si ya venció y si hace falta. Un intento por empresa, una
+    /// tras otra, con el corte por errores de entrada seguidos.
+    /// </summary>
+    [Queue(ServicioIntentosPortalSat.Cola)]
+    [AutomaticRetry(Attempts = 0)]
+    public async Task EjecutarAsync(CancellationToken ct)
+    {
+        var ejercicio = HoraMexico.DesdeUtc(_intentos.Ahora).Year - 1;
+        const int mes = 0;
+        var corte = new CorteErroresEntrada();
+        foreach (var largoRfc in new[] { 12, 13 })
+        foreach (var empresaId in await EmpresasActivasAsync(largoRfc, ct))
+        {
+            var intentoId = await _intentos.EnCandadoAsync(async () =>
+            {
+                var estado = await EstadoSiDebeIntentarseAsync(empresaId, ejercicio, mes, ct);
+                return estado is null || SinIntento.Contains(estado.Value)
+                    ? (int?)null
+                    : await _intentos.CrearIntentoAsync(empresaId, _portal.Tipo, OrigenLote.Automatico,
+                        EstadoIntentoPortalSat.Pendiente, ct, ejercicio, mes, mes);
+            }, ct);
+            if (intentoId is null) continue;
+
+            try
+            {
+                await _portal.EjecutarIntentoAsync(intentoId.Value, ct);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                await _intentos.MarcarFallidoInesperadoAsync(intentoId.Value, ex, ct);
+            }
+
+            if (await _intentos.DebeCortarTrasAsync(intentoId.Value, corte, ct))
+            {
+                await _intentos.RegistrarCorteAutomaticoAsync(ct);
+                return;
+            }
+        }
     }
 
     /// <summary>

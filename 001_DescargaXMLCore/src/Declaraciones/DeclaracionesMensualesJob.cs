@@ -1,6 +1,7 @@
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
+using Hangfire;
 using Microsoft.EntityFrameworkCore;
 
 namespace DescargaXML.Core.Declaraciones;
@@ -21,6 +22,48 @@ public sealed class DeclaracionesMensualesJob
         _portal = portal;
         _intentos = intentos;
         _db = db;
+    }
+
+    /// <summary>
+    /// Consulta en el portal el último mes ya vencido de cada empresa con e.firma cuya celda sigue sin revisar,
+    /// falló o tiene algo pendiente; un intento automático por empresa, corrido aquí mismo, una tras otra. Se
+    /// detiene si el portal responde su página de error en la entrada en empresas seguidas.
+    /// </summary>
+    [Queue(ServicioIntentosPortalSat.Cola)]
+    [AutomaticRetry(Attempts = 0)]
+    public async Task EjecutarAsync(CancellationToken ct)
+    {
+        var hoy = DateOnly.FromDateTime(HoraMexico.DesdeUtc(_intentos.Ahora));
+        var (ejercicio, mes) = EvaluadorDeclaraciones.UltimoMensualVencido(hoy);
+        var corte = new CorteErroresEntrada();
+        foreach (var empresaId in await EmpresasActivasAsync(ct))
+        {
+            // La celda se evalúa y el intento se crea dentro del candado, para no encimarse con uno manual.
+            var intentoId = await _intentos.EnCandadoAsync(async () =>
+            {
+                var estado = await EstadoSiDebeIntentarseAsync(empresaId, ejercicio, mes, ct);
+                return estado is null || SinIntento.Contains(estado.Value)
+                    ? (int?)null
+                    : await _intentos.CrearIntentoAsync(empresaId, _portal.Tipo, OrigenLote.Automatico,
+                        EstadoIntentoPortalSat.Pendiente, ct, ejercicio, mes, mes);
+            }, ct);
+            if (intentoId is null) continue;
+
+            try
+            {
+                await _portal.EjecutarIntentoAsync(intentoId.Value, ct);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                await _intentos.MarcarFallidoInesperadoAsync(intentoId.Value, ex, ct);
+            }
+
+            if (await _intentos.DebeCortarTrasAsync(intentoId.Value, corte, ct))
+            {
+                await _intentos.RegistrarCorteAutomaticoAsync(ct);
+                return;
+            }
+        }
     }
 
     /// <summary>

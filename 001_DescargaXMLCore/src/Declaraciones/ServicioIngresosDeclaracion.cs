@@ -47,7 +47,7 @@ public sealed class ServicioIngresosDeclaracion(
         : TipoPersona.Moral;
 
     /// <summary>Deja leídas las declaraciones pendientes, de una empresa o de todas.</summary>
-    public Task<int> LeerPendientesAsync(int? empresaId, CancellationToken ct) => LeerAsync(empresaId, false, ct);
+    public Task<int> LeerPendientesAsync(int? empresaId = null, CancellationToken ct = default) => LeerAsync(empresaId, false, ct);
 
     /// <summary>
     /// Como <see cref="LeerPendientesAsync(int?, CancellationToken)"/>, pero saltándose las que ya
@@ -184,7 +184,7 @@ public sealed class ServicioIngresosDeclaracion(
             return false;
         }
 
-        ResultadoIngresos? resultado;
+        ResultadoIngresos resultado;
         try
         {
             // The filter on ct lets exceptions raised during cancellation propagate instead of
@@ -207,12 +207,9 @@ public sealed class ServicioIngresosDeclaracion(
             return false;
         }
 
-        // A null result means SinSeccion; Ingresos of null, 0 or a negative value means NoCuadra;
-        // only a positive amount, e.g. 125000.50, is Leida.
-        var estado = resultado is { } buena
-            ? (buena.Ingresos is > 0 ? EstadoIngresosDeclaracion.Leida : EstadoIngresosDeclaracion.NoCuadra)
-            : EstadoIngresosDeclaracion.SinSeccion;
-        string? motivoFinal = estado switch
+        // The reader decides the state; its own reason wins over the generic one.
+        var estado = resultado.Estado;
+        string? motivoFinal = resultado.Motivo ?? estado switch
         {
             EstadoIngresosDeclaracion.SinSeccion => "el PDF no traía la tabla de ingresos",
             EstadoIngresosDeclaracion.NoCuadra => "los ingresos del PDF no cuadran",
@@ -235,13 +232,27 @@ public sealed class ServicioIngresosDeclaracion(
         // is discarded.
         if (afectadas != 1) return false;
 
-        // Only this property is marked modified on the tracked entity, so SaveChanges does not
-        // write its stale state columns over the ones just set; SinSeccion stores null, NoCuadra
-        // stores the amount it read.
-        d.IngresosMontoLeido = resultado?.Ingresos;
+        // The rows read replace the previous ones; only child rows are added, so SaveChanges does
+        // not write the declaration's stale state columns over the ones just set. The invoice
+        // counts go on the Facturados row.
+        await db.IngresosDeclaracion.Where(i => i.DeclaracionSatId == declaracionId).ExecuteDeleteAsync(ct);
+        foreach (var r in resultado.Renglones)
+        {
+            var facturados = r.Tipo == TipoIngresoDeclarado.Facturados;
+            db.IngresosDeclaracion.Add(new IngresoDeclaracion
+            {
+                DeclaracionSatId = declaracionId,
+                Tipo = r.Tipo,
+                Concepto = r.Concepto,
+                Importe = r.Importe,
+                Orden = r.Orden,
+                FacturasVigentes = facturados ? resultado.FacturasVigentes : null,
+                FacturasCanceladas = facturados ? resultado.FacturasCanceladas : null,
+            });
+        }
         await db.SaveChangesAsync(ct);
         await tran.CommitAsync(ct);
-        return estado == EstadoIngresosDeclaracion.Leida;
+        return estado == EstadoIngresosDeclaracion.Leidos;
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using DescargaXML.Core.Datos;
+using DescargaXML.Core.Dominio;
 using Microsoft.EntityFrameworkCore;
 
 namespace DescargaXML.Core.Despacho;
@@ -23,24 +24,34 @@ public sealed class DespachoRecurrentesJob
     [Hangfire.AutomaticRetry(Attempts = 0)]
     public async Task<int> EjecutarAsync(CancellationToken ct)
     {
-        // Today is the UTC date, not the local one.
-        var hoy = DateOnly.FromDateTime(_reloj.GetUtcNow().UtcDateTime);
-        var empresas = await _db.DbsEmpresa();
+        // Only active definitions of active companies; GenerarAsync checks both again.
+        var recurrentes = await _db.RecurrentesDespacho.AsNoTracking()
+            .Where(r => r.Activo && r.Empresa!.Activa)
+            .Select(r => new { r.Id, r.EmpresaId })
+            .ToListAsync(ct);
         var creados = 0;
-        foreach (var (clave, rfc) in empresas)
+        foreach (var empresa in recurrentes.GroupBy(r => r.EmpresaId))
         {
-            using var ambito = new AmbitoEmpresa(_db, rfc);
             try
             {
-                creados += await _servicio.ProcesarAsync(hoy, clave, ct);
-                // The order matters: the activities without steps returned here feed the
-                // materialization, and the assigned set feeds the cloning.
-                var sinPasos = await _servicio.CrearActividadesAsync(hoy, clave, ct);
-                creados += await _servicio.MaterializarActividadesAsync(hoy, new[] { clave }, sinPasos, ct);
-                var asignados = await _servicio.AsignarRecurrentesActivosAsync(new[] { rfc }, ct);
-                await _servicio.ClonarAsignacionesRepentinasAsync(new[] { rfc }, hoy, hoy, asignados, ct);
+                foreach (var r in empresa)
+                    creados += await _servicio.GenerarAsync(r.Id, ct);
             }
-            catch (Exception ex) { Archivo.BitacoraError.Registrar("CalendarioRecurrente", $"Base {rfc}. " + ex.Message, ex); }
+            catch (Exception ex)
+            {
+                // A failed save leaves its entity tracked; clearing keeps it out of the log's save.
+                _db.ChangeTracker.Clear();
+                var mensaje = "Recurrentes de despacho. " + ex.Message;
+                _db.Logs.Add(new LogEvento
+                {
+                    TimestampUtc = _reloj.GetUtcNow().UtcDateTime,
+                    EmpresaId = empresa.Key,
+                    Tipo = TipoEvento.Pendientes,
+                    Exito = false,
+                    Mensaje = mensaje.Length <= 4000 ? mensaje : mensaje[..4000],
+                });
+                await _db.SaveChangesAsync(ct);
+            }
         }
         return creados;
     }

@@ -117,7 +117,7 @@ public sealed class ServicioHoras(AppDbContext db, TimeProvider reloj)
         {
             PendienteClienteId = pendiente.Id,
             UsuarioId = u.Id!.Value,
-            NombreUsuario = u.Nombre.Recortar(100),
+            NombreUsuario = TextoPendiente.Recortar(u.Nombre, 100),
             Fecha = d.Fecha!.Value,
             Horas = d.Horas!.Value,
             Nota = nota,
@@ -197,9 +197,9 @@ public sealed class ServicioHoras(AppDbContext db, TimeProvider reloj)
             PendienteClienteId = pendienteId.GetValueOrDefault(),
             FechaUtc = Ahora,
             UsuarioId = u.Id,
-            NombreUsuario = u.Nombre.Recortar(100),
+            NombreUsuario = TextoPendiente.Recortar(u.Nombre, 100),
             Tipo = tipo,
-            Texto = texto.Recortar(2000),
+            Texto = TextoPendiente.Recortar(texto, 2000),
             Origen = origen
         };
 }

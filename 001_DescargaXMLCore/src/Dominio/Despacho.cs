@@ -1,14 +1,6 @@
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// Values start at 1 and are stored as these integers. Renumbering them changes the meaning of
-/// saved rows.
-/// </summary>
-public enum SeveridadPendiente { Baja = 1, Media = 2, Alta = 3 }
-
-public enum FrecuenciaRecurrente { Mensual = 1, Semanal = 2, Anual = 3 }
-
-/// <summary>
 /// Template for a client's recurring pending task. With the default DiasAnticipacion of 7, a task
 /// due on the 17th opens on the 10th.
 /// </summary>

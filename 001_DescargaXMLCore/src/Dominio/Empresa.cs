@@ -47,7 +47,7 @@ public class Empresa
     /// </summary>
     public List<EmpresaApoyo> Apoyos { get; set; } = new();
 
-    public PoliticaContabilizacion? PoliticaContabilizacion { get; set; }
+    public PoliticaContabilizacion PoliticaContabilizacion { get; set; }
 
     public List<EmpresaBaseContable> BasesLigadas { get; set; } = new();
 }

@@ -248,7 +248,8 @@ public enum FrecuenciaRecurrente
     Mensual = 3,
     Bimestral = 4,
     Trimestral = 5,
-    Anual = 6
+    Anual = 6,
+    Semestral = 7
 }
 
 /// <summary>Fuentes de la detección de pendientes</summary>
@@ -418,7 +419,9 @@ public enum ResultadoCertificado
 {
     Aplicado = 1,
     Fallido = 2,
-    Quitado = 3
+    Quitado = 3,
+    Fallo = Fallido,
+    HttpsQuitado = Quitado
 }
 
 /// <summary>
@@ -441,7 +444,12 @@ public enum RolUsuario
 
     Supervisor = 2,
 
-    Contador = 3
+    Contador = 3,
+
+    Admin = Administrador,
+    OperadorXml = Supervisor,
+    Usuario = Contador,
+    Pasante = Contador
 }
 
 /// <summary>Qué nivel de seguridad pide el servidor de correo de la licencia.
@@ -634,7 +642,13 @@ public enum TipoEvento
     Efos = 10,
     Avisos = 11,
     Licencia = 12,
-    Seguridad = 13
+    Seguridad = 13,
+    CertificadoHttps = 14,
+    Sistema = 15,
+    Descarga = 16,
+    Error = 17,
+    VentanaPublica = 18,
+    ConexionIa = 19
 }
 
 /// <summary>Qué clase de ingreso viene en la declaración</summary>
@@ -694,7 +708,8 @@ public enum TipoSolicitud
 public enum TipoSolicitudCertificado
 {
     Aplicar = 1,
-    Quitar = 2
+    Quitar = 2,
+    QuitarHttps = Quitar
 }
 
 /// <summary>Tipo de tercero en la DIOT</summary>

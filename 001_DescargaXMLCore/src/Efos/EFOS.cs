@@ -1,9 +1,5 @@
 using DescargaXML;
-using DescargaXML.Core.Repositorios;
 using DescargaXML.Core.Servicios;
-using DescargaXML.Core.Utilidades;
-using DescargaXML.Pipeline;
-using DescargaXML.Pipeline.Fases;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -43,7 +43,7 @@ public sealed class ServicioEfos
         var rfc = await RfcEmpresaAsync(empresaId, ct);
         if (rfc is null) return Array.Empty<ProveedorEfosVista>();
 
-        var (lista, porProveedor) = await FuenteEfos.CargarRecibidasEnListaAsync(_db, empresaId, rfc, rfcProveedor: null, incluirHistorico: false, ct);
+        var (lista, porProveedor) = await FuenteEfos.CargarRecibidasEnListaAsync(_db, empresaId, rfc, soloRfc: null, incluirEmpresa: false, ct);
         return await ArmarProveedoresAsync(empresaId, lista, porProveedor, incluirHistorico, ct);
     }
 
@@ -56,7 +56,7 @@ public sealed class ServicioEfos
         var rfcEmpresa = await RfcEmpresaAsync(empresaId, ct);
         if (rfcEmpresa is null || normal.Length == 0) return null;
 
-        var (lista, porProveedor) = await FuenteEfos.CargarRecibidasEnListaAsync(_db, empresaId, rfcEmpresa, rfcProveedor: normal, incluirHistorico: true, ct);
+        var (lista, porProveedor) = await FuenteEfos.CargarRecibidasEnListaAsync(_db, empresaId, rfcEmpresa, soloRfc: normal, incluirEmpresa: true, ct);
         var registro = lista.FirstOrDefault(r => r.Rfc.Trim().ToUpperInvariant() == normal);
         if (registro is null) return null;
 
@@ -80,7 +80,7 @@ public sealed class ServicioEfos
         // Without a company RFC the workbook is still built, with headers only and no rows.
         var (lista, porProveedor) = rfc is null
             ? (new List<RegistroEfos>(), new Dictionary<string, List<CfdiDescargado>>())
-            : await FuenteEfos.CargarRecibidasEnListaAsync(_db, empresaId, rfc, rfcProveedor: null, incluirHistorico: true, ct);
+            : await FuenteEfos.CargarRecibidasEnListaAsync(_db, empresaId, rfc, soloRfc: null, incluirEmpresa: true, ct);
 
         var proveedores = await ArmarProveedoresAsync(empresaId, lista, porProveedor, incluirHistorico, ct);
 
@@ -266,13 +266,12 @@ public sealed class ServicioEfos
         // claves is translated into a SQL IN list, and Clave is compared with the RFC exactly as
         // stored in the list record.
         var pendientes = await _db.Pendientes.AsNoTracking()
-            .Where(p => p.EmpresaId == empresaId && p.Tipo == TipoPendiente.OperacionesEfos
-                        && p.Estado != EstadoPendiente.Descartado
+            .Where(p => p.EmpresaId == empresaId && p.Tipo == TipoPendiente.ProveedorEfos
                         && claves.Contains(p.Clave))
             .Select(p => new { p.Clave, p.Estado, p.PrimeraVezUtc, p.Id })
             .ToListAsync(ct);
         // Keeps the case with the latest PrimeraVezUtc, with the higher Id breaking ties.
-        // Discarded cases were filtered out above. An RFC with no case gets no entry, and Vista
+        // An RFC with no case gets no entry, and Vista
         // then reports no state.
         var estados = pendientes.GroupBy(p => p.Clave)
             .ToDictionary(g => g.Key, g => (EstadoPendiente?)g.OrderByDescending(p => p.PrimeraVezUtc).ThenByDescending(p => p.Id).First().Estado);

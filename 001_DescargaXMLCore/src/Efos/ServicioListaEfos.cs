@@ -77,7 +77,7 @@ public sealed class ServicioListaEfos
         {
             FechaUtc = ahora,
             Origen = origen,
-            Estado = exito ? EstadoActualizacionEfos.Exitoso : EstadoActualizacionEfos.Fallido,
+            Estado = exito ? EstadoActualizacionEfos.Exitosa : EstadoActualizacionEfos.Fallida,
             Registros = exito ? lista!.Registros.Count : 0,
             InformacionAl = exito ? lista!.InformacionAl : null,
             Error = error is null ? null : error.Length > 1000 ? error[..1000] : error,
@@ -101,7 +101,7 @@ public sealed class ServicioListaEfos
         var empresasActivas = await _db.Empresas.Where(e => e.Activa).OrderBy(e => e.Id).Select(e => e.Id)
             .ToListAsync(ct);
         // Re-evaluation runs on success and on failure alike; only the source tells the two apart.
-        _aviso.Reevaluar(empresasActivas, exito ? FuentePendientes.ListaEfos : FuentePendientes.ListaEfosFallida);
+        _aviso.Reevaluar(empresasActivas, exito ? FuentePendientes.Efos : FuentePendientes.Ninguna);
 
         _aviso.ReevaluarInstalacion();
         return actualizacion;

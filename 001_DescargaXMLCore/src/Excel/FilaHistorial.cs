@@ -99,7 +99,7 @@ public sealed record FilaHistorial(
             TablasPdfReportes.EtiquetaEstado(c.Estado),
             c.Intentos,
             c.UltimoError ?? "",
-            c.Estado == EstadoDescarga.Pendiente ? "Pendiente de descarga" : "",
+            c.Estado == EstadoCfdi.Conocido ? "Pendiente de descarga" : "",
             TextoCancelacion.Fecha(c) ?? "",
             TextoCancelacion.SustituidoPor(sustitucion),
             TextoCancelacion.Motivo(c, sustitucion) ?? "",

@@ -272,7 +272,7 @@ public static class GeneradorExcelDeterminacionIva
     /// se muestran como gravados: ahí no hay proporción que aplicar.</summary>
     private static DestinoIva DestinoAplicado(MetodoIva metodo, DestinoIva d)
         => metodo == MetodoIva.TodoAcreditable
-           && d is DestinoIva.Proporcional or DestinoIva.ProporcionalNo
+           && d is DestinoIva.UsoComun
                ? DestinoIva.Gravado
                : d;
 

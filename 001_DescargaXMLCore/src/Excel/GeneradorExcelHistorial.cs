@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using DescargaXML.Core.Zip;
 
 namespace DescargaXML.Core.Excel;
 

@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using DescargaXML.Core.Despacho;
-using DescargaXML.Core.Zip;
 
 namespace DescargaXML.Core.Excel;
 

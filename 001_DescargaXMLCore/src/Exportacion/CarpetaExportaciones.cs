@@ -118,8 +118,8 @@ public sealed class CarpetaExportaciones : CarpetaTemporalPorUsuario
         // are 1–500, 501–1000 and 1001–1234.
         var paquetes = Enumerable.Range(1, meta.TotalPaquetes)
             .Select(n => new EstadoPaquete(n, File.Exists(RutaPaquete(usuario, id, n)),
-                RangoInicio: (n - 1) * 500 + 1,
-                RangoFin: Math.Min(n * 500, meta.TotalCfdi))).ToList();
+                PrimerCfdi: (n - 1) * 500 + 1,
+                UltimoCfdi: Math.Min(n * 500, meta.TotalCfdi))).ToList();
         string? error = null;
         var errorPath = Path.Combine(dir, "error.txt");
         if (File.Exists(errorPath))

@@ -45,8 +45,8 @@ public static class ReglasExclusion
             return regla.Persona != PersonaRegla.Fisica
                 ? "La regla no es para personas físicas."
                 : "La regla no es para personas morales.";
-        if (!reglaYaAsignada && !ReporteEstados.ObligacionesReglaExt.Incluye(regla.Obligaciones, obligacion))
-            return $"La regla no cubre {ReporteEstados.ObligacionesReglaExt.Nombre(obligacion)}.";
+        if (!reglaYaAsignada && !ObligacionesReglaExt.Incluye(regla.Obligaciones, obligacion))
+            return $"La regla no cubre {ObligacionesReglaExt.Nombre(obligacion)}.";
 
         return null;
     }
@@ -85,7 +85,7 @@ public static class ReglasExclusion
             mes = 1;
 
         // Runs only when the previous-year check left mes null, so month 1 takes precedence.
-        if (mes == null && regla.BaseTope is BaseTope.MesAnterior or BaseTope.Ambos
+        if (mes == null && regla.BaseTope is BaseTope.EjercicioActual or BaseTope.Ambos
             && MesQueRebasa(tope, ingresos.MesesActual) is int m)
         {
             // If the accumulated income first rebasa the tope in month 5, MismoMes gives 5 and the

@@ -7,14 +7,6 @@ using DescargaXML.Core.Pendientes;
 namespace DescargaXML.Core.Facilidades;
 
 /// <summary>
-/// Una obligación que el operador marca como no aplicable el ejercicio.
-/// </summary>
-public record DatosExclusion(int EmpresaId, int Ejercicio, ObligacionEvaluada Obligacion,
-    int? ReglaFacilidadId, string? Nota, int? ReactivadaDesdeMes);
-
-public record ResultadoExclusion(bool Exito, string Mensaje);
-
-/// <summary>
 /// La marca de "no me aplica" por obligación y ejercicio, y los avisos de tope rebasado.
 /// Un registro no evalúa el cumplimiento: quita la obligación del cálculo, con fecha y
 /// autor.

@@ -11,10 +11,10 @@ public sealed record RenglonAmortizacion(string RegistroPatronal, string Nss, st
     /// </summary>
     public decimal Diferencia => Timbrado - Esperado;
     /// <summary>
-    /// Relies on enum order: every status declared at or after SBmAntesDeVigencia counts as not
+    /// Relies on enum order: every status declared at or after SinAvisoPrevio counts as not
     /// calculable.
     /// </summary>
-    public bool NoCalculable => Estatus >= EstatusAmortizacion.SBmAntesDeVigencia;
+    public bool NoCalculable => Estatus >= EstatusAmortizacion.SinAvisoPrevio;
 }
 public sealed record ResultadoValidacion(IReadOnlyList<RenglonAmortizacion> Renglones,
     int LecturasFallidas, int RecibosInvalidos);

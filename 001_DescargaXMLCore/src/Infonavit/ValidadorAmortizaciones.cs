@@ -150,7 +150,7 @@ public sealed class ValidadorAmortizaciones
             if (Math.Abs(timbrado) <= Tolerancia) return null;
             // Positive withholding with no credit means a retention without a discount; a net
             // negative means a refund.
-            var estatus = timbrado > 0 ? EstatusAmortizacion.RetencionSinDescuento : EstatusAmortizacion.DevolucionSinDescuento;
+            var estatus = timbrado > 0 ? EstatusAmortizacion.RetencionSinDescuento : EstatusAmortizacion.ReembolsoSinAviso;
             return new RenglonAmortizacion(r0.Nrp, r0.Nss, nombre, ejercicio, bimestre, timbrado, 0m, 0m, estatus, [.. recibos.Select(r => new ReciboValidado(r.CfdiId, r.Uuid, r.Inicio, r.Fin, r.Timbrado, r.Claves, 0m, [], r.Extraordinaria))], folios);
         }
         // Each credit number is computed separately against each receipt, and the results are

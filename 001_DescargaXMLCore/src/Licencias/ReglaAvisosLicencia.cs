@@ -28,8 +28,8 @@ public static class ReglaAvisosLicencia
         var claves = new List<string>();
         if (e.Datos is null) return claves;
 
-        // Grace with Motivo Ok produces no notice.
-        if (e.Estado == EstadoLicencia.Gracia && e.Motivo != MotivoLicencia.Ok)
+        // Grace with Motivo Ninguno produces no notice.
+        if (e.Estado == EstadoLicencia.EnGracia && e.Motivo != MotivoLicencia.Ninguno)
         {
             // B solo con un día o menos: sin DiasRestantes no se agrega.
             if (e.DiasRestantes is { } dias && dias <= 1)

@@ -100,7 +100,7 @@ public sealed class ServicioLicencia : IEstadoLicencia
             // RegistroJson.
             if (registroJson is not null) fila.RegistroJson = registroJson;
         }, ct);
-        return new ResultadoOperacionLicencia(true);
+        return new ResultadoOperacionLicencia(true, null);
     }
 
     /// <summary>Registra la instalación en el servidor de licencias. Los errores quedan en la fila.</summary>

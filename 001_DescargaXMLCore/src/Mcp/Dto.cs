@@ -13,8 +13,8 @@ public sealed record NominaMcp(
     IReadOnlyList<string> Criterios,
     IReadOnlyList<string> Avisos,
     ResumenNominaMcp Totales,
-    RenglonesMcp<FilaEmpleadoNominaMcp> PorEmpleado,
-    RenglonesMcp<FilaConceptoNominaMcp> PorConcepto);
+    RenglonesMcp<FilaEmpleadoNominaMcp>? PorEmpleado,
+    RenglonesMcp<FilaConceptoNominaMcp>? PorConcepto);
 
 public sealed record CfdiRelacionadoMcp(
     int CfdiId,

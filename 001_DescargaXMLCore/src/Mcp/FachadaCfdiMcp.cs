@@ -143,7 +143,7 @@ public sealed class FachadaCfdiMcp
         var pagos = new List<LigaPagoMcp>();
         if (cfdi.TipoComprobante is "I" or "E" && cfdi.MetodoPago == "PPD")
             pagos = await _db.CfdiRelaciones.AsNoTracking()
-                .Where(r => r.Origen == OrigenRelacion.EnComplemento && r.UuidRelacionado == cfdi.Uuid
+                .Where(r => r.Origen == OrigenRelacion.Pago && r.UuidRelacionado == cfdi.Uuid
                          && r.Cfdi.EmpresaId == cfdi.EmpresaId)
                 .OrderBy(r => r.FechaPago).ThenBy(r => r.Id).Take(MaxLigas + 1)
                 .Select(r => new LigaPagoMcp(r.Cfdi.Uuid, r.FechaPago, r.ImportePagado, r.MonedaDocumento, r.NumParcialidad, r.SaldoAnterior, r.SaldoInsoluto))
@@ -152,7 +152,7 @@ public sealed class FachadaCfdiMcp
         var liquida = new List<LigaPagoMcp>();
         if (cfdi.TipoComprobante == "P")
             liquida = await _db.CfdiRelaciones.AsNoTracking()
-                .Where(r => r.CfdiDescargadoId == cfdi.Id && r.Origen == OrigenRelacion.EnComplemento)
+                .Where(r => r.CfdiDescargadoId == cfdi.Id && r.Origen == OrigenRelacion.Pago)
                 .OrderBy(r => r.Id).Take(MaxLigas + 1)
                 .Select(r => new LigaPagoMcp(r.UuidRelacionado, r.FechaPago, r.ImportePagado, r.MonedaDocumento, r.NumParcialidad, r.SaldoAnterior, r.SaldoInsoluto))
                 .ToListAsync(ct);
@@ -180,8 +180,8 @@ public sealed class FachadaCfdiMcp
     private async Task<List<ImpuestoMcp>> ImpuestosAsync(CfdiDescargado cfdi, CancellationToken ct)
     {
         // Payment complements read taxes stored at the complement level. Every other type reads
-        // them at the concept level.
-        var origen = cfdi.TipoComprobante == "P" ? OrigenImpuesto.ComprobanteP : OrigenImpuesto.Concepto;
+        // them at the comprobante level.
+        var origen = cfdi.TipoComprobante == "P" ? OrigenImpuesto.Pago : OrigenImpuesto.Comprobante;
 
         var rows = await _db.CfdiImpuestos.AsNoTracking()
             .Where(i => i.CfdiDescargadoId == cfdi.Id && i.Origen == origen)
@@ -196,7 +196,7 @@ public sealed class FachadaCfdiMcp
     private async Task<List<RelacionadoMcp>> RelacionadosAsync(CfdiDescargado cfdi, int? usuarioId, CancellationToken ct)
     {
         var rows = await _db.CfdiRelaciones.AsNoTracking()
-            .Where(r => r.Origen == OrigenRelacion.Comprobante && r.CfdiDescargadoId == cfdi.Id)
+            .Where(r => r.Origen == OrigenRelacion.Relacionado && r.CfdiDescargadoId == cfdi.Id)
             .OrderBy(r => r.Id).Take(MaxLigas + 1)
             .Select(r => new { r.TipoRelacion, r.UuidRelacionado })
             .ToListAsync(ct);

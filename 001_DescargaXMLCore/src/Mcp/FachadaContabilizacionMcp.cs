@@ -295,7 +295,7 @@ public sealed class FachadaContabilizacionMcp
         {
             return Mapear(conjunto);
         }
-        var exclusion = await _registro.ExcluirYaGeneradosAsync(empresa.Id, UuidsDe(peticion.Polizas), aplicar: true, _reloj.GetUtcNow().UtcDateTime, ct);
+        var exclusion = await _registro.ExcluirYaGeneradosAsync(empresa.Id, UuidsDe(peticion.Polizas), incluirGenerados: true, _reloj.GetUtcNow().UtcDateTime, ct);
         var avisos = exclusion.YaGenerados
             .Select(g => $"El CFDI {g.Uuid} ya va en un TXT generado el {g.FechaUtc.ToLocalTime():dd/MM/yyyy}; al generar se omitirá salvo con incluir_generados.")
             .ToList();
@@ -354,7 +354,7 @@ public sealed class FachadaContabilizacionMcp
             // Only when generating without incluirGenerados. Dropped entries become rejections
             // with their reason, and those rejections come before the ones the assembler adds
             // later.
-            var aGenerar = await _registro.ExcluirYaGeneradosAsync(empresa.Id, UuidsDe(polizas), aplicar: false, _reloj.GetUtcNow().UtcDateTime, ct);
+            var aGenerar = await _registro.ExcluirYaGeneradosAsync(empresa.Id, UuidsDe(polizas), incluirGenerados: false, _reloj.GetUtcNow().UtcDateTime, ct);
             polizas = QuitarYaGeneradas(aGenerar, polizas, rechazos);
         }
         // Completion runs after the exclusion, so dropped entries are never looked up.

@@ -221,7 +221,7 @@ public sealed class FachadaCruceContableMcp
         c.CfdiId, c.Uuid, c.Tipo, c.Sentido, c.MetodoPago, c.SerieFolio, c.Fecha,
         c.FechaPago, c.RfcContraparte, c.NombreContraparte, c.Moneda, c.Total, c.TotalMxn,
         CodigosCruceMcp.Codigo(c.Estado),
-        c.Via == ViaPagoCfdi.Ninguno ? null : CodigosCruceMcp.Codigo(c.Via),
+        c.Via == ViaCruce.Ninguna ? null : CodigosCruceMcp.Codigo(c.Via),
         c.EsNotaCredito,
         c.PagadoBanco, c.PorLiquidar,
         c.PagadoBancoMxn, c.PorLiquidarMxn,

@@ -41,11 +41,11 @@ public sealed class FachadaDocumentosMcp
     public async Task<BusquedaDocumentoMcp<ConstanciaMcp>> ConstanciaAsync(
         int? usuarioId, int empresaId, int? anio, int? mes, CancellationToken ct)
     {
-        // Not allowed returns Autorizada false, while nothing found returns Autorizada true with
+        // Not allowed returns EmpresaVisible false, while nothing found returns EmpresaVisible true with
         // no document, so the client can tell them apart.
         if (!await PuedeVerAsync(usuarioId, empresaId, ct))
         {
-            return new BusquedaDocumentoMcp<ConstanciaMcp>(Autorizada: false, null);
+            return new BusquedaDocumentoMcp<ConstanciaMcp>(EmpresaVisible: false, null);
         }
 
         var estados = await _constancias.EstadosAsync([empresaId], ct);
@@ -57,7 +57,7 @@ public sealed class FachadaDocumentosMcp
         var elegida = historial.FirstOrDefault(c => Coincide(PeriodoDe(c.DescargadaUtc), anio, mes));
         if (elegida is null)
         {
-            return new BusquedaDocumentoMcp<ConstanciaMcp>(Autorizada: true, null);
+            return new BusquedaDocumentoMcp<ConstanciaMcp>(EmpresaVisible: true, null);
         }
 
         var regimenes = await this._db.RegimenesConstancia
@@ -84,7 +84,7 @@ public sealed class FachadaDocumentosMcp
         var (anioPeriodo, mesPeriodo) = PeriodoDe(elegida.DescargadaUtc);
 
         return new BusquedaDocumentoMcp<ConstanciaMcp>(
-            Autorizada: true,
+            EmpresaVisible: true,
             new DocumentoGuardadoMcp<ConstanciaMcp>(
                 elegida.Id,
                 elegida.DescargadaUtc,
@@ -102,7 +102,7 @@ public sealed class FachadaDocumentosMcp
     {
         if (!await PuedeVerAsync(usuarioId, empresaId, ct))
         {
-            return new BusquedaDocumentoMcp<OpinionMcp>(Autorizada: false, null);
+            return new BusquedaDocumentoMcp<OpinionMcp>(EmpresaVisible: false, null);
         }
 
         // Any institution other than IMSS reads from the SAT opinion service.
@@ -122,13 +122,13 @@ public sealed class FachadaDocumentosMcp
         // month matched.
         if (elegida.Opinion is null)
         {
-            return new BusquedaDocumentoMcp<OpinionMcp>(Autorizada: true, null);
+            return new BusquedaDocumentoMcp<OpinionMcp>(EmpresaVisible: true, null);
         }
 
         var opinion = elegida.Opinion;
         var documento = await servicio.ObtenerPdfAsync(opinion.Id, ct) ?? SinArchivo("opinion");
         return new BusquedaDocumentoMcp<OpinionMcp>(
-            Autorizada: true,
+            EmpresaVisible: true,
             new DocumentoGuardadoMcp<OpinionMcp>(
                 opinion.Id,
                 opinion.DescargadaUtc,
@@ -260,7 +260,7 @@ public sealed class FachadaDocumentosMcp
         // to the higher Id.
         var intento = await this._db.IntentosPortalSat
             .AsNoTracking()
-            .Where(x => x.EmpresaId == empresaId && x.TipoDocumento == tipo && x.Origen == OrigenIntentoPortalSat.Usuario)
+            .Where(x => x.EmpresaId == empresaId && x.TipoDocumento == tipo && x.Origen == OrigenLote.Manual)
             .OrderByDescending(x => x.CreadoUtc)
             .ThenByDescending(x => x.Id)
             .Select(x => new

@@ -21,18 +21,18 @@ public sealed class FachadaEmpresasMcp
     public async Task<ListaEmpresasMcp> ListarEmpresasAsync(int? usuarioId, CancellationToken ct)
     {
         var acceso = new AccesoEmpresas(db, usuarioId);
-        var permitidas = await acceso.EmpresasPermitidasAsync(ct);
+        var permitidas = (await acceso.PermitidasAsync(ct)).ToArray();
 
         var empresas = await db.Empresas.AsNoTracking()
             .Where(e => permitidas.Contains(e.Id))
-            .OrderBy(e => e.Nombre)
-            .Select(e => new EmpresaMcp(e.Id, e.Nombre, e.Rfc, e.RazonSocial, e.Activo,
-                e.Captura == null ? null : new HorasCapturaMcp(e.Captura.Id, e.Captura.Definicion)))
+            .OrderBy(e => e.RazonSocial)
+            .Select(e => new EmpresaMcp(e.Id, e.RazonSocial, e.Rfc,
+                e.CertificadoCer != null && e.LlavePrivadaKey != null && e.PasswordLlaveCifrada != null,
+                e.GuidEmpresaDalriren.Trim() != ""))
             .ToListAsync(ct);
 
-        // Counts active companies only among the permitted ones, not across all companies.
-        var activas = empresas.Count(e => e.Activo);
-        return new ListaEmpresasMcp(empresas, permitidas.Count < 0, ProvedorLicencia.EmpresasMaximas, activas);
+        return new ListaEmpresasMcp(empresas,
+            empresas.Count == 0 ? AccesoEmpresas.MensajeSinEmpresasAsignadas : string.Empty);
     }
 
     public async Task<TableroEmpresaMcp?> TableroAsync(

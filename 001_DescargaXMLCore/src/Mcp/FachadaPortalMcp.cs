@@ -100,7 +100,7 @@ public sealed class FachadaPortalMcp
         if (ultima is { } u && u > ahora.AddDays(-DiasEntrePeticiones))
         {
             return new PeticionPortalMcp(
-                ResultadoPeticionPortalMcp.DemasiadoPronto,
+                ResultadoPeticionPortalMcp.LimiteClaude,
                 $"Ya se pidió este documento desde una IA en los últimos {DiasEntrePeticiones} "
                 + "días.",
                 ultimaPeticionUtc: u,
@@ -119,7 +119,7 @@ public sealed class FachadaPortalMcp
         if (!tieneEFirma)
         {
             return new PeticionPortalMcp(
-                ResultadoPeticionPortalMcp.SinEFirma,
+                ResultadoPeticionPortalMcp.SinEfirma,
                 "La empresa no tiene la e.firma completa (certificado, llave y contraseña), así "
                 + "que no se puede consultar el portal. Cárgala en la web y vuelve a pedirlo.");
         }
@@ -132,7 +132,7 @@ public sealed class FachadaPortalMcp
         if (!solicitud.Encolado)
         {
             return new PeticionPortalMcp(
-                ResultadoPeticionPortalMcp.MotorOcupado, solicitud.Mensaje);
+                ResultadoPeticionPortalMcp.Rechazada, solicitud.Mensaje);
         }
 
         return new PeticionPortalMcp(

@@ -1,5 +1,5 @@
 using DescargaXML.Core.Acceso;
-using DescargaXML.Core.CatalogosSat;
+using DescargaXML.Core.Cfdi;
 using DescargaXML.Core.Declaraciones;
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
@@ -212,12 +212,12 @@ public sealed class FachadaReportesMcp
             // para que el modelo no presente los ceros como un mes sin IVA.
             return new DeterminacionIvaMcp(
                 empresaId, anio, mes, periodo, true, determinacion.Cerrado, determinacion.Version,
-                Metodo: "", Factor: 0, Trasladado16: 0, Trasladado8: 0, TrasladadoOtras: 0,
-                Trasladado: 0, RetenidoAlContribuyente: 0, AcreditableBruto: 0,
-                DirectoBruto: 0, ProporcionalBruto: 0, ImportacionBruto: 0,
-                DiferidoQueLlega: 0, DiferidoQueSale: 0, DelMes: 0, NoAcreditable: 0,
+                Metodo: "", Factor: 0, TrasladadoTasa16: 0, TrasladadoTasa8: 0, TrasladadoOtrasTasas: 0,
+                Trasladado: 0, RetenidoAlContribuyente: 0, Acreditable: 0,
+                AcreditableDirecto: 0, AcreditablePorProporcion: 0, AcreditableImportacion: 0,
+                DiferidoQueLlega: 0, DiferidoQueSale: 0, AcreditableTotal: 0, NoAcreditable: 0,
                 AntesDeSaldo: 0, SaldoAFavorDisponible: 0, SaldoAFavorAplicado: 0,
-                Resultado: 0, RegimenDelResultado: "en cero", SaldoAFavorQueQueda: 0,
+                Resultado: 0, Sentido: "en cero", SaldoRemanente: 0,
                 Excluidos: new ExcluidosDeterminacionMcp(0, 0, 0),
                 Criterios: Array.Empty<string>(),
                 Avisos: new[] { AvisoResultadoNoDisponible },
@@ -266,7 +266,7 @@ public sealed class FachadaReportesMcp
         // The month's creditable VAT is the gross creditable amount plus the deferred VAT arriving
         // this month minus the deferred VAT leaving it. For example, a gross of 1,000 with 200
         // arriving and 150 leaving gives 1,050. It is computed here, not read from the result, and
-        // it fills DelMes.
+        // it fills AcreditableTotal.
         var acreditableDelMes = desglose.Bruto +
                                 resultado.DiferidoQueLlega - resultado.DiferidoQueSale;
 
@@ -401,7 +401,7 @@ public sealed class FachadaReportesMcp
                 DescargaXML.Core.Impuestos.Diot.TotalesTasaDiot.De(
                     Array.Empty<DescargaXML.Core.Impuestos.Diot.RenglonDiot>()),
                 Acreditable: 0, NoAcreditable: 0, NoCumpleRequisitos: 0, BaseFuera: 0,
-                CFDIsFuera: 0, DiferenciaRedondeo: 0,
+                FueraDelArchivo: 0, DiferenciaRedondeoAcreditable: 0,
                 Criterios: Array.Empty<string>(), Avisos: new[] { AvisoResultadoNoDisponible },
                 Renglones: Tope(Array.Empty<RenglonDiotMcp>(), "renglones", new List<string>()));
         }
@@ -422,7 +422,7 @@ public sealed class FachadaReportesMcp
 
         // Acreditable, NoAcreditable and NoCumpleRequisitos are summed over every DIOT row before
         // the cap. The file totals, BaseFuera and the rounding difference come from the service as
-        // they are, and CFDIsFuera is only the count of Fuera.
+        // they are, and FueraDelArchivo is only the count of Fuera.
         return new DiotMcp(
             empresaId,
             anio,
@@ -769,8 +769,8 @@ public sealed class FachadaReportesMcp
                 criterios,
                 avisos,
                 resumen,
-                Empleados: null,
-                Conceptos: Tope(filasConcepto, "conceptos", avisos));
+                PorEmpleado: null,
+                PorConcepto: Tope(filasConcepto, "conceptos", avisos));
         }
 
         var filasEmpleado = resultado.PorEmpleado
@@ -787,8 +787,8 @@ public sealed class FachadaReportesMcp
             criterios,
             avisos,
             resumen,
-            Empleados: Tope(filasEmpleado, "empleados", avisos),
-            Conceptos: null);
+            PorEmpleado: Tope(filasEmpleado, "empleados", avisos),
+            PorConcepto: null);
     }
 
     /// <summary>
@@ -1352,7 +1352,7 @@ public sealed class FachadaReportesMcp
     }
 
     /// <summary>
-    /// Saliente becomes "menciona" and every other direction "es mencionado por". A Pago origin
+    /// Menciona becomes "menciona" and every other direction "es mencionado por". A Pago origin
     /// becomes "pago" and every other origin "relacionado".
     /// </summary>
     private static LigaDocumentoMcp LigaDocumento(LigaCadena l)
@@ -1360,8 +1360,8 @@ public sealed class FachadaReportesMcp
         return new LigaDocumentoMcp(
             l.UuidOtro,
             l.EtiquetaOtro,
-            l.Direccion == DireccionLiga.Saliente ? "menciona" : "es mencionado por",
-            l.Origen == OrigenLiga.Pago ? "pago" : "relacionado",
+            l.Direccion == DireccionLiga.Menciona ? "menciona" : "es mencionado por",
+            l.Origen == OrigenRelacion.Pago ? "pago" : "relacionado",
             l.TipoRelacion,
             l.NumParcialidad,
             l.ImportePagado,

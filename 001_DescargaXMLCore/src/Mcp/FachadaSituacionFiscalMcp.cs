@@ -120,7 +120,7 @@ public sealed class FachadaSituacionFiscalMcp
 
         // --- Constancia más reciente de la empresa ---------------------
         BusquedaDocumentoMcp<ConstanciaMcp> constancia = await this.documentos.ConstanciaAsync(
-            usuarioId, empresaId, empresaClienteId: null, tokenIndividualUsuarioId: null, ct);
+            usuarioId, empresaId, anio: null, mes: null, ct);
         DocumentoGuardadoMcp<ConstanciaMcp>? guardada = constancia.Documento;
         ConstanciaSituacionMcp? constanciaBloque = guardada is null
             ? null
@@ -128,9 +128,9 @@ public sealed class FachadaSituacionFiscalMcp
 
         // --- Opiniones del SAT e IMSS ------------------------------------
         BusquedaDocumentoMcp<OpinionMcp> opinionSat = await this.documentos.OpinionAsync(
-            usuarioId, empresaId, InstitucionOpinion.Sat, empresaClienteId: null, tokenIndividualUsuarioId: null, ct);
+            usuarioId, empresaId, InstitucionOpinion.Sat, anio: null, mes: null, ct);
         BusquedaDocumentoMcp<OpinionMcp> opinionImss = await this.documentos.OpinionAsync(
-            usuarioId, empresaId, InstitucionOpinion.Imss, empresaClienteId: null, tokenIndividualUsuarioId: null, ct);
+            usuarioId, empresaId, InstitucionOpinion.Imss, anio: null, mes: null, ct);
         List<OpinionSituacionMcp> opiniones =
         [
             Opinion("SAT", opinionSat, hoy),
@@ -175,9 +175,9 @@ public sealed class FachadaSituacionFiscalMcp
             // declaration service's own grid. That grid is filtered to the range the same way.
             foreach (CeldaDeclaracion celda in celdas.Where(c => EnRango(rango, c.Ejercicio, c.Periodo)))
             {
-                // Only these two states count as a confirmed missing filing. Every other state is
-                // left out of the missing list.
-                if (celda.Resultado.Estado is EstadoCelda.NoPresentada or EstadoCelda.Vencida)
+                // Only this state counts as a confirmed missing filing. Every other state is left
+                // out of the missing list.
+                if (celda.Resultado.Estado is EstadoCelda.FaltaDeclarar)
                 {
                     // Missing periods carry no filing summaries, because nothing was filed for
                     // them.
@@ -209,22 +209,22 @@ public sealed class FachadaSituacionFiscalMcp
         }
 
         // --- EFOS, validaciones y pendientes -----------------------------
-        ListaEfosMcp efos = await this.efos.ProveedoresAsync(usuarioId, empresaId, soloPublicados: false, ct)
+        ListaEfosMcp efos = await this.efos.ProveedoresAsync(usuarioId, empresaId, incluirHistorico: false, ct)
                             ?? new ListaEfosMcp(empresaId, false, null, []);
 
         // The validation summaries cut at the range's final year with no month cut. Months after
         // the range's end in that year are therefore included.
         ResumenValidacionesMcp validacionesRecibidas = await this.validaciones.ResumenAsync(
-            usuarioId, empresaId, anioCorte: rango.AnioHasta, mesCorte: null, LadoCfdi.Recibida, ct);
+            usuarioId, empresaId, ejercicio: rango.AnioHasta, mes: null, LadoCfdi.Recibida, ct);
         ResumenValidacionesMcp validacionesEmitidas = await this.validaciones.ResumenAsync(
-            usuarioId, empresaId, anioCorte: rango.AnioHasta, mesCorte: null, LadoCfdi.Emitida, ct);
+            usuarioId, empresaId, ejercicio: rango.AnioHasta, mes: null, LadoCfdi.Emitida, ct);
         PaginaPendientesMcp pendientes = await this.pendientes.ListarAsync(
             usuarioId,
             new PeticionPendientesMcp(
-                EmpresaId: empresaId, RfcContribuyente: null, AliasContribuyente: null,
-                Tipos: [], Severidad: null, TipoTestigo: null, Busqueda: null,
-                SoloEnterados: false, Desde: null, Hasta: null, IncluirTodasEstatus: false, IncluirBorradores: false),
-            limite: limitePendientes, categoriaEnviada: null, ct: ct);
+                EmpresaId: empresaId, Alcance: null, Responsable: null,
+                Tipos: [], Severidad: null, Desde: null, Hasta: null,
+                Vencidos: false, VenceEl: null, Buscar: null, Pospuestos: false, Resueltos: false),
+            limite: limitePendientes, cursor: null, ct: ct);
 
         // --- Cruce contable ----------------------------------------------
         CruceContableMcp? cruceBloque = null;
@@ -236,8 +236,8 @@ public sealed class FachadaSituacionFiscalMcp
             motivoSinCruce = $"El cruce contable admite hasta {MaximoMesesCruce} meses; pide el cruce por separado para ese rango.";
         }
         else if (PeticionCruceMcp.Crear(
-                     rango.DesdeTexto, rango.HastaTexto, escenario: "resumen",
-                     tolerancia: null, soloEjercicio: null, soloLado: null, periodoId: null,
+                     rango.DesdeTexto, rango.HastaTexto, seccion: "resumen",
+                     estado: null, cuenta: null, cursor: null, limite: null,
                      hoy.ToDateTime(TimeOnly.MinValue), out PeticionCruceMcp peticion, out _))
         {
             // Today's Mexico date at midnight is passed to `Crear` as the reference day for the
@@ -250,16 +250,16 @@ public sealed class FachadaSituacionFiscalMcp
         return new SituacionFiscalMcp(
             EmpresaId: empresaId,
             Rfc: empresa.Rfc,
-            RangoDesde: rango.DesdeTexto,
-            RangoHasta: rango.HastaTexto,
-            FechaCorte: hoy,
+            Desde: rango.DesdeTexto,
+            Hasta: rango.HastaTexto,
+            Hoy: hoy,
             Constancia: constanciaBloque,
             Opiniones: opiniones,
-            Declaraciones: declaraciones,
-            Faltantes: faltantes,
+            DeclaracionesPresentadas: declaraciones,
+            DeclaracionesFaltantes: faltantes,
             DeclaracionesRecortadas: recortado,
-            Avisos: avisos,
-            PosibleEfos: efos,
+            AvisosDeclaraciones: avisos,
+            Efos: efos,
             validacionesRecibidas,
             validacionesEmitidas,
             pendientes?.Total ?? 0,
@@ -287,13 +287,13 @@ public sealed class FachadaSituacionFiscalMcp
             // reader how to request one.
             return new OpinionSituacionMcp(
                 Institucion: institucion,
-                Disponible: false,
-                FechaBusqueda: null,
+                Hay: false,
+                Fecha: null,
                 Sentido: null,
                 Folio: null,
-                VigenciaVigente: null,
-                DiasDesdeBusqueda: null,
-                Nota: $"No hay opinión del {institucion} guardada. Puedes pedirla con la herramienta pedir_documento_portal.");
+                Vigente: null,
+                DiasDesde: null,
+                Mensaje: $"No hay opinión del {institucion} guardada. Puedes pedirla con la herramienta pedir_documento_portal.");
         }
 
         // Converts the download time to a Mexico date so it is counted against `hoy` on the same
@@ -311,13 +311,13 @@ public sealed class FachadaSituacionFiscalMcp
               "Puedes pedir una nueva con la herramienta pedir_documento_portal.";
         return new OpinionSituacionMcp(
             Institucion: institucion,
-            Disponible: true,
-            FechaBusqueda: fecha,
+            Hay: true,
+            Fecha: fecha,
             Sentido: guardada.Datos.Sentido.ToString(),
             Folio: guardada.Datos.Folio,
-            VigenciaVigente: vigente,
-            DiasDesdeBusqueda: dias,
-            Nota: nota);
+            Vigente: vigente,
+            DiasDesde: dias,
+            Mensaje: nota);
     }
 
     private static bool EnRango(RangoMeses r, int anio, int mes)

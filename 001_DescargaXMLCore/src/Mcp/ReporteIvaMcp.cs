@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DescargaXML.Core.Models;
 
 namespace DescargaXML.Core.Mcp;
 

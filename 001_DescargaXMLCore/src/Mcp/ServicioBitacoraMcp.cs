@@ -103,10 +103,10 @@ public sealed class ServicioBitacoraMcp
 
         if (filtro.Plataforma is { } plataforma)
         {
-            consulta = plataforma == Plataforma.WsCfdi
+            consulta = plataforma == Plataforma.Claude
                 // Los renglones sin plataforma se cuentan aquí, salvo los de la entrada y
                 // los sintéticos de la puerta de plataforma.
-                ? consulta.Where(b => b.Plataforma == Plataforma.WsCfdi
+                ? consulta.Where(b => b.Plataforma == Plataforma.Claude
                     || (b.Plataforma == null
                         && (int)b.Entrada != 1
                         && b.Herramienta != HerramientaPuertaPlataforma))

@@ -4,7 +4,7 @@ using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
 using Microsoft.EntityFrameworkCore;
 
-namespace DescargaXML.Core.Obligaciones;
+namespace DescargaXML.Core.Declaraciones;
 
 /// <summary>
 /// Lee la tabla de obligaciones del PDF de cada constancia y deja sus filas importadas.

@@ -1,7 +1,7 @@
 using System.Globalization;
 using DescargaXML.Core.Cfdi;
 using DescargaXML.Core.Pdf.Cfdi;
-using MigraDoc.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel;
 
 namespace DescargaXML.Core.Pdf;
 

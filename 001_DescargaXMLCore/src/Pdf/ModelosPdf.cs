@@ -22,4 +22,6 @@ public sealed record TablaPdf(
     double TamanoFuente = 8,
     bool SinSimboloMoneda = false,
     double? AnchoPrimeraColumnaExcel = null,
-    IReadOnlyList<string>? Notas = null);
+    IReadOnlyList<string>? Notas = null,
+    bool RellenarAnchoUtil = true,
+    bool Totalizable = false);

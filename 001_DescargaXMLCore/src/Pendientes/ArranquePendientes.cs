@@ -26,10 +26,10 @@ public static class ArranquePendientes
         bool lecturaV9Pendiente, bool lecturaV18Pendiente = false)
     {
         var fuentes = FuentesSinEvaluar(evaluadas);
-        // A pending V9 read keeps Cfdi40 out of the result, and a pending V18 read keeps Cfdi33
-        // out, even when those sources were not evaluated.
-        if (lecturaV9Pendiente) fuentes &= ~FuentePendientes.Cfdi40;
-        if (lecturaV18Pendiente) fuentes &= ~FuentePendientes.Cfdi33;
+        // A pending V9 read (EsAnticipo) keeps Anticipos out of the result, and a pending V18 read
+        // (the concepts) keeps Ieps out, even when those sources were not evaluated.
+        if (lecturaV9Pendiente) fuentes &= ~FuentePendientes.Anticipos;
+        if (lecturaV18Pendiente) fuentes &= ~FuentePendientes.Ieps;
         return fuentes;
     }
 }

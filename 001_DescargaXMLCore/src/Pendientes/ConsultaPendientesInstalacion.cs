@@ -38,10 +38,8 @@ public static class ConsultaPendientesInstalacion
 
             // Lo reconoce la clave del tipo, no el texto o el enlace del motivo.
             return a.Tipo is not TipoPendiente.ActualizacionDisponible
-                and not TipoPendiente.CertCaduco
-                and not TipoPendiente.CertCaducando
-                and not TipoPendiente.CertVigenteNoInstalado
-                and not TipoPendiente.CertClaveIncorrecta;
+                and not TipoPendiente.CertificadoHttpsPorVencer
+                and not TipoPendiente.TareaCertificadosSinReportar;
         }).ToList();
     }
 

@@ -9,7 +9,7 @@ public sealed record FiltroPendientes(int DesdeClave, int HastaClave,
 {
     public FiltroResponsable Responsable { get; init; } = FiltroResponsable.Cualquiera;
 
-    public RangoVencimiento Vence { get; init; } = RangoVencimiento.Cualquiera;
+    public RangoVencimiento Vence { get; init; } = RangoVencimiento.Todos;
 
     public IReadOnlySet<EstadoLista> Estados { get; init; }
 
@@ -43,7 +43,7 @@ public sealed record FiltroPendientes(int DesdeClave, int HastaClave,
 
     public bool IncluyeRangoVencimiento(PendienteCliente p, DateOnly hoy)
     {
-        if (Vence == RangoVencimiento.Cualquiera)
+        if (Vence == RangoVencimiento.Todos)
             return true;
         if (Vence == RangoVencimiento.Sin)
             return p.Vencimiento is null;

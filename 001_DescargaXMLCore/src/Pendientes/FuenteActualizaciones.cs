@@ -20,7 +20,7 @@ public sealed class FuenteActualizaciones : IFuenteInstalacion
     /// <summary>
     /// One key with object key "*", while each detected pending uses "Actualizacion:{version}".
     /// </summary>
-    public IReadOnlyCollection<(TipoPendiente Tipo, string ClaveObjeto)> Claves { get; } =
+    public IReadOnlyCollection<(TipoPendiente Tipo, string Clave)> Claves { get; } =
         [(TipoPendiente.ActualizacionDisponible, "*")];
 
     public FuenteActualizaciones(IConsultaActualizaciones consulta) => _consulta = consulta;
@@ -64,12 +64,12 @@ public sealed class FuenteActualizaciones : IFuenteInstalacion
 
                 // No se aplicó y reintentará (fallo transitorio) o hubo que retirarla: el cliente
                 // puede estar en uno u otro lado y el texto debe ser verdad en los dos.
-                EstadoActualizacion.Fallida or EstadoActualizacion.RetiradaPorElServidor =>
+                EstadoActualizacion.Fallida or EstadoActualizacion.Revertida =>
                     (SeveridadPendiente.Alta,
                     $"La actualización a Control Agent {v.Version} no se aplicó{(LimpiarError(v.Error) is string error ? ": " + error : "")}. " +
                     "Revisa Actualizaciones."),
 
-                _ when v.Tipo == TipoVersion.De_Seguridad =>
+                _ when v.Tipo == TipoVersion.Critica =>
                     (SeveridadPendiente.Alta,
                     $"Control Agent {v.Version} se aplicará sola entre las 2:00 y las 5:00, hora del servidor."),
 

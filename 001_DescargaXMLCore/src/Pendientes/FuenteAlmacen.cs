@@ -25,7 +25,7 @@ public sealed class FuenteAlmacen : IFuenteInstalacion
     private readonly AppDbContext _db;
     private readonly TimeProvider _reloj;
 
-    public IReadOnlyCollection<(TipoPendiente Tipo, string ClaveObjeto)> Claves { get; } =
+    public IReadOnlyCollection<(TipoPendiente Tipo, string Clave)> Claves { get; } =
         [(TipoPendiente.AlmacenDocumentos, Clave)];
 
     /// <summary>
@@ -46,15 +46,15 @@ public sealed class FuenteAlmacen : IFuenteInstalacion
             .FirstOrDefaultAsync(ct);
 
         var xmlPorDescargar = await _db.FallasMigracionAlmacen.AsNoTracking()
-            .CountAsync(f => f.TablaOrigen == FallaMigracionAlmacen.TablaCfdis
-                          || f.TablaOrigen == FallaMigracionAlmacen.TablaRetenciones, ct);
+            .CountAsync(f => f.TablaOrigen == MigracionAlmacenJob.TablaCfdis
+                          || f.TablaOrigen == MigracionAlmacenJob.TablaRetenciones, ct);
 
         // "XmlViejo" no es una falla de vaciado: se cuenta aparte para no mezclarlos.
         var fallasVaciado = await _db.FallasVaciadoAlmacen.AsNoTracking()
-            .CountAsync(f => f.TablaOrigen != FallaVaciadoAlmacen.TablaXmlViejo, ct);
+            .CountAsync(f => f.TablaOrigen != VaciadoAlmacenJob.TablaXmlViejo, ct);
 
         var xmlViejos = await _db.FallasVaciadoAlmacen.AsNoTracking()
-            .CountAsync(f => f.TablaOrigen == FallaVaciadoAlmacen.TablaXmlViejo, ct);
+            .CountAsync(f => f.TablaOrigen == VaciadoAlmacenJob.TablaXmlViejo, ct);
 
         var atascadas = await ColumnasAtascadasAsync(ct);
 

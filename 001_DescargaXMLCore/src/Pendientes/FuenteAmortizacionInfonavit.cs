@@ -109,7 +109,7 @@ public sealed class FuenteAmortizacionInfonavit : IFuentePendientes
             // /Infonavit/Amortizaciones conserva el filtro por URL: el usuario cae en la consulta
             // ya hecha sobre su empresa y su bimestre, no en un reporte vacío.
             $"/Infonavit/Amortizaciones?Filtrado=true&EmpresaId={empresaId}&Ejercicio={r.Ejercicio}&Bimestre={r.Bimestre}",
-            FechaReferencia: Bimestres.FechaLimitePago(r.Ejercicio, r.Bimestre));
+            Vencimiento: Bimestres.FechaLimitePago(r.Ejercicio, r.Bimestre));
     }
 
     private static readonly CultureInfo Mx = CultureInfo.GetCultureInfo("es-MX");

@@ -58,17 +58,17 @@ public sealed class FuenteAnticipos : IFuentePendientes
                 // The UUID is upper-cased so the same advance keeps one key whatever case the
                 // invoice used.
                 detectados.Add(new PendienteDetectado(
-                    TipoPendiente.Anticipo,
-                    ClaveFuente: "Anticipo-" + a.Uuid.ToUpperInvariant(),
+                    TipoPendiente.AnticipoPorCompletar,
+                    Clave: "Anticipo-" + a.Uuid.ToUpperInvariant(),
                     Ejercicio: a.Fecha.Year,
-                    Mes: a.Fecha.Month,
+                    Periodo: a.Fecha.Month,
                     Severidad: SeveridadPara(a, emitida),
                     Motivo: Motivo(a),
-                    LiquidacionUrl: $"/Reportes/Anticipos?Filtrado=true&EmpresaIds={empresa.Id}&Uuid={Uri.EscapeDataString(a.Uuid)}",
+                    Enlace: $"/Reportes/Anticipos?Filtrado=true&EmpresaIds={empresa.Id}&Uuid={Uri.EscapeDataString(a.Uuid)}",
 
                     // Sin aplicar o aplicado en parte no llevan fecha límite; en los demás
                     // estados solo hay fecha límite cuando existe una primera aplicación.
-                    FechaLimite: a.Estado is EstadoAnticipo.SinAplicar or EstadoAnticipo.AplicadoParcialmente
+                    Vencimiento: a.Estado is EstadoAnticipo.SinAplicar or EstadoAnticipo.AplicadoParcialmente
                         || a.PrimeraAplicacion is null
                             ? null
                             : VentanaPendientes.Dia17DelMesSiguiente(DateOnly.FromDateTime(a.PrimeraAplicacion.Value))));

@@ -82,7 +82,7 @@ public sealed class FuenteBuzonTributario : IFuentePendientes
 
             // Unlike unopened notices, these items carry no due date.
             lista.Add(new PendienteDetectado(
-                TipoPendiente.OtroAviso,
+                TipoPendiente.NotificacionRecibida,
                 libro.Folio,
                 null,
                 null,
@@ -149,7 +149,7 @@ public sealed class FuenteBuzonTributario : IFuentePendientes
         foreach (var c in comunicadosRecientes.Where(c => !LectorComunicadosSat.EsCancelacion(c.Asunto)))
         {
             lista.Add(new PendienteDetectado(
-                TipoPendiente.Comunicado,
+                TipoPendiente.ComunicadoBuzon,
                 c.IdComunicado,
                 null,
                 null,
@@ -180,7 +180,7 @@ public sealed class FuenteBuzonTributario : IFuentePendientes
             // more" gives "X", and a message without ';' keeps the whole remainder.
             var ventana = resto.Contains(';') ? resto[..resto.IndexOf(';')] : resto;
             lista.Add(new PendienteDetectado(
-                TipoPendiente.MensajeRecibidoPendiente,
+                TipoPendiente.BuzonPidioFirmar,
                 ventana.Trim(),
                 null,
                 null,

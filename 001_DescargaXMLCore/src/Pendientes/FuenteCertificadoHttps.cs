@@ -53,13 +53,12 @@ public sealed class FuenteCertificadoHttps : IFuenteInstalacion
         if (config.Activo && config.VenceUtc is { } vence)
         {
             var restante = vence - ahoraUtc;
-            // Reported from 30 days before expiry. Seven days or less, including already expired,
-            // is Critica; otherwise Alta.
+            // Reported from 30 days before expiry, always Alta, the highest severity.
             if (restante <= TimeSpan.FromDays(30))
             {
                 // The shown date is the expiry converted to Mexico time.
                 var fecha = HoraMexico.DesdeUtc(vence).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
-                var severidad = restante <= TimeSpan.FromDays(7) ? SeveridadPendiente.Critica : SeveridadPendiente.Alta;
+                var severidad = SeveridadPendiente.Alta;
                 var descripcion = restante <= TimeSpan.Zero
                     ? $"El certificado HTTPS venció el {fecha}. Revisa Certificado HTTPS en Configuración."
                     : $"El certificado HTTPS vence el {fecha} (en {Math.Ceiling(restante.TotalDays)} días). Revisa Certificado HTTPS en Configuración.";

@@ -36,7 +36,7 @@ public sealed class FuenteContabilizacion : IFuentePendientes
 
         // Bases contables con problema: sin la contabilidad leída no se sabe qué está
         // contabilizado.
-        var revision = await _bases.ConsultarAsync(empresa.Id, ct);
+        var revision = await _bases.ObtenerAsync(empresa, ct);
         // Any accounting database that is not Vigente becomes its own item, keyed by its alias;
         // these items are what make the CFDI step below be skipped.
         pendientes.AddRange(revision.Bases

@@ -218,7 +218,7 @@ public sealed class FuenteEfos : IFuentePendientes
             total += s * t;
             // Only transferred tax 002 rows at comprobante level are summed.
             iva += s * c.Impuestos
-                .Where(i => i.Impuesto == "002" && i.Tipo == TipoImpuestoCfdi.Traslado
+                .Where(i => i.Impuesto == "002" && i.Tipo == TipoImpuesto.Traslado
                             && i.Origen == OrigenImpuesto.Comprobante)
                 .Sum(i => i.ImporteMxn);
         }

@@ -51,7 +51,7 @@ public sealed class FuenteErroresTecnicos : IFuentePendientes
         DateTime limite = hoyMexico.AddDays(-DiasLotes).ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc);
         int lotesErroneos = await _db.Lotes.AsNoTracking()
             .CountAsync(l => l.EmpresaId == empresa.Id
-                             && (l.Estado == EstadoLote.Error || l.Estado == EstadoLote.Cancelado)
+                             && (l.Estado == EstadoLote.Error || l.Estado == EstadoLote.SinRespuestaSat)
                              && l.CreadoUtc >= limite, ct);
 
         // When there are no failed lots, no item is added.

@@ -29,7 +29,7 @@ public sealed class FuenteNomina : IFuentePendientes
         {
             // The month is evaluated by year and month. AddMonths keeps the year right in January,
             // where the closing month is December of the previous year.
-            ResultadoEvaluacionNomina r = await _servicio.EvaluarAsync(
+            ResultadoValidacionesNomina r = await _servicio.EvaluarAsync(
                 empresa.Id, mes.Year, mes.Month, ct);
 
             // Alerts with no findings produce nothing, so a corrected alert drops off on the next
@@ -46,7 +46,7 @@ public sealed class FuenteNomina : IFuentePendientes
         IAlertaNomina alerta = vista.Alerta;
         int total = vista.Hallazgos.Count;
 
-        string unidad = alerta.Alcance == AlcanceAlerta.Recibo
+        string unidad = alerta.Alcance == AlcanceAlertaNomina.Recibo
             ? (total == 1 ? "recibo" : "recibos")
             : (total == 1 ? "empleado" : "empleados");
 
@@ -57,11 +57,11 @@ public sealed class FuenteNomina : IFuentePendientes
         return new PendienteDetectado(
             TipoPendiente.NominaConAlertas,
             Clave: $"Nomina-{alerta.Clave}-{anio:D4}-{mes:D2}-{huella}",
-            Anio: anio,
-            Mes: mes,
+            Ejercicio: anio,
+            Periodo: mes,
             Severidad(alerta.Clave),
             Motivo: TextoPendiente.Recortar(
-                $"{alerta.Nombre}: {total} {unidad} en {VentanaPendientes.NombreMes(mes)} {anio}"),
+                $"{alerta.Nombre}: {total} {unidad} en {VentanaPendientes.NombreMes(mes)} {anio}", 500),
             Enlace: $"/Validaciones?EmpresaId={empresaId}&Ejercicio={anio}&Mes={mes}"
                   + $"&Seccion=Nomina&Clave={Uri.EscapeDataString(alerta.Clave)}",
             Vencimiento: VentanaPendientes.Dia17DelMesSiguiente(new DateOnly(anio, mes, 1)));

@@ -59,8 +59,8 @@ public sealed class FuenteOpiniones : IFuentePendientes
             lista.Add(new PendienteDetectado(
                 TipoPendiente.OpinionNegativa,
                 Clave: grupo.Key == InstitucionOpinion.Imss ? "Imss" : "Sat",
-                Anio: null,
-                Mes: null,
+                Ejercicio: null,
+                Periodo: null,
                 SeveridadPendiente.Alta,
                 Motivo: $"Opinión de cumplimiento del {institucion} {resultado} "
                       + $"(bajada el {fecha}).",

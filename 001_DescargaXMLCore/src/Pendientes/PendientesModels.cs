@@ -5,12 +5,6 @@ using DescargaXML.Core.Dominio;
 namespace DescargaXML.Core.Pendientes;
 
 /// <summary>
-/// Columnas del tablero Kanban. Las tres primeras son de trabajo (Detectado, Pospuesto, Resuelto);
-/// <see cref="Cerrado"/> recoge las tarjetas terminadas.
-/// </summary>
-public enum ColumnaEstado { Detectado, Pospuesto, Resuelto, Cerrado }
-
-/// <summary>
 /// Tarjeta del tablero. Lleva lo generado (de la semilla o recurrente) y lo editable del usuario:
 /// responsable y horas.
 /// </summary>
@@ -42,13 +36,13 @@ public sealed record TarjetaPendiente(
 {
     /// <summary>
     /// Columna a la que pertenece la tarjeta. Una tarjeta resuelta por el usuario o cerrada del todo
-    /// va a la derecha (Resuelto / Cerrado); una pospuesta a Pospuesto; el resto, a Detectado.
+    /// va a la derecha (Resuelto / Cerrado); una pospuesta a Pospuesto; el resto, a Por atender.
     /// </summary>
     public ColumnaEstado ColumnaEstado => Estado switch
     {
         EstadoPendiente.ResueltoPorUsuario => ColumnaEstado.Resuelto,
         EstadoPendiente.Cerrado => ColumnaEstado.Cerrado,
-        _ => Pospuesto ? ColumnaEstado.Pospuesto : ColumnaEstado.Detectado,
+        _ => Pospuesto ? ColumnaEstado.Pospuesto : ColumnaEstado.PorAtender,
     };
 }
 

@@ -1,3 +1,6 @@
+using DescargaXML.Core.Dominio;
+using Hangfire;
+
 namespace DescargaXML.Core.PortalSat;
 
 /// <summary>Tarea de constancias de situación fiscal.</summary>
@@ -13,5 +16,40 @@ public sealed class ConstanciaFiscalJob
     {
         _servicio = servicio;
         _intentos = intentos;
+    }
+
+    /// <summary>
+    /// A cada empresa a la que le falta la constancia del mes le crea un intento automático y lo corre aquí
+    /// mismo, una tras otra. Si el portal responde su página de error en la entrada en empresas seguidas,
+    /// la corrida se detiene y las demás esperan la siguiente.
+    /// </summary>
+    [Queue(ServicioIntentosPortalSat.Cola)]
+    [AutomaticRetry(Attempts = 0)]
+    public async Task EjecutarAsync(CancellationToken ct)
+    {
+        var corte = new CorteErroresEntrada();
+        foreach (var empresaId in await _servicio.EmpresasPorIntentarAsync(ct))
+        {
+            // Se vuelve a preguntar dentro del candado: pudo llegar la constancia o un intento manual.
+            var intentoId = await _intentos.EnCandadoAsync(async () => await _servicio.DebeIntentarseAsync(empresaId, ct)
+                ? await _intentos.CrearIntentoAsync(empresaId, _servicio.Tipo, OrigenLote.Automatico, EstadoIntentoPortalSat.Pendiente, ct)
+                : (int?)null, ct);
+            if (intentoId is null) continue;
+
+            try
+            {
+                await _servicio.EjecutarIntentoAsync(intentoId.Value, ct);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                await _intentos.MarcarFallidoInesperadoAsync(intentoId.Value, ex, ct);
+            }
+
+            if (await _intentos.DebeCortarTrasAsync(intentoId.Value, corte, ct))
+            {
+                await _intentos.RegistrarCorteAutomaticoAsync(ct);
+                return;
+            }
+        }
     }
 }

@@ -92,15 +92,6 @@ public interface IClientePortalSat
     Task<ResultadoVisor> ConsultarVisorAsync(Servicios.CredencialesEfirma credenciales, string rfc, ConsultaVisor consulta, CancellationToken ct);
 }
 
-/// <summary>Busca el último recibo de nómina no asimilado que tiene la empresa</summary>
-public interface IDetectorNominaImss
-{
-    /// <summary>
-    /// Nullable result: callers must handle a company with no such receipt.
-    /// </summary>
-    Task<DateOnly?> UltimoReciboNoAsimiladoAsync(int empresaId, DateOnly hoyMexico, CancellationToken ct);
-}
-
 /// <summary>Un tipo de documento que se descarga del portal</summary>
 public interface IDocumentoPortalSat
 {

@@ -5,7 +5,7 @@ namespace DescargaXML.Core.PortalSat;
 /// <summary>
 /// Envío de contabilidad leído del portal con sus acuses en PDF.
 /// </summary>
-public sealed record EnvioLeido(FilaContabilidad Fila, byte[] PdfRecepcion, byte[] PdfProcesamiento);
+public sealed record EnvioLeido(FilaContabilidad Fila, byte[]? PdfRecepcion, byte[]? PdfProcesamiento);
 
 /// <summary>
 /// Resultado de la consulta de contabilidad: envíos leídos, ejercicios consultados

@@ -10,7 +10,7 @@ public sealed record PlanPrimeraDescarga(IReadOnlyList<PrimeraDescargaPortal> Re
     /// An empty list is not alive; any state other than these three ends the plan.
     /// </summary>
     public bool Vivo => Renglones.Any(r => r.Estado
-        is EstadoPrimeraDescarga.Pendiente
-        or EstadoPrimeraDescarga.CargandoInicial
+        is EstadoPrimeraDescarga.Programado
+        or EstadoPrimeraDescarga.Solicitado
         or EstadoPrimeraDescarga.Pausado);
 }

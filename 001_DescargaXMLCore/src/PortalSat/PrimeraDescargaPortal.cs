@@ -40,7 +40,7 @@ public class PrimeraDescargaPortal
     public int Orden { get; set; }
     /// <summary>El día en que corresponde ejecutarlo.</summary>
     public DateOnly Dia { get; set; }
-    public EstadoPrimeraDescarga Estado { get; set; } = EstadoPrimeraDescarga.Pendiente;
+    public EstadoPrimeraDescarga Estado { get; set; } = EstadoPrimeraDescarga.Programado;
     /// <summary>
     /// El <see cref="IntentoPortalSat"/> —la operación que se lanzó para este renglón—, si
     /// lo hay.

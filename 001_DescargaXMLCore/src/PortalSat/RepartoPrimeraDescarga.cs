@@ -126,11 +126,11 @@ public static class RepartoPrimeraDescarga
         var esDiot = tipo == TipoDocumentoPortalSat.Diot;
         // DIOT years before its first period add nothing. In that year it starts at that period
         // instead of 1.
-        if (esDiot && anio < EvaluadorDeclaraciones.PrimerPeriodoDiot.Anio)
+        if (esDiot && anio < EvaluadorDeclaraciones.PrimerPeriodoDiot.Ejercicio)
         { return; }
 
         var familia = esDiot ? FamiliaDeclaracion.Diot : FamiliaDeclaracion.Mensual;
-        var desde = esDiot && anio == EvaluadorDeclaraciones.PrimerPeriodoDiot.Anio ? EvaluadorDeclaraciones.PrimerPeriodoDiot.Periodo : 1;
+        var desde = esDiot && anio == EvaluadorDeclaraciones.PrimerPeriodoDiot.Ejercicio ? EvaluadorDeclaraciones.PrimerPeriodoDiot.Periodo : 1;
 
         // Años anteriores al último periodo vencido van completos; el de ese periodo, hasta él.
         var tope = 0;
@@ -138,7 +138,7 @@ public static class RepartoPrimeraDescarga
         // period is 4 of year Y, year Y covers 1–4 and Y-1 covers 1–12.
         var ultimo = EvaluadorDeclaraciones.UltimoPeriodoVencido(familia, hoy);
         if (ultimo is { } u)
-        { tope = anio < u.Anio ? 12 : anio == u.Anio ? u.Periodo : 0; }
+        { tope = anio < u.Ejercicio ? 12 : anio == u.Ejercicio ? u.Periodo : 0; }
 
         // Skips the year when no overdue period falls at or after desde, such as a DIOT start
         // later than the last overdue period.

@@ -305,9 +305,9 @@ public class ServicioConstancias : IDocumentoPortalSat
             }
             else if (deEmpresa.LastOrDefault()?.Estado == EstadoIntentoPortalSat.Fallido)
             {
-                // The day is taken in Mexico time. A failure shows as Fallido on days 1 to 4 and
-                // as Retrasada from day 5.
-                estado = diaEnCurso >= 5 ? EstadoMes.Retrasada : EstadoMes.Fallido;
+                // The day is taken in Mexico time. A failure retries tomorrow on days 1 to 4; from
+                // day 5 the month has no more automatic attempts.
+                estado = diaEnCurso >= 5 ? EstadoMes.FallidaSinIntentos : EstadoMes.FallidaReintentaManana;
             }
             else
             {

@@ -152,8 +152,8 @@ public class ServicioIntentosPortalSat
     /// For callers already holding the lock through EnCandadoAsync. Calling SolicitarAsync from
     /// there would block on the same semaphore.
     /// </summary>
-    public Task<ResultadoSolicitud> SolicitarDentroDelCandadoAsync(int empresaId, TipoDocumentoPortalSat tipo, CancellationToken ct, int? ejercicio = null, int? periodoDesde = null, int? periodoHasta = null, int? ejercicioDesde = null, OrigenLote origen = OrigenLote.Manual, int? solicitadoPorUsuarioId = null)
-        => SolicitarSinCandadoAsync(empresaId, tipo, ct, ejercicio, periodoDesde, periodoHasta, ejercicioDesde, origen, solicitadoPorUsuarioId);
+    public Task<ResultadoSolicitud> SolicitarDentroDelCandadoAsync(int empresaId, TipoDocumentoPortalSat tipo, CancellationToken ct, int? ejercicio = null, int? periodoDesde = null, int? periodoHasta = null, int? ejercicioDesde = null, OrigenLote origen = OrigenLote.Manual, int? usuarioId = null)
+        => SolicitarSinCandadoAsync(empresaId, tipo, ct, ejercicio, periodoDesde, periodoHasta, ejercicioDesde, origen, usuarioId);
 
     // Los intentos de un tipo de documento que siguen vivos: Pendiente o EnProceso dentro de su
     // tiempo máximo.
@@ -447,7 +447,7 @@ public class ServicioIntentosPortalSat
     /// Marca como Fallido los intentos que llevan más del tiempo máximo en el mismo estado sin terminar — se quedaron
     /// colgados por la razón que sea (la app se cayó, la computadora se apagó, etc.).
     /// </summary>
-    public async Task<int> MarcarInterrumpidosAsync(CancellationToken ct)
+    public async Task<int> MarcarInterrumpidosAsync(CancellationToken ct = default)
     {
         var ahora = Ahora;
         var limitePendiente = ahora - VidaPendiente;
@@ -473,7 +473,7 @@ public class ServicioIntentosPortalSat
     }
 
     // Crea un intento en el estado dado, ya guardado, y regresa su id.
-    public async Task<int> CrearIntentoAsync(int empresaId, TipoDocumentoPortalSat tipo, OrigenLote origen, EstadoIntentoPortalSat estado, CancellationToken ct, int? ejercicio = null, int? periodoDesde = null, int? periodoHasta = null, int? ejercicioDesde = null, int? solicitadoPorUsuarioId = null)
+    public async Task<int> CrearIntentoAsync(int empresaId, TipoDocumentoPortalSat tipo, OrigenLote origen, EstadoIntentoPortalSat estado, CancellationToken ct, int? ejercicio = null, int? periodoDesde = null, int? periodoHasta = null, int? ejercicioDesde = null, int? usuarioId = null)
     {
         var ahora = Ahora;
         var intento = new IntentoPortalSat
@@ -488,7 +488,7 @@ public class ServicioIntentosPortalSat
             PeriodoDesde = periodoDesde,
             PeriodoHasta = periodoHasta,
             EjercicioDesde = ejercicioDesde,
-            SolicitadoPorUsuarioId = solicitadoPorUsuarioId
+            SolicitadoPorUsuarioId = usuarioId
         };
         _db.IntentosPortalSat.Add(intento);
         await _db.SaveChangesAsync(ct);

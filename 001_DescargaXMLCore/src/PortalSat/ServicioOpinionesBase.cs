@@ -222,9 +222,9 @@ public abstract class ServicioOpinionesBase : IDocumentoPortalSat
                     _ => EstadoMesOpinion.Otra
                 };
             else if (ultimo?.Estado == EstadoIntentoPortalSat.Fallido)
-                estado = SinMasIntentosEsteMes(ultimo.Mensaje) ? EstadoMesOpinion.SinOpinion
-                       : dia >= 26 && dia < ultimoDia ? EstadoMesOpinion.Falla
-                       : dia == ultimoDia ? EstadoMesOpinion.SinOpinion
+                estado = SinMasIntentosEsteMes(ultimo.Mensaje) ? EstadoMesOpinion.FallidaSinIntentos
+                       : dia >= 26 && dia < ultimoDia ? EstadoMesOpinion.FallidaReintentaManana
+                       : dia == ultimoDia ? EstadoMesOpinion.FallidaSinIntentos
                        : EstadoMesOpinion.Pendiente;
             else
                 estado = EstadoMesOpinion.Pendiente;
@@ -298,20 +298,3 @@ public abstract class ServicioOpinionesBase : IDocumentoPortalSat
         return texto.Length <= max ? texto : texto[..max];
     }
 }
-
-/// <summary>Las opiniones de cumplimiento de un mes.</summary>
-public sealed record MesOpiniones(int MesClave, IReadOnlyList<OpinionListada> Documentos);
-
-/// <summary>Estado del mes de una empresa en la pestaña de opiniones.</summary>
-public sealed record EstadoOpinionEmpresa(
-    int EmpresaId,
-    string Rfc,
-    string RazonSocial,
-    EstadoMesOpinion Estado,
-    DateTime? UltimaDescargaUtc,
-    string? ValorSat,
-    int? PasoFallido,
-    string? MensajeFallido,
-    IReadOnlyList<MesOpiniones> Opiniones,
-    bool Automatico,
-    string? SolicitadoPorNombre);

@@ -5,7 +5,7 @@ using DescargaXML.Core.Pendientes;
 using DescargaXML.Core.PortalSat;
 using Microsoft.EntityFrameworkCore;
 
-namespace DescargaXML.Core.Regimenes;
+namespace DescargaXML.Core.Declaraciones;
 
 /// <summary>
 /// Lee la tabla de regímenes del PDF de cada constancia y deja sus filas importadas.

@@ -1,8 +1,6 @@
 using ClosedXML.Excel;
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Licencias;
-using DescargaXML.Core.Sesion;
-using DescargaXML.Core.Validacion;
 using System.Collections.Concurrent;
 using System.IO.Compression;
 

@@ -59,7 +59,7 @@ public sealed class ConsultaContable
 
         var resolucion = await _resolutor.ResolverAsync(empresa, baseSolicitada, new[] { anio }, ct);
         if (!resolucion.Ok)
-            return new PaginaSaldosContables(resolucion, PeriodoEtiqueta: null, 0,
+            return new PaginaSaldosContables(resolucion, Corte: null, 0,
                 Array.Empty<SaldoCuenta>(), Array.Empty<string>());
 
         var alias = resolucion.Alias!;
@@ -101,10 +101,10 @@ public sealed class ConsultaContable
                     Nombre: c.Nombre,
                     Tipo: c.Tipo,
                     Deudora: EsDeudora(c.Tipo),
-                    CodigoAgrupador: c.CodigoAgrupador,
-                    CtaMayor: c.CtaMayor == 1,
-                    SaldoInicialDelAnio: saldo?.SaldoInicialDelAnio ?? 0m,
-                    SaldoAlCorteSolicitado: saldo?.SaldoAlPeriodo(periodo) ?? 0m,
+                    Agrupador: c.CodigoAgrupador,
+                    EsMayor: c.CtaMayor == 1,
+                    SaldoInicialAnio: saldo?.SaldoInicialDelAnio ?? 0m,
+                    SaldoAlCorte: saldo?.SaldoAlPeriodo(periodo) ?? 0m,
                     Arrastrado: saldo?.Arrastrado ?? false,
                     AnioOrigen: saldo?.AnioOrigen ?? anio);
             })
@@ -112,9 +112,9 @@ public sealed class ConsultaContable
 
         return new PaginaSaldosContables(
             resolucion,
-            PeriodoEtiqueta: $"{anio:D4}-{mes:D2}",
-            TotalCuentas: ordenadas.Count,
-            Filas: filas,
+            Corte: $"{anio:D4}-{mes:D2}",
+            Total: ordenadas.Count,
+            Cuentas: filas,
             Avisos: avisos);
     }
 
@@ -168,7 +168,7 @@ public sealed class ConsultaContable
                 Poliza: EtiquetasCruceContable.Poliza(m.TipoPoliza, m.Folio),
                 Fecha: m.FechaPoliza,
                 Periodo: $"{m.Ejercicio:D4}-{m.Periodo:D2}",
-                Cargo: m.Cargo,
+                EsCargo: m.Cargo,
                 Importe: m.Importe,
                 Concepto: m.ConceptoMovimiento,
                 ConceptoPoliza: m.ConceptoPoliza,
@@ -177,11 +177,11 @@ public sealed class ConsultaContable
 
         return new PaginaMovimientosCuenta(
             resolucion,
-            CuentaSeleccionada: CruceContable.FormatearCodigo(cta.Codigo, catalogo.Mascarilla),
-            NombreCuenta: cta.Nombre,
-            TotalMovimientos: pagina.Total,
-            Filas: movimientos,
-            Aviso: null);
+            Codigo: CruceContable.FormatearCodigo(cta.Codigo, catalogo.Mascarilla),
+            Nombre: cta.Nombre,
+            Total: pagina.Total,
+            Movimientos: movimientos,
+            Mensaje: null);
     }
 
     /// <summary>

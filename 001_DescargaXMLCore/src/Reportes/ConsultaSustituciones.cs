@@ -6,7 +6,7 @@ namespace DescargaXML.Core.Reportes;
 
 /// <summary>
 /// Las relaciones de sustitución de las que un CFDI forma parte: filas de
-/// <c>CfdiRelacionado</c> con <c>TipoRelacion = "04"</c>. <b>Decisión humana, no SAT</b>: el SAT
+/// <c>CfdiRelacion</c> con <c>TipoRelacion = "04"</c>. <b>Decisión humana, no SAT</b>: el SAT
 /// cancela por separado y la sustitución es de facto — de ahí la etiqueta «deducido» que usa la
 /// capa de reportes en cuanto hay un sustituto.
 /// </summary>
@@ -51,17 +51,17 @@ public sealed class ConsultaSustituciones(AppDbContext db)
         // never runs.
         foreach (var lote in uuids.Chunk(TamanoLote))
         {
-            var filas = await db.Set<CfdiRelacionado>()
+            var filas = await db.Set<CfdiRelacion>()
                 .Where(f => f.TipoRelacion == TipoSustitucion
-                            && empresas.Contains(f.CfdiDescargado.EmpresaId)
+                            && empresas.Contains(f.Cfdi.EmpresaId)
                             && lote.Contains(f.UuidRelacionado))
                 .Select(f => new
                 {
-                    f.CfdiDescargado.EmpresaId,
+                    f.Cfdi.EmpresaId,
                     f.UuidRelacionado,
-                    f.CfdiDescargado.Id,
-                    f.CfdiDescargado.Uuid,
-                    f.CfdiDescargado.Fecha
+                    f.Cfdi.Id,
+                    f.Cfdi.Uuid,
+                    f.Cfdi.Fecha
                 })
                 .ToListAsync(ct);
             // Upper-cased to match the key built from each CFDI below.
@@ -80,7 +80,7 @@ public sealed class ConsultaSustituciones(AppDbContext db)
         // is needed here.
         foreach (var lote in cfdis.Select(c => c.Id).Chunk(TamanoLote))
         {
-            var filas = await db.Set<CfdiRelacionado>()
+            var filas = await db.Set<CfdiRelacion>()
                 .Where(f => f.TipoRelacion == TipoSustitucion && lote.Contains(f.CfdiDescargadoId))
                 .Select(f => new { f.CfdiDescargadoId, f.UuidRelacionado })
                 .ToListAsync(ct);

@@ -1,8 +1,4 @@
 using ClosedXML.Excel;
-using DescargaXML.Core.Infraestructura;
-using DescargaXML.Core.Infraestructura.Where;
-using DescargaXML.Core.Infraestructura.Where.Parse;
-using DescargaXML.Core.Persistencia.Datos.Entidades;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using Microsoft.EntityFrameworkCore;

@@ -1,3 +1,4 @@
+using DescargaXML.Core.Cfdi;
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Servicios;
@@ -100,6 +101,135 @@ public sealed partial class CruceContable
             return ResultadoCruce.SinCifras(EstadoLecturaCruce.ErrorLectura,
                 "No se pudo leer la contabilidad de la empresa. Revisa su base de CONTPAQi y el permiso de lectura.", rango, null);
         }
+    }
+
+    /// <summary>Lee cada base vigente (catálogo, saldos, arrastres, movimientos y UUID del periodo), cruza los CFDI
+    /// de la empresa contra sus pólizas y arma el resultado con sus avisos y su resumen.</summary>
+    private async Task<ResultadoCruce> CalcularAsync(Empresa empresa, RangoCruce rango, IReadOnlyList<string> vigentes,
+        IReadOnlyList<AvisoBaseContable> avisosBases, CancellationToken ct)
+    {
+        var avisos = new List<AvisoCruce>();
+        var periodos = PeriodosDe(rango);
+        var lecturas = new List<LecturaBase>();
+        var sinAgrupador = 0;
+        var ejerciciosSinCatalogo = new List<string>();
+
+        foreach (var alias in vigentes)
+        {
+            var catalogo = await _lector.CatalogoCruceAsync(alias, ct);
+            sinAgrupador += catalogo.AfectablesSinAgrupador;
+            var anios = Enumerable.Range(rango.AnioDesde, rango.AnioHasta - rango.AnioDesde + 1).ToList();
+            ejerciciosSinCatalogo.AddRange(anios.Where(a => catalogo.Ejercicios.All(e => e.Anio != a)).Select(a => $"{alias} {a}"));
+
+            var cuentasAuxiliar = catalogo.Cuentas.Where(c => GrupoDe(c.CodigoAgrupador) is { } g && GruposAuxiliar.Contains(g)).ToList();
+            var idsCuenta = cuentasAuxiliar.Select(c => c.IdCuenta).Distinct().ToList();
+            var idsEjercicio = catalogo.Ejercicios.Where(e => anios.Contains(e.Anio)).Select(e => e.Id).ToList();
+            var saldos = (await _lector.SaldosCuentasAsync(alias, idsCuenta, idsEjercicio, ct)).ToList();
+
+            lecturas.Add(new LecturaBase
+            {
+                Catalogo = catalogo,
+                CuentasAuxiliar = cuentasAuxiliar,
+                Saldos = saldos,
+                Arrastres = await LeerArrastresAsync(alias, catalogo, idsCuenta, saldos, rango, ct),
+                Movimientos = await _lector.MovimientosAsync(alias, periodos, idsCuenta, ct),
+                Uuids = (await _lector.UuidsPolizasAsync(alias, periodos, ct))
+                    .Select(u => u with { Uuid = Uuid(u.Uuid) }).ToList(),
+            });
+        }
+
+        // Los CFDI vigentes con XML de la empresa en el rango, por su fecha de flujo.
+        var cfdis = (await _db.Cfdis.AsNoTracking()
+                .Include(c => c.Relaciones)
+                .Where(c => c.EmpresaId == empresa.Id && !c.EsCancelado
+                            && c.Estado != EstadoCfdi.Conocido && c.Estado != EstadoCfdi.ErrorDescarga
+                            && (c.TipoComprobante == "I" || c.TipoComprobante == "E" || c.TipoComprobante == "P"))
+                .PorPeriodoFlujo(rango.Inicio, rango.FinInclusivo)
+                .AsSplitQuery()
+                .ToListAsync(ct))
+            .Where(c => TiposCfdi.Contains(c.TipoComprobante))
+            .ToList();
+
+        // Facturas que paga cada complemento del rango.
+        var facturasDeP = cfdis.Where(c => c.TipoComprobante == "P")
+            .ToDictionary(c => c.Id, c => c.Relaciones
+                .Where(r => r.Origen == OrigenRelacion.Pago && !string.IsNullOrWhiteSpace(r.UuidRelacionado))
+                .Select(r => Uuid(r.UuidRelacionado)).ToList());
+
+        // Complementos vigentes de la empresa (de cualquier fecha) que pagan los PPD del rango.
+        var ppd = cfdis.Where(c => c.TipoComprobante == "I" && EsPpd(c)).Select(c => Uuid(c.Uuid)).Distinct().ToList();
+        var complementosDe = new Dictionary<string, List<RelacionComplemento>>();
+        foreach (var lote in Particionar(ppd))
+        {
+            var filas = await _db.CfdiRelaciones.AsNoTracking()
+                .Where(r => r.Origen == OrigenRelacion.Pago && lote.Contains(r.UuidRelacionado)
+                            && r.Cfdi!.EmpresaId == empresa.Id && r.Cfdi.TipoComprobante == "P" && !r.Cfdi.EsCancelado)
+                .Select(r => new { r.UuidRelacionado, Complemento = r.Cfdi!.Uuid, r.ImportePagado, r.MonedaDocumento })
+                .ToListAsync(ct);
+            foreach (var f in filas)
+            {
+                var factura = Uuid(f.UuidRelacionado);
+                if (!complementosDe.TryGetValue(factura, out var lista))
+                    complementosDe[factura] = lista = new List<RelacionComplemento>();
+                lista.Add(new RelacionComplemento(Uuid(f.Complemento), f.ImportePagado, f.MonedaDocumento));
+            }
+        }
+
+        // UUID de los pares de las pólizas del periodo que no son CFDI vigentes con XML de la empresa.
+        var pares = lecturas.SelectMany(l => l.Uuids).ToList();
+        var desconocidos = await ClasificarDesconocidosAsync(empresa, pares.Select(p => p.Uuid).Distinct().ToList(), ct);
+
+        // Las pólizas de cada UUID que se va a mostrar: CFDI, sus facturas y complementos, y los desconocidos.
+        var uuidsPolizas = cfdis.Select(c => Uuid(c.Uuid))
+            .Concat(facturasDeP.Values.SelectMany(f => f))
+            .Concat(complementosDe.Values.SelectMany(l => l.Select(x => x.Complemento)))
+            .Concat(desconocidos.Keys)
+            .Distinct().ToList();
+        var polizas = new List<PolizaCfdiConId>();
+        foreach (var lote in Particionar(uuidsPolizas))
+        {
+            polizas.AddRange(await _lector.PolizasDeUuidsConIdAsync(vigentes, lote, ct));
+        }
+        var polizasDeUuid = polizas.GroupBy(p => Uuid(p.Poliza.Uuid)).ToDictionary(g => g.Key, g => g.ToList());
+
+        // Pólizas que tocan bancos (agrupador 102), por base.
+        var conBanco = new HashSet<(string Alias, int IdPoliza)>();
+        foreach (var alias in vigentes)
+        {
+            var ids = lecturas.Where(l => l.Catalogo.Base == alias)
+                .SelectMany(l => l.Movimientos.Select(m => m.IdPoliza).Concat(l.Uuids.Select(u => u.IdPoliza)))
+                .Concat(polizas.Where(p => p.Base == alias).Select(p => p.IdPoliza))
+                .Distinct().ToList();
+            foreach (var id in await _lector.PolizasConBancoAsync(alias, ids, ct))
+                conBanco.Add((alias, id));
+        }
+
+        var cuentas = ConstruirAuxiliar(rango, periodos, lecturas, conBanco, avisos);
+        var filasCfdi = ClasificarCfdis(empresa, cfdis, polizasDeUuid, complementosDe, facturasDeP, conBanco, avisos);
+        var sinUuid = cuentas.SelectMany(c => c.Movimientos).Where(m => m.Uuids.Count == 0).ToList();
+        var filasDesconocidos = ConstruirDesconocidos(desconocidos,
+            pares.Where(p => desconocidos.ContainsKey(p.Uuid)).ToList(), polizas, lecturas, cuentas, conBanco);
+
+        if (sinAgrupador > 0)
+            avisos.Add(new AvisoCruce(AvisoCruce.CuentasSinAgrupador,
+                $"{sinAgrupador} cuenta(s) afectables no tienen código agrupador del SAT: no entran al cruce.", sinAgrupador));
+        if (ejerciciosSinCatalogo.Count > 0)
+            avisos.Add(new AvisoCruce(AvisoCruce.EjercicioSinCatalogo,
+                $"La contabilidad no tiene dado de alta el ejercicio: {string.Join(", ", ejerciciosSinCatalogo)}.", ejerciciosSinCatalogo.Count));
+        await AvisarAntesDelPrimerCfdiAsync(empresa, rango, avisos, ct);
+
+        return new ResultadoCruce(
+            EstadoLecturaCruce.Ok,
+            $"Cruce de {rango} contra {string.Join(", ", vigentes)}.",
+            rango,
+            vigentes,
+            avisosBases,
+            avisos,
+            cuentas,
+            filasCfdi,
+            sinUuid,
+            filasDesconocidos,
+            Resumir(cuentas, filasCfdi, sinUuid, filasDesconocidos));
     }
 
     /// <summary>Para las cuentas sin fila de saldos (tipo 1) en el año, el saldo al corte que viene arrastrado
@@ -461,7 +591,7 @@ public sealed partial class CruceContable
                     continue;
                 }
                 var estado = c.Estado;
-                if (estado is EstadoCfdi.PendienteDeXml or EstadoCfdi.ErrorDescarga)
+                if (estado is EstadoCfdi.Conocido or EstadoCfdi.ErrorDescarga)
                 {
                     sinXml.Add(uuid);
                     continue;

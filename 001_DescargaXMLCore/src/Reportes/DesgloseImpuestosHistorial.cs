@@ -85,13 +85,20 @@ public static class DesgloseImpuestosHistorial
                     ? trasladosIepsPago.Sum(f => f.ImporteMxn)
                     : null;
 
+        var convertible = true;
         var columnas = new DesgloseImpuestos(
+            MxnConvertiblePago(impuestos.Where(f =>
+                f.Origen == OrigenImpuesto.Comprobante
+                && f.Tipo == TipoImpuesto.Traslado
+                && f.Impuesto == Iva), ref convertible),
             ImpuestosHistorial.TrasladosIeps(trasladosIeps),
-            iepsEstimado,
-            tiposIeps,
+            MxnConvertiblePago(retenciones.Where(f => f.Impuesto == Isr), ref convertible),
+            MxnConvertiblePago(retenciones.Where(f => f.Impuesto == Iva), ref convertible),
             EtiquetaTipoRetencion(
                 c, retenciones, [.. trasladosIvaPago, .. trasladosIepsPago],
-                subtotalMxn));
+                subtotalMxn),
+            tiposIeps,
+            iepsEstimado);
 
         return columnas;
     }

@@ -62,7 +62,7 @@ public sealed class EstadosFinancieros
 
         try
         {
-            var bases = await _bases.ObtenerAsync(empresa, ct, forzarRecalculo: solicitud.SinCache);
+            var bases = await _bases.ObtenerAsync(empresa, ct, sinCache: solicitud.SinCache);
             // Un aviso por cada base que sí tiene contabilidad pero no se puede usar ahora. Y no solo cuando
             // no hay ninguna vigente: si hay una del ADD y otra vencida, el reporte sale clasificando solo la del
             // ADD y callarlo es mostrar datos incompletos sin aviso.

@@ -26,12 +26,12 @@ public static class EtiquetasCruceContable
     /// <summary>
     /// Any side other than Cliente is labelled Proveedores.
     /// </summary>
-    public static string Lado(LadoCruce lado) => lado == LadoCruce.Cliente ? "Clientes" : "Proveedores";
+    public static string Lado(LadoCruce lado) => lado == LadoCruce.Clientes ? "Clientes" : "Proveedores";
 
     public static string Origen(OrigenUuidMovimiento origen) => origen switch
     {
-        OrigenUuidMovimiento.Movimiento => "Del movimiento",
-        OrigenUuidMovimiento.Poliza => "De la póliza",
+        OrigenUuidMovimiento.PorGuidDetalle => "Del movimiento",
+        OrigenUuidMovimiento.PorPoliza => "De la póliza",
         _ => ""
     };
 

@@ -6,6 +6,12 @@ using Microsoft.EntityFrameworkCore;
 namespace DescargaXML.Core.Reportes;
 public static class FiltroEmpresas
 {
+    /// <summary>
+    /// An empty id list means no company restriction.
+    /// </summary>
+    public static IQueryable<CfdiDescargado> PorEmpresas(this IQueryable<CfdiDescargado> consulta, IReadOnlyCollection<int> empresaIds) =>
+        empresaIds.Count == 0 ? consulta : consulta.Where(c => empresaIds.Contains(c.EmpresaId));
+
     public static async Task<IReadOnlyList<string>> RfcsAsync(AppDbContext db, IReadOnlyCollection<int> empresaIds, CancellationToken ct)
     {
         IQueryable<Empresa> q = db.Empresas

@@ -1,3 +1,4 @@
+using DescargaXML.Core.Cfdi;
 using DescargaXML.Core.Dominio;
 using System.Linq.Expressions;
 
@@ -86,11 +87,11 @@ public static class FiltrosImpuestoIva
 
             // Withheld taxes use Tipo 1 rows, while the VAT and IEPS filters above use Tipo 0.
             case ImpuestoIvaFiltro.IvaRetenido:
-                return consulta.Where(c => c.Impuestos.Any(i => i.Tipo == 1 && i.Impuesto == Iva
+                return consulta.Where(c => c.Impuestos.Any(i => i.Tipo == TipoImpuesto.Retencion && i.Impuesto == Iva
                                                && i.ImporteMxn != 0));
 
             case ImpuestoIvaFiltro.IsrRetenido:
-                return consulta.Where(c => c.Impuestos.Any(i => i.Tipo == 1 && i.Impuesto == Isr
+                return consulta.Where(c => c.Impuestos.Any(i => i.Tipo == TipoImpuesto.Retencion && i.Impuesto == Isr
                                                && i.ImporteMxn != 0));
 
             default:

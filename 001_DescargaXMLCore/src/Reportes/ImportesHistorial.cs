@@ -43,4 +43,9 @@ public static partial class ImportesHistorial
             c.PagoSubtotal, c.PagoTrasladados, c.PagoRetenidos, c.PagoMonto,
             c.PagoSubtotalMxn, c.PagoTrasladadosMxn, c.PagoRetenidosMxn, c.PagoMontoMxn);
     }
+
+    /// <summary>Si el pago trae alguno de sus importes, en su moneda o en pesos.</summary>
+    private static bool TieneImportesDePago(CfdiDescargado c) =>
+        c.PagoSubtotal is not null || c.PagoTrasladados is not null || c.PagoRetenidos is not null || c.PagoMonto is not null
+        || c.PagoSubtotalMxn is not null || c.PagoTrasladadosMxn is not null || c.PagoRetenidosMxn is not null || c.PagoMontoMxn is not null;
 }

@@ -220,6 +220,38 @@ public static partial class OrdenHistorial
     }
 
     /// <summary>
+    /// The value a memory key sorts by, the same one the Historial column shows: amounts in pesos
+    /// from <see cref="ImportesHistorial.Importes"/>, taxes from the breakdown (computed when none
+    /// is given). Any other key gives null.
+    /// </summary>
+    private static IComparable? Valor(string clave, CfdiDescargado c, string poliza,
+        InfoSustitucion? sustitucion, DesgloseImpuestos? desglose)
+    {
+        DesgloseImpuestos Desglose() => desglose ?? DesgloseImpuestosHistorial.Calcular(c, c.Impuestos, c.Conceptos);
+        return clave switch
+        {
+            "sentido" => Texto(SentidoCfdi.Sentido(c)),
+            "poliza" => Texto(poliza),
+            "subtotalMxn" => ImportesHistorial.Importes(c).SubtotalMxn,
+            "trasladadosMxn" => ImportesHistorial.Importes(c).TrasladadosMxn,
+            "retenidosMxn" => ImportesHistorial.Importes(c).RetenidosMxn,
+            "totalMxn" => ImportesHistorial.Importes(c).TotalMxn,
+            "ivaTrasladadoMxn" => Desglose().IvaTrasladadoMxn,
+            "iepsTrasladadoMxn" => Desglose().IepsTrasladadoMxn,
+            "isrRetenidoMxn" => Desglose().IsrRetenidoMxn,
+            "ivaRetenidoMxn" => Desglose().IvaRetenidoMxn,
+            "tipoRetencion" => Texto(Desglose().TipoRetencion),
+            "tipoIeps" => Texto(Desglose().TipoIeps),
+            "iepsEstimadoMxn" => Desglose().IepsEstimadoMxn,
+            "fechaCancelacion" => FechaCancelacion(c),
+            "sustituidoPor" => Texto(TextoCancelacion.SustituidoPor(sustitucion)),
+            "motivoCancelacion" => Texto(TextoCancelacion.Motivo(c, sustitucion) ?? ""),
+            "observaciones" => Texto(c.Estado == EstadoCfdi.Conocido ? "Pendiente de descarga" : ""),
+            _ => null,
+        };
+    }
+
+    /// <summary>
     /// An empty string becomes null so it sorts with the empties.
     /// </summary>
     private static string? Texto(string valor) => valor.Length == 0 ? null : valor;

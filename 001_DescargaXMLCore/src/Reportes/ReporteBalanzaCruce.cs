@@ -1,6 +1,4 @@
 using ClosedXML.Excel;
-using DescargaXML.Core.Data;
-using DescargaXML.Core.Util;
 using Microsoft.EntityFrameworkCore;
 
 namespace DescargaXML.Core.Reportes;

@@ -1,6 +1,7 @@
 using DescargaXML.Core.Cfdi;
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
+using DescargaXML.Core.Pendientes;
 using DescargaXML.Core.Servicios;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
@@ -55,6 +56,25 @@ public sealed class ReporteContabilizacion
         return Calcular(cfdis, polizas, filtro.Contabilizado);
     }
 
+    /// <summary>
+    /// Los CFDI vigentes de la empresa que llevan contabilidad (I, E, P y N): la misma selección
+    /// que abre el enlace del pendiente de contabilización, desde el primer ejercicio de la
+    /// ventana de pendientes.
+    /// </summary>
+    public async Task<IReadOnlyList<CfdiDescargado>> CfdisAsync(Empresa empresa, CancellationToken ct)
+    {
+        var desde = new DateTime(VentanaPendientes.PrimerEjercicio(VentanaPendientes.HoyMexico(TimeProvider.System)), 1, 1);
+        return await _db.Cfdis.AsNoTracking()
+            .Where(c => c.EmpresaId == empresa.Id && !c.EsCancelado
+                && (c.TipoComprobante == "I" || c.TipoComprobante == "E" || c.TipoComprobante == "P" || c.TipoComprobante == "N"))
+            .FlujoDesde(desde)
+            .ToListAsync(ct);
+    }
+
+    /// <summary>Las pólizas de la contabilidad de una sola empresa.</summary>
+    public Task<PolizasPorEmpresa> PolizasAsync(Empresa empresa, CancellationToken ct) =>
+        LeerPolizasAsync([empresa], ct);
+
     // Las comprobantes se filtran por ADD y la base operativa de cada empresa: una que no
     // usa Add queda fuera; una cuya búsqueda falla queda fuera también, pero no arrastra a las
     // demás.
@@ -80,7 +100,7 @@ public sealed class ReporteContabilizacion
             // Cancellation propagates and ends the whole read.
             try
             {
-                var bases = await _bases.ObtenerAsync(empresa, ct, forzar: false);
+                var bases = await _bases.ObtenerAsync(empresa, ct, sinCache: false);
                 if (bases.NoVigentes > 0) noVigentes[empresa.Id] = bases.NoVigentes;
                 avisos.AddRange(AvisoBaseContable.De(empresa, bases));
 
@@ -130,7 +150,7 @@ public sealed class ReporteContabilizacion
             var uuids = grupo.Select(c => c.Uuid).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             try
             {
-                var bases = await _bases.ObtenerAsync(empresa, ct, forzar: false);
+                var bases = await _bases.ObtenerAsync(empresa, ct, sinCache: false);
                 if (bases.NoVigentes > 0) noVigentes[grupo.Key] = bases.NoVigentes;
                 avisos.AddRange(AvisoBaseContable.De(empresa, bases));
 

@@ -44,7 +44,7 @@ public sealed class ReporteIngresosDeclarados
             .ToListAsync(ct);
 
         var conPdf = (await _db.DocumentosDeclaracion.AsNoTracking()
-                .Where(x => x.TipoDocumento == TipoDocumentoDeclaracion.Pdf
+                .Where(x => x.TipoDocumento == TipoDocumentoDeclaracion.Declaracion
                             && x.DeclaracionSat.EmpresaId == e.Id && x.DeclaracionSat.Ejercicio == ejercicio)
                 .Select(x => x.DeclaracionSatId).ToListAsync(ct))
             .ToHashSet();
@@ -173,13 +173,13 @@ public sealed class ReporteIngresosDeclarados
         // Corrected pendientes are left out, so a month whose only pendiente was corrected shows
         // as SinEvaluar.
         var todos = await _db.Pendientes.AsNoTracking()
-            .Where(p => p.EmpresaId == r.EmpresaId && p.Tipo == TipoPendiente.InconsistenciaEmitidos
-                        && p.Estado != EstadoPendiente.Corregido
+            .Where(p => p.EmpresaId == r.EmpresaId && p.Tipo == TipoPendiente.IngresosNominalesNoCoinciden
+                        && p.Estado != EstadoPendiente.Cerrado
                         && clavesTexto.Contains(p.Clave))
             .Select(p => new { p.Id, p.Clave, p.Estado }).ToListAsync(ct);
         var resueltas = todos.Where(f => f.Estado == EstadoPendiente.ResueltoPorUsuario).Select(f => f.Id).ToList();
         var ultima = (await _db.ActividadesPendiente.AsNoTracking()
-                .Where(a => resueltas.Contains(a.PendienteClienteId) && a.Tipo == TipoActividadPendiente.Resuelto)
+                .Where(a => resueltas.Contains(a.PendienteClienteId) && a.Tipo == TipoActividadPendiente.ResueltoPorUsuario)
                 .Select(a => new { a.PendienteClienteId, a.Id, a.FechaUtc, a.Texto, a.NombreUsuario })
                 .ToListAsync(ct))
             .GroupBy(a => a.PendienteClienteId)

@@ -253,7 +253,7 @@ public sealed class ReporteIvaPorPeriodo
     public static bool PasaFiltros(RenglonIvaCfdi r, FiltroReporte f)
         => f.FormasPago.Coincide(r.Renglon.FormaPago)
            && f.Contrapartes.Coincide(r.Renglon.Contraparte)
-           && (r.Renglon.Lado == Impuestos.Iva.LadoIva.Emitidas ? f.UsosCfdi.Emitidas : f.UsosCfdi.Recibidas).Coincide(r.UsoCfdi);
+           && (r.Renglon.Lado == Impuestos.Iva.LadoIva.Emitido ? f.UsosCfdi.Emitidas : f.UsosCfdi.Recibidas).Coincide(r.UsoCfdi);
 
     private async Task<IReadOnlyList<CfdiDescargado>> CfdisAsync(FiltroReporte filtro,
         HashSet<int> ids, CancellationToken ct)
@@ -292,11 +292,11 @@ public sealed class ReporteIvaPorPeriodo
             var emitidas = new LadoIva();
             var recibidas = new LadoIva();
             foreach (var r in renglones)
-                Acumular(r.Renglon.Lado == Impuestos.Iva.LadoIva.Emitidas ? emitidas : recibidas, r.Renglon);
+                Acumular(r.Renglon.Lado == Impuestos.Iva.LadoIva.Emitido ? emitidas : recibidas, r.Renglon);
             // El ISR retenido y el IEPS se suman una sola vez por CFDI, como en las listas por cifra.
             foreach (var c in ArmadorListaCifra.CfdisQueSuman(renglones))
             {
-                var lado = c.Renglon.Lado == Impuestos.Iva.LadoIva.Emitidas ? emitidas : recibidas;
+                var lado = c.Renglon.Lado == Impuestos.Iva.LadoIva.Emitido ? emitidas : recibidas;
                 lado.IepsNeto += c.Ieps;
                 lado.IsrRetenido += c.IsrRetenido;
             }

@@ -2,6 +2,7 @@ using System.Globalization;
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Servicios;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 
@@ -113,7 +114,7 @@ public sealed partial class RevisionContable
         var estados = await _estados.GenerarAsync(
             empresa,
             usuarioId,
-            new SolicitudEstadosFinancieros(rango, ModoComparativo.SinComparativo, null, @base, sinCache),
+            new SolicitudEstadosFinancieros(rango, ModoComparativo.Ninguno, null, @base, sinCache),
             ct);
 
         // Nothing is cached on this path. Ok is remapped so that a result without figures is never
@@ -563,6 +564,64 @@ public sealed partial class RevisionContable
         await ContabilidadAtrasadaAsync(empresa, rango, estados, hallazgos, ct);
 
         return hallazgos;
+    }
+
+    // ---------------------------------------------------------------
+    //  Contabilidad atrasada
+    // ---------------------------------------------------------------
+
+    /// <summary>
+    /// Un hallazgo por cada mes del rango en que la empresa tiene CFDI vigentes (por su fecha de
+    /// flujo) y la base no tiene ninguna póliza.
+    /// </summary>
+    private async Task ContabilidadAtrasadaAsync(
+        Empresa empresa,
+        RangoMeses rango,
+        ResultadoEstadosFinancieros estados,
+        List<HallazgoContable> hallazgos,
+        CancellationToken ct)
+    {
+        var alias = estados.BaseUsada!;
+
+        var cfdis = (await _db.Cfdis.AsNoTracking()
+                .Where(c => c.EmpresaId == empresa.Id && !c.EsCancelado)
+                .PorPeriodoFlujo(rango.Inicio, rango.Fin)
+                .Select(c => new { c.TipoComprobante, c.Fecha, c.FechaPago })
+                .ToListAsync(ct))
+            .Where(c => TiposCfdi.Contains(c.TipoComprobante))
+            .Select(c => new CfdiDescargado { TipoComprobante = c.TipoComprobante, Fecha = c.Fecha, FechaPago = c.FechaPago }.FechaFlujo())
+            .GroupBy(f => (f.Year, f.Month))
+            .ToDictionary(g => g.Key, g => g.Count());
+        if (cfdis.Count == 0)
+        {
+            return;
+        }
+
+        var anios = Enumerable.Range(rango.AnioDesde, rango.AnioHasta - rango.AnioDesde + 1).ToList();
+        var polizas = (await _lector.ConteoPolizasPorPeriodoAsync(alias, anios, ct))
+            .GroupBy(p => (p.Anio, p.Periodo))
+            .ToDictionary(g => g.Key, g => g.Sum(p => p.Polizas));
+
+        for (var mes = rango.Inicio; mes <= rango.Fin; mes = mes.AddMonths(1))
+        {
+            var clave = (mes.Year, mes.Month);
+            if (!cfdis.TryGetValue(clave, out var conteo) || polizas.GetValueOrDefault(clave) > 0)
+            {
+                continue;
+            }
+
+            var periodo = $"{mes.Year:D4}-{mes.Month:D2}";
+            hallazgos.Add(new HallazgoContable(
+                "contabilidad_atrasada",
+                GravedadHallazgo.ARevisar,
+                alias,
+                null,
+                null,
+                null,
+                $"En {periodo} hay {conteo} CFDI vigente(s) y la contabilidad no tiene ninguna póliza en ese mes: " +
+                $"la contabilidad puede estar atrasada.",
+                periodo));
+        }
     }
 
     private static bool? NaturalezaDeResultado(int? nivel1)

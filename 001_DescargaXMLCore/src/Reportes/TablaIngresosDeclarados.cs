@@ -88,7 +88,7 @@ public static class TablaIngresosDeclarados
         var pesos = encabezados.Select((_, i) => i == 0 ? PesoConcepto : i == encabezados.Count - 1 ? PesoTotal : PesoMes).ToList();
         return new TablaPdf("Ingresos declarados vs XML",
             $"{r.Rfc} · {r.RazonSocial} · ejercicio {r.Ejercicio} · importes en MXN",
-            encabezados, importe, filas, pesos, TamanoFuentePdf, Totalizable: true, AnchoConceptoExcel: AnchoConceptoExcel);
+            encabezados, importe, filas, pesos, TamanoFuentePdf, Totalizable: true, AnchoPrimeraColumnaExcel: AnchoConceptoExcel);
     }
 
     private static IReadOnlyList<Celda> Fila(string concepto, IReadOnlyList<Celda> meses, Celda? total)

@@ -283,7 +283,7 @@ public static class TablasPdfReportes
         r.Resumen.Select(x => Fila(x.EmpresaRfc, x.Moneda, Conteo(x.Cfdis), Conteo(x.Contabilizados),
             Conteo(x.NoContabilizados), new Celda(x.TotalContabilizado.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), x.TotalContabilizado),
             new Celda(x.TotalNoContabilizado.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), x.TotalNoContabilizado))).ToList(),
-        notasFinales: NotasOmitidasContabilizacion(r));
+        Notas: NotasOmitidasContabilizacion(r));
 
     /// <summary>El detalle del cierre: un renglón por CFDI con su estatus y cómo quedó contabilizado.</summary>
     public static TablaPdf ContabilizacionDetalle(ResultadoContabilizacion r, string subtitulo) => new(
@@ -297,7 +297,7 @@ public static class TablasPdfReportes
             f.TipoCambio?.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture) ?? "",
             ICelda(f.Subtotal), ICelda(f.IvaTrasladado), ICelda(f.Ieps), ICelda(f.IvaRetenido), ICelda(f.IsrRetenido), ICelda(f.Total),
             f.Contabilizacion, f.TipoPoliza ?? "", f.FolioPoliza?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "", f.Periodo ?? "")).ToList(),
-        notasFinales: NotasOmitidasContabilizacion(r));
+        Notas: NotasOmitidasContabilizacion(r));
 
     /// <summary>
     /// The same text as Dinero but without the "$". The account-statement tables use this one.

@@ -102,7 +102,7 @@ public sealed class TableroEmpresa
         var cfdis = await _ingresosEgresos.SeleccionarAsync(filtro, ct);
         var filasIe = ReporteIngresosEgresos.Calcular(cfdis, conImpuestos);
         var (trasladosEmitidos, trasladosRecibidos) = await ContarTrasladosAsync(empresaId, rfc, inicio, fin, usos, ct);
-        var filasIva = await _iva.GenerarAsync(filtro, ct, incluirCreditoPorPago: true, incluirImportacion: incluirImportacion);
+        var filasIva = await _iva.GenerarAsync(filtro, ct, considerarNotas: true, incluirImportacion: incluirImportacion);
 
         var cajasEmitidos = Cajas(cfdis, rfc, emitidos: true, trasladosEmitidos, conImpuestos);
         var cajasRecibidos = Cajas(cfdis, rfc, emitidos: false, trasladosRecibidos, conImpuestos);

@@ -37,7 +37,25 @@ public enum EstadoMesIngresos
     /// <summary>El mes contiene XML con tipo de cambio pendiente.</summary>
     TipoCambioPendiente,
     /// <summary>El mes no tiene XML ni declaración.</summary>
-    SinDatos
+    SinDatos,
+    /// <summary>El mes aún no termina: no puede haber declaración.</summary>
+    Futuro,
+    /// <summary>No hay declaración mensual del mes.</summary>
+    SinDeclaracion,
+    /// <summary>Las declaraciones del mes no traen la sección de ingresos.</summary>
+    Sustituida,
+    /// <summary>La declaración no tiene su PDF.</summary>
+    SinPdf,
+    /// <summary>Persona física: los ingresos no se leen.</summary>
+    PersonaFisica,
+    /// <summary>Los ingresos de la declaración aún no se leen.</summary>
+    SinLeer,
+    /// <summary>La declaración no trae la sección de ISR.</summary>
+    SinSeccion,
+    /// <summary>Los renglones leídos no cuadran con el total.</summary>
+    NoCuadra,
+    /// <summary>Ingresos leídos de la declaración.</summary>
+    Leido
 }
 
 /// <summary>
@@ -81,7 +99,13 @@ public enum EstadoResolucionMes
     /// <summary>Se usará el monto XML en una nueva complementaria.</summary>
     NuevaComplementaria,
     /// <summary>La línea queda vinculada a un pendiente.</summary>
-    VinculadoPendiente
+    VinculadoPendiente,
+    /// <summary>Aún no hay pendiente para la diferencia.</summary>
+    SinEvaluar,
+    /// <summary>El pendiente de la diferencia sigue abierto.</summary>
+    Abierto,
+    /// <summary>El usuario resolvió el pendiente de la diferencia.</summary>
+    Resuelto
 }
 
 /// <summary>

@@ -118,6 +118,34 @@ public sealed partial class RetencionesMensualJob
         }
     }
 
+    /// <summary>
+    /// Vuelve a cargar al ADD las retenciones de las empresas que quedaron descargadas sin cargar o con error
+    /// de carga; las canceladas y las de empresas sin ADD no se tocan. Un fallo se anota y se sigue.
+    /// </summary>
+    private async Task ReintentarCargasAsync(IReadOnlyCollection<int> empresas, CancellationToken ct)
+    {
+        var pendientes = await _db.Retenciones
+            .Where(r => empresas.Contains(r.EmpresaId)
+                        && (r.EstadoCarga == EstadoCfdi.Descargado || r.EstadoCarga == EstadoCfdi.ErrorCargaDalriren)
+                        && !r.EsCancelada
+                        && r.Empresa.GuidEmpresaDalriren != "")
+            .OrderBy(r => r.Id)
+            .Select(r => new { r.Id, r.EmpresaId, r.LoteRetencionesId })
+            .ToListAsync(ct);
+
+        foreach (var r in pendientes)
+        {
+            try { await _cargador.CargarAsync(r.Id, ct); }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _db.ChangeTracker.Clear();
+                RegistroRetenciones.LogEmpresa(_db, r.EmpresaId, r.LoteRetencionesId, TipoEvento.CargaDalriren, false,
+                    $"RetencionesMensualJob: no se pudo cargar la retención {r.Id}: {ex.Message}");
+                await _db.SaveChangesAsync(ct);
+            }
+        }
+    }
+
     private Task<bool> HistorialEnCursoAsync(int empresaId, TipoSolicitud tipo, CancellationToken ct) =>
         _db.LotesRetenciones.AnyAsync(l =>
             l.EmpresaId == empresaId

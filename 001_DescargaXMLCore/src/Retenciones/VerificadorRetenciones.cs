@@ -63,7 +63,7 @@ public sealed class VerificadorRetenciones
                         "Cuota del SAT agotada al verificar; se vuelve a verificar en la siguiente corrida.");
                     break;
 
-                case EstadoSolicitudSat.TopeTamano:
+                case EstadoSolicitudSat.TamanioExcedido:
                     // La app, no el SAT, decide el tamaño del periodo: la propia solicitud se parte.
                     lote.Estado = EstadoLote.Error;
                     lote.UltimoError = RegistroRetenciones.Recortar(

@@ -51,6 +51,13 @@ public sealed class AlmacenArchivosDisco : IAlmacenArchivos, IAlmacenArchivosEsc
         => Task.FromResult(File.Exists(RutaCompleta(rutaRelativa)));
 
     /// <inheritdoc />
+    public Task<Encontrado?> Stat(string rutaRelativa, CancellationToken ct)
+    {
+        var info = new FileInfo(RutaCompleta(rutaRelativa));
+        return Task.FromResult(info.Exists ? new Encontrado(info.Length, info.LastWriteTimeUtc) : null);
+    }
+
+    /// <inheritdoc />
     public Task BorrarAsync(string rutaRelativa, CancellationToken ct)
     {
         var ruta = RutaCompleta(rutaRelativa);

@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
+using Hangfire;
 using Microsoft.EntityFrameworkCore;
 
 namespace DescargaXML.Core.Servicios;

@@ -1,5 +1,4 @@
 using DescargaXML.Core.Dominio;
-using DescargaXML.Core.Entidades;
 
 namespace DescargaXML.Core.Servicios
 {

@@ -183,11 +183,10 @@ public sealed class DescargadorPaquete
       await _db.SaveChangesAsync(ct);
       if (nuevos > 0 || cancelados > 0)
       {
-        FuentePendientes fuentes = FuentePendientes.XmlVsPdf | FuentePendientes.XmlVsEnlaceDeCancelacion
-            | FuentePendientes.XmlVsFechaCancelacion | FuentePendientes.XmlVsMetadata;
-        // Payroll vouchers ("N"), whether new or newly cancelled, add the payroll-receipt
-        // comparison.
-        if (hayNomina) fuentes |= FuentePendientes.XmlVsRecibosDeNomina;
+        FuentePendientes fuentes = FuentePendientes.Contabilizacion | FuentePendientes.CancelacionesTardias
+            | FuentePendientes.Anticipos | FuentePendientes.Validaciones;
+        // Payroll vouchers ("N"), whether new or newly cancelled, add the payroll review.
+        if (hayNomina) fuentes |= FuentePendientes.Nomina;
         _avisoPendientes?.Reevaluar(new[] { empresa.Id }, fuentes);
       }
       return new ResultadoDescargaPaquetes(nuevos, duplicados, rechazados);

@@ -80,6 +80,34 @@ public sealed class EncadenadorMetadata
     }
 
     /// <summary>
+    /// Siguiente paso por folio de una empresa y tipo: la ventana va de la fecha más antigua a la
+    /// más reciente de sus CFDI conocidos (emisor en Emitidas, receptor en Recibidas). Sin
+    /// conocidos no se pide nada.
+    /// </summary>
+    public async Task<ResultadoFolioPorVentana> SolicitarSiguienteParaEmpresaAsync(
+        int empresaId, TipoSolicitud tipo, CancellationToken ct)
+    {
+        var rfc = await _db.Empresas.Where(e => e.Id == empresaId).Select(e => e.Rfc).FirstAsync(ct);
+        var conocidos = _db.Cfdis.Where(c => c.EmpresaId == empresaId && c.Estado == EstadoCfdi.Conocido);
+        conocidos = tipo == TipoSolicitud.Emitidas
+            ? conocidos.Where(c => c.RfcEmisor == rfc)
+            : conocidos.Where(c => c.RfcReceptor == rfc);
+        var fechas = await conocidos.Select(c => c.Fecha).ToListAsync(ct);
+        if (fechas.Count == 0)
+            return new ResultadoFolioPorVentana(0, 0);
+
+        var ventana = new LoteDescarga
+        {
+            EmpresaId = empresaId,
+            Tipo = tipo,
+            Origen = OrigenLote.Automatico,
+            FechaInicio = fechas.Min(),
+            FechaFin = fechas.Max(),
+        };
+        return await SolicitarFoliosDeVentanaAsync(ventana, ct);
+    }
+
+    /// <summary>
     /// Lee los CFDI vigentes de la ventana del lote (<see cref="CfdiDescargado.Fecha"/>,
     /// <c>EmpresaId</c> y el RFC de la empresa del lado correspondiente al tipo de solicitud):
     /// el total en la ventana y la lista de pendientes, es decir los que no tienen un lote por
@@ -99,11 +127,11 @@ public sealed class EncadenadorMetadata
 
         IQueryable<CfdiDescargado> consultable = _db.Cfdis.Where(c =>
             c.EmpresaId == lote.EmpresaId
-            && c.Estado == EstadoComprobante.Vigente
+            && c.Estado == EstadoCfdi.Conocido && !c.EsCancelado
             && c.Fecha >= lote.FechaInicio.Date
             && c.Fecha < limite);
         // Only Emitidos matches the company as issuer; every other type matches it as receiver.
-        consultable = lote.Tipo == TipoSolicitud.Emitidos
+        consultable = lote.Tipo == TipoSolicitud.Emitidas
             ? consultable.Where(c => c.RfcEmisor == empresaRfc)
             : consultable.Where(c => c.RfcReceptor == empresaRfc);
 

@@ -146,9 +146,7 @@ public sealed class RevalidacionContableJob
                 .Where(c => c.EmpresaId == empresa.Id
                             && c.Id > ultimoId
                             && c.RutaArchivo != null
-                            && (c.Estado == EstadoCfdi.Cargado
-                                || c.Estado == EstadoCfdi.CargadoDalriren
-                                || c.Estado == EstadoCfdi.CanceladoDalriren))
+                            && c.Estado == EstadoCfdi.CargadoDalriren)
                 .OrderBy(c => c.Id)
                 .Take(TamanoLote)
                 .Select(c => new { c.Id, c.Uuid, c.Estado, c.CargadoDalrirenUtc })
@@ -209,10 +207,9 @@ public sealed class RevalidacionContableJob
         if (sinIndexar > 0)
             avisos.Add($"{sinIndexar} CFDI cargados hace menos de {(int)GraciaIndexado.TotalMinutes} minutos aún no aparecen en el ADD; se dejaron como cargados.");
 
-        // CargadoDalriren rows without XML are not counted in this warning.
         var sinXml = await _db.Cfdis.AsNoTracking()
             .CountAsync(c => c.EmpresaId == empresa.Id && c.RutaArchivo == null
-                             && (c.Estado == EstadoCfdi.Cargado || c.Estado == EstadoCfdi.CanceladoDalriren), ct);
+                             && c.Estado == EstadoCfdi.CargadoDalriren, ct);
         if (sinXml > 0)
             avisos.Add($"{sinXml} CFDI sin XML descargado no se revisaron.");
     }
@@ -229,9 +226,7 @@ public sealed class RevalidacionContableJob
                     .Where(r => r.EmpresaId == empresa.Id
                                 && r.Id > ultimoId
                                 && r.RutaArchivo != ""
-                                && (r.EstadoCarga == EstadoCfdi.Cargado
-                                    || r.EstadoCarga == EstadoCfdi.CargadoDalriren
-                                    || r.EstadoCarga == EstadoCfdi.CanceladoDalriren))
+                                && r.EstadoCarga == EstadoCfdi.CargadoDalriren)
                     .OrderBy(r => r.Id)
                     .Take(TamanoLote)
                     .Select(r => new

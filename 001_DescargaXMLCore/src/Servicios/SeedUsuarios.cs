@@ -12,7 +12,7 @@ public static class SeedUsuarios
 {
     // Crea el primer usuario de la aplicación (el protegido) si todavía no existe ninguno.
     // No hace nada cuando ya hay usuarios.
-    public static async Task EjecutarAsync(AppDbContext db, string nombreUsuario, string password, CancellationToken ct)
+    public static async Task EjecutarAsync(AppDbContext db, string nombreUsuario, string password, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(nombreUsuario))
             throw new ArgumentException("El nombre de usuario no puede ir vacío.", nameof(nombreUsuario));

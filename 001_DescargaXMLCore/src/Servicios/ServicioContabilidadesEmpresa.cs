@@ -448,7 +448,7 @@ public sealed class ServicioContabilidadesEmpresa
     private async Task CerrarCambioAsync(Empresa empresa, string motivo, int? usuarioId, CancellationToken ct)
     {
         // A forced new query, so the next steps see the change just committed.
-        await _bases.ObtenerAsync(empresa, ct, forzarNuevaConsulta: true);
+        await _bases.ObtenerAsync(empresa, ct, sinCache: true);
         // With no pending-notice service, this step is skipped.
         _avisoPendientes?.Reevaluar([empresa.Id], FuentePendientes.Contabilizacion);
         await SolicitarRevalidacionSinRevisarAsync(empresa.Id, motivo, usuarioId, ct);

@@ -135,7 +135,7 @@ public sealed partial class ServicioEliminacionEmpresa
 
         // A Terminada request never reactivates the company, and neither does one where the
         // company was already inactive beforehand.
-        if ((estado == EstadoEliminacionEmpresa.Fallida || estado == EstadoEliminacionEmpresa.Abortada) && s.EmpresaActivaAntes)
+        if ((estado == EstadoEliminacionEmpresa.Fallida || estado == EstadoEliminacionEmpresa.Rechazada) && s.EmpresaActivaAntes)
         {
             var empresa = await _db.Empresas.FirstOrDefaultAsync(e => e.Id == s.EmpresaId, ct);
             // If the company no longer exists, only the request's new state is saved.

@@ -11,7 +11,6 @@ namespace DescargaXML.Core.Servicios;
 /// <summary>
 /// Alta y edición de empresas con su e.firma (FielRequestor): si vienen .cer/.key se valida la
 /// vigencia del certificado y que la llave corresponda al certificado antes de guardar.
-/// Multitenancy: el filtro global limita a la empresa del usuario y el alta le asigna la suya.
 /// </summary>
 /// <param name="db">Contexto de datos.</param>
 /// <param name="protector">Cifra la contraseña de la llave.</param>
@@ -20,7 +19,7 @@ namespace DescargaXML.Core.Servicios;
 /// <param name="licencia">Estado de licencia; al alta de una empresa nueva verifica que no se
 /// pase del tope de <c>LIMITE_EMPRESAS</c>. Opcional.</param>
 /// <param name="lectorDalriren">Cliente de la API directorio del ADD; con el GUID que escribe la
-/// Mesa, verifica que sea de la empresa (mismo RFC) y guarda su nombre corto. Opcional.</param>
+/// Mesa, verifica que sea de la empresa (mismo RFC). Opcional.</param>
 public sealed class ServicioEmpresas(
     AppDbContext db,
     ISecretProtector protector,
@@ -196,25 +195,16 @@ public sealed class ServicioEmpresas(
             await ValidarLimiteLicenciaAsync(null, ct);
             // A blank Empresa has no stored certificate, so only uploaded files are checked.
             ValidarEfirma(datos, new Empresa { Rfc = rfc }, rfc);
-            // El GUID del ADD, si se escribió, tiene que ser de esta misma empresa; y el nombre
-            // corto se guarda para el prefijo NOMBRE_AAAA_MM del XML (vive en el Core, portable).
-            string? nombreCorto = null;
-            string? guid = null;
-            if (!string.IsNullOrWhiteSpace(datos.Guid))
+            // El GUID del ADD, si se escribió, tiene que ser de esta misma empresa.
+            if (!string.IsNullOrWhiteSpace(datos.GuidEmpresaDalriren))
             {
-                guid = datos.Guid.Trim();
-                await ValidarRfcDelAddAsync(guid, rfc, ct);
-                // The forced non-null is sound because ValidarRfcDelAddAsync throws when there is
-                // no reader. This second lookup reads only the short name.
-                nombreCorto = (await _lectorDalriren!.BuscarAsync(guid, ct))?.NombreCorto;
+                await ValidarRfcDelAddAsync(datos.GuidEmpresaDalriren.Trim(), rfc, ct);
             }
 
             empresa = new Empresa
             {
-                EmpresaId = _db.UsuarioId ?? 0,
-                Activa = !datos.ConBaja,
-                GuidDalriren = guid,
-                NombreCorto = nombreCorto,
+                Activa = datos.Activa,
+                CreadoUtc = _reloj.GetUtcNow().UtcDateTime,
             };
             _db.Empresas.Add(empresa);
         }
@@ -229,69 +219,41 @@ public sealed class ServicioEmpresas(
                 ValidarEfirma(datos, empresa, rfc);
             }
 
-            // El GUID sigue siendo el del ADD: se re-valida por si lo cambiaron por error. El
-            // nombre corto se refresca solo cuando alguien lo captura (no se borra con vacío).
-            if (!string.IsNullOrWhiteSpace(datos.Guid))
+            // El GUID sigue siendo el del ADD: se re-valida por si lo cambiaron por error.
+            if (!string.IsNullOrWhiteSpace(datos.GuidEmpresaDalriren))
             {
-                var guid = datos.Guid.Trim();
-                await ValidarRfcDelAddAsync(guid, rfc, ct);
-                var nombreCorto = (await _lectorDalriren!.BuscarAsync(guid, ct))?.NombreCorto;
-                if (!string.IsNullOrWhiteSpace(nombreCorto))
-                {
-                    empresa.NombreCorto = nombreCorto;
-                }
+                await ValidarRfcDelAddAsync(datos.GuidEmpresaDalriren.Trim(), rfc, ct);
             }
         }
 
-        empresa.GuidDalriren = string.IsNullOrWhiteSpace(datos.Guid) ? null : datos.Guid.Trim();
+        var guidNuevo = string.IsNullOrWhiteSpace(datos.GuidEmpresaDalriren) ? string.Empty : datos.GuidEmpresaDalriren.Trim();
+        // Linked to the ADD by this save: it now has a GUID, and not the one it already had.
+        var vinculadaAlAdd = guidNuevo.Length > 0
+            && !string.Equals(empresa.GuidEmpresaDalriren, guidNuevo, StringComparison.OrdinalIgnoreCase);
+        empresa.GuidEmpresaDalriren = guidNuevo;
+        empresa.TipoDocumentoDalriren = datos.TipoDocumentoDalriren?.Trim() ?? string.Empty;
+        empresa.ZonaFronteraNorte = datos.ZonaFronteraNorte;
         empresa.Rfc = rfc;
-        // RazonSocial must be assigned before Alias, because an empty Alias falls back to the
-        // RazonSocial just set here.
         empresa.RazonSocial = string.IsNullOrWhiteSpace(datos.RazonSocial)
             ? (string.IsNullOrWhiteSpace(empresa.RazonSocial) ? rfc : empresa.RazonSocial)
             : datos.RazonSocial!.Trim();
-        empresa.Alias = string.IsNullOrWhiteSpace(datos.Alias)
-            ? (string.IsNullOrWhiteSpace(empresa.Alias) ? empresa.RazonSocial : empresa.Alias)
-            : datos.Alias!.Trim();
-        empresa.CorreoContador = datos.CorreoContador?.Trim().NullIfEmpty();
-        empresa.RutaCarpeta = datos.RutaCarpeta?.Trim().NullIfEmpty();
-        // An empty unit defaults to "A".
-        empresa.Unidad = string.IsNullOrWhiteSpace(datos.Unidad) ? "A" : datos.Unidad!.Trim();
         // Applied on every save, so an edit can deactivate or reactivate the company.
-        empresa.Activa = !datos.ConBaja;
-        if (datos.ModoMigracion is not null)
-        {
-            empresa.ModoMigracion = datos.ModoMigracion;
-        }
+        empresa.Activa = datos.Activa;
 
-        // Each e.firma part is replaced only when it arrives non-empty; any one of them marks
-        // BajadoSat.
+        // Each e.firma part is replaced only when it arrives non-empty.
         if (datos.Cer is { Length: > 0 } cer)
         {
             empresa.CertificadoCer = cer;
-            empresa.BajadoSat = true;
         }
 
         if (datos.Key is { Length: > 0 } key)
         {
             empresa.LlavePrivadaKey = key;
-            empresa.BajadoSat = true;
         }
 
         if (!string.IsNullOrEmpty(datos.PasswordLlave))
         {
             empresa.PasswordLlaveCifrada = _protector.Protect(datos.PasswordLlave!);
-            empresa.BajadoSat = true;
-        }
-
-        if (datos.OrganizaPorRfcReceptor is not null)
-        {
-            empresa.OrganizaPorRfcReceptor = datos.OrganizaPorRfcReceptor.Value;
-        }
-
-        if (datos.DescargaBfTambien is not null)
-        {
-            empresa.DescargaBfTambien = datos.DescargaBfTambien.Value;
         }
 
         // For an edit, zero rows written counts as a failure. For a new company it does not.
@@ -302,15 +264,13 @@ public sealed class ServicioEmpresas(
 
         // Id is read after saving, so a new company already holds its stored id.
         var id = empresa.Id;
-        if (_avisoPendientes is not null
-            && _db.UsuarioId is { } usuarioId
-            && await _avisoPendientes.RegistrarSiNuevasAsync(usuarioId, [id], ct) > 0)
+        // Una empresa nueva se evalúa de una vez para que sus pendientes aparezcan.
+        if (datos.Id is null)
         {
-            // The second save runs only when the notice reports new entries.
-            await _db.SaveChangesAsync(ct);
+            _avisoPendientes?.Reevaluar([id], FuentePendientes.Todas);
         }
 
-        return new ResultadoGuardarEmpresa(id, nuevo: datos.Id is null);
+        return new ResultadoGuardarEmpresa(id, vinculadaAlAdd);
     }
 }
 

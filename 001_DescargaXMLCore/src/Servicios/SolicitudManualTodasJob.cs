@@ -51,8 +51,8 @@ public sealed class SolicitudManualTodasJob
                     continue;
                 }
 
-                var intentoId = await _servicio.CrearIntentoAsync(servicio, modalidad, empresaId);
-                await _servicio.EjecutarAsync(intentoId, servicio, modalidad, usuarioId, desde, hasta);               
+                var aviso = await _servicio.SolicitarAsync(empresaId, desde, hasta, servicio, modalidad, ct);
+                await RegistrarAsync(empresaId, true, aviso);
             }
             catch (Exception ex)
             {

@@ -64,7 +64,7 @@ public sealed class VerificadorDescarga
                     lote.Estado = EstadoLote.Pendiente;
                     Registrar(lote, false, "Cuota excedida al verificar: " + resultado.Mensaje);
                     break;
-                case EstadoSolicitudSat.TopeTamano:
+                case EstadoSolicitudSat.TamanioExcedido:
                     lote.Estado = EstadoLote.Error;
                     // Marcador interno TOPE_TAMANO: con él se reconoce el lote que hay que particionar.
                     lote.UltimoError = Recortar("TOPE_TAMANO:" + resultado.Mensaje);

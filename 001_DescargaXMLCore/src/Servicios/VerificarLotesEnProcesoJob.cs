@@ -54,15 +54,15 @@ public sealed class VerificarLotesEnProcesoJob
         var pendientes = await _db.Lotes
             .Where(l => l.Estado == EstadoLote.Solicitado || l.Estado == EstadoLote.Pendiente)
             // Pendiente no trae folio que consultar: pedirle a VerificarAsync que lo verifique lanzaría excepción y lo dejaría en Error.
-            .Where(l => (l.Estado == EstadoLote.Solicitado ? l.IdSolicitudSat : l.IdSat) != null)
-            .Select(l => new { l.Id, l.EmpresaId, l.Tipo, l.Estado, l.FechaCreacionUtc })
+            .Where(l => (l.Estado == EstadoLote.Solicitado ? l.IdSolicitudSat : l.UuidFolio) != null)
+            .Select(l => new { l.Id, l.EmpresaId, l.Tipo, l.Estado, l.CreadoUtc })
             .ToListAsync(ct);
 
         // Solicitado lots are handled one at a time. Each verification saves on its own, so a
         // later failure does not undo earlier lots.
         foreach (var p in pendientes.Where(l => l.Estado == EstadoLote.Solicitado))
         {
-            if (p.FechaCreacionUtc < corte)
+            if (p.CreadoUtc < corte)
             {
                 await MarcarSinRespuestaAsync(p.Id, ct);
                 continue;

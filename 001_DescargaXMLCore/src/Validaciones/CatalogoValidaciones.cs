@@ -58,7 +58,7 @@ internal static class DocumentosRelacionados {
         // When the UUID is found, the id argument is ignored and the CFDI's own Id is used.
         return ctx.PorUuid.TryGetValue(up, out CfdiValidable? c)
             ? DeCfdi(c, rol)
-            : new DocumentoRelacionadoValidacion(id, up, rol);
+            : new DocumentoRelacionadoValidacion(id, up, rol, null, null);
     }
 
     /// <summary>Renglón de un CFDI ya identificado.</summary>

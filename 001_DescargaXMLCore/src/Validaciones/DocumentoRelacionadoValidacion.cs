@@ -1,5 +1,3 @@
-using DescargaXML.Core.Complementos;
-
 namespace DescargaXML.Core.Validaciones;
 
 /// <summary>

@@ -45,7 +45,7 @@ public sealed partial class ServicioValidaciones
         // Disabled checks are left out entirely, not returned with empty findings.
         return CatalogoValidaciones.Todas
             .Where(v => !apagadas.Contains(v.Clave))
-            .Select(v => new ResultadoValidacion(v, restringido: v.RequiereConstancia && ctx.Regimenes is null,
+            .Select(v => new ResultadoValidacion(v, SinConstancia: v.RequiereConstancia && ctx.Regimenes is null,
                 [.. v.Evaluar(ctx).OrderBy(h => h.FechaFlujo).ThenBy(h => h.Uuid)
                     .Select(h => new HallazgoConRevision(
                         Enriquecer(ctx, h),
@@ -141,7 +141,7 @@ public sealed partial class ServicioValidaciones
         var esEmisor = string.Equals(c.RfcEmisor, rfcEmpresa, StringComparison.OrdinalIgnoreCase);
         return new CfdiValidable(
             c.Id, c.Uuid,
-            esEmisor ? LadoCfdi.Emisor : LadoCfdi.Receptor,
+            esEmisor ? LadoCfdi.Emitida : LadoCfdi.Recibida,
             c.TipoComprobante, c.Fecha, c.FechaFlujo(),
             c.FormaPago, c.MetodoPago, c.UsoCfdi, c.Moneda, c.TipoCambio, c.Total, c.EsCancelado,
             c.RegimenFiscalEmisor, c.RegimenFiscalReceptor,

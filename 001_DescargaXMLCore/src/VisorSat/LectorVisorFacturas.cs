@@ -42,36 +42,36 @@ public static class LectorVisorFacturas
                 }
 
                 filas.Add(new FilaVisorFactura(
-                    Anio: anio,
+                    Ejercicio: anio,
                     RegimenFiscal: Texto(valores, "regimenFiscal"),
                     MetodoPago: Texto(valores, "metodoPago"),
-                    FormaPago: Texto(valores, "formaPago"),
-                    UsoCfdi: Texto(valores, "usoCFDI"),
+                    GrupoFormaPago: Texto(valores, "formaPago"),
+                    GrupoUso: Texto(valores, "usoCFDI"),
                     MarcaPodebi: Texto(valores, "marcaPODEBI"),
                     MarcaDecreto: Texto(valores, "marcaDecreto"),
                     Mes: mes,
                     CfdiVigentes: Entero(periodo, "cfdiVigentes"),
                     CfdiCancelados: Entero(periodo, "cfdiCancelados"),
-                    SumSubTotal: Monto(periodo, "sumSubTotal"),
-                    SumDescuento: Monto(periodo, "sumDescuento"),
-                    SumSubTotalNeto: Monto(periodo, "sumSubTotalNeto"),
-                    SumTotal: Monto(periodo, "sumTotal"),
-                    SumRetIsr: Monto(periodo, "sumRetISR"),
-                    SumRetIva: Monto(periodo, "sumRetIVA"),
-                    SumRetIeps: Monto(periodo, "sumRetIEPS"),
-                    SumTrasIva: Monto(periodo, "sumTrasIVA"),
-                    SumTrasIva08: Monto(periodo, "sumTrasIVATasa08"),
-                    SumTrasIva16: Monto(periodo, "sumTrasIVATasa16"),
-                    SumTrasIeps: Monto(periodo, "sumTrasIEPS"),
-                    SumTrasIvaBase08: Monto(periodo, "sumTrasIVATasaBase08"),
-                    SumTrasIvaBase16: Monto(periodo, "sumTrasIVATasaBase16"),
-                    SumTrasIvaBase0: Monto(periodo, "sumTrasIVATasaBase0"),
-                    SumTrasIvaExento: Monto(periodo, "sumTrasIVAExento"),
-                    SumTrasIvaNoObjeto: Monto(periodo, "sumTrasIVANoObjeto"),
-                    SumTrasIepsBase: Monto(periodo, "sumTrasIEPSBase"),
-                    SumImportePagado: Monto(periodo, "sumImportePagado"),
-                    SumTrasBaseIvaPodebi: Monto(periodo, "sumTrasBaseIVAPODEBI"),
-                    SumTrasBaseIvaDecreto: Monto(periodo, "sumTrasBaseIVADecreto")));
+                    SubTotal: Monto(periodo, "sumSubTotal"),
+                    Descuento: Monto(periodo, "sumDescuento"),
+                    SubTotalNeto: Monto(periodo, "sumSubTotalNeto"),
+                    Total: Monto(periodo, "sumTotal"),
+                    RetIsr: Monto(periodo, "sumRetISR"),
+                    RetIva: Monto(periodo, "sumRetIVA"),
+                    RetIeps: Monto(periodo, "sumRetIEPS"),
+                    TrasIva: Monto(periodo, "sumTrasIVA"),
+                    TrasIvaTasa08: Monto(periodo, "sumTrasIVATasa08"),
+                    TrasIvaTasa16: Monto(periodo, "sumTrasIVATasa16"),
+                    TrasIeps: Monto(periodo, "sumTrasIEPS"),
+                    BaseIva08: Monto(periodo, "sumTrasIVATasaBase08"),
+                    BaseIva16: Monto(periodo, "sumTrasIVATasaBase16"),
+                    BaseIva0: Monto(periodo, "sumTrasIVATasaBase0"),
+                    IvaExento: Monto(periodo, "sumTrasIVAExento"),
+                    IvaNoObjeto: Monto(periodo, "sumTrasIVANoObjeto"),
+                    BaseIeps: Monto(periodo, "sumTrasIEPSBase"),
+                    ImportePagado: Monto(periodo, "sumImportePagado"),
+                    BaseIvaPodebi: Monto(periodo, "sumTrasBaseIVAPODEBI"),
+                    BaseIvaDecreto: Monto(periodo, "sumTrasBaseIVADecreto")));
             }
         }
 
@@ -79,7 +79,7 @@ public static class LectorVisorFacturas
             FechaCorte: Fecha(Texto(factura, "fechaCorte")),
             FechaGeneracion: Fecha(Texto(factura, "fechaGeneracion")),
             Filas: filas,
-            CodigoTipo: Texto(factura, "tipo"));
+            Tipo: Texto(factura, "tipo"));
     }
 
     /// <summary>

@@ -125,12 +125,12 @@ public static class LectorVisorNomina
             salida.Add(new MesNominaLeido(
                 Mes: numerosMes[i],
                 Comprobantes: (int)V(filas, "COMPROBANTES EMITIDOS", i),
-                PagosSueldos: V(filas, "PAGOS TOTALES POR SUELDOS Y SALARIOS", i),
+                PagosSalarios: V(filas, "PAGOS TOTALES POR SUELDOS Y SALARIOS", i),
                 PagosAsimilados: V(filas, "PAGOS TOTALES POR ASIMILADOS A SALARIOS", i),
                 Subsidio: V(filas, "SUBSIDIO PARA EL EMPLEO", i),
                 IsrRetenido: partida ? V(filas, "TOTAL ISR RETENIDO POR SUELDOS", i) + V(filas, "TOTAL ISR RETENIDO POR ASIMILADOS A SALARIOS", i)
                                      : V(filas, "ISR RETENIDO", i),
-                IsrEnterado: V(filas, "IMPUESTO ENTERADO POR SALARIOS", i),
+                IsrEnteradoSalarios: V(filas, "IMPUESTO ENTERADO POR SALARIOS", i),
                 IsrEnteradoAsimilados: V(filas, "IMPUESTO ENTERADO POR ASIMILADOS A SALARIOS", i)));
         }
         return salida;

@@ -80,7 +80,7 @@ public sealed class ServicioVisorSat
 
         // Solo cuentan los intentos de este tipo de documento: la misma tabla guarda
         // también otras consultas al portal.
-        const int CedulaFiscal = (int)TipoDocumentoSat.CedulaFiscal;
+        const int CedulaFiscal = (int)TipoDocumentoPortalSat.VisorSat;
         // The attempts are not filtered by fiscal year. The status reports the company's latest
         // attempt for this document type, whatever year is being viewed.
         var intentos = await _db.IntentosPortalSat.AsNoTracking()

@@ -3,6 +3,7 @@ namespace DescargaXML.Core.VisorSat;
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
+using Hangfire;
 using Microsoft.EntityFrameworkCore;
 
 /// <summary>
@@ -46,5 +47,36 @@ public sealed class VisorSatJob(ServicioVisorSatPortal portal, ServicioIntentosP
         // finished on day 4 or later block it.
         return !await _db.IntentosPortalSat.AnyAsync(
             i => i.EmpresaId == empresaId && i.TipoDocumento == tipo && i.Estado == EstadoIntentoPortalSat.Exitoso && i.Mensaje == null && i.TerminadoUtc >= desde, ct);
+    }
+
+    /// <summary>
+    /// Descarga el Visor, una tras otra, de las empresas con eFirma que no tienen un intento vivo ni un éxito
+    /// reciente; se detiene si el portal responde su página de error en la entrada en empresas seguidas.
+    /// </summary>
+    [Queue(ServicioIntentosPortalSat.Cola)]
+    [AutomaticRetry(Attempts = 0)]
+    public async Task EjecutarAsync(CancellationToken ct) {
+        var empresas = await ConEfirma().OrderBy(e => e.Id).Select(e => e.Id).ToListAsync(ct);
+        var corte = new CorteErroresEntrada();
+        foreach (var empresaId in empresas) {
+            var intentoId = await _intentos.EnCandadoAsync(async () => await DebeIntentarseAsync(empresaId, ct)
+                ? await _intentos.CrearIntentoAsync(empresaId, _portal.Tipo, OrigenLote.Automatico, EstadoIntentoPortalSat.Pendiente, ct)
+                : (int?)null, ct);
+            if (intentoId is null) {
+                continue;
+            }
+
+            try {
+                await _portal.EjecutarIntentoAsync(intentoId.Value, ct);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested) {
+                await _intentos.MarcarFallidoInesperadoAsync(intentoId.Value, ex, ct);
+            }
+
+            if (await _intentos.DebeCortarTrasAsync(intentoId.Value, corte, ct)) {
+                await _intentos.RegistrarCorteAutomaticoAsync(ct);
+                return;
+            }
+        }
     }
 }

@@ -164,7 +164,7 @@ public static class ArmadorDiot
         var conta = e.Contabilidad;
         // True when accounting was supplied but is not Ok. In that case a provider without data is
         // named and warned about as an accounting-read gap, not as a missing provider.
-        bool contaAbierta = conta != null && conta.Estado != EstadoContableDiot.Ok;
+        bool contaAbierta = conta != null && conta.Estado != EstadoContableDiot.Leida;
         var reparto = e.Reparto;
         if (reparto != null && reparto.Count > 0)
         {
@@ -293,16 +293,16 @@ public static class ArmadorDiot
             }
         }
 
-        // NotasCredito adds NoCumpleRequisitos from every row, including rows later kept out of
+        // NoCumpleRequisitos adds the amount from every row, including rows later kept out of
         // the file, plus the unmapped amounts.
         var cuadre = new CuadreDiot(
-            Acreditable: llevan.Sum(d => d.Acreditable),
-            AcreditableDiot: fuera.Sum(f => f.Acreditable),
-            AcreditableEsperado: det.AcreditableDirecto + det.AcreditableProporcional + det.DiferidoQueSale,
-            NoAcreditable: llevan.Sum(d => d.NoAcreditable),
-            NoAcreditableDiot: fuera.Sum(f => f.NoAcreditable),
-            NoAcreditableEsperado: det.NoAcreditable,
-            NotasCredito: porEnvio.Values.Concat(renglones).Sum(d => d.NoCumpleRequisitos)
+            AcreditableDiot: llevan.Sum(d => d.Acreditable),
+            AcreditableFuera: fuera.Sum(f => f.Acreditable),
+            AcreditableDeterminacion: det.AcreditableDirecto + det.AcreditableProporcional + det.DiferidoQueSale,
+            NoAcreditableDiot: llevan.Sum(d => d.NoAcreditable),
+            NoAcreditableFuera: fuera.Sum(f => f.NoAcreditable),
+            NoAcreditableDeterminacion: det.NoAcreditable,
+            NoCumpleRequisitos: porEnvio.Values.Concat(renglones).Sum(d => d.NoCumpleRequisitos)
                 + sinMapeo.Values.Sum(o => o.NoC),
             DiferidoQueLlega: det.DiferidoQueLlega);
 
@@ -337,7 +337,7 @@ public static class ArmadorDiot
 
         if (conta is not null)
         {
-            if (conta.Estado == EstadoContableDiot.Ok)
+            if (conta.Estado == EstadoContableDiot.Leida)
             {
                 // Los RFC genéricos (XEXX010101000/XAXX010101000) no llevan código contable.
                 foreach (var d in llevan.Where(d => !d.EsImportacion && PideCodigo(d.Rfc)))
@@ -452,7 +452,7 @@ public static class ArmadorDiot
 
     static Func<DestinoIva, DestinoIva> MetodoEfectivo(MetodoIva metodo)
         => d => (metodo == MetodoIva.TodoAcreditable
-                 && d is DestinoIva.Exento or DestinoIva.Proporcion)
+                 && d is DestinoIva.Exento or DestinoIva.UsoComun)
             ? DestinoIva.Gravado
             : d;
 
@@ -465,7 +465,7 @@ public static class ArmadorDiot
         // s carries the document sign times the counted fraction. For example, a credit note
         // counted at half gives -0.5.
         var s = r.Signo * r.Fraccion;
-        var rubro8 = d.Tercero.Region.GetValueOrDefault() == RegionTasa8.Sur ? RubroDiot.Tasa8FronteraSur : RubroDiot.Tasa8;
+        var rubro8 = d.Tercero.Region.GetValueOrDefault() == RegionTasa8.Sur ? RubroDiot.Sur : RubroDiot.Norte;
         // Set on any 8 % amount even if the month nets to zero. This feeds the missing-region
         // warning.
         if (r.Base8 != 0 || r.Iva8 != 0) d.TieneTasa8 = true;
@@ -529,8 +529,7 @@ public static class ArmadorDiot
                 rubro.NoAcreditableExentas += noAcr;
                 rubro.AcreditableGravadas += acr;
                 break;
-            // AjusteCuentas is reported like Proporcion.
-            case DestinoIva.Proporcion or DestinoIva.AjusteCuentas:
+            case DestinoIva.UsoComun:
                 rubro.AcreditableProporcion += acr;
                 rubro.NoAcreditableProporcion += noAcr;
                 break;

@@ -61,11 +61,11 @@ public static class ResolutorContableDiot
         Rfc: "XEXX010101000",
         Tipo: TipoTerceroDiot.Extranjero,
         Region: null,
-        IdFiscal: p.IdFiscal,
-        Nombre: p.NombreExtranjero,
+        NumIdFiscal: p.IdFiscal,
+        NombreExtranjero: p.NombreExtranjero,
         Pais: CatalogoDiot.PaisDesdeIso2(p.Pais),
-        Domicilio: null,
-        CodigoPadron: "01",
+        Jurisdiccion: null,
+        EfectosFiscales: "01",
         new Dictionary<string, string>());
 
     /// <summary>

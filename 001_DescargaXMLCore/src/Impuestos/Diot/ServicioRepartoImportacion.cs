@@ -74,7 +74,7 @@ public sealed class ServicioRepartoImportacion
         BasesDeEmpresa bases;
         try
         {
-            bases = await _bases.ObtenerAsync(empresa, ct, incluirMapeo: false);
+            bases = await _bases.ObtenerAsync(empresa, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

@@ -41,7 +41,7 @@ public static class AnalisisNotasPpd
 
         var sugerencia = saldo <= 0m ? TratamientoNotaPpd.Considerar
             : excedente <= 0m ? TratamientoNotaPpd.NoConsiderar
-            : TratamientoNotaPpd.Proporcional;
+            : TratamientoNotaPpd.SoloParteCobrada;
 
         // Compares with the unclamped balance, so an overpaid invoice is flagged against a receipt
         // showing zero.

@@ -46,7 +46,7 @@ public sealed class AplicadorDecisionesIva
 
         var demas = ArmarCambio(destino, porcentaje, fueraDelFactor, tratamiento);
         if (demas == null)
-            return new ResultadoDecisionIva(cambios, FacturaNoIdentificada: false);
+            return new ResultadoDecisionIva(cambios, FacturaNoDescargada: false);
 
         // A blank UUID sends the change to the visible CFDI itself. Otherwise a UUID with no CFDI
         // in this company becomes 0.
@@ -57,10 +57,10 @@ public sealed class AplicadorDecisionesIva
         // Any inclusion change was already saved above, so its count is still returned when the
         // invoice cannot be identified.
         if (id == 0)
-            return new ResultadoDecisionIva(cambios, FacturaNoIdentificada: true);
+            return new ResultadoDecisionIva(cambios, FacturaNoDescargada: true);
 
         cambios += await _decisiones.AplicarAsync(empresaId, anio, mes, [id], demas, usuarioId, ct);
-        return new ResultadoDecisionIva(cambios, FacturaNoIdentificada: false);
+        return new ResultadoDecisionIva(cambios, FacturaNoDescargada: false);
     }
 
     /// <summary>

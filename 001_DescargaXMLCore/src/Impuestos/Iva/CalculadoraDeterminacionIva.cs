@@ -37,7 +37,7 @@ public static class CalculadoraDeterminacionIva
 
         // Emitidas incluidas (sin tipo de cambio faltante ni equivalencia inválida).
         var recibidas = e.Renglones
-            .Where(r => r.Lado == LadoIva.Emitidas && KPI_Incluido(r))
+            .Where(r => r.Lado == LadoIva.Emitido && KPI_Incluido(r))
             .ToList();
 
         // Cifras separadas: traslado por tasa y retención al contribuyente.
@@ -109,7 +109,7 @@ public static class CalculadoraDeterminacionIva
 
             // Emitted rows keep their signed transfer in the detail but add nothing to the
             // creditable totals. Excluded rows carry 0.
-            if (r.Lado == LadoIva.Emitidas || !incluido)
+            if (r.Lado == LadoIva.Emitido || !incluido)
             {
                 // Emitidas y no incluidas: sin destino.
                 detalle.Add(new RenglonCalculado(
@@ -119,7 +119,7 @@ public static class CalculadoraDeterminacionIva
 
             var destino = r.Destino;
             if (e.Metodo == MetodoIva.TodoAcreditable
-                && destino is DestinoIva.Diferido or DestinoIva.RetencionEfectuada)
+                && destino is DestinoIva.UsoComun)
             {
                 avisos.Add(new AvisoIva(TipoAvisoIva.DestinoIncompatible,
                     $"{r.Uuid}: destino {destino} no aplica con el método Todo acreditable; se tomó como gravado.",

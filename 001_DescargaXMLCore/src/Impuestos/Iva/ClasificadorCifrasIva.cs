@@ -13,14 +13,14 @@ public static class ClasificadorCifrasIva
     /// </summary>
     public static bool Suma(RenglonIva r) =>
         r.Incluir && !r.SinTipoCambio && !r.EquivalenciaInvalida
-        && r.Origen == OrigenIva.Archivo
+        && r.Origen == OrigenRenglonIva.General
         && r.Fraccion != 0;
 
     /// <summary>Importe del comprobante en la cifra indicada.</summary>
     public static decimal Importe(RenglonIva r, CifraIva cifra)
     {
         // Rows from any other origin give 0 for every figure, which matches Suma rejecting them.
-        if (r.Origen != OrigenIva.Archivo)
+        if (r.Origen != OrigenRenglonIva.General)
             return 0;
 
         // Any type code other than I, P or E gets 0 in the IVA figures. Base figures exclude only
@@ -62,7 +62,7 @@ public static class ClasificadorCifrasIva
     {
         // This tests presence, not amount. Fraccion and Signo are not consulted, so a row with
         // Fraccion 0 still marks its cards.
-        if (r.Origen != OrigenIva.Archivo)
+        if (r.Origen != OrigenRenglonIva.General)
             return false;
 
         var esIngreso = r.Tipo == "I";

@@ -13,9 +13,9 @@ public sealed record DesgloseAcreditableIva(decimal DirectoNacional, decimal Pro
       .Where(x => x.Renglon.Origen == OrigenRenglonIva.Importacion && x.Cuenta).ToList();
 
     var importNacional = importaciones.Where(x => x.Renglon.Destino == DestinoIva.UsoComun
-      && r.Metodo != MetodoIva.Directo).Sum(x => x.Acreditable);
+      && r.Metodo != MetodoIva.TodoAcreditable).Sum(x => x.Acreditable);
     var importDirecta = importaciones.Where(x => !(x.Renglon.Destino == DestinoIva.UsoComun
-      && r.Metodo != MetodoIva.Directo)).Sum(x => x.Acreditable);
+      && r.Metodo != MetodoIva.TodoAcreditable)).Sum(x => x.Acreditable);
     var importDiferida = importaciones.Sum(x => x.Diferido);
 
     var noImportados = r.Renglones.Where(x => x.Renglon.Lado == LadoIva.Recibido
@@ -23,9 +23,9 @@ public sealed record DesgloseAcreditableIva(decimal DirectoNacional, decimal Pro
 
     // Deferred VAT follows the same split into the proportional and direct gross amounts.
     var diferidoYaAcreditado = noImportados.Where(x => x.Renglon.Destino == DestinoIva.UsoComun
-      && r.Metodo != MetodoIva.Directo).Sum(x => x.Diferido);
+      && r.Metodo != MetodoIva.TodoAcreditable).Sum(x => x.Diferido);
     var diferidoPorAcreditar = noImportados.Where(x => !(x.Renglon.Destino == DestinoIva.UsoComun
-      && r.Metodo != MetodoIva.Directo)).Sum(x => x.Diferido);
+      && r.Metodo != MetodoIva.TodoAcreditable)).Sum(x => x.Diferido);
 
     // National parts are the totals less their import share: 1,000 direct with 160 from imports
     // leaves 840.

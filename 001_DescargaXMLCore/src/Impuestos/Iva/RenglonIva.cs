@@ -1,4 +1,3 @@
-using DescargaXML.Core.Comun;
 using DescargaXML.Core.Dominio;
 
 namespace DescargaXML.Core.Impuestos.Iva;

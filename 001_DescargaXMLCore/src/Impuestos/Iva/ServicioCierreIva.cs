@@ -206,7 +206,7 @@ public sealed partial class ServicioCierreIva
             return false;
         // The close is read again, this time with the compressed result. A close saved without it
         // cannot be compared, so a change is reported.
-        var materializada = await _determinacion.CierreVigenteAsync(empresaId, anio, mes, ct, incluirResultado: true);
+        var materializada = await _determinacion.CierreVigenteAsync(empresaId, anio, mes, ct, conResultado: true);
         if (materializada?.ResultadoComprimido is null) return true;
         // Con el resultado congelado a la mano, sólo cuenta lo que de verdad
         // llegó tarde respecto de lo que entró al cierre.
@@ -218,7 +218,7 @@ public sealed partial class ServicioCierreIva
     /// comprobantes que entraron en él. Vacío si no hay cierre con resultado.
     public async Task<IReadOnlyList<LlegadaTarde>> LlegadasTardeAsync(int empresaId, int anio, int mes, CancellationToken ct)
     {
-        var cierre = await _determinacion.CierreVigenteAsync(empresaId, anio, mes, ct, incluirResultado: true);
+        var cierre = await _determinacion.CierreVigenteAsync(empresaId, anio, mes, ct, conResultado: true);
         if (cierre?.ResultadoComprimido is null) return [];
         // These are the document ids that went into the frozen calculation. They are used to
         // decide whether a late cancellation matters.
@@ -263,7 +263,7 @@ public sealed partial class ServicioCierreIva
     private static decimal IvaTrasladadoMxn(Dominio.CfdiDescargado c)
         => c.TipoComprobante == "P"
             ? c.PagoTrasladadosMxn ?? 0
-            : c.Impuestos.Where(i => i.Tipo == Dominio.TipoImpuesto.Trasladado && i.Impuesto == "002")
+            : c.Impuestos.Where(i => i.Tipo == Cfdi.TipoImpuesto.Traslado && i.Impuesto == "002")
                 .Sum(i => i.ImporteMxn);
 
     /// Los meses cerrados del rango que cambiaron por lo que llegó después:
@@ -378,6 +378,49 @@ public sealed partial class ServicioCierreIva
         vigente.ReabiertoUtc = _reloj.GetUtcNow().UtcDateTime;
         // The reopen is saved at once. Inside RecalcularAsync it stays uncommitted until the
         // transaction commits.
+        await _db.SaveChangesAsync(ct);
+        _determinacion.InvalidarImportacion(empresaId);
+    }
+
+    /// Relee del almacén el XML de cada CFDI del mes y vuelve a aplicar sus datos fiscales. Un XML
+    /// que no se puede leer como CFDI se salta y queda en la bitácora.
+    private async Task ReleerXmlAsync(int empresaId, int anio, int mes, CancellationToken ct)
+    {
+        var desde = new DateTime(anio, mes, 1);
+        var hasta = desde.AddMonths(1).AddDays(-1);
+        var cfdis = await _db.Cfdis.AsSplitQuery()
+            .Include(c => c.Impuestos)
+            .Include(c => c.Relaciones).ThenInclude(r => r.ImpuestosDR)
+            .Include(c => c.ConceptosPedimento)
+            .Include(c => c.Conceptos)
+            .Where(c => c.EmpresaId == empresaId && c.RutaArchivo != null
+                        && c.Estado != Dominio.EstadoCfdi.Conocido && c.Estado != Dominio.EstadoCfdi.ErrorDescarga)
+            .PorPeriodoFlujo(desde, hasta)
+            .ToListAsync(ct);
+
+        var fallas = new List<string>();
+        foreach (var c in cfdis)
+        {
+            var xml = await _almacen.LeerAsync(c.RutaArchivo!, ct);
+            try
+            {
+                using var ms = new MemoryStream(xml);
+                c.AplicarDatosFiscales(Cfdi.CfdiParser.Parse(ms));
+            }
+            catch (Exception ex) when (ex is FormatException or System.Xml.XmlException)
+            {
+                fallas.Add($"{c.Uuid}: {ex.Message}");
+            }
+        }
+        if (fallas.Count > 0)
+            _db.Logs.Add(new Dominio.LogEvento
+            {
+                TimestampUtc = _reloj.GetUtcNow().UtcDateTime,
+                EmpresaId = empresaId,
+                Tipo = Dominio.TipoEvento.Reproceso,
+                Exito = false,
+                Mensaje = Recortar($"Recálculo de IVA {anio}-{mes:D2}: no se pudo releer el XML de {fallas.Count} CFDI. {string.Join(" ", fallas)}")
+            });
         await _db.SaveChangesAsync(ct);
         _determinacion.InvalidarImportacion(empresaId);
     }

@@ -147,11 +147,12 @@ public sealed partial class ServicioDeterminacionIva
             .Where(r => r.Renglon.Origen == OrigenRenglonIva.Importacion)
             .Select(r => r.Renglon.CfdiId)
             .ToHashSet();
-        var (pedimentos, _) = await PedimentosDelMesAsync(empresaId, anio, mes, ct);
+        var (pedimentos, decisiones) = await PedimentosDelMesAsync(empresaId, anio, mes, ct);
         // Pedimentos whose concepts are all discarded are not counted, even if they are missing
         // from the closing.
         var total = pedimentos.Count(c =>
-            !enCierre.Contains(c.Id) && c.ConceptosPedimento.Any(p => !p.Descartado));
+            !enCierre.Contains(c.Id) && c.ConceptosPedimento.Any(p =>
+                decisiones.GetValueOrDefault(c.Id)?.Excluidos().Contains(p.NumConcepto) != true));
         return total == 0
             ? null
             : new AvisoIva(
@@ -213,7 +214,7 @@ public sealed partial class ServicioDeterminacionIva
         var huecosPorTipo = await CoberturaDescargasIva.MesesFaltantesAsync(
             _db, empresaId, anio, [mes], ct);
         // With both types missing, the aviso reads "emitidos y recibidos".
-        var huecos = huecosPorTipo.Select(f => f.Tipo == TipoCfdiSat.Emitido ? "emitidos" : "recibidos").ToList();
+        var huecos = huecosPorTipo.Select(f => f.Tipo == TipoSolicitud.Emitidas ? "emitidos" : "recibidos").ToList();
         if (huecos.Count > 0)
             avisos.Add(new AvisoIva(TipoAvisoIva.DescargasIncompletas, $"Las descargas del SAT no cubren todos los días del mes en CFDI {string.Join(" y ", huecos)}; puede faltar información en el cálculo."));
 
@@ -409,6 +410,19 @@ public sealed partial class ServicioDeterminacionIva
             }
         }
         return resultado;
+    }
+
+    /// <summary>Empresa-meses del rango con algún pedimento, por su mes de aplicación.</summary>
+    private async Task<List<(int EmpresaId, int Anio, int Mes)>> MesesConPedimentosAsync(
+        int[] empresaIds, DateTime inicio, DateTime fin, CancellationToken ct)
+    {
+        var meses = new List<(int EmpresaId, int Anio, int Mes)>();
+        foreach (var empresaId in empresaIds)
+        {
+            var (porMes, _) = await PedimentosDelRangoAsync(empresaId, inicio, fin, ct);
+            meses.AddRange(porMes.Keys.Select(k => (empresaId, k.Anio, k.Mes)));
+        }
+        return meses;
     }
 
     private async Task<decimal> ImportacionMesAsync(int empresaId, string rfc, int anio, int mes,
@@ -950,7 +964,7 @@ public sealed partial class ServicioDeterminacionIva
                 c.TipoComprobante == "E" &&
                 c.Relaciones.Any(r =>
                     r.Origen == OrigenRelacion.Relacionado &&
-                    r.TipoRelacion is "01" or "07" &&
+                    (r.TipoRelacion == "01" || r.TipoRelacion == "07") &&
                     ppd.Contains(r.UuidRelacionado)))
             .ToListAsync(ct);
 

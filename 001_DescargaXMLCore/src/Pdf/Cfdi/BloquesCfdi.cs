@@ -1,8 +1,9 @@
 using DescargaXML.Core.Cfdi;
 using DescargaXML.Core.Reportes;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using Color = MigraDoc.DocumentObjectModel.Color;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using Color = MigraDocCore.DocumentObjectModel.Color;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
 
 namespace DescargaXML.Core.Pdf.Cfdi;
 
@@ -217,7 +218,7 @@ internal static class BloquesCfdi
         t.AddColumn(Unit.FromCentimeter(15));
         var fila = t.AddRow();
 
-        var qr = fila.Cells[0].AddImage(QrBase64(GeneradorPdfCfdi.UrlQr(c)));
+        var qr = fila.Cells[0].AddImage(QrImagen(GeneradorPdfCfdi.UrlQr(c)));
         qr.Width = Unit.FromCentimeter(2.6);
         qr.LockAspectRatio = true;
 
@@ -300,14 +301,14 @@ internal static class BloquesCfdi
         p.AddText(" · Generado con PELTERIO Control Agent");
     }
 
-    /// <summary>Código QR como PNG en escala de grises, en el formato base64 que acepta MigraDoc.</summary>
-    public static string QrBase64(string contenido)
+    /// <summary>Código QR como PNG en escala de grises, como imagen en memoria para MigraDoc.</summary>
+    public static ImageSource.IImageSource QrImagen(string contenido)
     {
         using var generador = new QRCoder.QRCodeGenerator();
         using var qr = generador.CreateQrCode(contenido, QRCoder.QRCodeGenerator.ECCLevel.M);
-        // The "base64:" prefix marks the string as in-memory image data for MigraDoc. ECC level M
-        // is the QR error-correction level.
-        return "base64:" + Convert.ToBase64String(QrPng.Gris(qr.ModuleMatrix, 4, 4));
+        // ECC level M is the QR error-correction level.
+        var png = QrPng.Gris(qr.ModuleMatrix, 4, 4);
+        return ImageSource.FromBinary("qr.png", () => png, 100);
     }
 
     public static string MonedaConTipoCambio(string moneda, string tipoCambio)

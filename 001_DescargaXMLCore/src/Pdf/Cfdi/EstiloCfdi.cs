@@ -1,8 +1,8 @@
 using DescargaXML.Core.Cfdi;
 using DescargaXML.Core.Pdf.Fuentes;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using Color = MigraDoc.DocumentObjectModel.Color;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using Color = MigraDocCore.DocumentObjectModel.Color;
 
 namespace DescargaXML.Core.Pdf.Cfdi;
 

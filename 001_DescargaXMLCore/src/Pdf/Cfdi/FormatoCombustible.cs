@@ -2,8 +2,8 @@ namespace DescargaXML.Core.Pdf.Cfdi;
 
 using System.Globalization;
 using DescargaXML.Core.Cfdi;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 
 /// <summary>
 /// Sección de consumos de combustible del complemento de estado de cuenta.

@@ -1,8 +1,8 @@
 namespace DescargaXML.Core.Pdf.Cfdi;
 
 using DescargaXML.Core.Cfdi;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 
 /// <summary>Factura de venta y de flete de transporte (ingreso con CartaPorte).</summary>
 internal static class FormatoIngreso
@@ -27,14 +27,14 @@ internal static class FormatoIngreso
 
         EstiloCfdi.TituloSeccion(derecha, "Pago");
         EstiloCfdi.Dato(derecha, "Forma de pago",
-            BloquesCfdi.FormaPago(c.FormaPago), 2.9, removerEspacios: false);
+            BloquesCfdi.FormaPago(c.FormaPago), 2.9, mono: false);
         EstiloCfdi.Dato(derecha, "Método de pago",
-            BloquesCfdi.MetodoPago(c.MetodoPago), 2.9, removerEspacios: false);
-        EstiloCfdi.Dato(derecha, "Condiciones", c.CondicionesDePago, 2.9, removerEspacios: false);
+            BloquesCfdi.MetodoPago(c.MetodoPago), 2.9, mono: false);
+        EstiloCfdi.Dato(derecha, "Condiciones", c.CondicionesDePago, 2.9, mono: false);
         EstiloCfdi.Dato(derecha, "Moneda",
-            BloquesCfdi.MonedaConTipoCambio(c.Moneda, c.TipoCambio), 2.9, removerEspacios: false);
+            BloquesCfdi.MonedaConTipoCambio(c.Moneda, c.TipoCambio), 2.9, mono: false);
         EstiloCfdi.Dato(derecha, "Exportación",
-            CatalogoCfdi.Describir(CatalogoCfdi.Exportacion, c.Exportacion), 2.9, removerEspacios: false);
+            CatalogoCfdi.Describir(CatalogoCfdi.Exportacion, c.Exportacion), 2.9, mono: false);
 
         EstiloCfdi.Espacio(s, 8);
 

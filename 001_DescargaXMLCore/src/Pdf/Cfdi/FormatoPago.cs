@@ -1,6 +1,6 @@
 using System.Globalization;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using DescargaXML.Core.Cfdi;
 
 namespace DescargaXML.Core.Pdf.Cfdi;

@@ -4,7 +4,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using Microsoft.Win32;
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 
 internal sealed class ResolvedorFuentes : IFontResolver
 {
@@ -19,6 +19,8 @@ internal sealed class ResolvedorFuentes : IFontResolver
     // Solo para las pruebas: hace falta poder fingir que el equipo no tiene
     // ninguna fuente.
     internal static Func<string, bool, bool, string>? BuscadorDeArchivoParaPruebas;
+
+    public string DefaultFontName => Selawik;
 
     /// <summary>
     /// Selawik names are checked first, then PDFsharp's platform resolver. Consolas and Segoe UI

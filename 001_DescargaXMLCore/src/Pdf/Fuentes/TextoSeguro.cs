@@ -2,7 +2,7 @@ namespace DescargaXML.Core.Pdf.Fuentes;
 
 using System.Linq;
 using System.Text;
-using MigraDoc.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel;
 
 internal static class TextoSeguro
 {

@@ -329,13 +329,13 @@ public static class CalculadoraAnticipos
 
             EstadoAnticipo estado;
             // Order matters: All on an empty list is true, so an advance with live invoices but no
-            // credit note yet is SoloCancelado, not SaldoPendiente. A balance within ±1 of zero
+            // credit note yet is FaltaEgreso, not AplicadoParcialmente. A balance within ±1 of zero
             // counts as Cerrado.
-            if (vigentes == 0 && !restantes) estado = EstadoAnticipo.SinAplicacion;
-            else if (vigentes > 0 && egr.All(x => x.Egreso.EsCancelado)) estado = EstadoAnticipo.SoloCancelado;
+            if (vigentes == 0 && !restantes) estado = EstadoAnticipo.SinAplicar;
+            else if (vigentes > 0 && egr.All(x => x.Egreso.EsCancelado)) estado = EstadoAnticipo.FaltaEgreso;
             else if (Math.Abs(saldo) <= Tolerancia) estado = EstadoAnticipo.Cerrado;
-            else if (saldo > 0) estado = EstadoAnticipo.SaldoPendiente;
-            else estado = EstadoAnticipo.Excedido;
+            else if (saldo > 0) estado = EstadoAnticipo.AplicadoParcialmente;
+            else estado = EstadoAnticipo.ImportesNoCuadran;
 
             // The advance comes first, then invoices, credit notes and returns, each by date.
             var documentos = new List<DocumentoAnticipo>
@@ -349,7 +349,7 @@ public static class CalculadoraAnticipos
 
             // A cancelled note shows no assigned amount rather than zero.
             documentos.AddRange(egr.OrderBy(x => x.Egreso.Fecha)
-                .Select(x => Documento(x.Egreso, PapelDocumento.Aplicacion, "07",
+                .Select(x => Documento(x.Egreso, PapelDocumento.Egreso, "07",
                     x.Egreso.EsCancelado ? null : x.Monto)));
             documentos.AddRange(dev.OrderBy(x => x.Egreso.Fecha)
                 .Select(x => Documento(x.Egreso, PapelDocumento.Devolucion, "03",

@@ -1,6 +1,3 @@
-using DescargaXML.Core.Data;
-using DescargaXML.Core.Data.Entities;
-
 namespace DescargaXML.Core.Reportes.Anticipos;
 
 /// <summary>
@@ -12,7 +9,7 @@ namespace DescargaXML.Core.Reportes.Anticipos;
 /// <param name="Contrapartes">Filtro opcional por emisor/receptor del documento
 /// (RFC o nombre); sin valor, no se filtra.</param>
 /// <param name="Estados">Estados de anticipo a incluir; vacío o nulo = todos
-/// (<see cref="Data.Entities.EstadoAnticipo"/>).</param>
+/// (<see cref="EstadoAnticipo"/>).</param>
 /// <param name="Uuid">Filtro parcial ("contiene") de UUID.</param>
 /// <param name="SoloPendientes">Si es <c>true</c>, solo muestra anticipos sin asignar o
 /// con monto restante por asignar.</param>

@@ -128,8 +128,8 @@ public static class TablasPdfAnticipos
             Encabezados,
             textoCompleto,
             filas, anchos,
-            tamañoFuente: 8,
-            rellenarAnchoUtil: false);
+            TamanoFuente: 8,
+            RellenarAnchoUtil: false);
     }
 
     /// <summary>
@@ -165,8 +165,8 @@ public static class TablasPdfAnticipos
             new[] { false, false, false, false, false, false, false, true, false, false },
             filas,
             new[] { 1.3, 3.4, 1.9, 1.8, 2.6, 3.4, 1.3, 2.4, 3.4, 2.5 },
-            tamañoFuente: 8,
-            rellenarAnchoUtil: false);
+            TamanoFuente: 8,
+            RellenarAnchoUtil: false);
     }
 
     /// <summary>
@@ -233,7 +233,7 @@ public static class TablasPdfAnticipos
             new[] { false, false, false, false, false, false, false, false, false, true, true, false, false },
             filas,
             null,
-            tamañoFuente: 8,
-            rellenarAnchoUtil: false);
+            TamanoFuente: 8,
+            RellenarAnchoUtil: false);
     }
 }

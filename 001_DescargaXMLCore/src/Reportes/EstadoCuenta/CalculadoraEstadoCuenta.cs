@@ -22,7 +22,7 @@ public static class CalculadoraEstadoCuenta
             p.EmpresaIds.Count == 0 || p.EmpresaIds.Contains(c.EmpresaId);
 
         // La empresa es la emisora (por cobrar) o la receptora (por pagar).
-        bool Propio(CfdiDescargado c) => p.Lado == LadoEstadoCuenta.Cobrar
+        bool Propio(CfdiDescargado c) => p.Lado == LadoEstadoCuenta.Clientes
             ? Igual(c.RfcEmisor, c.Empresa?.Rfc)
             : Igual(c.RfcReceptor, c.Empresa?.Rfc);
 
@@ -135,10 +135,10 @@ public static class CalculadoraEstadoCuenta
 
     /// <summary>RFC y nombre de la otra parte de un CFDI según el lado del estado de cuenta.</summary>
     internal static string ObtenerContraparte(CfdiDescargado c, LadoEstadoCuenta lado) =>
-        Normalizar(lado == LadoEstadoCuenta.Cobrar ? c.RfcReceptor : c.RfcEmisor);
+        Normalizar(lado == LadoEstadoCuenta.Clientes ? c.RfcReceptor : c.RfcEmisor);
 
     internal static string ObtenerNombreContraparte(CfdiDescargado c, LadoEstadoCuenta lado) =>
-        (lado == LadoEstadoCuenta.Cobrar ? c.NombreReceptor : c.NombreEmisor) ?? "";
+        (lado == LadoEstadoCuenta.Clientes ? c.NombreReceptor : c.NombreEmisor) ?? "";
 
     // ------------------------------------------------------------------
     // Pagos

@@ -44,6 +44,32 @@ public sealed partial class ReporteRevisionIeps(AppDbContext db)
         return new ResultadoRevisionIeps(Seccion(emitidas, p), Seccion(recibidas, p));
     }
 
+    /// <summary>
+    /// Ingresos y egresos vigentes con XML de las empresas, con su empresa. Con UUID se busca ese
+    /// CFDI sin importar las fechas (el enlace del pendiente no las lleva); sin él, los del rango
+    /// de días Desde..Hasta.
+    /// </summary>
+    private async Task<List<CfdiDescargado>> CargarCfdisAsync(ParametrosRevisionIeps p, CancellationToken ct)
+    {
+        var consulta = _db.Cfdis.AsNoTracking().Include(c => c.Empresa)
+            .Where(c => (c.TipoComprobante == "I" || c.TipoComprobante == "E")
+                        && !c.EsCancelado
+                        && c.Estado != EstadoCfdi.Conocido && c.Estado != EstadoCfdi.ErrorDescarga)
+            .PorEmpresas(p.EmpresaIds);
+        if (p.Uuid is { } uuid)
+        {
+            var buscado = uuid.Trim().ToUpperInvariant();
+            consulta = consulta.Where(c => c.Uuid == buscado);
+        }
+        else
+        {
+            var desde = p.Desde.Date;
+            var limite = p.Hasta.Date.AddDays(1);
+            consulta = consulta.Where(c => c.Fecha >= desde && c.Fecha < limite);
+        }
+        return await consulta.ToListAsync(ct);
+    }
+
     /// <summary>Conceptos con IEPS, traídos en lotes para no armar una sola consulta enorme.</summary>
     private async Task<Dictionary<int, List<CfdiConcepto>>> CargarConceptosAsync(IReadOnlyList<int> ids, CancellationToken ct)
     {
@@ -92,15 +118,15 @@ public sealed partial class ReporteRevisionIeps(AppDbContext db)
             Fecha: c.Fecha,
             Serie: c.Serie,
             Folio: c.Folio,
-            Contraparte: emitida ? c.RfcReceptor : c.RfcEmisor,
+            RfcContraparte: emitida ? c.RfcReceptor : c.RfcEmisor,
             NombreContraparte: (emitida ? c.NombreReceptor : c.NombreEmisor) ?? "",
-            Direccion: emitida ? "Emitida" : "Recibida",
+            Lado: emitida ? "Emitida" : "Recibida",
             Moneda: c.Moneda ?? "MXN",
             TipoCambio: c.TipoCambio,
-            Subtotal: ImportesMxn.SubtotalMxn(c),
-            IepsCfdi: iepsCfdi,
-            IvaCfdi: ivaCfdi,
-            DiferenciaIva: revision.DiferenciaIvaMxn,
+            SubtotalMxn: ImportesMxn.SubtotalMxn(c),
+            IepsMxn: iepsCfdi,
+            IvaMxn: ivaCfdi,
+            DiferenciaIvaMxn: revision.DiferenciaIvaMxn,
             TipoIeps: TipoIeps(conceptos),
             Estado: revision.Estado,
             Conceptos: revision.Conceptos);

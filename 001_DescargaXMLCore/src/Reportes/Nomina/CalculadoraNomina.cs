@@ -183,12 +183,12 @@ public static class CalculadoraNomina
         // A missing SubsidioCausado counts as zero, and the subsidy is summed apart from the
         // OtrosPagos amounts.
         return new ResumenNomina(
-            Empleados: 1,
-            Gravado: nomina.Percepciones.Sum(p => p.ImporteGravado),
-            Exento: nomina.Percepciones.Sum(p => p.ImporteExento),
+            Recibos: 1,
+            Gravadas: nomina.Percepciones.Sum(p => p.ImporteGravado),
+            Exentas: nomina.Percepciones.Sum(p => p.ImporteExento),
             OtrosPagos: nomina.OtrosPagos.Sum(o => o.Importe),
-            CuotasImss: cuotasImss,
-            Isr: isr,
+            Imss: cuotasImss,
+            IsrRetenido: isr,
             OtrasDeducciones: otras,
             Subsidio: nomina.OtrosPagos.Sum(o => o.SubsidioCausado ?? 0m));
     }

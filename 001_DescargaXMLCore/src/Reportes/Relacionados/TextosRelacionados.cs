@@ -16,13 +16,13 @@ public static class TextosRelacionados
     {
         // Payment links describe the installment, amount and balance; every other link is
         // described by its relation type.
-        if (l.Origen == OrigenLiga.PagoConcepto)
+        if (l.Origen == OrigenRelacion.Pago)
         {
             string? parcialidad = l.NumParcialidad is { } n ? $"parcialidad {n}" : null;
 
             var partes = new List<string>
             {
-                l.Direccion == RelacionReversa.Ida
+                l.Direccion == DireccionLiga.Menciona
                     ? parcialidad is null ? "Pago de " + l.EtiquetaOtro : "Pago " + parcialidad + " de " + l.EtiquetaOtro
                     : parcialidad is null ? "Pagada por " + l.EtiquetaOtro : $"Pagada por {l.EtiquetaOtro} ({parcialidad})",
             };
@@ -41,14 +41,14 @@ public static class TextosRelacionados
         // Type 04 is handled before the catalog lookup so it reads as a substitution in each
         // direction.
         if (l.TipoRelacion == "04")
-            return l.Direccion == RelacionReversa.Ida
+            return l.Direccion == DireccionLiga.Menciona
                 ? "Sustituye a " + l.EtiquetaOtro + " (04)"
                 : "Sustituido por " + l.EtiquetaOtro + " (04)";
 
         // When Describir gives null, the fixed text stands in.
         string tipo = CatalogoCfdi.Describir(CatalogoCfdi.TipoRelacion, l.TipoRelacion) ?? "sin tipo de relación";
 
-        return l.Direccion == RelacionReversa.Ida
+        return l.Direccion == DireccionLiga.Menciona
             ? "Relaciona a " + l.EtiquetaOtro + ": " + tipo
             : "Relacionado por " + l.EtiquetaOtro + ": " + tipo;
     }

@@ -5,10 +5,10 @@ namespace DescargaXML.Core.Validaciones.Nomina;
 /// fecha de pago del último recibo del empleado.
 /// </summary>
 public sealed class AlertaExentoAnual(string clave, string nombre, string descripcion,
-    string tipoPercepcion, decimal umas) : IAlertaNomina
+    string tipoPercepcion, decimal topeVeces) : IAlertaNomina
 {
     private readonly string _tipoPercepcion = tipoPercepcion;
-    private readonly decimal _umas = umas;
+    private readonly decimal _umas = topeVeces;
 
     public string Clave { get; } = clave;
     public string Nombre { get; } = nombre;

@@ -42,3 +42,22 @@ public sealed record HallazgoNomina(
     decimal Neto,
     string Detalle,
     IReadOnlyDictionary<string, decimal> Cifras);
+
+/// <summary>
+/// Lo que ve una alerta al evaluar un mes: los recibos del año hasta ese mes, en orden de fecha de
+/// pago, y la zona de salario mínimo de la empresa.
+/// </summary>
+public sealed class ContextoNomina(int anio, int mes, bool zonaFronteraNorte, IReadOnlyList<ReciboNomina> recibos)
+{
+    public int Anio { get; } = anio;
+    public int Mes { get; } = mes;
+    public bool ZonaFronteraNorte { get; } = zonaFronteraNorte;
+
+    /// <summary>Los recibos del año hasta el mes, del primero al último pagado.</summary>
+    public IReadOnlyList<ReciboNomina> Recibos { get; } =
+        recibos.OrderBy(r => r.FechaPago).ThenBy(r => r.CfdiId).ToList();
+
+    /// <summary>Los recibos pagados en el mes que se evalúa.</summary>
+    public IReadOnlyList<ReciboNomina> DelMes =>
+        Recibos.Where(r => r.FechaPago.Year == Anio && r.FechaPago.Month == Mes).ToList();
+}

@@ -1,0 +1,10 @@
+namespace DescargaXML.Core.Reportes;
+
+/// <summary>Cómo quedó un CFDI contra las pólizas contables.</summary>
+public enum EstadoCruceCfdi
+{
+    Liquidado,
+    LiquidadoParcial,
+    SoloProvisionado,
+    SinPoliza
+}

@@ -1,0 +1,11 @@
+namespace DescargaXML.Core.Reportes;
+
+/// <summary>Cómo terminó la lectura del cruce contable.</summary>
+public enum EstadoLecturaCruce
+{
+    Ok,
+    RangoInvalido,
+    SinAdd,
+    SinBasesVigentes,
+    ErrorLectura
+}

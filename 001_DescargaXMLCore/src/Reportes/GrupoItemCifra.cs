@@ -1,0 +1,10 @@
+namespace DescargaXML.Core.Reportes;
+
+/// <summary>Grupo de un CFDI en la lista de una cifra de IVA.</summary>
+public enum GrupoItemCifra
+{
+    Suma,
+    Excluido,
+    NoSuma,
+    Cancelado
+}

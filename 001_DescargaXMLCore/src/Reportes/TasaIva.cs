@@ -1,0 +1,10 @@
+namespace DescargaXML.Core.Reportes;
+
+public enum TasaIva
+{
+    Iva16,
+    Iva8,
+    Tasa0,
+    Exento,
+    OtraTasa
+}

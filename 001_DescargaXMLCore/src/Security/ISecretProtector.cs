@@ -1,0 +1,8 @@
+namespace DescargaXML.Core.Security;
+
+public interface ISecretProtector
+{
+    string Protect(string plaintext);
+
+    string Unprotect(string token);
+}

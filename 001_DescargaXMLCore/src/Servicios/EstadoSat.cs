@@ -1,0 +1,8 @@
+namespace DescargaXML.Core.Servicios;
+
+public enum EstadoSat
+{
+    Vigente,
+    Cancelado,
+    NoEncontrado
+}

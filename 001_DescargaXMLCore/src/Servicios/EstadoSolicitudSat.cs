@@ -1,0 +1,11 @@
+namespace DescargaXML.Core.Servicios;
+
+public enum EstadoSolicitudSat
+{
+    EnProceso,
+    Terminada,
+    SinInformacion,
+    CuotaExcedida,
+    Rechazada,
+    TamanioExcedido
+}

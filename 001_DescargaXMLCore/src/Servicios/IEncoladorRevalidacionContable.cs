@@ -1,0 +1,7 @@
+namespace DescargaXML.Core.Servicios;
+
+/// <summary>Encola la revalidación contable de una empresa.</summary>
+public interface IEncoladorRevalidacionContable
+{
+    void Encolar(int revalidacionId);
+}

@@ -1,0 +1,8 @@
+namespace DescargaXML.Core.VisorSat;
+
+public enum RolesVisor
+{
+    Ilegible,
+    Patron,
+    SinPatron
+}
