@@ -54,16 +54,15 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
         {
             documentos.Add(new DocumentoBancarioMuestra(
                 alias,
-                Numero(0),
-                Fecha(1),
-                Fecha(2),
-                Numero(3),
-                Fecha(4)));
+                lector.GetString(0),
+                Numero(1),
+                Numero(2),
+                Convert.ToString(lector.GetValue(3), CultureInfo.InvariantCulture) ?? "",
+                Numero(4)));
         }
         return documentos;
 
         int Numero(int i) => lector.GetInt32(i);
-        DateTime Fecha(int i) => lector.GetDateTime(i);
     }
 
     public async Task<IReadOnlyList<SegmentoNegocioContable>> SegmentosNegocioAsync(string alias, CancellationToken ct)

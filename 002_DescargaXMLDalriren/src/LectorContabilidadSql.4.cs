@@ -203,7 +203,7 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
     }
 
     private static (string Marcadores, List<SqlParameter> Parametros) ClausulaIn<T>(
-        string prefijo, IReadOnlyList<T> valores, SqlDbType tipo, int tamano) =>
+        string prefijo, IReadOnlyList<T> valores, SqlDbType tipo, int tamano = 0) =>
         LotesSql.ClausulaIn(prefijo, valores, tipo, tamano);
 
     /// <summary>
@@ -219,14 +219,14 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
     public static bool EsFallaDePermiso(IEnumerable<int> numerosDeError) =>
         numerosDeError.Any(numero => numero is 4060 or 18456);
 
-    // 4060, 18456 y 229 cuentan como permiso denegado; cualquier otro error queda como Error.
+    // 4060, 18456 y 229 cuentan como permiso denegado (SinPermiso); cualquier otro error queda como NoSeLee.
     public static EstadoIdentidadBase EstadoPorErrores(IEnumerable<int> numerosDeError)
     {
         // Materialized once because it is read twice: in EsFallaDePermiso and in Contains(229).
         var numeros = numerosDeError.ToList();
         return EsFallaDePermiso(numeros) || numeros.Contains(229)
-            ? EstadoIdentidadBase.PermisoDenegado
-            : EstadoIdentidadBase.Error;
+            ? EstadoIdentidadBase.SinPermiso
+            : EstadoIdentidadBase.NoSeLee;
     }
     /// <summary>
     /// Vigencia del mapa alias→GUID según su último recorrido: diez minutos si no hubo fallas

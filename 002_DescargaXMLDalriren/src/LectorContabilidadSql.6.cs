@@ -6,14 +6,14 @@ namespace DescargaXML.Dalriren;
 
 public sealed partial class LectorContabilidadSql : ILectorContabilidad
 {
-    public async Task<IdentidadBaseContable> LeerAsync(
+    public async Task<IdentidadBaseContable> LeerIdentidadAsync(
         string alias, CancellationToken ct)
     {
-        // An invalid alias is reported as pending, the same as a missing database, and no
+        // An invalid alias is reported as NoExiste, the same as a missing database, and no
         // connection is opened for it.
         if (!NombreBaseContable.EsValido(alias))
             return IdentidadBaseContable.SinLectura(
-                EstadoIdentidadBase.PendienteContabilidad);
+                EstadoIdentidadBase.NoExiste);
 
         try
         {
@@ -31,7 +31,7 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
                 // A null scalar means no database matched the alias. The probe connection string
                 // is built only after this, so it is never opened for a missing name.
                 if (hallada is null)
-                    return IdentidadBaseContable.SinLectura(EstadoIdentidadBase.PendienteContabilidad);
+                    return IdentidadBaseContable.SinLectura(EstadoIdentidadBase.NoExiste);
             }
 
             var cadena = CadenaSondeo(_opciones.PlantillaConexionContabilidad, alias);
@@ -47,9 +47,9 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
 
             return new IdentidadBaseContable(
                 EstadoIdentidadBase.Legible,
-                IdentidadBaseContable.NormalizarGuid(LeerCadena(lector, 0)),
-                IdentidadBaseContable.NormalizarRfc(LeerCadena(lector, 1)),
-                IdentidadBaseContable.NormalizarNombre(LeerCadena(lector, 2)));
+                IdentidadBaseContable.NormalizarGuid(TextoONulo(lector, 0)),
+                IdentidadBaseContable.NormalizarRfc(TextoONulo(lector, 1)),
+                IdentidadBaseContable.NormalizarNombre(TextoONulo(lector, 2)));
         }
         catch (SqlException ex)
         {
@@ -65,7 +65,41 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
         {
             // Invalid-operation failures are reported as unreadable.
             _logger.LogWarning(ex, "No se pudo leer la identidad de la base contable {Base}", alias);
-            return IdentidadBaseContable.SinLectura(EstadoIdentidadBase.Ilegible);
+            return IdentidadBaseContable.SinLectura(EstadoIdentidadBase.NoSeLee);
+        }
+    }
+
+    public async Task<ResultadoGuidContable> LeerGuidContableAsync(string alias, CancellationToken ct)
+    {
+        if (!NombreBaseContable.EsValido(alias))
+            return new ResultadoGuidContable(EstadoGuidContable.NoExiste, null);
+
+        try
+        {
+            await using (var generales = new SqlConnection(_opciones.ConexionGenerales))
+            {
+                await generales.OpenAsync(ct);
+                await using var existe = new SqlCommand(ConsultaExiste, generales);
+                existe.Parameters.Add(new SqlParameter("@nombre", System.Data.SqlDbType.NVarChar, 128)
+                    { Value = alias });
+                if (await existe.ExecuteScalarAsync(ct) is null)
+                    return new ResultadoGuidContable(EstadoGuidContable.NoExiste, null);
+            }
+
+            await using var cnContabilidad = new SqlConnection(CadenaSondeo(_opciones.PlantillaConexionContabilidad, alias));
+            await cnContabilidad.OpenAsync(ct);
+            await using var comando = new SqlCommand(ConsultaGuid, cnContabilidad);
+            var valor = await comando.ExecuteScalarAsync(ct);
+            var guid = IdentidadBaseContable.NormalizarGuid(
+                valor is null or DBNull ? null : Convert.ToString(valor, System.Globalization.CultureInfo.InvariantCulture));
+            return guid is null
+                ? new ResultadoGuidContable(EstadoGuidContable.SinGuid, null)
+                : new ResultadoGuidContable(EstadoGuidContable.Ok, guid);
+        }
+        catch (SqlException ex) when (EsFallaDePermiso(ex.Errors.Cast<SqlError>().Select(e => e.Number)))
+        {
+            _logger.LogInformation(ex, "Sin permiso de lectura en {Base}", alias);
+            return new ResultadoGuidContable(EstadoGuidContable.SinPermiso, null);
         }
     }
 }

@@ -11,9 +11,9 @@ namespace DescargaXML.Dalriren;
 /// </summary>
 public sealed partial class LectorContabilidadSql : ILectorContabilidad
 {
-    public async Task<PaginaMovimientosContables> LeerAsync(
-        int idCuenta, PeriodoContable desde, PeriodoContable hasta, string alias,
-        int tomar, int omitir, CancellationToken ct)
+    public async Task<PaginaMovimientosContables> MovimientosDeCuentaAsync(
+        string alias, int idCuenta, PeriodoContable desde, PeriodoContable hasta,
+        int omitir, int tomar, CancellationToken ct)
     {
         ValidarAlias(alias);
         // A non-positive page size returns an empty page with total 0 and never opens a
@@ -67,24 +67,24 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
                 // Reader ordinals follow the SELECT column order. A null TipoMovto counts as a
                 // charge; only true marks a movement as not a charge.
                 lista.Add(new MovimientoContable(
-                    Empresa: alias,
+                    Base: alias,
                     IdPoliza: lector.GetInt32(0),
                     Ejercicio: lector.GetInt32(1),
                     Periodo: lector.GetInt32(2),
                     TipoPol: tipoSat,
-                    NombreTipo: NombreTipo(nombresTipo, tipoSat),
+                    TipoPoliza: NombreTipo(nombresTipo, tipoSat),
                     Folio: lector.GetInt32(4),
                     FechaPoliza: lector.IsDBNull(5) ? null : lector.GetDateTime(5),
                     ConceptoPoliza: TextoONulo(lector, 6),
                     GuidPoliza: TextoONulo(lector, 7),
                     NumMovto: lector.GetInt32(8),
                     IdCuenta: lector.GetInt32(9),
-                    EsCargo: lector.IsDBNull(10) || !lector.GetBoolean(10),
-                    ImporteMn: Monto(lector, 11),
-                    ImporteMe: Monto(lector, 12),
+                    Cargo: lector.IsDBNull(10) || !lector.GetBoolean(10),
+                    Importe: Monto(lector, 11),
+                    ImporteME: Monto(lector, 12),
                     Referencia: Limpio(TextoONulo(lector, 13)),
-                    Concepto: TextoONulo(lector, 14),
-                    FechaMovto: lector.IsDBNull(15) ? null : lector.GetDateTime(15),
+                    ConceptoMovimiento: TextoONulo(lector, 14),
+                    FechaMovimiento: lector.IsDBNull(15) ? null : lector.GetDateTime(15),
                     GuidMovimiento: TextoONulo(lector, 16)));
             }
         }
@@ -93,4 +93,12 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
         // if the data changes in between.
         return new PaginaMovimientosContables(lista, total);
     }
+
+    /// <summary>Parámetros de <see cref="FiltroMovimientos"/>: la cuenta y las claves Ejercicio*100+Periodo del rango.</summary>
+    private static SqlParameter[] ParametrosFiltro(int idCuenta, PeriodoContable desde, PeriodoContable hasta) =>
+    [
+        new SqlParameter("@cuenta", SqlDbType.Int) { Value = idCuenta },
+        new SqlParameter("@desde", SqlDbType.Int) { Value = desde.Anio * 100 + desde.Periodo },
+        new SqlParameter("@hasta", SqlDbType.Int) { Value = ClaveTopeMovimientos(hasta) },
+    ];
 }

@@ -172,6 +172,7 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
         _logger = logger;
     }
 
+#if false // repetición de ObtenerMapaAsync (.5.cs), que es la que se usa
     /// <summary>Mapa GuidDSL → alias, sondeado una vez y reutilizado por todos los lectores de la contabilidad.</summary>
     private async Task<MapaContable> MapaAsync(CancellationToken ct)
         => await _cache.GetOrCreateAsync(ClaveCache, async entrada =>
@@ -218,10 +219,11 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
 
             return new MapaContable(mapa, fallidos);
         }) ?? new MapaContable(new Dictionary<string, List<string>>(), Array.Empty<string>());
+#endif
 
     private async Task<List<string>?> AliasPorSondeoCompletoAsync(Guid guid, CancellationToken ct)
     {
-        var mapa = await MapaAsync(ct);
+        var mapa = await ObtenerMapaAsync(ct);
         // Lookup key is the hyphenated lowercase form. For example,
         // 3F2504E0-4F89-11D3-9A0C-0305E82C3301 becomes 3f2504e0-4f89-11d3-9a0c-0305e82c3301.
         var clave = guid.ToString("D").ToLowerInvariant();
@@ -263,6 +265,15 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
             }
         }
         return basesContables;
+    }
+
+    private static string ValidarAlias(string alias)
+    {
+        if (!NombreBaseContable.EsValido(alias))
+        {
+            throw new ArgumentException($"Nombre de base contable inválido: '{alias}'.", nameof(alias));
+        }
+        return alias;
     }
 
     public async Task<IReadOnlyList<PolizaCfdi>> PolizasAsync(IReadOnlyList<string> basesContables, CancellationToken ct)
@@ -369,9 +380,9 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
                 {
                     continue;
                 }
-                var etiquetaTipo = tipos.TryGetValue(poliza.Tipo, out var nombre)
+                var etiquetaTipo = tipos.TryGetValue(poliza.TipoPol, out var nombre)
                     ? nombre
-                    : poliza.Tipo.ToString(CultureInfo.InvariantCulture);
+                    : poliza.TipoPol.ToString(CultureInfo.InvariantCulture);
                 resultado.Add(new PolizaCfdi(uuid, poliza.Ejercicio, poliza.Periodo, etiquetaTipo, poliza.Folio, poliza.Fecha, poliza.Concepto));
             }
         }

@@ -59,13 +59,13 @@ public sealed class SatDescargaMasivaClient : ISatDescargaMasivaClient
         // Metadata selects the library's metadata type; every other modality requests CFDI.
         var tipoLibreria = modalidad == ModalidadSolicitud.Metadata ? TipoSolicitudLibreria.Metadata : TipoSolicitudLibreria.Cfdi;
         // Any tipo other than Emitidos uses the received-invoices operation.
-        var nombreOperacion = tipo == TipoSolicitud.Emitidos ? "SolicitaDescargaEmitidos" : "SolicitaDescargaRecibidos";
+        var nombreOperacion = tipo == TipoSolicitud.Emitidas ? "SolicitaDescargaEmitidos" : "SolicitaDescargaRecibidos";
         var accion = $"http://DescargaMasivaTerceros.sat.gob.mx/ISolicitaDescargaService/{nombreOperacion}";
 
         string sobre;
         // Only issued invoices with no status filter and CFDI modality use the library envelope.
         // Every other combination is built and signed by SolicitudFirmadaSat.
-        if (tipo == TipoSolicitud.Emitidos && estadoComprobante is null && modalidad == ModalidadSolicitud.Cfdi)
+        if (tipo == TipoSolicitud.Emitidas && estadoComprobante is null && modalidad == ModalidadSolicitud.Cfdi)
         {
             // Camino heredado (emitidos, todos los estados, sin metadata): lo firma la librería. El envelope trae
             // el nodo <des:SolicitaDescarga>; el SAT exige <des:SolicitaDescargaEmitidos>.

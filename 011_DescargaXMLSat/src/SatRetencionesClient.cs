@@ -53,7 +53,7 @@ public sealed class SatRetencionesClient : ISatRetencionesClient
         using var cert = EfirmaCertificadoBuilder.Construir(credenciales.Cer, credenciales.Key, credenciales.Password);
         var token = await AutenticarAsync(cert, ct);
 
-        var operacion = tipo == TipoSolicitud.Emitidos ? "SolicitaDescargaEmitidos" : "SolicitaDescargaRecibidos";
+        var operacion = tipo == TipoSolicitud.Emitidas ? "SolicitaDescargaEmitidos" : "SolicitaDescargaRecibidos";
         var accion = $"http://DescargaMasivaTerceros.sat.gob.mx/ISolicitaDescargaService/{operacion}";
         // El sobre de retenciones se arma y firma con SolicitudFirmadaSat.
         var sobre = SolicitudFirmadaSat.Construir(desde, hasta, rfc, tipo, estado, "CFDI", cert);

@@ -40,7 +40,7 @@ internal static class SolicitudFirmadaSat
         soapEnvelope.AppendChild(requestBody);
 
         // Any tipo other than Emitidos selects the Recibidos operation.
-        string operacion = tipo == TipoSolicitud.Emitidos
+        string operacion = tipo == TipoSolicitud.Emitidas
             ? "SolicitaDescargaEmitidos"
             : "SolicitaDescargaRecibidos";
         XmlElement opElement = soapDoc.CreateElement("des", operacion, "http://DescargaMasivaTerceros.sat.gob.mx");
@@ -53,7 +53,7 @@ internal static class SolicitudFirmadaSat
         // / ToSoapEndDateString).
         solicitud.SetAttribute("FechaInicial", SoapRequestHelper.ToSoapStartDateString(desde));
         solicitud.SetAttribute("FechaFinal", SoapRequestHelper.ToSoapEndDateString(hasta));
-        if (tipo == TipoSolicitud.Emitidos)
+        if (tipo == TipoSolicitud.Emitidas)
         {
             solicitud.SetAttribute("RfcEmisor", rfc);
         }

@@ -44,7 +44,8 @@ public enum EntradaMcp
 public enum EstadoActualizacionEfos
 {
     Exitosa = 1,
-    Fallida = 2
+    Fallida = 2,
+    EnEjecucion = 3
 }
 
 /// <summary>

@@ -5,9 +5,5 @@ public enum EstadoIdentidadBase
     Legible,
     NoExiste,
     SinPermiso,
-    NoSeLee,
-    PendienteContabilidad = NoExiste,
-    PermisoDenegado = SinPermiso,
-    Ilegible = NoSeLee,
-    Error = NoSeLee
+    NoSeLee
 }
