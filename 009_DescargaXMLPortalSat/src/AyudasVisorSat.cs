@@ -310,6 +310,13 @@ internal static class AyudasVisorSat
     }
 
     /// <summary>
+    /// Los ejercicios pedidos que el visor ofrece, en el orden pedido. Si no se supo qué ofrece
+    /// (<c>null</c>), los pedidos tal cual.
+    /// </summary>
+    public static IReadOnlyList<int> EjerciciosAConsultar(IEnumerable<int> pedidos, IReadOnlyList<int>? ofrecidos)
+        => pedidos.Where(e => ofrecidos is null || ofrecidos.Contains(e)).ToList();
+
+    /// <summary>
     /// Aviso nuevo = el contador de avisos del perfil subió respecto de antes de recorrer.
     /// </summary>
     public static bool HayAvisoNuevo(int antes, int ahora) => ahora > antes;

@@ -51,7 +51,7 @@ internal sealed class CapturaVisor
         {
             var tipo = AyudasVisorSat.Clasificar(r.Url, r.Request.Method);
             // Failed or blank responses never overwrite an earlier capture.
-            if (tipo == RespuestaVisor.Ignorada || !r.Ok) return;
+            if (tipo == RespuestaVisor.Ninguna || !r.Ok) return;
             string cuerpo = await r.TextAsync();
             if (string.IsNullOrWhiteSpace(cuerpo)) return;
             lock (_bloqueo)

@@ -63,7 +63,7 @@ public static partial class FlujoBuzonTributario
      */
     private static readonly (DocumentosBuzon Documento, string Etiqueta)[] OpcionesVer =
     [
-        (DocumentosBuzon.AvisoNotificacion, "Aviso de notificación"),
+        (DocumentosBuzon.Aviso, "Aviso de notificación"),
         (DocumentosBuzon.Acto, "Acto administrativo"),
         (DocumentosBuzon.Acuse, "Acuse de notificación"),
     ];
@@ -80,7 +80,7 @@ public static partial class FlujoBuzonTributario
             return DocumentosBuzon.Ninguno;
 
         const DocumentosBuzon utiles =
-            DocumentosBuzon.AvisoNotificacion | DocumentosBuzon.Acto | DocumentosBuzon.Acuse;
+            DocumentosBuzon.Aviso | DocumentosBuzon.Acto | DocumentosBuzon.Acuse;
         if (!consulta.YaGuardados.TryGetValue(renglon.Folio, out var guardados))
             guardados = DocumentosBuzon.Ninguno;
 
@@ -172,14 +172,14 @@ public static partial class FlujoBuzonTributario
     }
 
     /// <summary>
-    /// The PDF list is copied, and PdfsAIntentar and Diagnostico are always null here.
+    /// The PDF list is copied, and PasoFallido and Mensaje are always null here.
     /// </summary>
     private static ResultadoBuzon Armar(
         Acumulado a, string? falloNotificaciones, string? falloComunicados) =>
         new(a.Pendientes, a.PorAbrir, a.Notificados, a.Pdfs.ToList(),
             a.HtmlComunicados, a.PidioFirmarEn, falloNotificaciones, falloComunicados,
-            PdfsAIntentar: null,
-            Diagnostico: null);
+            PasoFallido: null,
+            Mensaje: null);
 
     internal static string? UnirFallos(string? a, string? b)
     {
@@ -256,13 +256,13 @@ public static partial class FlujoBuzonTributario
         {
             // Stopping here returns nothing read, with only the step where the signature was
             // requested.
-            acum.PidioFirmarEn = DescargaXML.Core.BuzonTributario.PasoBuzon.EntradaBuzon;
+            acum.PidioFirmarEn = DescargaXML.Core.BuzonTributario.PasoBuzon.Entrada;
             return Armar(acum, falloNotificaciones: null, falloComunicados: null);
         }
 
         fijarPaso(2);
         var fallo = await ParteAsync(cx, password, diagnostico, "notificaciones",
-            DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon,
+            DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones,
             () => LeerNotificacionesAsync(cx, esperaMs));
         var falloNotificaciones = fallo;
 
@@ -272,7 +272,7 @@ public static partial class FlujoBuzonTributario
 
         fijarPaso(3);
         fallo = await ParteAsync(cx, password, diagnostico, "comunicados",
-            DescargaXML.Core.BuzonTributario.PasoBuzon.SitioExt0,
+            DescargaXML.Core.BuzonTributario.PasoBuzon.Comunicados,
             () => LeerComunicadosAsync(cx, esperaMs));
         var falloComunicados = fallo;
         if (acum.PidioFirmarEn is not null)
@@ -287,7 +287,7 @@ public static partial class FlujoBuzonTributario
             // Step 2 is set again because the PDFs come from the same notifications tree.
             fijarPaso(2);
             var falloPdf = await ParteAsync(cx, password, diagnostico, "pdf",
-                DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon,
+                DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones,
                 () => BajarPdfsAsync(cx, filas, consulta, captura, esperaMs, limitePdfsUtc));
             if (falloPdf is not null)
                 falloPdf = "PDF: " + falloPdf;
@@ -544,7 +544,7 @@ public static partial class FlujoBuzonTributario
             await Task.Delay(500, cx.Ct);
         }
 
-        return await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon);
+        return await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones);
     }
 
     /// <summary>
@@ -560,7 +560,7 @@ public static partial class FlujoBuzonTributario
         await PulsarAsync(etiqueta, prefijo: "Notificados");
         await EsperarTrasClicAsync(cx);
 
-        return await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon);
+        return await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones);
     }
 
     /// <summary>
@@ -593,7 +593,7 @@ public static partial class FlujoBuzonTributario
             catch (Exception ex) when (ex is not (OperationCanceledException or VetoBuzonException))
             {
                 cx.Acum.PorAbrir = null;
-                await FirmaTolerantAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon);
+                await FirmaTolerantAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones);
             }
 
             if (cx.Acum.PidioFirmarEn is not null) return;
@@ -647,7 +647,7 @@ public static partial class FlujoBuzonTributario
             await PulsarAsync(etiqueta, prefijo: "Pendientes");
             await EsperarTrasClicAsync(cx);
 
-            if (await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon)) return;
+            if (await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones)) return;
         }
 
         var filas = await LeerFilasAsync(MarcoNotificaciones(cx.Pagina), notificadas: false);
@@ -854,7 +854,7 @@ public static partial class FlujoBuzonTributario
         await PulsarAsync(marco.Locator("[id$=\":notificadasTable\"] ." + clase).First);
         await EsperarTrasClicAsync(cx);
 
-        return await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon);
+        return await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones);
     }
 
     /// <summary>Recorre los renglones cuyo PDF falta y deja el resultado de cada uno en el acumulado.</summary>
@@ -896,7 +896,7 @@ public static partial class FlujoBuzonTributario
                     {
                         if (!pedir.HasFlag(documento)) continue;
                         var (pdf, motivo) = await BajarPdfAsync(cx, fila.Ri, opcion, captura);
-                        if (documento == DocumentosBuzon.AvisoNotificacion) { aviso = pdf; motivoAviso = motivo; }
+                        if (documento == DocumentosBuzon.Aviso) { aviso = pdf; motivoAviso = motivo; }
                         else if (documento == DocumentosBuzon.Acto) { acto = pdf; motivoActo = motivo; }
                         else { acuse = pdf; motivoAcuse = motivo; }
                         // A signature request stops the remaining documents of this row. What was
@@ -909,7 +909,7 @@ public static partial class FlujoBuzonTributario
                     // When the row cannot be reached and no signature was requested, every
                     // requested document gets the not-found reason. After a signature request the
                     // reasons stay null.
-                    motivoAviso = pedir.HasFlag(DocumentosBuzon.AvisoNotificacion) ? MotivoSinRenglon : null;
+                    motivoAviso = pedir.HasFlag(DocumentosBuzon.Aviso) ? MotivoSinRenglon : null;
                     motivoActo = pedir.HasFlag(DocumentosBuzon.Acto) ? MotivoSinRenglon : null;
                     motivoAcuse = pedir.HasFlag(DocumentosBuzon.Acuse) ? MotivoSinRenglon : null;
                 }
@@ -918,13 +918,13 @@ public static partial class FlujoBuzonTributario
             {
                 // Si no fue una firma pendiente, se cierra el diálogo que pudo quedar abierto
                 // y se vuelve a mirar.
-                if (!await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon))
+                if (!await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones))
                 {
                     await CerrarDialogoPdfAsync(cx);
-                    await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon);
+                    await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones);
                 }
                 // Un motivo ya registrado no se sobreescribe.
-                if (aviso is null && pedir.HasFlag(DocumentosBuzon.AvisoNotificacion) && motivoAviso is null)
+                if (aviso is null && pedir.HasFlag(DocumentosBuzon.Aviso) && motivoAviso is null)
                     motivoAviso = MotivoErrorPdf;
                 if (acto is null && pedir.HasFlag(DocumentosBuzon.Acto) && motivoActo is null)
                     motivoActo = MotivoErrorPdf;
@@ -1006,7 +1006,7 @@ public static partial class FlujoBuzonTributario
 
         // A signature request right after the menu opens returns no PDF and no reason, so it is
         // not reported as a download failure.
-        if (await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon)) return (null, null);
+        if (await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones)) return (null, null);
 
         var items = marco.Locator($"[id$=\":notificadasTable:{ri}:botonVer_menu\"] .ui-menuitem-text");
         Microsoft.Playwright.ILocator? elegido = null;
@@ -1021,7 +1021,7 @@ public static partial class FlujoBuzonTributario
             // El menú sigue abierto: se cierra antes de seguir.
             await cx.Pagina.Keyboard.PressAsync("Escape");
             // The Escape key press comes first so the open menu does not cover the next check.
-            await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon);
+            await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones);
             return (null, MotivoSinOpcionVer);
         }
 
@@ -1030,7 +1030,7 @@ public static partial class FlujoBuzonTributario
         await PulsarAsync(elegido, etiquetasPermitidas: OpcionesVer.Select(o => o.Etiqueta).ToArray());
         await Task.Delay(1_000, cx.Ct);
 
-        var pidioAntes = await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon);
+        var pidioAntes = await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones);
 
         byte[]? pdf = null;
         if (!pidioAntes)
@@ -1045,7 +1045,7 @@ public static partial class FlujoBuzonTributario
         await CerrarDialogoPdfAsync(cx);
 
         // The check is repeated only when no signature request was seen before the wait.
-        if (!pidioAntes) await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.MenuBuzon);
+        if (!pidioAntes) await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Notificaciones);
 
         // A null result from Normalizar counts as no PDF delivered.
         var normalizado = DescargaXML.Core.PortalSat.ValidadorPdf.Normalizar(pdf);
@@ -1054,6 +1054,29 @@ public static partial class FlujoBuzonTributario
         if (normalizado is not null || pidioAntes)
             return (normalizado, null);
         return (null, MotivoSinPdf);
+    }
+
+    /// <summary>
+    /// Cierra lo que el pedido del PDF pudo dejar abierto: el menú «Ver» (Escape) y los diálogos
+    /// visibles del marco de notificaciones, por su botón de cierre. No lanza.
+    /// </summary>
+    private static async Task CerrarDialogoPdfAsync(Ctx cx)
+    {
+        try
+        {
+            await cx.Pagina.Keyboard.PressAsync("Escape");
+            var marco = cx.Pagina.Frames.FirstOrDefault(f =>
+                f.Url.Contains("principalNotificaciones.jsf", StringComparison.OrdinalIgnoreCase));
+            if (marco is null) return;
+            var cierres = marco.Locator(".ui-dialog:visible .ui-dialog-titlebar-close");
+            for (var i = 0; i < 3 && await cierres.CountAsync() > 0; i++)
+            {
+                await PulsarAsync(cierres.First);
+                await Task.Delay(500, cx.Ct);
+            }
+        }
+        catch (Exception ex) when (ex is Microsoft.Playwright.PlaywrightException or TimeoutException
+            or VetoBuzonException) { }
     }
 
     /// <summary>
@@ -1094,7 +1117,7 @@ public static partial class FlujoBuzonTributario
         await Task.Delay(3_000, cx.Ct);
 
         // After a signature request the HTML is not stored.
-        if (await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.SitioExt0)) return;
+        if (await FirmaAsync(cx, DescargaXML.Core.BuzonTributario.PasoBuzon.Comunicados)) return;
 
         cx.Acum.HtmlComunicados = await marco.ContentAsync();
     }

@@ -156,7 +156,7 @@ internal static class FlujoContabilidadElectronica
                 {
                     // Rows not reached are still returned, with both acuses null, so no row that
                     // was read is lost.
-                    envios.Add(new EnvioLeido(filas[i], Recepcion: null, Procesamiento: null));
+                    envios.Add(new EnvioLeido(filas[i], PdfRecepcion: null, PdfProcesamiento: null));
                 }
                 var aviso = $"Ejercicio {ejercicio}: Tiempo agotado bajando acuses.";
                 var diag = await DiagAsync(diagnostico);
@@ -173,7 +173,7 @@ internal static class FlujoContabilidadElectronica
         return new ResultadoContabilidad(
             envios,
             consultados,
-            UltimaPaginaValida: null,
+            PasoFallido: null,
             mensaje is null ? null : ClientePortalSat.SanearYRecortar(mensaje, password));
     }
 
@@ -507,6 +507,6 @@ internal static class FlujoContabilidadElectronica
         => new(
             envios.ToList(),
             consultados.ToList(),
-            UltimaPaginaValida: 5,
+            PasoFallido: 5,
             AyudasContabilidad.ConDiagnostico(ClientePortalSat.SanearYRecortar(mensaje, password), diag));
 }

@@ -349,7 +349,7 @@ internal static class FlujoDeclaracionAnual
         }
         try
         {
-            bool tieneVacio = (await FlujoDeclaraciones.OpcionesAsync(select)).Any(o => o.Valor.Trim().Length == 0);
+            bool tieneVacio = (await FlujoDeclaraciones.OpcionesAsync(select)).Any(o => o.Value.Trim().Length == 0);
             if (tieneVacio)
             {
                 await select.SelectOptionAsync(new SelectOptionValue { Value = string.Empty }, new LocatorSelectOptionOptions { Timeout = 5000 });

@@ -101,7 +101,7 @@ internal static class FlujoDeclaraciones
                 return ParcialPorTropiezo(declaraciones, consultados, nombre + ": " + detallePeriodo, password);
             }
         }
-        return new ResultadoDeclaraciones(declaraciones, consultados);
+        return new ResultadoDeclaraciones(declaraciones, consultados, null, null);
     }
 
     /// <summary>

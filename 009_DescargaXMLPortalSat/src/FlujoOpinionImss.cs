@@ -1,3 +1,4 @@
+using DescargaXML.Core.PortalSat;
 using Microsoft.Playwright;
 
 namespace DescargaXML.PortalSat;
@@ -20,6 +21,134 @@ internal static class FlujoOpinionImss
 
     private const int EsperaPdfMs = 120000;
     private const int GraciaNoPdfMs = 5000;
+
+    /// <summary>
+    /// Entra al Buzón IMSS con la e.firma (en el Widget, con <paramref name="iniciarSesion"/>), abre la
+    /// consulta de la opinión y lee la respuesta de su descarga. Pasos: 1 la entrada y el Widget, 4 el
+    /// regreso al buzón, 5 la consulta y la descarga.
+    /// </summary>
+    public static async Task<ResultadoOpinionImss> EjecutarAsync(IBrowserContext contexto, IPage pagina,
+        string password, Func<IFrame, Task> iniciarSesion, Action<int> fijarPaso, int esperaRegresoMs, CancellationToken ct)
+    {
+        // Se escucha antes de navegar; vale la primera respuesta de la descarga, con su estado.
+        var respuesta = new TaskCompletionSource<(int Estado, string Cuerpo)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        contexto.Response += async (_, r) =>
+        {
+            try
+            {
+                if (respuesta.Task.IsCompleted || !EsPeticionDeDescarga(r.Url)) return;
+                respuesta.TrySetResult((r.Status, await r.TextAsync()));
+            }
+            catch { /* la página pudo cerrarse */ }
+        };
+
+        fijarPaso(1);
+        await pagina.GotoAsync(UrlLogin, new PageGotoOptions { WaitUntil = WaitUntilState.DOMContentLoaded });
+        var marco = await EsperarMarcoAsync(contexto, ct);
+        if (marco is null)
+            return ResultadoOpinionImss.Fallo(1, $"No se abrió el Widget de e.firma del Buzón IMSS en {EsperaMs / 1000} s.");
+
+        await iniciarSesion(marco);
+
+        fijarPaso(4);
+        var limite = DateTime.UtcNow.AddMilliseconds(esperaRegresoMs);
+        IPage? inicio = null;
+        while (inicio is null && DateTime.UtcNow < limite)
+        {
+            ct.ThrowIfCancellationRequested();
+            inicio = contexto.Pages.FirstOrDefault(p => !p.IsClosed && p.Url.Contains(FragmentoInicio, StringComparison.OrdinalIgnoreCase));
+            if (inicio is not null) break;
+            var alerta = await TextoAlertaAsync(pagina);
+            if (alerta is not null)
+                return ResultadoOpinionImss.Fallo(4, ClientePortalSat.SanearYRecortar("El Buzón IMSS rechazó la e.firma: " + alerta, password));
+            if (await PideActivacionAsync(contexto))
+                return ResultadoOpinionImss.Fallo(4, "El Buzón IMSS pide activar el buzón o sus medios de contacto.", buzonSinActivar: true);
+            await Task.Delay(500, ct);
+        }
+        if (inicio is null)
+        {
+            var causa = await ClientePortalSat.TextosDeErrorAsync(contexto);
+            var mensaje = $"No se regresó al Buzón IMSS en {esperaRegresoMs / 1000} s (¿e.firma rechazada?).";
+            if (causa.Length > 0) mensaje += " Mensaje del IMSS: " + causa;
+            return ResultadoOpinionImss.Fallo(4, ClientePortalSat.SanearYRecortar(mensaje, password));
+        }
+
+        fijarPaso(5);
+        try { await inicio.WaitForLoadStateAsync(LoadState.Load, new() { Timeout = 20_000 }); }
+        catch (TimeoutException) { }
+        if (await PideActivacionAsync(contexto))
+            return ResultadoOpinionImss.Fallo(5, "El Buzón IMSS pide activar el buzón o sus medios de contacto.", buzonSinActivar: true);
+
+        await inicio.GotoAsync(UrlConsulta, new PageGotoOptions { WaitUntil = WaitUntilState.DOMContentLoaded });
+        try { await inicio.WaitForLoadStateAsync(LoadState.Load, new() { Timeout = 20_000 }); }
+        catch (TimeoutException) { }
+
+        // La carta se pide con el «Descargar» de la consulta, nunca con un control vetado.
+        var limitePdf = DateTime.UtcNow.AddMilliseconds(EsperaPdfMs);
+        DateTime? finGracia = null;
+        string? sinPdf = null;
+        var textoPrevio = "";
+        var pulsado = false;
+        while (!respuesta.Task.IsCompleted && DateTime.UtcNow < limitePdf)
+        {
+            ct.ThrowIfCancellationRequested();
+            if (await PideActivacionAsync(contexto))
+                return ResultadoOpinionImss.Fallo(5, "El Buzón IMSS pide activar el buzón o sus medios de contacto.", buzonSinActivar: true);
+            if (!pulsado)
+            {
+                textoPrevio = await TextoResultadoAsync(inicio);
+                pulsado = await PulsarDescargarAsync(inicio);
+            }
+            // Un texto nuevo en el resultado sin la respuesta de la descarga: se da una gracia y se falla con él.
+            var texto = await TextoAlertaAsync(inicio) ?? await TextoResultadoAsync(inicio);
+            if (texto.Length > 0 && texto != textoPrevio && finGracia is null)
+            {
+                sinPdf = texto;
+                finGracia = DateTime.UtcNow.AddMilliseconds(GraciaNoPdfMs);
+            }
+            if (finGracia is { } fin && DateTime.UtcNow > fin) break;
+            await Task.WhenAny(respuesta.Task, Task.Delay(500, ct));
+        }
+        if (!respuesta.Task.IsCompleted)
+        {
+            var mensaje = sinPdf is not null
+                ? "El Buzón IMSS no entregó la opinión: " + sinPdf
+                : $"El Buzón IMSS no entregó la opinión en {EsperaPdfMs / 1000} s.";
+            return ResultadoOpinionImss.Fallo(5, ClientePortalSat.SanearYRecortar(mensaje, password));
+        }
+
+        var (estado, cuerpo) = respuesta.Task.Result;
+        var leida = LectorRespuestaOpinionImss.Leer(cuerpo);
+        if (leida.Pdf is null)
+            return ResultadoOpinionImss.Fallo(5, ClientePortalSat.SanearYRecortar(
+                leida.Mensaje ?? $"El Buzón IMSS respondió {estado} sin una respuesta legible.", password));
+        fijarPaso(6);
+        return ResultadoOpinionImss.Ok(leida.Pdf, TextoDelPdf(leida.Pdf));
+    }
+
+    /// <summary>
+    /// Pulsa el primer control visible que diga «Descargar» y no traiga una palabra vetada. Devuelve si
+    /// lo pulsó.
+    /// </summary>
+    private static async Task<bool> PulsarDescargarAsync(IPage pagina)
+    {
+        try
+        {
+            var controles = pagina.Locator("button:visible, a:visible, input[type=button]:visible, input[type=submit]:visible")
+                .Filter(new LocatorFilterOptions { HasTextRegex = new System.Text.RegularExpressions.Regex("descargar", System.Text.RegularExpressions.RegexOptions.IgnoreCase) });
+            var total = await controles.CountAsync();
+            for (var i = 0; i < total; i++)
+            {
+                var control = controles.Nth(i);
+                var texto = await control.InnerTextAsync(new LocatorInnerTextOptions { Timeout = 3_000 });
+                if (VetoBuzonImss.Vetado(texto)) continue;
+                await control.ClickAsync(new LocatorClickOptions { Timeout = 10_000 });
+                return true;
+            }
+        }
+        catch (Exception ex) when (ex is PlaywrightException or TimeoutException) { }
+        return false;
+    }
 
     private static async Task<string?> TextoAlertaAsync(IPage pagina)
     {

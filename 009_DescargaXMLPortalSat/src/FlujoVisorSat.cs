@@ -929,6 +929,27 @@ internal static partial class FlujoVisorSat
         await Task.Delay(3000, ct);
     }
 
+    /// <summary>
+    /// Espera, con tope, a que el botón esté visible y habilitado. <c>false</c> si no llega a estarlo.
+    /// </summary>
+    static async Task<bool> BotonDisponibleAsync(ILocator boton, int ms, CancellationToken ct)
+    {
+        var limite = DateTime.UtcNow.AddMilliseconds(ms);
+        do
+        {
+            ct.ThrowIfCancellationRequested();
+            try
+            {
+                if (await boton.CountAsync() > 0 && await boton.IsVisibleAsync() && await boton.IsEnabledAsync())
+                    return true;
+            }
+            catch (Exception ex) when (ex is PlaywrightException or TimeoutException) { }
+            await Task.Delay(250, ct);
+        }
+        while (DateTime.UtcNow < limite);
+        return false;
+    }
+
     static async Task<bool> PresenteAsync(ILocator locator, int ms)
     {
         try

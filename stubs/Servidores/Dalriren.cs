@@ -41,11 +41,13 @@ public static class Dalriren
         grupo.MapPost("storageRestServices/addapi/documentos/files/{guidEmpresa}/{tipo}", async (string guidEmpresa, string tipo, HttpRequest solicitud) =>
         {
             if (!SesionValida(solicitud)) return Results.StatusCode(StatusCodes.Status401Unauthorized);
+            if (!Guid.TryParse(guidEmpresa, out _))
+                return Results.Json(new { code = 714, message = $"No existe la empresa {guidEmpresa}." }, statusCode: 400);
             if (solicitud.Headers["ApplicationType"] != tipo)
                 return Results.Json(new { code = 712, message = "ApplicationType no coincide con el tipo de documento." }, statusCode: 400);
             var archivo = solicitud.HasFormContentType ? (await solicitud.ReadFormAsync()).Files["file"] : null;
             if (archivo is null)
-                return Results.Json(new { code = 714, message = "No se recibió el archivo." }, statusCode: 400);
+                return Results.Json(new { code = 715, message = "No se recibió el archivo." }, statusCode: 400);
             var uuid = Path.GetFileNameWithoutExtension(archivo.FileName);
             if (Documentos.TryGetValue(uuid, out var existente))
                 return Respuesta(existente, "El documento ya existe en el ADD");

@@ -3,6 +3,7 @@ using DescargaXML.Instalador.Infraestructura;
 using DescargaXML.Instalador.Modelo;
 using DescargaXML.Instalador.Pasos;
 using Pelterio.Actualizaciones.Cliente.Equipo;
+using IIis = DescargaXML.Instalador.Infraestructura.IIis;
 
 namespace DescargaXML.Instalador.Desinstalacion;
 

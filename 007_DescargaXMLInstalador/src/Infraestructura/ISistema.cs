@@ -88,7 +88,7 @@ public interface ISistema
     bool ExisteArchivo(string ruta);
     /// <summary>Crea o reemplaza el texto. Falla si hay algo que no se puede escribir.</summary>
     void EscribirArchivo(string ruta,string contenido);
-    /// <summary>Termina los que usen un archivo de esa carpeta, para poder borrarla. Devuelve cuántos pudo.</summary>
+    /// <summary>Termina los que usen un archivo de esa carpeta, para poder borrarla. Devuelve cuántos siguen abiertos.</summary>
     int TerminarProcesosEnCarpeta(string carpeta);
     /// <summary>
     /// Counterpart of FijarVariableMaquina. Running processes keep the value they already read.

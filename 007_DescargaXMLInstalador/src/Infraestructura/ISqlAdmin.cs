@@ -19,7 +19,7 @@ public interface ISqlAdmin
     Task<string?> CuentaServicioSqlAsync(string cadenaMaster);
     Task<bool> SqlEsLocalAsync(string cadenaMaster);
     /// <summary>Si conecta, la versión del servidor. Si no, el motivo.</summary>
-    Task<string> ProbarAsync(string cadenaMaster);
+    Task<string?> ProbarAsync(string cadenaMaster);
     Task<bool> EsSysadminAsync(string cadenaMaster);
     Task<EstadoBase> EstadoBaseAsync(string cadenaMaster,string nombreBase);
     /// <summary>Archivo <c>.bak</c> con la base llena. Falla si no se respalda.</summary>
@@ -32,7 +32,7 @@ public interface ISqlAdmin
     Task<string?> UsuarioProtegidoAsync(string cadenaAppDb);
     /// <returns><c>false</c> si el usuario ya existía.</returns>
     Task<bool> SembrarUsuarioInicialAsync(string cadenaAppDb,string usuario,string password);
-    /// <returns>Nombre del usuario restablecido; <c>null</c> si no había uno protegido.</returns>
+    /// <returns><c>null</c> si se cambió; si no, el motivo (por ejemplo, que no hay usuario protegido).</returns>
     Task<string?> RestablecerPasswordProtegidoAsync(string cadenaAppDb,string password);
     /// <summary>
     /// Irreversible. Call RespaldarAsync first if the data must survive. Needs the master string,

@@ -220,11 +220,11 @@ public sealed class SqlAdminXmlAgent : ISqlAdmin
         var tablas = Convert.ToInt32(await EscalarAsync(cadenaBase, "SELECT COUNT(*) FROM sys.tables"));
         if (tablas == 0) return EstadoBase.Vacia;
         // Both the EF migrations history and Usuarios must exist to count as this application's
-        // database. Either one alone gives SinApp.
+        // database. Either one alone gives Ajena.
         var conApp = Convert.ToInt32(await EscalarAsync(cadenaBase,
             "SELECT CASE WHEN OBJECT_ID('dbo.__EFMigrationsHistory') IS NOT NULL "
             + "AND OBJECT_ID('dbo.Usuarios') IS NOT NULL THEN 1 ELSE 0 END")) == 1;
-        return conApp ? EstadoBase.ConApp : EstadoBase.SinApp;
+        return conApp ? EstadoBase.DeXmlAgent : EstadoBase.Ajena;
     }
 
     /// <inheritdoc />
@@ -287,7 +287,7 @@ public sealed class SqlAdminXmlAgent : ISqlAdmin
     public async Task<string?> UsuarioProtegidoAsync(string cadenaAppDb)
     {
         await using var db = Contexto(cadenaAppDb);
-        return await new ServicioUsuarios(db).NombreProtegidoAsync();
+        return await new ServicioUsuarios(db).NombreProtegidoAsync(CancellationToken.None);
     }
 
     /// <inheritdoc />
@@ -297,7 +297,7 @@ public sealed class SqlAdminXmlAgent : ISqlAdmin
         // Seeding happens only on a completely empty Usuarios table. Otherwise the method returns
         // false and changes nothing.
         if (await db.Usuarios.AnyAsync()) return false;
-        await SeedUsuarios.EjecutarAsync(db, usuario, password);
+        await SeedUsuarios.EjecutarAsync(db, usuario, password, CancellationToken.None);
         return true;
     }
 
@@ -324,7 +324,7 @@ public sealed class SqlAdminXmlAgent : ISqlAdmin
     public async Task<string?> RestablecerPasswordProtegidoAsync(string cadenaAppDb, string password)
     {
         await using var db = Contexto(cadenaAppDb);
-        var resultado = await new ServicioUsuarios(db).RestablecerPasswordProtegidoAsync(password, password);
+        var resultado = await new ServicioUsuarios(db).RestablecerPasswordProtegidoAsync(password, password, CancellationToken.None);
         // Success maps to null. Any failure returns the service's error text.
         return resultado.Exito ? null : resultado.Error;
     }

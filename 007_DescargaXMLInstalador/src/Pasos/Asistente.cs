@@ -94,7 +94,7 @@ public sealed class Asistente
       // passes true without prompting.
       ReinicioIis reinicio = EjecucionInstalacion.DecidirReinicio(cambiaraLlave, iisEncendido,
          !hayQueReinciar || _c.Confirmar("IIS ya estaba encendido: para que Control Agent vea la llave maestra hay que reiniciar " +
-            "los servicios de IIS, lo que detiene unos segundos los otros sitios de este servidor. ¿Hacerlo ahora?"));
+            "los servicios de IIS, lo que detiene unos segundos los otros sitios de este servidor. ¿Hacerlo ahora?", true));
 
       ResultadoCorreccionLlave resultado = await ejecucion.EjecutarAsync(plan, llaveOriginal, reinicio, new ProgresoConsola(_c));
       foreach (string texto in EjecucionCorreccionLlave.TextosResultado(resultado))
@@ -136,7 +136,7 @@ public sealed class Asistente
       }
 
       // The default answer is "no", so pressing Enter starts a new installation.
-      if (!_c.Confirmar("¿Control Agent ya está instalado en otra carpeta?", predeterminado: false))
+      if (!_c.Confirmar("¿Control Agent ya está instalado en otra carpeta?", porDefecto: false))
       {
          return null;
       }
@@ -306,7 +306,7 @@ public sealed class CapturaDatos(IConsola consola, ISistema sistema, IIis iis, I
             _c.Error(motivo);
          }
          else if (!ValidacionInstalacion.CarpetaConArchivos(carpeta) ||
-            _c.Confirmar(ValidacionInstalacion.PreguntaCarpetaConArchivos(carpeta), predeterminado: false))
+            _c.Confirmar(ValidacionInstalacion.PreguntaCarpetaConArchivos(carpeta), porDefecto: false))
          {
             return carpeta;
          }
@@ -399,7 +399,7 @@ public sealed class CapturaDatos(IConsola consola, ISistema sistema, IIis iis, I
          }
 
          // Declining to reuse an existing Control Agent database asks for another name.
-         if (!_c.Confirmar(ValidacionInstalacion.PreguntaBaseDeControlAgent(nombre), predeterminado: false))
+         if (!_c.Confirmar(ValidacionInstalacion.PreguntaBaseDeControlAgent(nombre), porDefecto: false))
          {
             continue;
          }
@@ -443,7 +443,7 @@ public sealed class CapturaDatos(IConsola consola, ISistema sistema, IIis iis, I
          {
             // The default "no" keeps asking for the key, so an empty answer alone never discards
             // the encrypted data.
-            if (_c.Confirmar("Sin la llave original, los datos cifrados de esta base quedarán ilegibles: habrá que volver a cargar las e.firmas, la contraseña del correo y activar la licencia. ¿Seguir con una llave nueva?", predeterminado: false))
+            if (_c.Confirmar("Sin la llave original, los datos cifrados de esta base quedarán ilegibles: habrá que volver a cargar las e.firmas, la contraseña del correo y activar la licencia. ¿Seguir con una llave nueva?", porDefecto: false))
             {
                return null;
             }

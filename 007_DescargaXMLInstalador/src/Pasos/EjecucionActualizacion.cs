@@ -118,7 +118,7 @@ public sealed class EjecucionActualizacion(ISistema sistema, IIis iis, ISqlAdmin
       string url = EjecucionInstalacion.PrepararAcceso(p, sistema, config.Puerto, config.DireccionAcceso);
       // A site that does not respond only produces a warning. The result still returns, with
       // respondio set to false.
-      bool respondio = await sistema.RespondeAsync($"http://localhost:{config.Puerto}/Login", ValidacionInstalacion.EsperaSitio);
+      bool respondio = await sistema.RespondeAsync($"http://localhost:{config.Puerto}/Login", ValidacionInstalacion.EsperaSitio, true);
       if (respondio)
       {
          p.Report(AvanceInstalacion.Info($"Listo: Control Agent {paquete.VersionTexto} está funcionando."));
@@ -129,7 +129,7 @@ public sealed class EjecucionActualizacion(ISistema sistema, IIis iis, ISqlAdmin
       }
 
       p.Report(AvanceInstalacion.Inicio(7));
-      actualizador.InstalarOAvisar(carpeta, config, p);
+      actualizador.InstalarOAvisar(carpeta, config, p, true);
 
       p.Report(AvanceInstalacion.Inicio(8));
       new HerramientaCertificados(sistema, paquete, Ubicaciones).InstalarOAvisar(carpeta, config.ProcesarJobs, actualizador, p);

@@ -1,4 +1,3 @@
-using DescargaXML.Core.Ambiente;
 using DescargaXML.Core.Instalacion;
 using DescargaXML.Core.Security;
 using DescargaXML.Instalador.Desinstalacion;
@@ -41,7 +40,7 @@ public sealed class InstalacionNueva
         MostrarResumen(capturada);
         // Cancelling here leaves the server untouched, because the master key is only read or
         // written after this confirmation.
-        if (!_c.Confirmar("¿Instalar con estos datos?"))
+        if (!_c.Confirmar("¿Instalar con estos datos?", true))
         {
             throw new InstalacionCancelada("Instalación cancelada; no se cambió nada.");
         }

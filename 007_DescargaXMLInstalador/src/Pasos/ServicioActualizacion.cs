@@ -89,7 +89,7 @@ public sealed class ServicioActualizacion
         }
         // Any state other than not-installed or stopped, including pending states, gets a stop
         // request.
-        if (_sistema.EstadoServicio(Nombre) is EstadoServicioWindows.NoInstalado or EstadoServicioWindows.Detenido)
+        if (_sistema.EstadoServicio(Nombre) is EstadoServicioWindows.NoExiste or EstadoServicioWindows.Detenido)
         {
             return;
         }

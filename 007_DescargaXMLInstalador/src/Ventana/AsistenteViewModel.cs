@@ -237,12 +237,55 @@ public sealed partial class AsistenteViewModel : ObservableObject
                         return;
                 }
 
+                // La pantalla valida y entrega lo capturado al estado antes de avanzar.
+                Ocupado = true;
+                try
+                {
+                        if (!await PantallaActual!.AlSeguirAsync())
+                        {
+                                return;
+                        }
+                }
+                finally
+                {
+                        Ocupado = false;
+                }
+
+                foreach (var linea in PantallaActual.LineasRegistro())
+                {
+                        _registrar(linea);
+                }
+
+                // Desinstalar desde la Bienvenida abre la ventana de desinstalación de ese sitio, que corre desde su copia.
+                if (_actual == Pantalla.Bienvenida && _e.Accion == AccionAsistente.Desinstalar && _e.SitioADesinstalar is { } sitio)
+                {
+                        _ui.AbrirDesinstalacion(sitio);
+                        Terminar(0);
+                        return;
+                }
+
                 // Rebuilt on every Next, because the answers given can change the action and the
                 // optional steps.
                 ArmarSecuencia();
 
-                IrA(NavegadorAsistente.Siguiente(_secuencia, Pantalla.Instalando) ?? Pantalla.Listo);
+                // Sin pantalla siguiente (Listo, Error) el botón cierra el asistente.
+                if (NavegadorAsistente.Siguiente(_secuencia, _actual) is not { } siguiente)
+                {
+                        Terminar(_actual == Pantalla.Error ? 1 : 0);
+                        return;
+                }
+
+                IrA(siguiente);
+                if (siguiente == Pantalla.Instalando)
+                {
+                        await EjecutarAsync();
+                }
         }
+
+        /// <summary>
+        /// Atrás solo mientras no se trabaja y la pantalla tiene una anterior en la secuencia.
+        /// </summary>
+        public bool PuedeAtras => !Ocupado && NavegadorAsistente.Anterior(_secuencia, _actual) is not null;
 
         private async Task EjecutarAsync()
         {
@@ -314,7 +357,7 @@ public sealed partial class AsistenteViewModel : ObservableObject
 
                 // A database is created only on a fresh install when a new key exists, or when
                 // there is no result yet and no existing key.
-                var creandoBase = _e.Accion == AccionAsistente.InstalacionVirgen && (_e.LlaveNueva != null || (_e.Resultado == null && !_e.LlaveExiste));
+                var creandoBase = _e.Accion == AccionAsistente.Instalar && (_e.LlaveNueva != null || (_e.Resultado == null && !_e.LlaveExiste));
 
                 _secuencia = NavegadorAsistente.Secuencia(_e.Accion, _e.Reparacion?.FaltaUsuarioInicial == true, creandoBase, _e.PideLlave);
 
@@ -360,7 +403,7 @@ public sealed partial class AsistenteViewModel : ObservableObject
                         Pasos[i].Estado = indice < 0
                                 ? Pasos[i].Estado
                                 : i < indice
-                                        ? EstadoPaso.Completado
+                                        ? EstadoPaso.Hecho
                                         : i == indice ? EstadoPaso.Actual : EstadoPaso.Pendiente;
                 }
 

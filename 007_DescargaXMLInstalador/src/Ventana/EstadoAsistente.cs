@@ -81,9 +81,9 @@ public sealed class EstadoAsistente
     /// <summary>Avisos de la ejecución, para el resumen.</summary>
     public List<string> AvisosEjecucion { get; } = new();
 
-    public string AvisoAdd { get; set; } = "";
+    public string? AvisoAdd { get; set; }
 
-    public string AvisoBase { get; set; } = "";
+    public string? AvisoBase { get; set; }
 
     /// <summary>Si IIS ya estaba corriendo antes de esta instalación.</summary>
     public bool IisYaActivo { get; set; }
@@ -105,8 +105,8 @@ public sealed class EstadoAsistente
     /// <summary>A dónde se mudan los archivos que se dan de baja.</summary>
     public string CarpetaRespaldo { get; set; } = "";
 
-    /// <summary>La llave que capturó el usuario, o vacía si no hubo que capturarla.</summary>
-    public string LlaveCapturada { get; set; } = "";
+    /// <summary>La llave que capturó el usuario, o null si no hubo que capturarla.</summary>
+    public string? LlaveCapturada { get; set; }
 
     /// <summary>La base no tenía llave maestra de origen.</summary>
     public bool SinLlaveOriginal { get; set; }
@@ -115,7 +115,7 @@ public sealed class EstadoAsistente
 
     public bool LlaveCambiara { get; set; }
 
-    public string AvisoLlave { get; set; } = "";
+    public string? AvisoLlave { get; set; }
 
     /// <summary>
     /// La llave maestra recién generada, si esta instalación creó una. La pantalla

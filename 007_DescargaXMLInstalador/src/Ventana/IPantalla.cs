@@ -6,8 +6,12 @@ namespace DescargaXML.Instalador.Ventana;
 /// Lo que el asistente necesita de todas las pantallas, sin conocer cuál está abierta.
 /// <c>Titulo</c>/<c>Descripcion</c> van encima de la tarjeta del asistente.
 /// </summary>
+/// <remarks>Sin WPF: las pruebas dirigen el flujo sin abrir ventana.</remarks>
 public interface IPantalla : INotifyPropertyChanged
 {
+    /// <summary>
+    /// These are bound from WPF, so a change must raise PropertyChanged or the view stays stale.
+    /// </summary>
     string Titulo { get; }
 
     /// <summary>

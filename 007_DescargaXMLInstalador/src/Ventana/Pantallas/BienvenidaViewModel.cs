@@ -42,15 +42,15 @@ public sealed class BienvenidaViewModel : PantallaBase
 
         void Falla(Exception ex) => Error = ex.Message;
 
-        BuscarComando = new Comando(Buscar, alError: Falla);
+        BuscarComando = new Comando(Buscar, alFallar: Falla);
 
         ExaminarComando = new Comando(() =>
         {
             var carpeta = _ui.ElegirCarpeta(OtraCarpeta);
             if (carpeta is not null) OtraCarpeta = carpeta;
-        }, alError: Falla);
+        }, alFallar: Falla);
 
-        MostrarOtraCarpetaComando = new Comando(() => OtraCarpetaVisible = true, alError: Falla);
+        MostrarOtraCarpetaComando = new Comando(() => OtraCarpetaVisible = true, alFallar: Falla);
     }
 
     public override string Titulo => "Bienvenida";

@@ -195,7 +195,7 @@ public sealed class InstalandoViewModel : PantallaBase
                 return async () =>
                 {
                     var resultadoCorreccion = await _x.CorreccionLlave.EjecutarAsync(
-                        corregir, llaveOriginal, reinicioCorregir, p);
+                        corregir, llaveOriginal, reinicioCorregir ?? ReinicioIis.NoHaceFalta, p);
                     alTerminarCorreccion(resultadoCorreccion);
                     return new ResultadoEjecucion(UrlCorreccion(corregir.Config), true, null, null);
                 };

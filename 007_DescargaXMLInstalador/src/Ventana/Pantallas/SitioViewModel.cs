@@ -55,7 +55,7 @@ public sealed class SitioViewModel : PantallaBase
         Direcciones = AccesoDirecto.Candidatas(direcciones);
         // Falls back to an empty address when there is no default, leaving the user to pick or
         // type one.
-        _direccionAcceso = e.DireccionAcceso ?? AccesoDirecto.PorOmision(direcciones) ?? "";
+        _direccionAcceso = e.DireccionAcceso is { Length: > 0 } guardada ? guardada : AccesoDirecto.PorOmision(direcciones) ?? "";
 
         // Both commands send their exception message to ErrorGeneral instead of letting it escape
         // the dialog.
@@ -67,14 +67,14 @@ public sealed class SitioViewModel : PantallaBase
             var carpeta = _ui.ElegirCarpeta(Carpeta);
             if (carpeta is not null)
                 Carpeta = carpeta;
-        }, onError: Falla);
+        }, alFallar: Falla);
 
         UsarSugeridoComando = new Comando(() =>
         {
             // With no suggestion available, the port text stays as the user left it.
             if (PuertoSugerido is { } puerto)
                 PuertoTexto = puerto.ToString();
-        }, onError: Falla);
+        }, alFallar: Falla);
     }
 
     private readonly EstadoAsistente _e;
@@ -257,6 +257,16 @@ public sealed class SitioViewModel : PantallaBase
         && (!CarpetaTieneArchivos || InstalarConArchivos)
         && ErrorPuerto is null
         && ErrorDireccionAcceso is null;
+
+    /// <summary>Lo validado pasa al estado: el resumen y la instalación lo leen de ahí.</summary>
+    public override Task<bool> AlSeguirAsync()
+    {
+        _e.Sitio = Sitio;
+        _e.Carpeta = Carpeta;
+        _e.Puerto = Puerto.Puerto;
+        _e.DireccionAcceso = DireccionAcceso.Trim();
+        return Task.FromResult(true);
+    }
 
     public override IEnumerable<string> LineasRegistro() =>
     [
