@@ -75,7 +75,7 @@ public static class Sat
             var id = (string?)(await LeerAsync(solicitud)).Descendants().First(e => e.Name.LocalName == "solicitud").Attribute("IdSolicitud");
             var resultado = "<VerificaSolicitudDescargaResponse xmlns=\"" + Des + "\"><VerificaSolicitudDescargaResult CodEstatus=\"5000\" ";
             if (id is null || !Solicitudes.TryGetValue(id, out var guardada))
-                return Sobre(resultado + "EstadoSolicitud=\"5\" CodigoEstadoSolicitud=\"5004\" NumeroCFDIs=\"0\" Mensaje=\"No se encontró la solicitud\"/></VerificaSolicitudDescargaResponse>");
+                return Sobre(resultado + "EstadoSolicitud=\"5\" CodigoEstadoSolicitud=\"\" NumeroCFDIs=\"0\" Mensaje=\"No se encontró la solicitud\"/></VerificaSolicitudDescargaResponse>");
             var paquetes = Enumerable.Range(1, (guardada.Archivos.Count + ArchivosPorPaquete - 1) / ArchivosPorPaquete)
                 .Select(n => $"<IdsPaquetes>{id}_{n:00}</IdsPaquetes>");
             return Sobre(resultado + $"EstadoSolicitud=\"3\" CodigoEstadoSolicitud=\"5000\" NumeroCFDIs=\"{guardada.Archivos.Count}\" Mensaje=\"Solicitud Aceptada\">"

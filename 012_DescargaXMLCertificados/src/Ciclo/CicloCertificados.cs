@@ -200,10 +200,10 @@ public sealed class CicloCertificados
 
         try
         {
-            if (solicitud.Tipo == TipoSolicitudCertificado.QuitarHttps)
+            if (solicitud.Tipo == TipoSolicitudCertificado.Quitar)
             {
                 mensaje = Quitar(config);
-                resultado = ResultadoCertificado.HttpsQuitado;
+                resultado = ResultadoCertificado.Quitado;
             }
             else
             {
@@ -213,7 +213,7 @@ public sealed class CicloCertificados
         }
         catch (Exception ex)
         {
-            resultado = ResultadoCertificado.Fallo;
+            resultado = ResultadoCertificado.Fallido;
             // Only InvalidOperationException messages reach the panel. Any other exception becomes
             // a generic text, so messages meant for the user must be thrown as
             // InvalidOperationException.
@@ -236,7 +236,7 @@ public sealed class CicloCertificados
         config.UltimoMensaje = solicitud.Mensaje;
         // The log keeps up to 500 characters of the full message, while the request and config
         // keep only the 400-character cut.
-        Registrar(resultado != ResultadoCertificado.Fallo, mensaje);
+        Registrar(resultado != ResultadoCertificado.Fallido, mensaje);
     }
 
     private string Quitar(ConfiguracionHttps config)
@@ -483,7 +483,7 @@ public sealed class CicloCertificados
         }
         catch (Exception ex)
         {
-            config.UltimoResultado = ResultadoCertificado.Fallo;
+            config.UltimoResultado = ResultadoCertificado.Fallido;
             config.UltimoMensaje = Recortar(MensajeDe(ex));
             Registrar(false, config.UltimoMensaje);
             _informar($"La revisión del certificado falló: {ex.GetType().Name}.");

@@ -21,7 +21,7 @@ public interface ISistemaCertificados
     LecturaTsPlus LeerTsPlus();
 
     /// <summary>La ruta física del sitio en IIS.</summary>
-    string RutaFisicaSitio(string sitio);
+    string? RutaFisicaSitio(string sitio);
 
     /// <summary>Los bindings https de un sitio.</summary>
     IReadOnlyList<BindingHttps> BindingsHttps(string sitio);
@@ -45,14 +45,14 @@ public interface ISistemaCertificados
     int? PidEscuchando(int puerto);
 
     /// <summary>Qué proceso usa <c>puerto</c>.</summary>
-    string QuienUsaPuerto(int puerto);
+    string? QuienUsaPuerto(int puerto);
 
     /// <summary>Los sitios con su ruta física.</summary>
-    IReadOnlyList<(string Nombre, string Ruta)> SitiosConRuta();
+    IReadOnlyList<(string Nombre, string? Ruta)> SitiosConRuta();
 
     /// <summary>La huella del certificado asociado en http.sys, o nulo si no
     /// hay ninguno.</summary>
-    string HuellaSslCert(string hostnamePort);
+    string? HuellaSslCert(string hostnamePort);
 
     /// <summary>Asocia el certificado en http.sys.</summary>
     void AsociarSslCert(string hostnamePort, string huella);

@@ -219,7 +219,7 @@ public sealed class SistemaCertificadosWindows : ISistemaCertificados
             enEscucha: pid is null && PuertosEnEscucha().Contains(puerto));
     }
 
-    public IReadOnlyList<(string Sitio, string? RutaFisica)> SitiosConRuta()
+    public IReadOnlyList<(string Nombre, string? Ruta)> SitiosConRuta()
     {
         var (codigo, salida) = Ejecutar(Appcmd, "list", "site", "/xml");
         if (codigo != 0)
@@ -228,7 +228,7 @@ public sealed class SistemaCertificadosWindows : ISistemaCertificados
         }
         // Runs one extra appcmd call per site.
         return AnalisisSistema.NombresSitios(salida)
-            .Select(n => (n, RutaFisica: RutaFisicaSitio(n)))
+            .Select(n => (n, Ruta: RutaFisicaSitio(n)))
             .ToList();
     }
 

@@ -89,4 +89,4 @@ public sealed record ArchivoNoUsableTsPlus(string Nombre, string Motivo)
 /// </summary>
 /// <param name="Archivos">Reconocidos (PKCS#12, pares PEM) Y los no usables: lo
 /// que no se pudo reconocer no se tira — se muestra.</param>
-public sealed record LecturaTsPlus(string Carpeta, IReadOnlyList<ArchivoTsPlus> Archivos);
+public sealed record LecturaTsPlus(string? Carpeta, IReadOnlyList<ArchivoTsPlus> Archivos);
