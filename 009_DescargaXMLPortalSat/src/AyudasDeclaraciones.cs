@@ -28,7 +28,7 @@ internal static class AyudasDeclaraciones
     /// </summary>
     private static readonly string[] Vetados =
     {
-        "presentar", "enviar", "firmar", "pagar", "declarar", "generar linea", "guardar", "eliminar", "cancelar",
+        "presentar", "presentacion", "enviar", "firmar", "pagar", "declarar", "generar linea", "guardar", "eliminar", "cancelar",
     };
 
     /// <summary>"Cálculo" → "calculo"; null o blanco, "".</summary>
