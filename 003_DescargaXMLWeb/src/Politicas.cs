@@ -1,3 +1,4 @@
+using DescargaXML.Web.Pages;
 using Microsoft.AspNetCore.Authorization;
 
 namespace DescargaXML.Web;

@@ -107,7 +107,7 @@ builder.Services.AddSingleton<InterceptorPdfAlmacen>();
 // Vida Scoped: cada petición usa su propio DbContext + pool de (hasta 5) conexiones.
 // El interceptor es singleton → se inyecta como perezoso para no acoplar DI.
 builder.Services.AddDbContext<AppDbContext>((sp, opciones) => ConfiguracionSqlServer
-        .UsarSqlServerApp(opciones, builder.Configuration.GetConnectionString("AppDb"))
+        .UsarBaseApp(opciones, builder.Configuration)
         .AddInterceptors(sp.GetRequiredService<InterceptorPdfAlmacen>()),
     ServiceLifetime.Scoped, ServiceLifetime.Scoped);
 // Claves del Data Protection de ASP.NET (cookie de autenticación) en la BD: cualquier
@@ -116,12 +116,15 @@ builder.Services.AddDbContext<AppDbContext>((sp, opciones) => ConfiguracionSqlSe
 builder.Services.AddDataProtection().SetApplicationName("ControlAgent")
     .PersistKeysToDbContext<AppDbContext>();
 
-// Hangfire persistido en la misma base (almacenamiento Data Compatibility 180).
+// Hangfire persistido en la misma base (almacenamiento Data Compatibility 180); con la base local
+// SQLite de prueba, en memoria.
 builder.Services.AddHangfire(configuracion => configuracion
     .SetDataCompatibilityLevel(Hangfire.CompatibilityLevel.Version_180)
     .UseSimpleAssemblyNameTypeSerializer()
     .UseRecommendedSerializerSettings()
-    .UseSqlServerStorage(builder.Configuration.GetConnectionString("AppDb")));
+    .UseStorage<JobStorage>(ConfiguracionSqlServer.EsSqlite(builder.Configuration)
+        ? new Hangfire.InMemory.InMemoryStorage()
+        : new Hangfire.SqlServer.SqlServerStorage(builder.Configuration.GetConnectionString("AppDb"))));
 
 // ProcesarJobs=false deja el dashboard vivo pero sin servidor de Hangfire (el otro
 // agente del ring cubre los jobs recurrentes).
@@ -594,7 +597,10 @@ using (var alcance = app.Services.CreateScope())
     {
         // Runs first in this scope because every later step queries or seeds tables that the
         // migrations create.
-        await db.Database.MigrateAsync();
+        if (ConfiguracionSqlServer.EsSqlite(app.Configuration))
+            await db.Database.EnsureCreatedAsync();
+        else
+            await db.Database.MigrateAsync();
     }
     finally
     {
@@ -621,7 +627,7 @@ using (var alcance = app.Services.CreateScope())
     var configuracionJobs = alcance.ServiceProvider.GetRequiredService<DescargaXML.Core.Servicios.ConfiguracionJobService>();
     // The stored configuration rebuilds every recurring schedule at each start, so hours changed
     // and saved in the app survive restarts.
-    var configuracion = await configuracionJobs.ObtenerAsync();
+    var configuracion = await configuracionJobs.ObtenerAsync(CancellationToken.None);
     configuracionJobs.ReprogramarJobDiario(configuracion.IntervaloHoras);
     configuracionJobs.ReprogramarJobConstancia(configuracion.HoraConstancia);
     configuracionJobs.ReprogramarJobOpinion(configuracion.HoraOpinion);
@@ -639,7 +645,7 @@ using (var alcance = app.Services.CreateScope())
     configuracionJobs.ReprogramarJobAvisos(configuracion.HoraAvisos);
     // Ensures the licence row exists before the licence job is scheduled and before the renewal
     // below is enqueued.
-    await alcance.ServiceProvider.GetRequiredService<ServicioLicencia>().AsegurarFilaAsync();
+    await alcance.ServiceProvider.GetRequiredService<ServicioLicencia>().AsegurarFilaAsync(CancellationToken.None);
     configuracionJobs.ReprogramarJobLicencia();
     configuracionJobs.ReprogramarJobMigracionAlmacen();
     configuracionJobs.ReprogramarJobPlazoDocumentos();
@@ -670,9 +676,9 @@ using (var alcance = app.Services.CreateScope())
     }
     // Reglas de facilidad administrativa: siembra si falta cualquier regla
     // del catálogo y las desactiva si caducaron (FACILIDADES.md, rango 2026+).
-    await SiembraReglasFacilidad.AplicarAsync(db);
+    await SiembraReglasFacilidad.AplicarAsync(db, CancellationToken.None);
     // Catálogo del INFONAVIT (INFONAVIT.md, rango 2026+): siembra si faltan valores.
-    await SiembraValoresInfonavit.AplicarAsync(db);
+    await SiembraValoresInfonavit.AplicarAsync(db, CancellationToken.None);
     // Re-evaluación programada (ULTIMOS-MOVIMIENTOS.md): excluir nóminas y
     // Excel del semanal, en su propia revisión y de una sola vez al arranque.
     var fuentesEvaluadas = await db.EvaluacionesPendientes.Select(x => x.Fuente).Distinct().ToListAsync();

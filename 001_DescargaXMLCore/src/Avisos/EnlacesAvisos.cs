@@ -15,6 +15,10 @@ public static class EnlacesAvisos
     public static string Atender(string url, RenglonAviso x)
         => $"{Base(url)}/Despacho?Vista=Lista&Alcance=todos&EmpresaIds={x.EmpresaId}&Atender={x.PendienteId}";
 
+    /// <summary>El pendiente de un mes, con ese periodo en el filtro para que la lista lo muestre.</summary>
+    public static string Atender(string url, int pendienteId, int empresaId, int ejercicio, int mes)
+        => $"{Base(url)}/Despacho?Vista=Lista&Alcance=todos&EmpresaIds={empresaId}&Atender={pendienteId}&Periodo={ejercicio:D4}-{mes:D2}";
+
     /// <summary>La lista del Despacho filtrada como la sección del correo.</summary>
     public static string Despacho(string url, string seccion) => Base(url) + "/Despacho?Vista=Lista&" + seccion switch
     {

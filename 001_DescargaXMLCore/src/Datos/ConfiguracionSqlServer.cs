@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.Extensions.Configuration;
 
 namespace DescargaXML.Core.Datos;
 
@@ -26,6 +27,23 @@ public static class ConfiguracionSqlServer
             opciones.UseSqlServer(cadena, o => { o.UseCompatibilityLevel(NivelCompatibilidad); }));
         // EF Core emits only SQL allowed at NivelCompatibilidad, and raising it can produce
         // statements an older server rejects. The builder is returned for chaining.
+        return opciones;
+    }
+
+    /// <summary>
+    /// La base de la app según <c>BaseDatos:Proveedor</c>: SQL Server (lo predeterminado) o "Sqlite",
+    /// la base local de prueba, cuyo esquema sale del modelo y no de las migraciones.
+    /// </summary>
+    public static bool EsSqlite(IConfiguration configuracion) =>
+        string.Equals(configuracion["BaseDatos:Proveedor"], "Sqlite", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>El proveedor que elige <see cref="EsSqlite"/>, con OpenIddict encima en ambos casos.</summary>
+    public static DbContextOptionsBuilder UsarBaseApp(this DbContextOptionsBuilder opciones, IConfiguration configuracion)
+    {
+        var cadena = configuracion.GetConnectionString("AppDb")!;
+        if (!EsSqlite(configuracion))
+            return opciones.UsarSqlServerApp(cadena);
+        Microsoft.EntityFrameworkCore.OpenIddictEntityFrameworkCoreHelpers.UseOpenIddict(opciones.UseSqlite(cadena));
         return opciones;
     }
 

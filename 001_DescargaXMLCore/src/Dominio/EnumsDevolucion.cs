@@ -420,9 +420,7 @@ public enum ResultadoCertificado
 {
     Aplicado = 1,
     Fallido = 2,
-    Quitado = 3,
-    Fallo = Fallido,
-    HttpsQuitado = Quitado
+    Quitado = 3
 }
 
 /// <summary>
@@ -709,8 +707,7 @@ public enum TipoSolicitud
 public enum TipoSolicitudCertificado
 {
     Aplicar = 1,
-    Quitar = 2,
-    QuitarHttps = Quitar
+    Quitar = 2
 }
 
 /// <summary>Tipo de tercero en la DIOT</summary>

@@ -97,6 +97,16 @@ public static class ReglasExclusion
         return mes;
     }
 
+    /// <summary>
+    /// Si con lo que va del ejercicio la regla ya no aplicará en el siguiente: el siguiente mide su
+    /// tope contra este ejercicio como "anterior", así que solo cuenta en las reglas que miran el
+    /// ejercicio anterior y cuando los ingresos acumulados rebasan el tope.
+    /// </summary>
+    public static bool NoAplicaraElSiguiente(ReglaFacilidad regla, IngresosTope ingresos)
+        => regla.Tope is decimal tope
+           && regla.BaseTope is BaseTope.EjercicioAnterior or BaseTope.Ambos
+           && ingresos.MesesActual.Take(12).Sum() > tope;
+
     /// <summary>Mes 1..12 en el que los ingresos acumulados rebasan el tope; null si no.</summary>
     private static int? MesQueRebasa(decimal tope, IReadOnlyList<decimal> meses)
     {

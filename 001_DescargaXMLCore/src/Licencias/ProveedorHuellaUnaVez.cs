@@ -11,14 +11,14 @@ public sealed class ProveedorHuellaUnaVez : IProveedorHuella
 {
     /// <summary>
     /// Lazy's default mode runs the factory once, even across threads. It also caches a thrown
-    /// exception, so outside Windows every call rethrows the same one.
+    /// exception, so a failed read rethrows the same one on every call.
     /// </summary>
     private readonly Lazy<string?> _huella = new(() =>
     {
-        // Fuera de Windows la huella no puede calcularse.
+        // Fuera de Windows el identificador del equipo es el del sistema (/etc/machine-id), con el
+        // mismo cálculo; sin huella la licencia no podría evaluarse.
         if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException(
-                "La huella del equipo solo se calcula en Windows.");
+            return CalculadorHuella.Calcular(File.ReadAllText("/etc/machine-id"));
         return new ProveedorHuellaWindows().ObtenerHuella();
     });
 

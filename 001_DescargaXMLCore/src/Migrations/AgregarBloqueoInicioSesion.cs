@@ -14,13 +14,30 @@ namespace DescargaXML.Core.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.AddColumn<int>(
+                name: "IntentosFallidos",
+                table: "Usuarios",
+                type: "int",
+                nullable: false,
+                defaultValue: 0);
 
+            migrationBuilder.AddColumn<DateTime>(
+                name: "BloqueadoHastaUtc",
+                table: "Usuarios",
+                type: "datetime2",
+                nullable: true);
         }
 
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.DropColumn(
+                name: "IntentosFallidos",
+                table: "Usuarios");
 
+            migrationBuilder.DropColumn(
+                name: "BloqueadoHastaUtc",
+                table: "Usuarios");
         }
     }
 }

@@ -11,5 +11,11 @@ namespace DescargaXML.Core.Migrations
     [Migration("20261023220202_QuitarReglasAnalisis")]
     public partial class QuitarReglasAnalisis : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Las reglas de análisis salen del modelo: su tabla se retira donde aún exista.
+            migrationBuilder.Sql("IF OBJECT_ID(N'[ReglasAnalisis]', N'U') IS NOT NULL DROP TABLE [ReglasAnalisis];");
+        }
     }
 }

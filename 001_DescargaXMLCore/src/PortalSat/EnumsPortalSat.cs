@@ -62,7 +62,13 @@ public enum EstadoMesOpinion
     /// <summary>
     /// NoEvaluada comes after both failure states, at 8.
     /// </summary>
-    NoEvaluada = 8
+    NoEvaluada = 8,
+    /// <summary>
+    /// CorporativaActual and SinCorporativa (9 and 10) are the states in which the opinions page
+    /// disables "Bajar ahora"; no service sets them yet.
+    /// </summary>
+    CorporativaActual = 9,
+    SinCorporativa = 10
 }
 
 /// <summary>Bajada de la opinión de cumplimiento del IMSS</summary>

@@ -51,7 +51,7 @@ public static class DesgloseImpuestosHistorial
         => Calcular(c, impuestos, (conceptos ?? Array.Empty<CfdiConcepto>())
             .Select(ConceptoIepsHistorial.Desde).ToList());
 
-    private static DesgloseImpuestos Calcular(
+    public static DesgloseImpuestos Calcular(
         CfdiDescargado c,
         IEnumerable<CfdiImpuesto> impuestos,
         IEnumerable<ConceptoIepsHistorial> conceptos)

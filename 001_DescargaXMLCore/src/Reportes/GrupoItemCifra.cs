@@ -6,5 +6,8 @@ public enum GrupoItemCifra
     Suma,
     Excluido,
     NoSuma,
-    Cancelado
+    Cancelado,
+
+    /// <summary>Un CFDI cuyos conceptos no se conocen; no entra en los cambios en lote.</summary>
+    SinConceptosConocidos
 }

@@ -102,7 +102,7 @@ public static class AutorizacionMcp
         if (!await configuracion.PlataformaPermitidaAsync(plataformaCliente.Value, ct))
         {
             await BitacoraAsync(db, reloj, false,
-                $"Conexión con {plataformaCliente.Value.Nombre()} rechazada: la plataforma no está permitida",
+                $"Conexión con {TextosPlataforma.Nombre(plataformaCliente.Value)} rechazada: la plataforma no está permitida",
                 usuario.NombreUsuario, nombreCliente, ip, ct);
             return PaginasOAuthMcp.Mensaje(ctx, StatusCodes.Status403Forbidden,
                 "Plataforma no permitida", PlataformasMcp.MotivoApagada(plataformaCliente.Value));
@@ -114,7 +114,7 @@ public static class AutorizacionMcp
         if (!usuario.PuedeConectarIa)
         {
             await BitacoraAsync(db, reloj, false,
-                $"Conexión con {plataformaCliente.Value.Nombre()} rechazada: el usuario no tiene permiso",
+                $"Conexión con {TextosPlataforma.Nombre(plataformaCliente.Value)} rechazada: el usuario no tiene permiso",
                 usuario.NombreUsuario, nombreCliente, ip, ct);
             return PaginasOAuthMcp.Mensaje(ctx, StatusCodes.Status403Forbidden,
                 "Sin permiso", MensajeSinPermiso);
@@ -153,7 +153,7 @@ public static class AutorizacionMcp
             if (ctx.Request.Form.ContainsKey("deny"))
             {
                 await BitacoraAsync(db, reloj, false,
-                    $"Conexión con {plataformaCliente.Value.Nombre()} cancelada por el usuario",
+                    $"Conexión con {TextosPlataforma.Nombre(plataformaCliente.Value)} cancelada por el usuario",
                     usuario.NombreUsuario, nombreCliente, ip, ct);
                 return Rechazar(OpenIddictConstants.Errors.AccessDenied,
                     "El usuario canceló la conexión.");
@@ -166,7 +166,7 @@ public static class AutorizacionMcp
                 // Logged only after issuing returns, so an exception while issuing is not recorded
                 // as a success.
                 await BitacoraAsync(db, reloj, true,
-                    $"Conexión con {plataformaCliente.Value.Nombre()} autorizada", usuario.NombreUsuario, nombreCliente, ip, ct);
+                    $"Conexión con {TextosPlataforma.Nombre(plataformaCliente.Value)} autorizada", usuario.NombreUsuario, nombreCliente, ip, ct);
                 return resultado;
             }
         }
@@ -320,7 +320,7 @@ public static class AutorizacionMcp
             var nombreCliente = Limpio(
                 await apps.GetDisplayNameAsync(cliente!, ctx.RequestAborted) ?? "Aplicación sin nombre", 64);
             await BitacoraAsync(db, reloj, false,
-                $"Canje o renovación con {plataformaCliente.Value.Nombre()} rechazado: la plataforma no está permitida",
+                $"Canje o renovación con {TextosPlataforma.Nombre(plataformaCliente.Value)} rechazado: la plataforma no está permitida",
                 nombreUsuario ?? "desconocido", nombreCliente, ctx.Connection.RemoteIpAddress, ctx.RequestAborted);
             return Rechazar(OpenIddictConstants.Errors.InvalidGrant, PlataformasMcp.MotivoApagada(plataformaCliente.Value));
         }

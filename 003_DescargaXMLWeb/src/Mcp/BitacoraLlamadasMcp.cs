@@ -32,11 +32,11 @@ public static class BitacoraLlamadasMcp
         var sub = usuario?.FindFirst("sub")?.Value;
         int? usuarioId = int.TryParse(sub, out var id) ? id : null;
 
-        // A missing or unreadable "mcp_entrada" claim is logged as the Web entry point, never as
+        // A missing or unreadable "mcp_entrada" claim is logged as the OAuth entry point, never as
         // an error.
         var entrada = Enum.TryParse<EntradaMcp>(usuario?.FindFirst("mcp_entrada")?.Value, out var e)
             ? e
-            : EntradaMcp.Web;
+            : EntradaMcp.OAuth;
 
         // Nombre is null when the token has no "name" claim.
         return (usuarioId, usuario?.FindFirst("name")?.Value, entrada);
@@ -68,14 +68,14 @@ public static class BitacoraLlamadasMcp
         {
             var respuesta = await siguiente(solicitud, ct);
             // A response with IsError null counts as success.
-            resultado = respuesta.IsError == true ? ResultadoMcp.Error : ResultadoMcp.Ok;
+            resultado = respuesta.IsError == true ? ResultadoMcp.Error : ResultadoMcp.Correcto;
             return respuesta;
         }
         finally
         {
             // Una llamada que la puerta rechazó devuelve una respuesta normal: sin esto la
             // bitácora marcaría como éxito lo que de facto falla en el cliente.
-            if (contexto?.Rechazada == true) resultado = ResultadoMcp.Rechazo;
+            if (contexto?.Rechazada == true) resultado = ResultadoMcp.Rechazado;
             // RegistrarAsync catches its own failures, so logging never replaces the tool's
             // response or its original exception.
             await RegistrarAsync(solicitud, contexto, resultado, inicio);
@@ -94,7 +94,7 @@ public static class BitacoraLlamadasMcp
 
         try
         {
-            // Outside an HTTP request there is no user. The record then gets a null id and the Web
+            // Outside an HTTP request there is no user. The record then gets a null id and the OAuth
             // entry point.
             var usuario = servicios.GetService<IHttpContextAccessor>()?.HttpContext?.User;
             var (usuarioId, nombre, entrada) = LeerQuien(usuario);
@@ -118,7 +118,7 @@ public static class BitacoraLlamadasMcp
             // El filtro corre dentro del pipeline de peticiones, donde la bitácora
             // (DbContext de ámbito) no está disponible: se crea un ámbito propio.
             using var ambito = servicios.GetRequiredService<IServiceScopeFactory>().CreateScope();
-            await ambito.ServiceProvider.GetRequiredService<ServicioBitacoraMcp>().RegistrarAsync(registro);
+            await ambito.ServiceProvider.GetRequiredService<ServicioBitacoraMcp>().RegistrarAsync(registro, CancellationToken.None);
         }
         catch (Exception ex)
         {

@@ -98,7 +98,7 @@ public sealed class HerramientasAccionesPendientesMcp
     {
         return nota is not null && nota.Length > 2000
             ? Task.FromResult(Rechazo(null, "La nota no puede tener más de 2000 caracteres."))
-            : Ejecutar(pendiente, marca, AccionPendiente.Atender, nota, null, ct);
+            : Ejecutar(pendiente, marca, AccionPendiente.Resolver, nota, null, ct);
     }
 
     private async Task<CallToolResult> Ejecutar(int pendiente, int marca, AccionPendiente accion, string? texto,

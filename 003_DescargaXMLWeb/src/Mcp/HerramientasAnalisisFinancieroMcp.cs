@@ -639,7 +639,7 @@ public sealed class HerramientasAnalisisFinancieroMcp(
             regimenes = c.Datos.Regimenes.Select(r => new
                 { clave = r.Clave, descripcion = r.Descripcion, fechaInicio = r.FechaInicio, fechaFin = r.FechaFin }),
             obligaciones = c.Datos.Obligaciones.Select(o => new
-                { descripcion = o.Descripcion, vencimiento = o.Vencimiento, activa = o.Activa }),
+                { descripcion = o.Descripcion, fechaInicio = o.FechaInicio, familia = o.Familia }),
             obligacionesDeLaMasReciente = c.Datos.EsLaMasReciente,
             enlace = _enlaces.Absoluto($"/Constancias?Filtrado=true&EmpresaIds={empresa}&Anio={HoraMexico.DesdeUtc(c.ObtenidaUtc).Year}"),
         };

@@ -372,16 +372,16 @@ public sealed class HerramientasCfdiMcp
 
     private static bool Sentido(string? texto, out SentidoFiltro sentido)
     {
-        sentido = SentidoFiltro.Ambos;
+        sentido = SentidoFiltro.Todos;
         switch (texto?.Trim().ToLowerInvariant())
         {
             case null or "" or "todos":
                 return true;
             case "emitidos":
-                sentido = SentidoFiltro.Emitidos;
+                sentido = SentidoFiltro.Emitidas;
                 return true;
             case "recibidos":
-                sentido = SentidoFiltro.Recibidos;
+                sentido = SentidoFiltro.Recibidas;
                 return true;
             default:
                 return false;

@@ -73,7 +73,7 @@ public sealed class HerramientasDocumentosMcp
         }
         // The last request is read even when no document exists, so an empty answer can still
         // report its status. Passing null ids then makes esResultadoDeLaPeticion false.
-        var peticion = await _fachada.UltimaPeticionAsync(UsuarioId(), empresa, TipoDocumentoPortalSat.ConstanciaFiscal, ct);
+        var peticion = await _fachada.UltimaPeticionAsync(UsuarioId(), empresa, TipoDocumentoPortalSat.Constancia, ct);
         if (busqueda.Documento is null)
             return SinDocumento("constancias", empresa, anio, mes, Peticion(peticion, null, null));
         var d = busqueda.Documento;
@@ -86,7 +86,7 @@ public sealed class HerramientasDocumentosMcp
             new
             {
                 regimenes = d.Datos.Regimenes.Select(r => new { clave = r.Clave, descripcion = r.Descripcion, fechaInicio = r.FechaInicio, fechaFin = r.FechaFin }),
-                obligaciones = d.Datos.Obligaciones.Select(o => new { o.Obligacion, o.FechaInicio, o.EsEstablecida }),
+                obligaciones = d.Datos.Obligaciones.Select(o => new { obligacion = o.Descripcion, o.FechaInicio, o.Familia }),
                 obligacionesDeLaMasReciente = d.Datos.EsLaMasReciente
             },
             avisos,
@@ -128,7 +128,7 @@ public sealed class HerramientasDocumentosMcp
         // value maps to SAT.
         var tipo = institucion == InstitucionOpinion.Imss ? TipoOpinionImss : TipoOpinionSat;
         var peticion = await _fachada.UltimaPeticionAsync(UsuarioId(), empresa,
-            institucion == InstitucionOpinion.Imss ? TipoDocumentoPortalSat.OpinionCumplimientoImss : TipoDocumentoPortalSat.OpinionCumplimientoSat, ct);
+            institucion == InstitucionOpinion.Imss ? TipoDocumentoPortalSat.OpinionImss : TipoDocumentoPortalSat.Opinion, ct);
         if (busqueda.Documento is null)
             return SinDocumento(institucion == InstitucionOpinion.Imss ? "opiniones IMSS" : "opiniones SAT", empresa, anio, mes, Peticion(peticion, null, null));
         var d = busqueda.Documento;

@@ -84,11 +84,9 @@ public sealed class HerramientasEmpresasMcp(
         }
 
         // The IVA link uses the period the facade resolved, not the raw arguments. With no month,
-        // that is the whole year. The DateOnly bounds become midnight DateTime values, and
-        // regresar: true asks the page for a way back.
+        // that is the whole year. The DateOnly bounds become midnight DateTime values.
         var analizar = enlaces.Absoluto(LigasTablero.Iva(
-            empresa, tablero.Periodo.Desde.ToDateTime(TimeOnly.MinValue), tablero.Periodo.Hasta.ToDateTime(TimeOnly.MinValue),
-            nombre: null, regresar: true));
+            empresa, tablero.Periodo.Desde.ToDateTime(TimeOnly.MinValue), tablero.Periodo.Hasta.ToDateTime(TimeOnly.MinValue)));
         return Respuesta(new { tablero, enlace = analizar });
     }
 

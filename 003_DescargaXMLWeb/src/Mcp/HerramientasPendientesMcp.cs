@@ -280,7 +280,7 @@ public sealed class HerramientasPendientesMcp
     private static string TextoEstado(Core.Dominio.EstadoPendiente e) => e switch
     {
         Core.Dominio.EstadoPendiente.Abierto => "abierto",
-        Core.Dominio.EstadoPendiente.Resuelto => "resuelto",
+        Core.Dominio.EstadoPendiente.ResueltoPorUsuario => "resuelto",
         _ => "cerrado",
     };
 

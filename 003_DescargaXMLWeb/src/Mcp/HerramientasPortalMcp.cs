@@ -70,19 +70,19 @@ public sealed class HerramientasPortalMcp
         }
 
         var peticion = await _fachada.PedirAsync(UsuarioId(), empresa, documento, mas_reciente, ct);
-        // The web page link is built once, since the DelMes, Demasiadas and queued answers all
+        // The web page link is built once, since the DocumentoDelMes, LimiteClaude and queued answers all
         // include it.
         var pagina = Pagina(empresa, documento);
 
         switch (peticion.Resultado)
         {
-            case ResultadoPeticionPortalMcp.EmpresaInexistente:
+            case ResultadoPeticionPortalMcp.EmpresaNoExiste:
                 _contexto.Rechazar(empresa);
                 return Error("La empresa no existe.");
 
             // A document already obtained this month is offered back and nothing is queued. This
             // result relies on DelMes being non-null.
-            case ResultadoPeticionPortalMcp.DelMes:
+            case ResultadoPeticionPortalMcp.DocumentoDelMes:
                 return Respuesta(new
                 {
                     ok = true,
@@ -99,7 +99,7 @@ public sealed class HerramientasPortalMcp
 
             // This message needs both UltimaPeticionUtc and PuedePedirDesdeUtc to be set for this
             // result. It points to the web page, which has no 30-day limit.
-            case ResultadoPeticionPortalMcp.Demasiadas:
+            case ResultadoPeticionPortalMcp.LimiteClaude:
                 _contexto.Rechazar(empresa);
                 return Error(
                     $"Ya se pidió este documento vía IA el {Fecha(peticion.UltimaPeticionUtc!.Value)}. Desde una IA solo se " +
@@ -108,7 +108,7 @@ public sealed class HerramientasPortalMcp
                     $"ese límite: pídelo aquí: {_enlaces.Absoluto(pagina)}");
 
             // The facade's own message is shown as given, so it must be set for these results.
-            case ResultadoPeticionPortalMcp.SinEfirma or ResultadoPeticionPortalMcp.SinCarpeta:
+            case ResultadoPeticionPortalMcp.SinEfirma or ResultadoPeticionPortalMcp.Rechazada:
                 _contexto.Rechazar(empresa);
                 return Error(peticion.Mensaje!);
 

@@ -80,7 +80,7 @@ public sealed class HerramientasReportesMcp
             return Error(err);
 
         var resultado = await fachada.IvaAsync(UsuarioId(), empresa, anioUsado, mesUsado,
-            ConNotas: !sinNotasCredito, rfc, hoy, ct, ConImportacion: !sinIvaImportacion);
+            considerarNotas: !sinNotasCredito, rfc, hoy, ct, incluirImportacion: !sinIvaImportacion);
         // A null result is reported as a missing company. Every tool uses this same message.
         if (resultado is null)
         {
@@ -228,7 +228,7 @@ public sealed class HerramientasReportesMcp
             return Error("El lado debe ser clientes o proveedores; sin valor, ambos.");
 
         var resultado = await fachada.EstadoCuentaAsync(
-            UsuarioId(), empresa, inicio, fin, ladoElegido, rfc, soloConSaldo, ConNotas: !sinNotasCredito, ct);
+            UsuarioId(), empresa, inicio, fin, ladoElegido, rfc, soloConSaldo, considerarNotas: !sinNotasCredito, ct);
         if (resultado is null)
         {
             contexto.Rechazar(empresa);
@@ -290,7 +290,7 @@ public sealed class HerramientasReportesMcp
         var ladoElegido = ladoPedido.Value;
 
         var resultado = await fachada.AntiguedadSaldosAsync(
-            UsuarioId(), empresa, corte, ladoElegido, rfc, soloConSaldo, ConNotas: !sinNotasCredito, ct);
+            UsuarioId(), empresa, corte, ladoElegido, rfc, soloConSaldo, considerarNotas: !sinNotasCredito, ct);
         if (resultado is null)
         {
             contexto.Rechazar(empresa);
@@ -571,8 +571,8 @@ public sealed class HerramientasReportesMcp
         var filtro = contabilizado?.Trim().ToLowerInvariant() switch
         {
             null or "" or "todos" => ContabilizadoFiltro.Todos,
-            "contabilizados" => ContabilizadoFiltro.SoloContabilizados,
-            "sin_contabilizar" => ContabilizadoFiltro.SoloNoContabilizados,
+            "contabilizados" => ContabilizadoFiltro.Si,
+            "sin_contabilizar" => ContabilizadoFiltro.No,
             _ => (ContabilizadoFiltro?)null
         };
         if (filtro is null)

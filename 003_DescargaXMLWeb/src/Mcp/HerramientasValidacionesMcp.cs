@@ -101,7 +101,7 @@ public sealed class HerramientasValidacionesMcp
         var advertencias = new List<string>();
         // A key that exists but does not apply to the requested side still returns a result, with
         // this notice added.
-        if (!detalle.Aplica) advertencias.Add("La validación no aplica a CFDI " + (ladoCfdi == LadoCfdi.Emitidos ? "emitidos" : "recibidos") + ".");
+        if (!detalle.Aplica) advertencias.Add("La validación no aplica a CFDI " + (ladoCfdi == LadoCfdi.Emitida ? "emitidos" : "recibidos") + ".");
         // The facade may return fewer rows than Total. For example, Total 350 with 200 rows gives
         // "Hay 350 hallazgos; se devuelven los primeros 200." and hayMas true.
         if (detalle.Total > detalle.Hallazgos.Count) advertencias.Add($"Hay {detalle.Total} hallazgos; se devuelven los primeros {detalle.Hallazgos.Count}.");
@@ -173,18 +173,18 @@ public sealed class HerramientasValidacionesMcp
 
     /// <summary>
     /// Input is trimmed and lower-cased, so " Emitidas " works. Null, empty or blank input means
-    /// recibidos, and singular forms are accepted. On false, lado is left as Recibidos and is not
+    /// recibidos, and singular forms are accepted. On false, lado is left as Recibida and is not
     /// meant to be used.
     /// </summary>
     private static bool Lado(string? texto, out LadoCfdi lado)
     {
-        lado = LadoCfdi.Recibidos;
+        lado = LadoCfdi.Recibida;
         switch (texto?.Trim().ToLowerInvariant())
         {
             case null or "" or "recibida" or "recibidas":
                 return true;
             case "emitida" or "emitidas":
-                lado = LadoCfdi.Emitidos;
+                lado = LadoCfdi.Emitida;
                 return true;
             default:
                 return false;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using DescargaXML.Core;
-using DescargaXML.Core.Domain;
 
 namespace DescargaXML.Web.Mcp;
 

@@ -83,7 +83,7 @@ public sealed class ManejadorBearerMcp : AuthenticationHandler<AuthenticationSch
             return AuthenticateResult.Fail("Token no válido.");
         }
 
-        return Aceptar(resultado.Principal, EntradaMcp.Interactivo);
+        return Aceptar(resultado.Principal, EntradaMcp.OAuth);
     }
 
     /// <summary>
@@ -140,9 +140,9 @@ public sealed class ManejadorBearerMcp : AuthenticationHandler<AuthenticationSch
         var identidad = new ClaimsIdentity(Scheme.Name, "name", "role");
         identidad.AddClaim(new Claim("sub", fila.UsuarioId.ToString()));
         identidad.AddClaim(new Claim("name", fila.NombreUsuario));
-        identidad.AddClaim(new Claim("plataforma", Plataforma.MCP.ToString()));
+        identidad.AddClaim(new Claim("plataforma", Plataforma.Local.ToString()));
 
-        return Aceptar(new ClaimsPrincipal(identidad), EntradaMcp.Personal);
+        return Aceptar(new ClaimsPrincipal(identidad), EntradaMcp.TokenPersonal);
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using DescargaXML.Core.Mcp;
 using Microsoft.AspNetCore.Http;
 
 namespace DescargaXML.Web.Mcp;
@@ -17,6 +18,31 @@ public sealed class MiddlewareEstadoMcp
         _estado = estado;
         _llaves = llaves;
         _log = log;
+    }
+
+    /// <summary>
+    /// Antes de las rutas del conector: aplica la dirección pública y el encendido guardados y carga
+    /// las claves de firma, para que OpenIddict y la autenticación del MCP trabajen con lo vigente.
+    /// </summary>
+    public async Task InvokeAsync(HttpContext contexto)
+    {
+        if (NecesitaEstado(contexto.Request.Path))
+        {
+            try
+            {
+                var configuracion = await contexto.RequestServices.GetRequiredService<ServicioConfiguracionMcp>()
+                    .LeerAsync(contexto.RequestAborted);
+                _estado.Aplicar(new DireccionMcp(configuracion.Encendido, configuracion.UrlPublica));
+                await _llaves.AsegurarAsync(contexto.RequestAborted);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                // Sin poder leer, la petición sigue con la dirección que ya estaba aplicada.
+                _log.LogError(ex, "No se pudo preparar el estado del conector MCP.");
+            }
+        }
+
+        await _siguiente(contexto);
     }
 
     /// <summary>Si la ruta es parte del conector MCP: <c>/mcp</c>, la autorización OAuth o los metadatos.</summary>

@@ -46,7 +46,7 @@ internal static class PaginasOAuthMcp
             $" value=\"{Codificador.Encode(tokenAntiforgery)}\" />");
 
         // Lo que el visitante declara como cliente no vale para atribuir nada (ADM-05).
-        var cliente = plataforma == Plataforma.ClienteLocal;
+        var cliente = plataforma == Plataforma.Local;
         // For a local client the label is fixed text. The name the client declares appears only as
         // a declaration and never picks the platform.
         var plataformaNombre = cliente ? "cliente local" : TextosPlataforma.Nombre(plataforma);

@@ -64,7 +64,7 @@ public static class PlataformasMcp
         // Loopback URIs are checked before parsing. Any loopback redirect counts as a local
         // client.
         if (RedireccionesMcp.EsLoopback(uri))
-            return Plataforma.ClienteLocal;
+            return Plataforma.Local;
         if (!Uri.TryCreate(uri, UriKind.Absolute, out var u) || !u.IsWellFormedOriginalString())
             return null;
         // Query and fragment are looked for in the raw string, so a '?' or '#' anywhere makes the
@@ -78,7 +78,7 @@ public static class PlataformasMcp
         if (u.Host.Equals(HostChatGpt, StringComparison.OrdinalIgnoreCase)
             && (path == RutaChatGptEstable || RutaChatGptConId.IsMatch(path))
             && EsCanonica(uri, u))
-            return Plataforma.ChatGpt;
+            return Plataforma.ChatGPT;
         if (Array.Exists(HostsGemini, h => h.Equals(u.Host, StringComparison.OrdinalIgnoreCase))
             && RutaGemini.IsMatch(path) && EsCanonica(uri, u))
             return Plataforma.Gemini;

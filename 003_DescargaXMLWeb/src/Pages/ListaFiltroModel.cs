@@ -36,10 +36,10 @@ public sealed record ListaFiltroModel(string Id, string Etiqueta, string NombreI
             // catalogue text.
             return Seleccion.Modo switch
             {
-                ModoSeleccion.Todos => Todas,
-                ModoSeleccion.Ninguno => Ninguna,
-                ModoSeleccion.MenosEstas when Seleccion.Valores.Count > 0 => $"{Todas} menos {Seleccion.Valores.Count}",
-                ModoSeleccion.SoloEstas when Seleccion.Valores.Count == 1 => Seleccion.Valores[0],
+                ModoSeleccion.Todas => Todas,
+                ModoSeleccion.Ninguna => Ninguna,
+                ModoSeleccion.Excluir when Seleccion.Valores.Count > 0 => $"{Todas} menos {Seleccion.Valores.Count}",
+                ModoSeleccion.Incluir when Seleccion.Valores.Count == 1 => Seleccion.Valores[0],
                 _ => $"{Seleccion.Valores.Count} {Plural}",
             };
         }

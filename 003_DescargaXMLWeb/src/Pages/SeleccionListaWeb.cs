@@ -11,9 +11,9 @@ public static class SeleccionListaWeb
     /// </summary>
     public static string Describir(SeleccionLista s) => s.Modo switch
     {
-        ModoSeleccion.Solo => string.Join(", ", s.Valores.Take(3))
+        ModoSeleccion.Incluir => string.Join(", ", s.Valores.Take(3))
                               + (s.Valores.Count > 3 ? $" +{s.Valores.Count - 3}" : ""),
-        ModoSeleccion.Salvo => "todas menos " + string.Join(", ", s.Valores.Take(3))
+        ModoSeleccion.Excluir => "todas menos " + string.Join(", ", s.Valores.Take(3))
                                + (s.Valores.Count > 3 ? $" +{s.Valores.Count - 3}" : ""),
         ModoSeleccion.Ninguna => "ninguna",
         _ => ""
@@ -27,8 +27,8 @@ public static class SeleccionListaWeb
         string incluidas, string excluidas, SeleccionLista s) => s.Modo switch
     {
         ModoSeleccion.Ninguna => [$"{incluidas}=-"],
-        ModoSeleccion.Solo => s.Valores.Select(v => $"{incluidas}={Uri.EscapeDataString(v)}"),
-        ModoSeleccion.Salvo => s.Valores.Select(v => $"{excluidas}={Uri.EscapeDataString(v)}"),
+        ModoSeleccion.Incluir => s.Valores.Select(v => $"{incluidas}={Uri.EscapeDataString(v)}"),
+        ModoSeleccion.Excluir => s.Valores.Select(v => $"{excluidas}={Uri.EscapeDataString(v)}"),
         _ => []
     };
 

@@ -36,7 +36,7 @@ public sealed record VistaTablero(
         // Labels, amounts and links are all taken from the same rows in the same order, so index i
         // describes one counterparty in every list.
         SerieTop serie(TopContrapartes t, bool clientes) =>
-            new(Labels: t.Filas.Select(Etiqueta).ToList(),
+            new(Etiquetas: t.Filas.Select(Etiqueta).ToList(),
                 Importes: t.Filas.Select(f => f.Importe).ToList(),
                 Ligas: t.Filas.Select(f => LigasTablero.Top(empresaId, d, clientes, f.Rfc, usos)).ToList());
 

@@ -21,28 +21,6 @@ public static class FiltrosActuales
 }
 
 /// <summary>
-/// Grupos de filtros avanzados que ofrece una página, como bandera: cada
-/// página puede ofrecer sólo los suyos.
-/// </summary>
-[Flags]
-public enum FiltrosDisponibles
-{
-    None = 0,
-    MetodoPago = 1,
-    FormaPago = 2,
-    TipoComprobante = 4,
-    RfcContraparte = 8,
-    Estatus = 16,
-    Contabilizado = 32,
-    /// <summary>Sólo lo ofrecen las páginas que lo piden; <c>All</c> no lo incluye.</summary>
-    UsoCfdi = 64,
-    /// <summary>
-    /// Adding a new group does not reach pages built with All unless it is also added here.
-    /// </summary>
-    All = MetodoPago | FormaPago | TipoComprobante | RfcContraparte | Estatus | Contabilizado,
-}
-
-/// <summary>
 /// Modelo del parcial de filtros avanzados: qué grupos ofrece la página
 /// y la selección actual de cada uno.
 /// </summary>

@@ -24,6 +24,9 @@ public sealed record EstadoReparto(
     IReadOnlyList<ProveedorContable> Disponibles,
     ContabilidadLeida Contabilidad)
 {
+    /// <summary>Sin reparto cargado: saldo cero, sin renglones ni base contable.</summary>
+    public static readonly EstadoReparto Ninguno = new(0m, [], [], new ContabilidadLeida(EstadoContableDiot.SinBase, [], ""));
+
     public decimal Asignado => Renglones.Sum(r => r.Iva);
     public decimal Restante => Saldo - Asignado;
     /// <summary>

@@ -1,6 +1,5 @@
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
-using DescargaXML.Web.Infrastructure;
 
 namespace DescargaXML.Web.Pages.BitacoraPortal;
 

@@ -1,7 +1,6 @@
 using DescargaXML.Core.Acceso;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
-using DescargaXML.Web.Infrastructure;
 using DescargaXML.Core.Datos;
 using DescargaXML.PortalSat;
 using Microsoft.AspNetCore.Mvc;
@@ -20,7 +19,7 @@ public class IndexModel(
     AppDbContext db,
     IOptions<OpcionesPortalSat> opciones) : PageModel
 {
-    public const string Ruta = "/BitacoraPortal/Index";
+    public const string Ruta = "/Portal/Bitacora";
 
     public const string MensajeSinCaptura = "Sin captura";
     public const string MensajeCapturaDepurada = "La captura ya no está disponible (se guardan 30 días)";
@@ -94,22 +93,22 @@ public class IndexModel(
         })];
     }
 
-    /// <summary>Devuelve UNA captura del intento <paramref name="intentoId"/>.</summary>
-    public async Task<IActionResult> OnGetCapturaAsync(int intentoId, int indice, string? formato, CancellationToken ct)
+    /// <summary>Devuelve UNA captura del intento <paramref name="id"/>.</summary>
+    public async Task<IActionResult> OnGetCapturaAsync(int id, int indice, string? formato, CancellationToken ct)
     {
         var empresaId = await _db.IntentosPortalSat.AsNoTracking()
-            .Where(i => i.Id == intentoId)
+            .Where(i => i.Id == id)
             .Select(i => (int?)i.EmpresaId)
             .FirstOrDefaultAsync(ct);
         // An unknown attempt ends here with 404, since there is no company to check access
         // against.
-        if (empresaId is not int id) return NotFound();
+        if (empresaId is not int empresa) return NotFound();
         // Authorization uses the company of the attempt itself, and runs before any file path is
         // built or read.
-        await Acceso.ExigirAsync(id, ct);
+        await Acceso.ExigirAsync(empresa, ct);
 
         if (!CapturasDiagnostico.TryFormato(formato, out var fmt)) return NotFound();
-        var archivo = CapturasDiagnostico.Archivo(_carpetaCapturas, intentoId, indice, fmt);
+        var archivo = CapturasDiagnostico.Archivo(_carpetaCapturas, id, indice, fmt);
         if (archivo is null) return NotFound();
         return fmt == CapturasDiagnostico.Formato.Png
             ? PhysicalFile(archivo, "image/png")

@@ -148,7 +148,7 @@ public class IndexModel : PageModel
 
         FiltrosResumen = new FiltrosResumenModel(
         [
-            new ChipFiltro($"Empresa: {Empresa.Rfc}")
+            new ChipFiltro($"Empresa: {Empresa.Rfc}", null)
         ], "dx-filtros", 0, false, "/BuzonTributario");
 
         UltimaRevision = await _consulta.UltimaRevisionAsync(Empresa.Id, ct);
@@ -203,7 +203,7 @@ public class IndexModel : PageModel
     {
         // A failure is reported even when the SAT asked to sign. A success with a sign request, or
         // any other state, gives null.
-        if (r.Estado == EstadoIntentoPortalSat.Fallo)
+        if (r.Estado == EstadoIntentoPortalSat.Fallido)
         {
             return "falló: " + r.Mensaje;
         }

@@ -5,7 +5,6 @@ using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Pendientes;
 using DescargaXML.Core.Servicios;
 using DescargaXML.Web;
-using DescargaXML.Web.Seguridad;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -222,17 +221,17 @@ public class CargarModel : PageModel
     public static void AvisarAnticipos(IAvisoPendientes? aviso, IEnumerable<int> empresasImportadas, bool hayNomina = false)
     {
         // Distinct sends one re-evaluation per company. With no imports there is no call at all.
-        // Anticipos and CalidadPersonas are always included, and Nominas only when hayNomina is
+        // Anticipos and Validaciones are always included, and Nomina only when hayNomina is
         // true.
         var empresas = empresasImportadas.Distinct().ToArray();
         if (empresas.Length > 0)
-            aviso?.Reevaluar(empresas, FuentePendientes.Anticipos | FuentePendientes.CalidadPersonas
-                | (hayNomina ? FuentePendientes.Nominas : FuentePendientes.Ninguna));
+            aviso?.Reevaluar(empresas, FuentePendientes.Anticipos | FuentePendientes.Validaciones
+                | (hayNomina ? FuentePendientes.Nomina : FuentePendientes.Ninguna));
     }
 
     private async Task CargarEmpresasAsync(CancellationToken ct)
     {
-        var empresas = await Acceso.EmpresasVisiblesAsync(ct, soloConAdd: false);
+        var empresas = await Acceso.EmpresasVisiblesAsync(ct);
 
         // Sorted by RFC. The option value is the company Id, which comes back as EmpresaId on
         // POST.

@@ -5,7 +5,6 @@ using DescargaXML.Core.Excel;
 using DescargaXML.Core.Pdf;
 using DescargaXML.Core.Reportes;
 using DescargaXML.Core.Servicios;
-using DescargaXML.Core.Utilidades;
 using DescargaXML.Web.Pages;
 using DescargaXML.Core.Acceso;
 using Microsoft.AspNetCore.Mvc;
@@ -120,7 +119,7 @@ public class DetalladoModel : PageModel
         FiltrosDisponibles.Estatus | FiltrosDisponibles.UsoCfdi | FiltrosDisponibles.Documento;
 
     /// <summary>La búsqueda por documento reemplaza al periodo: mientras hay texto, las fechas no entran al filtro.</summary>
-    private bool BuscaPorDocumento => BusquedaDocumento.Interpretar(Documento).Tipo != BusquedaDocumentoTipo.Ninguna;
+    private bool BuscaPorDocumento => BusquedaDocumento.Interpretar(Documento).Tipo != TipoBusquedaDocumento.Ninguna;
 
     /// <summary>Selección efectiva de tipos, limitada a los tipos que muestra el reporte.</summary>
     public SeleccionLista SelTipos =>
@@ -136,13 +135,13 @@ public class DetalladoModel : PageModel
         get
         {
             UsosPorSentido u = SeleccionListaWeb.UsosPorLado(
-                UsosEmitidas, UsosEmitidasExcluidos, UsosRecibidas, UsosRecibidasExcluidos);
+                UsosEmitidas, UsosEmitidasExcluidos, UsosRecibidas, UsosRecibidasExcluidos, null, null);
             // A side outside the Sentido filter is forced to all, so its usage selection neither
             // filters nor produces a chip.
             return Sentido switch
             {
-                SentidoFiltro.Emite => u with { Recibidas = SeleccionLista.Todas },
-                SentidoFiltro.Recibe => u with { Emitidas = SeleccionLista.Todas },
+                SentidoFiltro.Emitidas => u with { Recibidas = SeleccionLista.Todas },
+                SentidoFiltro.Recibidas => u with { Emitidas = SeleccionLista.Todas },
                 _ => u
             };
         }
@@ -151,7 +150,7 @@ public class DetalladoModel : PageModel
     /// <summary>
     /// Reads the value set by ResolverContraparteAsync, so that call must come first.
     /// </summary>
-    public SeleccionLista SelContrapartes => ContraparteFiltro.Elegir(_contraparteResuelta);
+    public SeleccionLista SelContrapartes => ContraparteFiltro.Elegir(_contraparteResuelta, [], [], null);
 
     /// <summary>Avisos y opciones de los filtros avanzados (comparten los nombres de propiedad con reportes/ventas).</summary>
     public FiltrosAvanzadosModel Avanzados => new(
@@ -169,7 +168,7 @@ public class DetalladoModel : PageModel
         "TiposComprobante", "TiposComprobanteExcluidos",
         TiposVisibles.Select(k => new OpcionLista(k, $"{k} {CatalogoSat.TiposComprobante[k]}",
             $"{k} {CatalogoSat.TiposComprobante[k]}")).ToList(),
-        SelTipos);
+        SelTipos, "Todos", "Ninguno", "seleccionados");
 
     public string? AvisoTipos => SelTipos.EsNinguna
         ? "Ningún tipo de comprobante seleccionado: no hay resultados."
@@ -402,7 +401,7 @@ public class DetalladoModel : PageModel
         // ignored while it is.
         if (BuscaPorDocumento)
             yield return ("Documento", $"Documento={Uri.EscapeDataString(Documento!.Trim())}");
-        if (Sentido != SentidoFiltro.Todo) yield return ("Sentido", $"Sentido={Sentido}");
+        if (Sentido != SentidoFiltro.Todos) yield return ("Sentido", $"Sentido={Sentido}");
         foreach (string par in SeleccionListaWeb.Parametros(nameof(TiposComprobante), nameof(TiposComprobanteExcluidos), SelTipos))
             yield return ("Tipo", par);
         if (MetodoPago is "PUE" or "PPD") yield return ("Metodo", $"MetodoPago={MetodoPago}");
@@ -467,8 +466,8 @@ public class DetalladoModel : PageModel
         else if (empresas.Count > 1)
             chips.Add(new ChipFiltro($"Empresas: {empresas.Count}", UrlSin("Empresa")));
 
-        if (Sentido != SentidoFiltro.Todo)
-            chips.Add(new ChipFiltro(Sentido == SentidoFiltro.Emite ? "Emitidas" : "Recibidas", UrlSin("Sentido")));
+        if (Sentido != SentidoFiltro.Todos)
+            chips.Add(new ChipFiltro(Sentido == SentidoFiltro.Emitidas ? "Emitidas" : "Recibidas", UrlSin("Sentido")));
         if (!SelTipos.EsTodas)
             chips.Add(new ChipFiltro("Tipo: " + SeleccionListaWeb.Describir(SelTipos), UrlSin("Tipo")));
         if (MetodoPago is "PUE" or "PPD")
@@ -499,17 +498,17 @@ public class DetalladoModel : PageModel
 
         List<CifraTarjeta> cifras = [];
         // Each side is shown unless Sentido excludes it.
-        if (Sentido != SentidoFiltro.Recibe)
+        if (Sentido != SentidoFiltro.Recibidas)
             cifras.Add(new CifraTarjeta(Pesos(t.NetoEmitidasMxn), "Emitidos"));
-        if (Sentido != SentidoFiltro.Emite)
+        if (Sentido != SentidoFiltro.Emitidas)
             cifras.Add(new CifraTarjeta(Pesos(t.NetoRecibidasMxn), "Recibidos"));
 
         return
         [
             new TarjetaResumen("Partidas",
-                [new CifraTarjeta(t.Partidas.ToString("N0", CultureInfo.CurrentCulture), "conceptos")]),
+                [new CifraTarjeta(t.Partidas.ToString("N0", CultureInfo.CurrentCulture), "conceptos")], []),
             new TarjetaResumen("CFDI",
-                [new CifraTarjeta(t.Cfdis.ToString("N0", CultureInfo.CurrentCulture), "distintos")]),
+                [new CifraTarjeta(t.Cfdis.ToString("N0", CultureInfo.CurrentCulture), "distintos")], []),
             new TarjetaResumen("Totales MXN", cifras,
                 [new DetalleTarjeta("Ingresos menos notas de crédito")],
                 t.SinTipoCambio > 0 ? $"{t.SinTipoCambio:N0} partida(s) sin tipo de cambio: no se suman." : null)
@@ -541,7 +540,7 @@ public class DetalladoModel : PageModel
         // from "Cantidad" stops being treated as a number.
         List<bool> numericas = col.Select(e => e.Contains("(MXN)") || e == "Cantidad").ToList();
 
-        List<IReadOnlyList<Core.Pdf.Celda>> filas = partidas.Select(p =>
+        IReadOnlyList<IReadOnlyList<Core.Pdf.Celda>> filas = partidas.Select(p =>
         {
             // The date cell carries the text and the date value, so Excel gets a real date.
             List<Core.Pdf.Celda> celdas = [new Core.Pdf.Celda(p.Fecha.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), null, p.Fecha.Date)];
@@ -552,7 +551,7 @@ public class DetalladoModel : PageModel
                 (p.RfcContraparte + " " + p.NombreContraparte).Trim(), p.ClaveProdServ ?? "",
                 p.NoIdentificacion ?? "", p.Descripcion,
                 new Core.Pdf.Celda(p.Cantidad.ToString("0.######", CultureInfo.InvariantCulture), p.Cantidad,
-                    FormatoNumero: FormatoCantidad),
+                    Formato: FormatoCantidad),
                 (p.ClaveUnidad + " " + p.Unidad).Trim(),
                 ExcelMonto(p.ValorUnitarioMxn, p.ValorUnitario), ExcelMonto(p.ImporteMxn, p.Importe),
                 ExcelMonto(p.DescuentoMxn, p.Descuento), ExcelMonto(p.IvaTrasladadoMxn, p.IvaTrasladado),
@@ -575,7 +574,7 @@ public class DetalladoModel : PageModel
         // Here "CFDI" is also numeric, in addition to the MXN and quantity columns.
         List<bool> numericas = col.Select(e => e.Contains("(MXN)") || e is "CFDI" or "Cantidad").ToList();
 
-        List<IReadOnlyList<Core.Pdf.Celda>> filas = grupos.Select(g =>
+        IReadOnlyList<IReadOnlyList<Core.Pdf.Celda>> filas = grupos.Select(g =>
         {
             List<Core.Pdf.Celda> celdas =
             [
@@ -586,7 +585,7 @@ public class DetalladoModel : PageModel
             [
                 new Core.Pdf.Celda(g.Cfdis.ToString("N0", CultureInfo.InvariantCulture), g.Cfdis),
                 new Core.Pdf.Celda(g.Cantidad.ToString("0.######", CultureInfo.InvariantCulture), g.Cantidad,
-                    FormatoNumero: FormatoCantidad),
+                    Formato: FormatoCantidad),
                 new Core.Pdf.Celda($"${g.Facturado:N2}", g.Facturado),
                 new Core.Pdf.Celda($"${g.Notas:N2}", g.Notas),
                 new Core.Pdf.Celda($"${g.Neto:N2}", g.Neto),

@@ -158,7 +158,7 @@ public partial class IndexModel : PageModel
 
     // Una captura que parece UUID o serie+folio se busca por documento, ignorando el rango
     // de fechas
-    private bool BuscaPorDocumento => BusquedaDocumento.Interpretar(Documento).Tipo != BusquedaDocumentoTipo.Ninguna;
+    private bool BuscaPorDocumento => BusquedaDocumento.Interpretar(Documento).Tipo != TipoBusquedaDocumento.Ninguna;
 
     public SeleccionLista SelFormas => SeleccionListaWeb.Formas(FormasPago, FormasPagoExcluidas);
     // El uso se elige para emitidas y para recibidas por separado. El lado de un sentido ya
@@ -299,7 +299,7 @@ public partial class IndexModel : PageModel
 
         // Los CFDI descargados o con error al subir, de empresas que sí usan el ADD
         List<int> porProcesar = await FiltroEmpresas.PorEmpresas(_db.Cfdis, EmpresaIds)
-            .Where(c => c.Estado == EstadoCfdi.ErrorAlSubirAlAdd || c.Estado == EstadoCfdi.Descargado)
+            .Where(c => c.Estado == EstadoCfdi.ErrorCargaDalriren || c.Estado == EstadoCfdi.Descargado)
             .Where(c => _db.Empresas.Any(e => e.Id == c.EmpresaId && e.GuidEmpresaDalriren != ""))
             .Select(c => c.Id)
             .ToListAsync(ct);
@@ -475,7 +475,7 @@ public partial class IndexModel : PageModel
         // null are dropped under both filter values.
         if (Contabilizado != ContabilizadoFiltro.Todos && polizas is not null && polizas.ConError.Count == 0)
         {
-            var incluir = Contabilizado == ContabilizadoFiltro.Contabilizados;
+            var incluir = Contabilizado == ContabilizadoFiltro.Si;
             cfdis = cfdis
                 .Where(c => polizas.PorEmpresa.TryGetValue(c.EmpresaId, out var deEmpresa)
                     && deEmpresa is not null
@@ -839,7 +839,7 @@ public partial class IndexModel : PageModel
             .Where(kv => kv.Value is not null)
             .Select(kv => kv.Key)
             .ToHashSet();
-        var incluir = Contabilizado == ContabilizadoFiltro.Contabilizados;
+        var incluir = Contabilizado == ContabilizadoFiltro.Si;
 
         var cfdisContables = consulta.Where(c => conBase.Contains(c.EmpresaId));
 
@@ -1062,7 +1062,7 @@ public partial class IndexModel : PageModel
         if (Estatus != EstatusCfdiFiltro.Todos)
             chips.Add(new ChipFiltro(Estatus == EstatusCfdiFiltro.Cancelados ? "Cancelados" : "Vigentes", an(Omitir.Estatus)));
         if (Contabilizado != ContabilizadoFiltro.Todos)
-            chips.Add(new ChipFiltro(Contabilizado == ContabilizadoFiltro.Contabilizados ? "Contabilizados" : "Sin contabilizar", an(Omitir.Contabilizado)));
+            chips.Add(new ChipFiltro(Contabilizado == ContabilizadoFiltro.Si ? "Contabilizados" : "Sin contabilizar", an(Omitir.Contabilizado)));
         if (ImpuestoIva != ImpuestoIvaFiltro.Ninguno)
             chips.Add(new ChipFiltro($"{FiltrosImpuestoIva.Describir(ImpuestoIva)} del reporte de IVA", an(Omitir.Impuesto)));
 
@@ -1074,11 +1074,11 @@ public partial class IndexModel : PageModel
     /// </summary>
     public static string EtiquetaEstado(EstadoCfdi e) => e switch
     {
-        EstadoCfdi.DetectadoEnSat => "Detectado",
+        EstadoCfdi.Conocido => "Detectado",
         EstadoCfdi.Descargado => "Descargado",
-        EstadoCfdi.CargadoEnAdd => "Cargado en el ADD",
-        EstadoCfdi.ErrorAlDescargar => "Error al descargar",
-        EstadoCfdi.ErrorAlSubirAlAdd => "Error al subir al ADD",
+        EstadoCfdi.CargadoDalriren => "Cargado en el ADD",
+        EstadoCfdi.ErrorDescarga => "Error al descargar",
+        EstadoCfdi.ErrorCargaDalriren => "Error al subir al ADD",
         _ => e.ToString(),
     };
 

@@ -21,7 +21,7 @@ public static class PestanasHistorialConsulta
                 .ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         // The document is kept, trimmed and escaped, only when the search parser evaluates it.
         if (BusquedaDocumento.Interpretar(documento).Tipo
-            != TipoBusquedaDocumento.NoEvaluar)
+            != TipoBusquedaDocumento.Ninguna)
             p.Add("Documento=" + Uri.EscapeDataString(documento!.Trim()));
         return string.Join("&", p);
     }

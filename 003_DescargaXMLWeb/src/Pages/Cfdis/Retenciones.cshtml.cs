@@ -100,32 +100,32 @@ public class RetencionesModel : PageModel
         .Filtrar(v => v is "DESCARGADO" or "CARGADO" or "ERROR");
 
     public ListaFiltroModel ListaTipos => new(
-        idDisparador: "f-ret-tipo", etiquetaEntidad: "Tipo",
-        prefijoPost: "Tipos", prefijoExcluidos: "TiposExcluidos",
-        opciones: new[]
+        "f-ret-tipo", "Tipo",
+        "Tipos", "TiposExcluidos",
+        new[]
         {
             new OpcionLista("EMITIDAS", "Emitida", "emitida"),
             new OpcionLista("RECIBIDAS", "Recibida", "recibida"),
         },
-        seleccion: SelTipos);
+        SelTipos, "Todas", "Ninguna", "seleccionadas");
 
     /// <summary>Las etiquetas dependen de los datos —son los complementos que hay en el período.</summary>
     public ListaFiltroModel ListaComplementos => new(
-        idDisparador: "f-ret-complemento", etiquetaEntidad: "Complemento",
-        prefijoPost: "Complementos", prefijoExcluidos: "ComplementosExcluidos",
-        opciones: OpcionesComplementos.Select(c => new OpcionLista(c.ToUpperInvariant(), c, c.ToLowerInvariant())).ToList(),
-        seleccion: SelComplementos);
+        "f-ret-complemento", "Complemento",
+        "Complementos", "ComplementosExcluidos",
+        OpcionesComplementos.Select(c => new OpcionLista(c.ToUpperInvariant(), c, c.ToLowerInvariant())).ToList(),
+        SelComplementos, "Todos", "Ninguno", "seleccionados");
 
     public ListaFiltroModel ListaEstados => new(
-        idDisparador: "f-ret-estado", etiquetaEntidad: "Estado del ADD",
-        prefijoPost: "EstadosAdd", prefijoExcluidos: "EstadosAddExcluidos",
-        opciones: new[]
+        "f-ret-estado", "Estado del ADD",
+        "EstadosAdd", "EstadosAddExcluidos",
+        new[]
         {
             new OpcionLista("DESCARGADO", "Descargado", "descargado"),
             new OpcionLista("CARGADO", "Cargado en el ADD", "cargado en el add"),
             new OpcionLista("ERROR", "Error al subir al ADD", "error al subir al add"),
         },
-        seleccion: SelEstados);
+        SelEstados, "Todos", "Ninguno", "seleccionados");
 
     private IReadOnlyList<string> OpcionesComplementos { get; set; } = Array.Empty<string>();
 
@@ -298,7 +298,7 @@ public class RetencionesModel : PageModel
 
         var filas = Filas.Select(r => new List<Celda>
         {
-            r.Tipo == TipoSolicitud.Emitidos ? "Emitida" : "Recibida",
+            r.Tipo == TipoSolicitud.Emitidas ? "Emitida" : "Recibida",
             r.Uuid.ToUpperInvariant(),
             (r.RfcEmisor + " " + r.NombreEmisor).Trim(),
             ((string.IsNullOrEmpty(r.RfcReceptor) ? r.NumRegIdTribReceptor : r.RfcReceptor) + " " + r.NombreReceptor).Trim(),

@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 namespace DescargaXML.Web.Pages.Configuracion;
 
 /// <summary>Bitácora de acciones de la IA, a petición del cliente. Solo el administrador la ve.</summary>
-[Authorize(Policy = PoliticasDeAcceso.SoloAdministrador)]
+[Authorize(Policy = Politicas.SoloAdministrador)]
 public class BitacoraMcpModel : PageModel
 {
     private const string FormatoFecha = "yyyy-MM-dd";
@@ -99,9 +99,9 @@ public class BitacoraMcpModel : PageModel
                 : registro.Herramienta == HerramientaBitacoraMcp.RechazoPlataforma ? "—"
                 : "Claude",
             Plataforma.Claude => "Claude",
-            Plataforma.ChatGpt => "ChatGPT",
+            Plataforma.ChatGPT => "ChatGPT",
             Plataforma.Gemini => "Gemini",
-            Plataforma.ClienteLocal => "Cliente local",
+            Plataforma.Local => "Cliente local",
             _ => "—",
         };
 

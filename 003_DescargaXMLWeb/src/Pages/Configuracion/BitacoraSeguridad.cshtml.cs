@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 namespace DescargaXML.Web.Pages.Configuracion;
 
 /// <summary>La bitácora de acceso a petición del cliente. Solo el administrador la ve.</summary>
-[Authorize(Policy = PoliticasDeAcceso.SoloAdministrador)]
+[Authorize(Policy = Politicas.SoloAdministrador)]
 public class BitacoraSeguridadModel : PageModel
 {
     private const string FormatoFecha = "yyyy-MM-dd";

@@ -12,7 +12,7 @@ namespace DescargaXML.Web.Pages.Configuracion;
 /// La operación del certificado HTTPS: se ve y se cambia desde las Configuraciones, y el puerto HTTP que se muestra
 /// es el que dice <c>instalacion.json</c>.
 /// </summary>
-[Authorize(Policy = PoliticasDeAcceso.SoloAdministrador)]
+[Authorize(Policy = Politicas.SoloAdministrador)]
 // Cubre el PFX más su contraseña y las dos constancias, con holgura. Así un archivo grande se rechaza sin leerse
 // entero ni gastarle un segundo a la llave. Cada <form> lleva enctype multipart/form-data, que es el que obliga al
 // navegador a mandar el archivo; sin ese atributo los campos ni viajan.

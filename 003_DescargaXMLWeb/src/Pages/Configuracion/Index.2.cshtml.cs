@@ -118,7 +118,7 @@ public class IndexModel : PageModel
     public List<string> CamposSeleccionados { get; set; } = [];
 
     [BindProperty]
-    public ConceptoValorInfonavit ConceptoValor { get; set; } = ConceptoValorInfonavit.FactorIMSSApatron;
+    public ConceptoValorInfonavit ConceptoValor { get; set; } = ConceptoValorInfonavit.Umi;
 
     [BindProperty]
     public DateOnly? DesdeValor { get; set; }

@@ -1,7 +1,6 @@
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Facilidades;
 using DescargaXML.Core.Licencias;
-using DescargaXML.Web.Licencias;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;

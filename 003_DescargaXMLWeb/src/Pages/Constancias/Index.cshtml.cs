@@ -92,7 +92,7 @@ public class IndexModel(
             ? todas
             : todas.Where(e => TarjetasConstancias.Coincide(e, SoloCon)).ToList();
         // Computed on the filtered grid, so it only reflects the companies shown.
-        HayEnCurso = Empresas.Any(x => x.Estado is EstadoMes.Pendiente or EstadoMes.Despachada);
+        HayEnCurso = Empresas.Any(x => x.Estado is EstadoMes.EnCola or EstadoMes.EnProceso);
         FiltrosResumen = filtros.Resumen(
             ListaEmpresas,
             [new ChipFiltro($"Año: {Anio}", null)],

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.EntityFrameworkCore;
+using ResultadoSolicitud = DescargaXML.Core.PortalSat.ResultadoSolicitud;
 
 namespace DescargaXML.Web.Pages.ContabilidadElectronica;
 
@@ -52,7 +53,7 @@ public class IndexModel : PageModel
     /// Auxiliar de folios (XF), Auxiliar de cuentas (XC) u "Otro" (OT).</summary>
     public static string Etiqueta(TipoArchivoContabilidad t) => t switch
     {
-        TipoArchivoContabilidad.CatalogoCuentas => "CT",
+        TipoArchivoContabilidad.Catalogo => "CT",
         TipoArchivoContabilidad.Balanza => "B",
         TipoArchivoContabilidad.Polizas => "PL",
         TipoArchivoContabilidad.AuxiliarFolios => "XF",
@@ -63,7 +64,7 @@ public class IndexModel : PageModel
     /// <summary>Nombre legible del tipo de archivo (Catálogo de cuentas, Balanza, Pólizas...).</summary>
     public static string NombreTipo(TipoArchivoContabilidad t) => t switch
     {
-        TipoArchivoContabilidad.CatalogoCuentas => "Catálogo de cuentas",
+        TipoArchivoContabilidad.Catalogo => "Catálogo de cuentas",
         TipoArchivoContabilidad.Balanza => "Balanza",
         TipoArchivoContabilidad.Polizas => "Pólizas",
         TipoArchivoContabilidad.AuxiliarFolios => "Auxiliar de folios",
@@ -94,7 +95,7 @@ public class IndexModel : PageModel
     /// <summary>Nombre legible del estado de un intento ante el portal del SAT.</summary>
     public static string NombreEstadoIntento(EstadoIntentoPortalSat e) => e switch
     {
-        EstadoIntentoPortalSat.EnCola => "En cola",
+        EstadoIntentoPortalSat.Pendiente => "En cola",
         EstadoIntentoPortalSat.EnProceso => "En proceso",
         EstadoIntentoPortalSat.Exitoso => "Exitoso",
         _ => "Fallido"

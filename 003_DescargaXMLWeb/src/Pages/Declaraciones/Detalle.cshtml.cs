@@ -158,9 +158,9 @@ public class DetalleModel(
             return destino;
         }
 
-        var tipo = esDiot ? TipoDocumentoPortalSat.RazonSocialDiot : TipoDocumentoPortalSat.MensualEntero;
+        var tipo = esDiot ? TipoDocumentoPortalSat.Diot : TipoDocumentoPortalSat.DeclaracionMensual;
         var aviso = (await _intentos.SolicitarAsync(
-                empresaId, tipo, ct, ejercicio: ejercicio, desdePeriodo: periodo, hastaPeriodo: periodo)).Mensaje;
+                empresaId, tipo, ct, ejercicio: ejercicio, periodoDesde: periodo, periodoHasta: periodo)).Mensaje;
 
         TempData["Aviso"] = aviso;
         return destino;
@@ -209,8 +209,8 @@ public class DetalleModel(
         }
 
         var resultado = await _intentos.SolicitarAsync(
-            empresaId, TipoDocumentoPortalSat.GeneralEjercicio, ct,
-            ejercicio: ejercicio, desdePeriodo: 0, hastaPeriodo: 0);
+            empresaId, TipoDocumentoPortalSat.DeclaracionAnual, ct,
+            ejercicio: ejercicio, periodoDesde: 0, periodoHasta: 0);
 
         TempData["Aviso"] = resultado.Mensaje;
         return destino;

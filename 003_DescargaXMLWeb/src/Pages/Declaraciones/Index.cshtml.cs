@@ -3,7 +3,6 @@ using DescargaXML.Core.Datos;
 using DescargaXML.Core.Declaraciones;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Facilidades;
-using DescargaXML.Core.Paginacion;
 using DescargaXML.Core.PortalSat;
 using DescargaXML.Web.Pages.DocumentosPortal;
 using Microsoft.AspNetCore.Mvc;
@@ -35,7 +34,7 @@ public class IndexModel(
         .Where(e => solo == null || solo.Contains(e.Id));
 
     [BindProperty(SupportsGet = true)] public List<int> EmpresaIds { get; set; } = [];
-    [BindProperty(SupportsGet = true)] public FamiliaDeclaracion Familia { get; set; } = FamiliaDeclaracion.Mensuales;
+    [BindProperty(SupportsGet = true)] public FamiliaDeclaracion Familia { get; set; } = FamiliaDeclaracion.Mensual;
     /// <summary>True cuando el usuario ya pasó por /Empresas (también si dejó el filtro vacío), así no se re-impone la predeterminada.</summary>
     [BindProperty(SupportsGet = true)] public bool Filtrado { get; set; }
     [BindProperty(SupportsGet = true)] public int Anio { get; set; }
@@ -53,17 +52,17 @@ public class IndexModel(
 
     public IReadOnlyList<PestanaFamilia> Pestanas { get; private set; } = [];
 
-    public static readonly string[] MesesCorto;
+    public static readonly string[] MesesCorto = DescargaXML.Core.Reportes.MesesEspanol.Abreviados;
 
     public const int PrimerEjercicioPortal = 2022;
 
     private static readonly FamiliaDeclaracion[] OrdenPestanas =
-        [FamiliaDeclaracion.DiOT, FamiliaDeclaracion.Mensuales, FamiliaDeclaracion.Anuales];
+        [FamiliaDeclaracion.Diot, FamiliaDeclaracion.Mensual, FamiliaDeclaracion.Anual];
 
     public static string NombreFamilia(FamiliaDeclaracion f) => f switch
     {
-        FamiliaDeclaracion.DiOT => "DIOT",
-        FamiliaDeclaracion.Anuales => "Anual",
+        FamiliaDeclaracion.Diot => "DIOT",
+        FamiliaDeclaracion.Anual => "Anual",
         _ => "Mensuales"
     };
 
@@ -72,7 +71,7 @@ public class IndexModel(
         Aviso = TempData["Aviso"] as string;
         // An out-of-range year falls back to the current year in Mexico time.
         if (Anio is < 2000 or > 2100) Anio = HoraMexico.DesdeUtc(reloj.GetUtcNow().UtcDateTime).Year;
-        if (!Enum.IsDefined(Familia)) Familia = FamiliaDeclaracion.Mensuales;
+        if (!Enum.IsDefined(Familia)) Familia = FamiliaDeclaracion.Mensual;
 
         EmpresaIds = await new DescargaXML.Core.Servicios.ServicioEmpresaPredeterminada(db)
             .ResolverAsync(UsuarioActual.Id(User), EmpresaIds, Filtrado, ct);
@@ -100,7 +99,7 @@ public class IndexModel(
             Filas = Filas.Where(f => TarjetasDeclaraciones.Coincide(f, SoloCon)).ToList();
         }
 
-        FiltrosResumen = filtros.Resumen(Empresas, new[] { new ChipFiltro($"Año: {Anio}") },
+        FiltrosResumen = filtros.Resumen(Empresas, new[] { new ChipFiltro($"Año: {Anio}", null) },
             SoloCon == null ? null : TarjetasDeclaraciones.Claves[SoloCon], Filtrado);
 
         // The empty notice appears only when a card filter left no rows.
@@ -136,7 +135,7 @@ public class IndexModel(
         // null means no restriction. An empty set means the user has no companies and nothing is
         // queued.
         if (solo is { Count: 0 }) { TempData["Aviso"] = "No tienes empresas asignadas."; return VolverALaMismaVista(); }
-        if (Familia == FamiliaDeclaracion.Anuales) return await BajarTodasAnualAsync(solo, ct);
+        if (Familia == FamiliaDeclaracion.Anual) return await BajarTodasAnualAsync(solo, ct);
 
         var ultimo = DescargaXML.Core.Declaraciones.EvaluadorDeclaraciones.UltimoPeriodoVencido(Familia, HoyMexico());
         if (ultimo == null) { TempData["Aviso"] = "La nueva DIOT empieza en julio de 2025."; return VolverALaMismaVista(); }
@@ -152,7 +151,7 @@ public class IndexModel(
                 (o.FechaInicio == null || o.FechaInicio <= ultimoDia)))
             .Select(e => e.Id).ToListAsync(ct);
 
-        var leyenda = familia == FamiliaDeclaracion.DiOT ? "DIOT" : "declaración mensual";
+        var leyenda = familia == FamiliaDeclaracion.Diot ? "DIOT" : "declaración mensual";
         var totales = await ConEfirma(solo).CountAsync(ct);
         // Counted before removing marked companies, so those are reported separately below.
         var omitidas = totales - conObligacion.Count;
@@ -193,13 +192,13 @@ public class IndexModel(
         // Keeps companies with e.firma and at least one annual obligation. The start date is
         // checked later in memory, because each company's cutoff year differs.
         var sinAnunciadas = ConEfirma(solo).Where(e => db.ObligacionesFiscales.Any(o =>
-            o.EmpresaId == e.Id && o.Familia == FamiliaDeclaracion.Anuales));
+            o.EmpresaId == e.Id && o.Familia == FamiliaDeclaracion.Anual));
         var rfcs = await sinAnunciadas.OrderBy(e => e.Id).Select(e => new { e.Id, e.Rfc }).ToListAsync(ct);
 
         // Loads every annual obligation, not only visible ones. It is only matched against ids
         // already filtered by access.
         var anunciadas = await db.ObligacionesFiscales.AsNoTracking()
-            .Where(o => o.Familia == FamiliaDeclaracion.Anuales)
+            .Where(o => o.Familia == FamiliaDeclaracion.Anual)
             .Select(o => new { o.EmpresaId, o.FechaInicio })
             .ToListAsync(ct);
 
@@ -252,7 +251,7 @@ public class IndexModel(
         foreach ((var ejercicio, var empresas) in conEjercicios)
         {
             var r = await intentos.SolicitarTodasAsync(
-                TipoIntento(FamiliaDeclaracion.Anuales), ct, ejercicio, 0, 0, empresas);
+                TipoIntento(FamiliaDeclaracion.Anual), ct, ejercicio, 0, 0, empresas);
             avisos.Add(r.Mensaje);
         }
 
@@ -266,19 +265,19 @@ public class IndexModel(
         await Acceso.ExigirAsync(empresaId, ct);
         if (!Enum.IsDefined(Familia)) return NotFound();
 
-        if (Familia == FamiliaDeclaracion.Anuales)
+        if (Familia == FamiliaDeclaracion.Anual)
         {
             if (Anio is < 2000 or > 2100)
                 Anio = HoyMexico().Year;
             return await RevisarAniosAnualAsync(empresaId, ct);
         }
 
-        var esDiot = Familia == FamiliaDeclaracion.DiOT;
+        var esDiot = Familia == FamiliaDeclaracion.Diot;
         var hoy = HoyMexico();
         if (Anio is < 2000 or > 2100) Anio = hoy.Year;
 
         // Checked before the portal limit so DIOT years get their own message.
-        if (esDiot && Anio < DescargaXML.Core.Declaraciones.EvaluadorDeclaraciones.PrimerPeriodoDiot.ejercicio)
+        if (esDiot && Anio < DescargaXML.Core.Declaraciones.EvaluadorDeclaraciones.PrimerPeriodoDiot.Ejercicio)
         {
             TempData["Aviso"] = "La nueva DIOT empieza en julio de 2025.";
             return VolverALaMismaVista();
@@ -291,8 +290,8 @@ public class IndexModel(
         }
 
         // La DIOT no arranca en enero.
-        var desde = esDiot && Anio == DescargaXML.Core.Declaraciones.EvaluadorDeclaraciones.PrimerPeriodoDiot.ejercicio
-            ? DescargaXML.Core.Declaraciones.EvaluadorDeclaraciones.PrimerPeriodoDiot.periodo
+        var desde = esDiot && Anio == DescargaXML.Core.Declaraciones.EvaluadorDeclaraciones.PrimerPeriodoDiot.Ejercicio
+            ? DescargaXML.Core.Declaraciones.EvaluadorDeclaraciones.PrimerPeriodoDiot.Periodo
             : 1;
 
         var hasta = 0;
@@ -300,7 +299,7 @@ public class IndexModel(
         // Earlier years cover all 12 months, and the year of the last overdue period stops at that
         // period. Later years give 0. With last overdue (2025, 4): 2024 gives 12, 2025 gives 4,
         // 2026 gives 0.
-        if (ultimo != null) hasta = Anio < ultimo.Value.ejercicio ? 12 : Anio == ultimo.Value.ejercicio ? ultimo.Value.periodo : 0;
+        if (ultimo != null) hasta = Anio < ultimo.Value.Ejercicio ? 12 : Anio == ultimo.Value.Ejercicio ? ultimo.Value.Periodo : 0;
 
         // Also catches 0 from a future year or no overdue period.
         if (hasta < desde)
@@ -337,7 +336,7 @@ public class IndexModel(
 
         // A starting year is sent only when the range spans more than one year. A single year goes
         // as null.
-        var r = await intentos.SolicitarAsync(empresaId, TipoIntento(FamiliaDeclaracion.Anuales), ct,
+        var r = await intentos.SolicitarAsync(empresaId, TipoIntento(FamiliaDeclaracion.Anual), ct,
             ultimo, 0, 0, primero < ultimo ? primero : (int?)null);
         TempData["Aviso"] = r.Mensaje;
         return VolverALaMismaVista();

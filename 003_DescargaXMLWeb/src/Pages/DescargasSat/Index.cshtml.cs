@@ -191,9 +191,9 @@ public class IndexModel : PageModel
             if (lote.Estado == EstadoLote.Error)
             {
                 // The reset state decides the step below. Once SAT package ids are stored,
-                // Terminado sends the lot to the download branch; without them, Solicitado sends
+                // Listo sends the lot to the download branch; without them, Solicitado sends
                 // it to verification. A missing request id still wins over both.
-                lote.Estado = string.IsNullOrEmpty(lote.IdsPaquetesSat) ? EstadoLote.Solicitado : EstadoLote.Terminado;
+                lote.Estado = string.IsNullOrEmpty(lote.IdsPaquetesSat) ? EstadoLote.Solicitado : EstadoLote.Listo;
                 // This is saved before the step runs because the step receives only the id, and it
                 // should see the reset state rather than Error.
                 await _db.SaveChangesAsync(ct);
@@ -205,7 +205,7 @@ public class IndexModel : PageModel
                 // sent again with the lot's original parameters.
                 await _solicitante.SolicitarAsync(lote.EmpresaId, lote.FechaInicio, lote.FechaFin, lote.Tipo, ct, lote.Origen, lote.FiltroEstadoComprobante, lote.Modalidad, lote.UuidFolio);
             }
-            else if (lote.Estado == EstadoLote.Terminado)
+            else if (lote.Estado == EstadoLote.Listo)
             {
                 await _descargador.DescargarAsync(id, ct);
                 encolado = await EncolarEncadenadoSiEsMetadataAsync(id, ct);
@@ -283,7 +283,7 @@ public class IndexModel : PageModel
             // state changes nothing and only reports that.
             if (lote.Estado == EstadoLote.Error && !string.IsNullOrEmpty(lote.IdsPaquetesSat))
             {
-                lote.Estado = EstadoLote.Terminado;
+                lote.Estado = EstadoLote.Listo;
                 await _db.SaveChangesAsync(ct);
                 await _descargadorRetenciones.DescargarAsync(id, ct);
                 var cargados = await CargarPendientesRetencionesAsync(id, ct);
@@ -320,10 +320,10 @@ public class IndexModel : PageModel
     /// detiene la carga de las demás.</summary>
     private async Task<int> CargarPendientesRetencionesAsync(int loteId, CancellationToken ct)
     {
-        // Only retentions in Nuevo or FalloAdd are picked, and only when their company has a
+        // Only retentions in Descargado or ErrorCargaDalriren are picked, and only when their company has a
         // non-empty GuidEmpresaDalriren. Others keep their state and are left for a later run.
         var ids = await _db.Retenciones
-            .Where(r => r.LoteRetencionesId == loteId && (r.EstadoCarga == EstadoCargaRetencion.Nuevo || r.EstadoCarga == EstadoCargaRetencion.FalloAdd))
+            .Where(r => r.LoteRetencionesId == loteId && (r.EstadoCarga == EstadoCfdi.Descargado || r.EstadoCarga == EstadoCfdi.ErrorCargaDalriren))
             .Where(r => _db.Empresas.Any(e => e.Id == r.EmpresaId && e.GuidEmpresaDalriren != ""))
             .Select(r => r.Id)
             .ToListAsync(ct);
@@ -353,7 +353,7 @@ public class IndexModel : PageModel
     private async Task<bool> EncolarEncadenadoSiEsMetadataAsync(int loteId, CancellationToken ct)
     {
         var lote = await _db.Lotes.FirstOrDefaultAsync(l => l.Id == loteId, ct);
-        if (lote is null || lote.Modalidad != ModalidadSolicitud.Metadata || lote.Estado != EstadoLote.Descargado)
+        if (lote is null || lote.Modalidad != ModalidadSolicitud.Metadata || lote.Estado != EstadoLote.Completado)
         {
             return false;
         }
@@ -370,7 +370,7 @@ public class IndexModel : PageModel
         if (!Filtrado && EmpresaId is null)
         {
         // El apuntador solo se aplica la primera vez (sin filtro explícito); si el usuario limpia el filtro, se respeta.
-        EmpresaId = (await new ServicioEmpresaPredeterminada(_db).ObtenerAsync(DescargaXML.Core.Acceso.UsuarioActual.Id(User), ct))?.Id;
+        EmpresaId = (await new ServicioEmpresaPredeterminada(_db).ObtenerAsync(UsuarioActual.Id(User), ct))?.Id;
         }
         if (EmpresaId is int empresaFiltrada)
         {

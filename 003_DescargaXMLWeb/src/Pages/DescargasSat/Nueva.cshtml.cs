@@ -125,11 +125,11 @@ public partial class NuevaModel(AppDbContext db, SolicitanteDescarga solicitante
             ? ServicioSolicitudManual.Retenciones
             : ServicioSolicitudManual.Cfdi;
 
-        // XmlSin pide el descargable mas liviano del SAT: sin el contenido
+        // Metadata pide el descargable mas liviano del SAT: sin el contenido
         // del CFDI.
         var modalidad = Contenido == ContenidoDescarga.Metadatos
-            ? ModalidadSolicitud.XmlSin
-            : ModalidadSolicitud.XmlCon;
+            ? ModalidadSolicitud.Metadata
+            : ModalidadSolicitud.Cfdi;
         if (todas)
         {
             TempData["Aviso"] = await PedirTodasAsync(servicio, modalidad, ct);

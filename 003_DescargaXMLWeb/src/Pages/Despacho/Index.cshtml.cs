@@ -3,7 +3,6 @@ using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Excel;
 using DescargaXML.Core.Pendientes;
 using DescargaXML.Core.Despacho;
-using DescargaXML.Web.Filtros;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
@@ -36,7 +35,7 @@ public class IndexModel : PaginaPendientesModel
 
     /// <summary>Chips de filtros del resumen "Horas".</summary>
     public FiltrosResumenModel FiltrosHoras { get; private set; } =
-        new([], "dx-filtros-horas", 0, Url: "/Despacho?Vista=horas");
+        new([], "dx-filtros-horas", 0, false, "/Despacho?Vista=horas");
 
     /// <summary>Enlace al Excel del resumen "Horas".</summary>
     public string UrlExcelHoras { get; private set; } = "/Despacho?handler=ExcelHoras";
@@ -55,7 +54,7 @@ public class IndexModel : PaginaPendientesModel
     /// <summary>Equipos del filtro (de los candidatos del horizonte), sin repetir.</summary>
     public IReadOnlyList<(int Id, string Nombre)> EquiposHoras =>
         Candidatos.Where(c => c.EquipoId.HasValue && !string.IsNullOrEmpty(c.Equipo))
-            .Select(c => (c.EquipoId!.Value, c.Equipo!)).Distinct()
+            .Select(c => (Id: c.EquipoId!.Value, Nombre: c.Equipo!)).Distinct()
             .OrderBy(e => e.Nombre, StringComparer.CurrentCultureIgnoreCase).ToList();
 
     /// <summary>
@@ -95,7 +94,7 @@ public class IndexModel : PaginaPendientesModel
         // The period chip is always present and has no remove link, so it does not count as
         // active. For example, person plus team gives three chips and two active filters. Clearing
         // filters keeps the period.
-        FiltrosHoras = new FiltrosResumenModel(chips, "dx-filtros-horas", chips.Count - 1, Url: Enlace(false, false));
+        FiltrosHoras = new FiltrosResumenModel(chips, "dx-filtros-horas", chips.Count - 1, false, Enlace(false, false));
         // The spreadsheet link keeps both person and team, so the export matches the view on
         // screen.
         UrlExcelHoras = Enlace(true, true) + "&handler=ExcelHoras";
@@ -169,7 +168,7 @@ public class IndexModel : PaginaPendientesModel
     {
         Aviso = TempData["Aviso"] as string;
         ArmarFiltro();
-        VistaActual = NormalizarVista(Vista, Vistas);
+        VistaActual = NormalizarVista(Vista, Vistas, "resumen");
         IReadOnlyList<int> mias = await MisEmpresasAsync(ct);
         Empresas = await CargarEmpresasAsync(mias, ct);
         // Sin elegir empresas se muestran todas las del grupo, como la pantalla de referencia.

@@ -9,7 +9,6 @@ using DescargaXML.Core.Pendientes;
 using DescargaXML.Core.PortalSat;
 using DescargaXML.Core.Reportes;
 using DescargaXML.Core.Reportes.Anticipos;
-using DescargaXML.Web.Infra;
 using DescargaXML.Web.Pages.Reportes;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -86,18 +85,18 @@ public abstract class PaginaPendientesModel(
     [
         ("todos", RangoVencimiento.Todos),
         ("vencidos", RangoVencimiento.Vencidos),
-        ("hoy", RangoVencimiento.VenceHoy),
-        ("semana", RangoVencimiento.VenceSemana),
-        ("mes", RangoVencimiento.VenceMes),
-        ("sin", RangoVencimiento.SinVencimiento),
+        ("hoy", RangoVencimiento.Hoy),
+        ("semana", RangoVencimiento.Semana),
+        ("mes", RangoVencimiento.Mes),
+        ("sin", RangoVencimiento.Sin),
     ];
 
     private static readonly (string Clave, EstadoLista Valor)[] EstadosTexto =
     [
-        ("abiertos", EstadoLista.Abierto),
-        ("pospuestos", EstadoLista.Pospuesto),
-        ("atendidos", EstadoLista.Atendido),
-        ("resueltos", EstadoLista.Cerrado),
+        ("abiertos", EstadoLista.Abiertos),
+        ("pospuestos", EstadoLista.Pospuestos),
+        ("atendidos", EstadoLista.Atendidos),
+        ("resueltos", EstadoLista.Resueltos),
     ];
 
     /// <summary>
@@ -617,10 +616,10 @@ public abstract class PaginaPendientesModel(
     private static string TextoVencimiento(RangoVencimiento rango) => rango switch
     {
         RangoVencimiento.Vencidos => "vencidos",
-        RangoVencimiento.VenceHoy => "hoy",
-        RangoVencimiento.VenceSemana => "esta semana",
-        RangoVencimiento.VenceMes => "este mes",
-        RangoVencimiento.SinVencimiento => "sin vencimiento",
+        RangoVencimiento.Hoy => "hoy",
+        RangoVencimiento.Semana => "esta semana",
+        RangoVencimiento.Mes => "este mes",
+        RangoVencimiento.Sin => "sin vencimiento",
         _ => "todos",
     };
 
@@ -922,7 +921,7 @@ public abstract class PaginaPendientesModel(
         // Null covers both a missing item and one outside the permitted companies.
         if (identidad is not { } datos) return NotFound();
         var (empresaId, tipo, clave) = datos;
-        if (tipo == TipoPendiente.Anticipo)
+        if (tipo == TipoPendiente.AnticipoPorCompletar)
         {
             const string prefijo = "Anticipo-";
             // A clave without the prefix, like other unmatched cases here, gets an empty 200 HTML
@@ -939,7 +938,7 @@ public abstract class PaginaPendientesModel(
                 ? Partial("/Pages/Reportes/_CadenaAnticipo.cshtml", new CadenaAnticipoVista(anticipo, true))
                 : Content("", "text/html");
         }
-        if (tipo == TipoPendiente.Efos)
+        if (tipo == TipoPendiente.ProveedorEfos)
         {
             var facturas = await efos.FacturasAsync(empresaId, clave, ct);
             return facturas is not null

@@ -41,18 +41,18 @@ public static class VistaPendientes
             ("data-pend-razon", t.RazonSocial),
             ("data-pend-tipo", NombreTipo(t.Tipo)),
             // En los pendientes manuales el título es lo principal; el motivo detallado, debajo (F27).
-            ("data-pend-motivo", Encabezado(t) + (t.Tipo == TipoPendiente.ManualEnviados && !string.IsNullOrWhiteSpace(t.Motivo) ? " — " + t.Motivo : "")),
+            ("data-pend-motivo", Encabezado(t) + (t.Tipo == TipoPendiente.Manual && !string.IsNullOrWhiteSpace(t.Motivo) ? " — " + t.Motivo : "")),
             ("data-pend-vence", Vence(t.Vencimiento)),
             ("data-pend-enlace", EnlaceVisible(t.Enlace, esAdministrador) ? t.Enlace : ""),
             ("data-pend-responsable", t.Responsable ?? "Sin responsable"),
             ("data-pend-responsable-id", t.ResponsableId?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? ""),
             // Orden por severidad: la antigüedad la da Antigüedad (data-pend-dias) y el vencimiento, el de reloj (F42); la marca, el vencimiento en bruto, el título y el motivo completo con que se rellena la edición (comentario de Interno: no achique, capitalice ni invente).
             ("data-pend-severidad", Severidad(t.Severidad)),
-            ("data-pend-manual", (t.Tipo == TipoPendiente.ManualEnviados).ToString().ToLowerInvariant()),
+            ("data-pend-manual", (t.Tipo == TipoPendiente.Manual).ToString().ToLowerInvariant()),
             ("data-pend-titulo-manual", t.Titulo ?? ""),
             ("data-pend-vence-iso", t.Vencimiento?.ToString("yyyy-MM-dd") ?? ""),
             ("data-pend-severidad-valor", t.Severidad.ToString()),
-            ("data-pend-descripcion", t.Tipo == TipoPendiente.ManualEnviados ? t.Motivo : "")
+            ("data-pend-descripcion", t.Tipo == TipoPendiente.Manual ? t.Motivo : "")
         };
         // A null value becomes an empty string, so every attribute is always emitted. HtmlString
         // marks the result as already encoded, so Razor does not encode it a second time.
@@ -138,7 +138,7 @@ public static class VistaPendientes
 
     /// <summary>El motivo detallado del manual con su título delante (lo expandido al apretar el motivo, F27); lo demás, el título tal cual.</summary>
     public static string MotivoCompleto(DescargaXML.Core.Pendientes.TarjetaPendiente t) =>
-        t.Tipo == TipoPendiente.ManualEnviados && !string.IsNullOrWhiteSpace(t.Titulo) && !string.IsNullOrWhiteSpace(t.Motivo)
+        t.Tipo == TipoPendiente.Manual && !string.IsNullOrWhiteSpace(t.Titulo) && !string.IsNullOrWhiteSpace(t.Motivo)
             ? t.Titulo + " — " + t.Motivo
             : Encabezado(t);
 
@@ -147,5 +147,5 @@ public static class VistaPendientes
 
     /// <summary>Estado visible usando copy aprobado (RG-PA01). Manuales: cerrado explica que hace falta la confirmación del cliente en la Consola; Automáticos: atendido espera la confirmación del SAT en la siguiente descarga (F18).</summary>
     public static string NombreEstado(EstadoPendiente e, bool pospuesto, bool manual = false) =>
-        e == EstadoPendiente.Cerrado ? "Cerrado" : e == EstadoPendiente.EsperandoSat ? (manual ? "Resuelto" : "Resuelto (esperando confirmación del SAT)") : pospuesto ? "Pospuesto" : "Por atender";
+        e == EstadoPendiente.Cerrado ? "Cerrado" : e == EstadoPendiente.ResueltoPorUsuario ? (manual ? "Resuelto" : "Resuelto (esperando confirmación del SAT)") : pospuesto ? "Pospuesto" : "Por atender";
 }

@@ -28,12 +28,12 @@ namespace DescargaXML.Web.Pages.Despacho
             foreach (var c in Model.Columnas)
             {
                 // Adds the visibility flag that matches the column's items: postponed for
-                // Pospuestos, resolved for EnProceso and Resueltos, and none for the other
+                // Pospuesto, resolved for Resuelto and Cerrado, and none for the other
                 // columns.
                 var filtroVer = c.Columna switch
                 {
-                    ColumnaEstado.Pospuestos => "&VerPospuestos=true",
-                    ColumnaEstado.EnProceso or ColumnaEstado.Resueltos => "&VerResueltos=true",
+                    ColumnaEstado.Pospuesto => "&VerPospuestos=true",
+                    ColumnaEstado.Resuelto or ColumnaEstado.Cerrado => "&VerResueltos=true",
                     _ => "",
                 };
                 WriteLiteral("        <section class=\"dx-pend-columna\" data-pend-columna=\"");
@@ -67,7 +67,7 @@ namespace DescargaXML.Web.Pages.Despacho
                     BeginWriteAttribute("draggable", " draggable=\"", 1353, "\"", 1421, 1);
                     // Cards in the resolved column cannot be dragged. The origin attribute takes
                     // the card's own state, not the column it is drawn in.
-                    WriteAttributeValue("", 1365, c.Columna == ColumnaEstado.Resueltos ? "false" : "true", 1365, 56, false);
+                    WriteAttributeValue("", 1365, c.Columna == ColumnaEstado.Cerrado ? "false" : "true", 1365, 56, false);
                     EndWriteAttribute();
                     WriteLiteral("\r\n                         data-pend-origen=\"");
                     Write(t.ColumnaEstado);
@@ -108,7 +108,7 @@ namespace DescargaXML.Web.Pages.Despacho
                     WriteLiteral("\r\n");
                     // Only ManualRecurrente items get this badge; a null RecurrenteId shows
                     // "Manual".
-                    if (t.Tipo == TipoPendiente.ManualRecurrente)
+                    if (t.Tipo == TipoPendiente.Manual)
                     {
                         WriteLiteral("                            <span class=\"dx-estado dx-estado-neutro ms-1\">");
                         Write(t.RecurrenteId == null ? "Manual" : "Recurrente");

@@ -82,14 +82,14 @@ public class CargarModel(AppDbContext db, ServicioCargaManual servicio, CarpetaC
         // sin Empresa no hay qué juzgar; los rechazados y los ya guardados se quedan como están.
         if (renglon.EmpresaId is not { } idDeclarada) return;
         if (renglon.Estado is EstadoRenglonCarga.Rechazado
-            or EstadoRenglonCarga.YaLaTienes) return;
+            or EstadoRenglonCarga.Guardado) return;
 
         if (await Acceso.PuedeAsync(idDeclarada, ct)) return;
 
         // The row is left pending association rather than ready, so OnPostGuardarAsync skips it
         // until a visible company is set.
         renglon.EmpresaId = null;
-        renglon.Estado = EstadoRenglonCarga.PendienteAsociacion;
+        renglon.Estado = EstadoRenglonCarga.FaltaCapturar;
         renglon.Mensaje = EmpresaNoAsignada;
     }
 
@@ -209,10 +209,10 @@ public class CargarModel(AppDbContext db, ServicioCargaManual servicio, CarpetaC
             {
                 // Rows already stored are skipped even when marked, so a second Guardar does not
                 // store them again.
-                if (renglon.Estado is EstadoRenglonCarga.YaLaTienes)
+                if (renglon.Estado is EstadoRenglonCarga.Guardado)
                     continue;
                 await RechazarSiEmpresaAjenaAsync(renglon, ct);
-                if (renglon.Estado is not EstadoRenglonCarga.ListoParaGuardar)
+                if (renglon.Estado is not EstadoRenglonCarga.Leido)
                 {
                     noGuardados.Add($"{renglon.NombreArchivo} ({renglon.Mensaje})");
                     continue;
@@ -221,7 +221,7 @@ public class CargarModel(AppDbContext db, ServicioCargaManual servicio, CarpetaC
                 var bytes = LeerPdfONulo(renglon.Indice);
                 if (bytes is null)
                 {
-                    renglon.Estado = EstadoRenglonCarga.Fallo;
+                    renglon.Estado = EstadoRenglonCarga.Error;
                     renglon.Mensaje = "El PDF de esta carga ya no existe; vuelve a subirlo.";
                     noGuardados.Add($"{renglon.NombreArchivo} ({renglon.Mensaje})");
                     continue;
@@ -233,7 +233,7 @@ public class CargarModel(AppDbContext db, ServicioCargaManual servicio, CarpetaC
                     var r = await servicio.GuardarAsync(renglon, bytes, Usuario, ct);
                     if (r.Guardado)
                     {
-                        renglon.Estado = EstadoRenglonCarga.YaLaTienes;
+                        renglon.Estado = EstadoRenglonCarga.Guardado;
                         renglon.Mensaje = "Guardado.";
                         guardados++;
                     }
@@ -248,7 +248,7 @@ public class CargarModel(AppDbContext db, ServicioCargaManual servicio, CarpetaC
                     // las entidades quedaron rastreadas con los cambios del
                     // documento que falló; se limpian antes de seguir.
                     db.ChangeTracker.Clear();
-                    renglon.Estado = EstadoRenglonCarga.Fallo;
+                    renglon.Estado = EstadoRenglonCarga.Error;
                     // The inner message is preferred because Entity Framework wraps database
                     // errors in an outer exception.
                     renglon.Mensaje = "Error al guardar: " + (e.InnerException?.Message ?? e.Message);
@@ -338,7 +338,7 @@ public class CargarModel(AppDbContext db, ServicioCargaManual servicio, CarpetaC
         {
             // los rechazados y los ya guardados no se re-detectan: sus
             // correcciones se ignoran.
-            if (renglon.Estado is EstadoRenglonCarga.YaLaTienes or EstadoRenglonCarga.Rechazado)
+            if (renglon.Estado is EstadoRenglonCarga.Guardado or EstadoRenglonCarga.Rechazado)
                 continue;
             if (formularios.TryGetValue(renglon.Indice, out var f))
             {
@@ -366,8 +366,8 @@ public class CargarModel(AppDbContext db, ServicioCargaManual servicio, CarpetaC
         a.Folio = de.Folio;
         a.DocumentoDeclaracion = de.DocumentoDeclaracion;
         a.Ejercicio = de.Ejercicio;
-        // A payment receipt always gets period 0, whatever the form sent.
-        a.Periodo = de.Tipo == TipoDocumentoCargado.AcusePago ? 0 : de.Periodo;
+        // An annual return always gets period 0, whatever the form sent.
+        a.Periodo = de.Tipo == TipoDocumentoCargado.DeclaracionAnual ? 0 : de.Periodo;
         a.NumeroOperacion = de.NumeroOperacion;
         a.TipoDeclaracion = de.TipoDeclaracion;
         // A null text leaves the current amount as it is, while an empty text clears it to null.

@@ -7,7 +7,7 @@ namespace DescargaXML.Web.Pages.DocumentosPortal;
 /// <summary>El documento que respalda una celda de la tabla. La fecha de la ayuda se muestra en la hora de
 /// MÉXICO (la del SAT), igual que el resto de la pantalla.</summary>
 public sealed record DocumentoCelda(
-    int Id, string Texto, TonoCelda Tono, DateTime DescargadaUtc, string Folio,
+    int Id, string Texto, TonoCelda Tono, DateTime DescargadaUtc, string? Folio,
     OrigenLote Origen, string? Valor = null, string? PedidoPor = null)
 {
     /// <summary>
@@ -23,8 +23,8 @@ public sealed record DocumentoCelda(
         "Descargada el " + HoraMexico.DesdeUtc(DescargadaUtc).ToString("dd/MM/yyyy HH:mm", Es),
         string.IsNullOrWhiteSpace(Valor) ? null : Valor,
         string.IsNullOrWhiteSpace(Folio) ? null : "Folio " + Folio,
-        Origen == OrigenLote.Automatica ? "Automática"
-            : Origen == OrigenLote.Subida ? "Subida en Subir documentos"
+        Origen == OrigenLote.Automatico ? "Automática"
+            : Origen == OrigenLote.Subido ? "Subida en Subir documentos"
             : Origen == OrigenLote.Ia
                 ? string.IsNullOrWhiteSpace(PedidoPor) ? "Vía IA" : "Vía IA (pidió " + PedidoPor + ")"
             : "Manual",

@@ -81,8 +81,8 @@ public static class MatrizMensual
         // Marca MÁS el estado del mes, no lo reemplaza: si el intento se pidió vía IA
         // se sigue mostrando el detalle de error junto a la marca "Vía IA".
         if (e.Estado is
-            EstadoMesOpinion.Encolada or EstadoMesOpinion.Procesando
-                or EstadoMesOpinion.FalloReintenta or EstadoMesOpinion.FalloFinal)
+            EstadoMesOpinion.EnCola or EstadoMesOpinion.EnProceso
+                or EstadoMesOpinion.FallidaReintentaManana or EstadoMesOpinion.FallidaSinIntentos)
             return ConMarca(vivo, e.ViaClaudeActual, e.PedidoPorActual);
         return vivo;
     }
@@ -96,8 +96,8 @@ public static class MatrizMensual
         var vivo = VivoConstanciaBase(e);
         // Marca MÁS el estado del mes, no lo reemplaza (ver VivoOpinion).
         if (e.Estado is
-            EstadoMes.Encolada or EstadoMes.Procesando
-                or EstadoMes.FalloReintenta or EstadoMes.FalloFinal)
+            EstadoMes.EnCola or EstadoMes.EnProceso
+                or EstadoMes.FallidaReintentaManana or EstadoMes.FallidaSinIntentos)
             return ConMarca(vivo, e.ViaClaudeActual, e.PedidoPorActual);
         return vivo;
     }
@@ -124,17 +124,17 @@ public static class MatrizMensual
     /// </summary>
     private static EstadoVivo VivoOpinionBase(EstadoOpinionEmpresa e) => e.Estado switch
     {
-        EstadoMesOpinion.Encolada =>
+        EstadoMesOpinion.EnCola =>
             new EstadoVivo("En cola", TonoCelda.Neutro),
-        EstadoMesOpinion.Procesando =>
+        EstadoMesOpinion.EnProceso =>
             new EstadoVivo("En proceso", TonoCelda.Proceso),
-        EstadoMesOpinion.FalloReintenta =>
+        EstadoMesOpinion.FallidaReintentaManana =>
             new EstadoVivo("Falló: se reintenta mañana", TonoCelda.Alerta,
                 Error(e.UltimoPasoFallido, e.UltimoMensaje)),
-        EstadoMesOpinion.FalloFinal =>
+        EstadoMesOpinion.FallidaSinIntentos =>
             new EstadoVivo("Falló: sin más intentos", TonoCelda.Error,
                 Error(e.UltimoPasoFallido, e.UltimoMensaje)),
-        EstadoMesOpinion.NoEvaluar =>
+        EstadoMesOpinion.NoEvaluada =>
             new EstadoVivo("No se evalúa", TonoCelda.Neutro),
         _ =>
             new EstadoVivo("Pendiente: se baja el día 27", TonoCelda.Neutro)
@@ -142,14 +142,14 @@ public static class MatrizMensual
 
     private static EstadoVivo VivoConstanciaBase(EstadoConstanciaEmpresa e) => e.Estado switch
     {
-        EstadoMes.Encolada =>
+        EstadoMes.EnCola =>
             new EstadoVivo("En cola", TonoCelda.Neutro),
-        EstadoMes.Procesando =>
+        EstadoMes.EnProceso =>
             new EstadoVivo("En proceso", TonoCelda.Proceso),
-        EstadoMes.FalloReintenta =>
+        EstadoMes.FallidaReintentaManana =>
             new EstadoVivo($"Falló: se reintenta mañana ({e.FallosAutomaticosMes} de 5)", TonoCelda.Alerta,
                 Error(e.UltimoPasoFallido, e.UltimoMensaje)),
-        EstadoMes.FalloFinal =>
+        EstadoMes.FallidaSinIntentos =>
             new EstadoVivo("Falló: sin más intentos", TonoCelda.Error,
                 Error(e.UltimoPasoFallido, e.UltimoMensaje)),
         _ =>
@@ -175,7 +175,7 @@ public static class MatrizMensual
             VivoOpinion(e));
         // The log link is added only while the current state is a failure.
         return ConDiagnostico(celdas, e.EmpresaId, tipo, anio,
-            e.Estado is EstadoMesOpinion.FalloReintenta or EstadoMesOpinion.FalloFinal);
+            e.Estado is EstadoMesOpinion.FallidaReintentaManana or EstadoMesOpinion.FallidaSinIntentos);
     }
 
     /// <summary>
@@ -201,11 +201,11 @@ public static class MatrizMensual
         // in the month it was downloaded.
         var celdas = Armar(anio, hoyMexico,
             e.Historial.Select(c => (HoraMexico.ClaveMes(c.DescargadaUtc),
-                new DocumentoCelda(c.Id, "Lista", TonoCelda.Ok, c.DescargadaUtc,
+                new DocumentoCelda(c.Id, "Lista", TonoCelda.Ok, c.DescargadaUtc, null,
                     Origen: c.Origen, PedidoPor: c.PedidoPor))),
             VivoConstancia(e));
         return ConDiagnostico(celdas, e.EmpresaId, TipoDocumentoPortalSat.Constancia, anio,
-            e.Estado is EstadoMes.FalloReintenta or EstadoMes.FalloFinal);
+            e.Estado is EstadoMes.FallidaReintentaManana or EstadoMes.FallidaSinIntentos);
     }
 
     /// <summary>

@@ -8,4 +8,4 @@ public sealed record CeldaMes(
     IReadOnlyList<DocumentoCelda> Documentos, string? Ayuda, string? UrlDiagnostico = null);
 
 /// <summary>El estado vivo de una celda: texto, tono y ayuda.</summary>
-public sealed record EstadoVivo(string Texto, TonoCelda Tono, string Ayuda);
+public sealed record EstadoVivo(string Texto, TonoCelda Tono, string? Ayuda = null);

@@ -35,7 +35,7 @@ public static class TarjetaConteo
     /// <summary>
     /// Tarjeta sin enlace: sólo la cifra y, si viene, un renglón de detalle.
     /// </summary>
-    public static TarjetaResumen Informativa(string titulo, int cuenta, string? detalle)
+    public static TarjetaResumen Informativa(string titulo, int cuenta, string? detalle = null)
         => new(titulo, [new CifraTarjeta(N(cuenta), null)],
             detalle is null ? [] : [new DetalleTarjeta(detalle, null)]);
 }

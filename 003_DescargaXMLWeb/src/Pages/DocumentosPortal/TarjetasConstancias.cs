@@ -27,13 +27,13 @@ public static class TarjetasConstancias
     };
 
     /// <summary>
-    /// "pendiente" depends on enum order: every EstadoMes value declared up to Procesando counts,
+    /// "pendiente" depends on enum order: every EstadoMes value declared up to EnProceso counts,
     /// so reordering the enum changes this card.
     /// </summary>
     public static bool Coincide(EstadoConstanciaEmpresa e, string clave) => clave switch
     {
-        "fallo" => e.Estado is EstadoMes.FalloReintenta or EstadoMes.FalloFinal,
-        "pendiente" => e.Estado <= EstadoMes.Procesando,
+        "fallo" => e.Estado is EstadoMes.FallidaReintentaManana or EstadoMes.FallidaSinIntentos,
+        "pendiente" => e.Estado <= EstadoMes.EnProceso,
         _ => false,
     };
 

@@ -40,8 +40,8 @@ public static class TarjetasDeclaraciones
     {
         "faltadeclarar" => c.Resultado.Estado == EstadoCelda.FaltaDeclarar,
         "faltapago" => c.Resultado.Estado == EstadoCelda.FaltaPago,
-        "sinrevisar" => c.Resultado.Estado is EstadoCelda.SinRevisar or EstadoCelda.Fallo or EstadoCelda.ErrorPortal,
-        "sinpdf" => c.SinPdf && c.Resultado.Estado is not (EstadoCelda.SinObligaciones or EstadoCelda.SinDeclaraciones or EstadoCelda.MsgDesconocido),
+        "sinrevisar" => c.Resultado.Estado is EstadoCelda.SinRevisar or EstadoCelda.Fallo,
+        "sinpdf" => c.SinPdf && c.Resultado.Estado is not (EstadoCelda.NoAplica or EstadoCelda.Excluida),
         _ => false,
     };
 
@@ -61,10 +61,10 @@ public static class TarjetasDeclaraciones
             filas.Sum(f => f.Celdas.Count(c => Coincide(c, k.Key))),
             filas.Count(f => Coincide(f, k.Key)),
             urlSoloCon(k.Key))).ToList();
-        // Counts only SinAvisos cells and has no link. A SinAvisos cell can also count under "Sin
+        // Counts only EnOrden cells and has no link. An EnOrden cell can also count under "Sin
         // PDF", so the cards need not add up to the cell total.
         tarjetas.Add(TarjetaConteo.Informativa(
-            "En orden", filas.Sum(f => f.Celdas.Count(c => c.Resultado.Estado == EstadoCelda.SinAvisos))));
+            "En orden", filas.Sum(f => f.Celdas.Count(c => c.Resultado.Estado == EstadoCelda.EnOrden))));
         return tarjetas;
     }
 }

@@ -25,14 +25,14 @@ public static class TarjetasOpiniones
     };
 
     /// <summary>
-    /// "pendiente" depends on declaration order: every state declared up to ConsultandoNegativa
+    /// "pendiente" depends on declaration order: every state declared up to EnProceso
     /// counts, so reordering EstadoMesOpinion changes this card.
     /// </summary>
     public static bool Coincide(EstadoMesOpinion s, string clave) => clave switch
     {
-        "negativa" => s is EstadoMesOpinion.NegativaFirme or EstadoMesOpinion.NegativaEnPrevencion,
-        "fallo" => s is EstadoMesOpinion.Fallo or EstadoMesOpinion.FalloConsultandoNegativa,
-        "pendiente" => s <= EstadoMesOpinion.ConsultandoNegativa,
+        "negativa" => s is EstadoMesOpinion.Negativa,
+        "fallo" => s is EstadoMesOpinion.FallidaReintentaManana or EstadoMesOpinion.FallidaSinIntentos,
+        "pendiente" => s <= EstadoMesOpinion.EnProceso,
         _ => false,
     };
 

@@ -117,7 +117,7 @@ public class IndexModel(
         if (!string.IsNullOrWhiteSpace(Rfc))
             Desplegado = await _servicio.FacturasAsync(Empresa.Id, Rfc, ct);
 
-        var destino = $"/Despacho?EmpresaIds={Empresa.Id}&Tipos={TipoPendiente.SituacionOutsourcing}&Vista=lista&Alcance=todos";
+        var destino = $"/Despacho?EmpresaIds={Empresa.Id}&Tipos={TipoPendiente.ProveedorEfos}&Vista=lista&Alcance=todos";
         HayProveedores = Proveedores.Count > 0;
         // The cards are built from the full list before the situation filter, so their counts
         // don't shrink when a situation is selected. Each card link replaces the current situation

@@ -23,7 +23,7 @@ public sealed record AvancePrimeraDescarga(
     bool Alta,
     IReadOnlyList<FilaAvance> Filas,
     bool Pausado,
-    OrigenPlanPortal Origen = OrigenPlanPortal.Nada)
+    OrigenPlanPortal Origen = OrigenPlanPortal.Alta)
 {
     /// <summary>
     /// Null rather than "false", so the value is left out of a route instead of being sent as
@@ -36,7 +36,7 @@ public sealed record AvancePrimeraDescarga(
     /// <summary>
     /// Only a failed row can be retried and only a ready row gets a link. One switched-off row
     /// marks the whole plan as paused. The origin is taken from the first row alone, and an empty
-    /// plan gives Nada.
+    /// plan gives Alta.
     /// </summary>
     public static AvancePrimeraDescarga Desde(int empresaId, bool alta, IReadOnlyList<PrimeraDescargaPortal> renglones, DateOnly hoy)
         => new(
@@ -51,8 +51,8 @@ public sealed record AvancePrimeraDescarga(
                     PrimeraDescargaTexto.Estado(r.Estado),
                     PrimeraDescargaTexto.ClaseEstado(r.Estado),
                     r.Estado == EstadoPrimeraDescarga.Fallido,
-                    r.Estado == EstadoPrimeraDescarga.Lista ? PrimeraDescargaTexto.Liga(r.TipoDocumento, empresaId, r.Ejercicio, hoy.Year) : null))
+                    r.Estado == EstadoPrimeraDescarga.Hecho ? PrimeraDescargaTexto.Liga(r.TipoDocumento, empresaId, r.Ejercicio, hoy.Year) : null))
                 .ToList(),
-            renglones.Any(r => r.Estado == EstadoPrimeraDescarga.Apagado),
-            renglones.FirstOrDefault()?.Origen ?? OrigenPlanPortal.Nada);
+            renglones.Any(r => r.Estado == EstadoPrimeraDescarga.Pausado),
+            renglones.FirstOrDefault()?.Origen ?? OrigenPlanPortal.Alta);
 }

@@ -342,7 +342,7 @@ public partial class EditarModel(AppDbContext db, ServicioEmpresas servicio,
         // Only an existing company whose flag really changed is sent for re-evaluation.
         if (zonaAntes is bool antes && antes != ZonaFronteraNorte)
             // Cambiar la zona cambia lo que se evalúa: se vuelven a revisar sus pendientes.
-            _aviso.Reevaluar(new[] { resultado.Id }, DescargaXML.Core.Dominio.FuentePendientes.ZonaFronteraNorte);
+            _aviso.Reevaluar(new[] { resultado.Id }, DescargaXML.Core.Dominio.FuentePendientes.Nomina);
 
         // Alta nueva: primero se le dice qué obligaciones no se
         // evalúan (o se omite y queda "no decidido"), y de ahí al Índice.

@@ -23,14 +23,14 @@ public static class EliminacionEmpresaVista
         AppDbContext db, DateTime ahoraUtc) =>
         db.SolicitudesEliminacionEmpresa.AsNoTracking()
           .Where(s => s.SolicitadaUtc >= ahoraUtc - ServicioEliminacionEmpresa.DuracionMaximaSolicitud
-              && (s.Estado == EstadoEliminacionEmpresa.EnCola
+              && (s.Estado == EstadoEliminacionEmpresa.Pendiente
                   || s.Estado == EstadoEliminacionEmpresa.Respaldando
                   || s.Estado == EstadoEliminacionEmpresa.Borrando));
 
     /// <summary>Texto del paso en que va una solicitud que sigue corriendo.</summary>
     public static string Texto(EstadoEliminacionEmpresa estado) => estado switch
     {
-        EstadoEliminacionEmpresa.EnCola => "en cola",
+        EstadoEliminacionEmpresa.Pendiente => "en cola",
         EstadoEliminacionEmpresa.Respaldando => "haciendo el respaldo previo",
         EstadoEliminacionEmpresa.Borrando => "borrando los datos de la empresa",
         _ => "sin terminar"

@@ -146,8 +146,8 @@ public class ObligacionesModel(
     /// Sets the row order, and only these obligations get a row.
     /// </summary>
     private static readonly ObligacionEvaluada[] Orden =
-        [ObligacionEvaluada.Constancia, ObligacionEvaluada.Opinion, ObligacionEvaluada.Acuse,
-         ObligacionEvaluada.DictamenParcial, ObligacionEvaluada.OpinionImss];
+        [ObligacionEvaluada.Mensual, ObligacionEvaluada.Diot, ObligacionEvaluada.Anual,
+         ObligacionEvaluada.ContabilidadElectronica, ObligacionEvaluada.OpinionImss];
 
     /// <summary>Forma mínima de una regla para el desplegable.</summary>
     public sealed record OpcionRegla(int Id, string Clave, string Nombre);
@@ -266,7 +266,7 @@ public class ObligacionesModel(
             {
                 topes.Add(new LineaTope(
                     $"{regla!.Clave}: ingresos {Ejercicio} a la fecha ${actual.Total.ToString("N0", es)} de ${regla.Tope!.Value.ToString("N0", es)}."));
-                if (regla.BaseTope is BaseTope.UltimaDeclaracionPago or BaseTope.UltimaDeclaracion)
+                if (regla.BaseTope is BaseTope.EjercicioAnterior or BaseTope.Ambos)
                 {
                     // With zero CFDI considered, the prior total is not shown as a real figure but
                     // reported as not reviewed.

@@ -28,13 +28,13 @@ public class PrimeraDescargaModel : PageModel
 
     public IReadOnlyList<TipoDocumentoPortalSat> TodosLosDocumentos { get; } =
     [
-        TipoDocumentoPortalSat.ConstanciaSituacionFiscal,
-        TipoDocumentoPortalSat.OpinionSat,
+        TipoDocumentoPortalSat.Constancia,
+        TipoDocumentoPortalSat.Opinion,
         TipoDocumentoPortalSat.OpinionImss,
         TipoDocumentoPortalSat.BuzonTributario,
         TipoDocumentoPortalSat.ContabilidadElectronica,
         TipoDocumentoPortalSat.DeclaracionAnual,
-        TipoDocumentoPortalSat.VisorNomina,
+        TipoDocumentoPortalSat.VisorSat,
         TipoDocumentoPortalSat.DeclaracionMensual,
         TipoDocumentoPortalSat.Diot,
     ];

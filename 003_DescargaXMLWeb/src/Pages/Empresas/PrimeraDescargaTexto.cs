@@ -16,13 +16,13 @@ public static class PrimeraDescargaTexto
     /// </summary>
     public static string Documento(TipoDocumentoPortalSat tipo) => tipo switch
     {
-        TipoDocumentoPortalSat.ConstanciaSituacionFiscal => "Constancia de situación fiscal",
-        TipoDocumentoPortalSat.OpinionSat => "Opinión de cumplimiento del SAT",
+        TipoDocumentoPortalSat.Constancia => "Constancia de situación fiscal",
+        TipoDocumentoPortalSat.Opinion => "Opinión de cumplimiento del SAT",
         TipoDocumentoPortalSat.OpinionImss => "Opinión de cumplimiento del IMSS",
         TipoDocumentoPortalSat.BuzonTributario => "Buzón tributario",
         TipoDocumentoPortalSat.ContabilidadElectronica => "Contabilidad electrónica",
         TipoDocumentoPortalSat.DeclaracionAnual => "Declaración anual",
-        TipoDocumentoPortalSat.VisorNomina => "Visor de nómina",
+        TipoDocumentoPortalSat.VisorSat => "Visor de nómina",
         TipoDocumentoPortalSat.DeclaracionMensual => "Declaraciones mensuales",
         TipoDocumentoPortalSat.Diot => "DIOT",
         _ => tipo.ToString(),
@@ -37,7 +37,7 @@ public static class PrimeraDescargaTexto
             or TipoDocumentoPortalSat.DeclaracionMensual
             or TipoDocumentoPortalSat.Diot
             or TipoDocumentoPortalSat.ContabilidadElectronica
-            or TipoDocumentoPortalSat.VisorNomina;
+            or TipoDocumentoPortalSat.VisorSat;
 
     /// <summary>
     /// Days other than today and tomorrow use the es-MX long form, weekday then day "de" month, for
@@ -74,7 +74,7 @@ public static class PrimeraDescargaTexto
             return "—";
 
         // A null ejercicio means the row covers both the current and the previous year.
-        if (tipo is TipoDocumentoPortalSat.ContabilidadElectronica or TipoDocumentoPortalSat.VisorNomina)
+        if (tipo is TipoDocumentoPortalSat.ContabilidadElectronica or TipoDocumentoPortalSat.VisorSat)
             return ejercicio is null ? "Año actual y anterior" : ejercicio.Value.ToString(CultureInfo.InvariantCulture);
 
         // With ejercicioDesde present, both years are shown joined by "y".
@@ -101,11 +101,11 @@ public static class PrimeraDescargaTexto
         var anio = (ejercicio ?? anioHoy).ToString(CultureInfo.InvariantCulture);
         return tipo switch
         {
-            TipoDocumentoPortalSat.ConstanciaSituacionFiscal => $"/Constancias?Filtrado=true&EmpresaIds={empresaId}",
-            TipoDocumentoPortalSat.OpinionSat or TipoDocumentoPortalSat.OpinionImss => $"/Opiniones?Filtrado=true&EmpresaIds={empresaId}",
+            TipoDocumentoPortalSat.Constancia => $"/Constancias?Filtrado=true&EmpresaIds={empresaId}",
+            TipoDocumentoPortalSat.Opinion or TipoDocumentoPortalSat.OpinionImss => $"/Opiniones?Filtrado=true&EmpresaIds={empresaId}",
             TipoDocumentoPortalSat.BuzonTributario => $"/BuzonTributario?Filtrado=true&EmpresaId={empresaId}",
             TipoDocumentoPortalSat.ContabilidadElectronica => $"/ContabilidadElectronica?Filtrado=true&EmpresaIds={empresaId}&Anio={anio}",
-            TipoDocumentoPortalSat.VisorNomina => $"/VisorSat?Filtrado=true&EmpresaId={empresaId}&Ejercicio={anio}",
+            TipoDocumentoPortalSat.VisorSat => $"/VisorSat?Filtrado=true&EmpresaId={empresaId}&Ejercicio={anio}",
             TipoDocumentoPortalSat.DeclaracionAnual => $"/Declaraciones?Filtrado=true&EmpresaIds={empresaId}&Familia=Anual&Anio={anio}",
             TipoDocumentoPortalSat.DeclaracionMensual => $"/Declaraciones?Filtrado=true&EmpresaIds={empresaId}&Familia=Mensual&Anio={anio}",
             TipoDocumentoPortalSat.Diot => $"/Declaraciones?Filtrado=true&EmpresaIds={empresaId}&Familia=Diot&Anio={anio}",
@@ -126,7 +126,7 @@ public static class PrimeraDescargaTexto
     public static string ClaseEstado(EstadoPrimeraDescarga estado) => estado switch
     {
         EstadoPrimeraDescarga.Hecho => "dx-estado-ok",
-        EstadoPrimeraDescarga.Fallo => "dx-estado-error",
+        EstadoPrimeraDescarga.Fallido => "dx-estado-error",
         EstadoPrimeraDescarga.Pausado => "dx-estado-alerta",
         _ => "dx-estado-proceso",
     };
@@ -136,20 +136,20 @@ public static class PrimeraDescargaTexto
     /// </summary>
     public static string Estado(EstadoPrimeraDescarga estado) => estado switch
     {
-        EstadoPrimeraDescarga.Pendiente => "Programado",
-        EstadoPrimeraDescarga.EnCurso => "En curso",
+        EstadoPrimeraDescarga.Programado => "Programado",
+        EstadoPrimeraDescarga.Solicitado => "En curso",
         EstadoPrimeraDescarga.Hecho => "Hecho",
-        EstadoPrimeraDescarga.Fallo => "Falló",
+        EstadoPrimeraDescarga.Fallido => "Falló",
         EstadoPrimeraDescarga.Pausado => "Pausado",
         _ => estado.ToString(),
     };
 
     /// <summary>
-    /// Any origin other than RecuperacionPdf is shown as first download.
+    /// Any origin other than Recuperacion is shown as first download.
     /// </summary>
     public static string Origen(OrigenPlanPortal origen) => origen switch
     {
-        OrigenPlanPortal.RecuperacionPdf => "Recuperación de PDF",
+        OrigenPlanPortal.Recuperacion => "Recuperación de PDF",
         _ => "Primera descarga",
     };
 

@@ -46,7 +46,7 @@ public class IndexModel(ServicioExportaciones servicio, CarpetaExportaciones car
         EmpresaIds = await new ServicioEmpresaPredeterminada(db).ResolverAsync(usuarioId, EmpresaIds, Filtrado, ct);
 
         Empresas = [.. (await new AccesoEmpresas(db, usuarioId).EmpresasVisiblesAsync(ct,
-            incluirInactivasConDatos: true)).OrderBy(e => e.Rfc)];
+            incluirInactivas: true)).OrderBy(e => e.Rfc)];
 
         // El rango enviado por el usuario se conserva al cambiar de exportación; sólo
         // se ofrecen fechas sensatas cuando todavía no existe ninguna.

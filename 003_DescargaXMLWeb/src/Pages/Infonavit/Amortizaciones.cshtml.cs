@@ -77,13 +77,13 @@ public class AmortizacionesModel : PageModel
     {
         EstatusAmortizacion.Cuadra => "Cuadra",
         EstatusAmortizacion.Diferencia => "Diferencia",
-        EstatusAmortizacion.DescuentoConSuspendido => "Descuento con crédito suspendido",
-        EstatusAmortizacion.RetenciaNoDescontada => "Aviso de retención sin descuento",
-        EstatusAmortizacion.DescuentoNoAvisado => "Descuento sin aviso",
-        EstatusAmortizacion.FaltaAvisoAnterior => "Falta el aviso anterior",
-        EstatusAmortizacion.FaltaValorUmi => "Falta el valor de la UMI",
-        EstatusAmortizacion.FaltaFechaOtorgamiento => "Crédito en porcentaje: falta la fecha de otorgamiento",
-        EstatusAmortizacion.ReciboSinSbc => "El recibo no trae SBC",
+        EstatusAmortizacion.DescuentoSuspendido => "Descuento con crédito suspendido",
+        EstatusAmortizacion.RetencionSinDescuento => "Aviso de retención sin descuento",
+        EstatusAmortizacion.SinAviso => "Descuento sin aviso",
+        EstatusAmortizacion.SinAvisoPrevio => "Falta el aviso anterior",
+        EstatusAmortizacion.SinValorUmi => "Falta el valor de la UMI",
+        EstatusAmortizacion.RequiereOtorgamiento => "Crédito en porcentaje: falta la fecha de otorgamiento",
+        EstatusAmortizacion.SinSbc => "El recibo no trae SBC",
         EstatusAmortizacion.AvisoIncompleto => "Aviso con datos incompletos",
         EstatusAmortizacion.ReembolsoSinAviso => "Reembolso de descuentos sin aviso cargado",
         _ => e.ToString()
@@ -125,7 +125,7 @@ public class AmortizacionesModel : PageModel
         if (Filtrado) return null;
         // Sin empresa elegida y sin atravesar nada: la predeterminada del usuario (ADM-1.7).
         var ids = await new ServicioEmpresaPredeterminada(_db)
-            .ResolverAsync(UsuarioActual.Id(User), [], fijarFallback: false, ct);
+            .ResolverAsync(UsuarioActual.Id(User), [], filtrado: false, ct);
         // The first non-zero id wins. An empty list or a list of only zeros yields null, so no
         // company is shown.
         return ids.FirstOrDefault(i => i != 0) is not 0 and var id ? id : null;

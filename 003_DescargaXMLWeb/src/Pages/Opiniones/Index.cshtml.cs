@@ -9,6 +9,7 @@ using DescargaXML.Web.Pages.Shared;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using DescargaXML.Core.Datos;
+using ResultadoSolicitud = DescargaXML.Core.PortalSat.ResultadoSolicitud;
 
 namespace DescargaXML.Web.Pages.Opiniones;
 
@@ -136,22 +137,22 @@ public class IndexModel : PageModel
 		var exclusiones = await ExclusionesOpinionImss.DeAsync(_db, todas.Select(f => f.EmpresaId).ToList(),
 			Math.Min(Anio, HoyMexico.Year), Math.Max(Anio, HoyMexico.Year), ct);
 		ExclusionesImss = exclusiones;
-		// Empresas cuyo IMSS del mes corriente no se evalúa: se muestran como Descargada.
+		// Empresas cuyo IMSS del mes corriente no se evalúa: se muestran como no evaluadas.
 		IReadOnlySet<int> noEvaluadasImss = await _imss.NoEvaluadasEsteMesAsync(todas.Select(f => f.EmpresaId).ToList(), ct);
 		NoEvaluadasImssEsteMes = noEvaluadasImss;
-		// This runs before the cards, the filter and HayEnCurso, so all three treat a
-		// not-evaluated current month as downloaded.
+		// This runs before the cards, the filter and HayEnCurso, so none of the three counts a
+		// not-evaluated current month as pending.
 		todas = todas.Select(f => noEvaluadasImss.Contains(f.EmpresaId)
-			? f with { Imss = f.Imss with { Estado = EstadoMesOpinion.Descargada } } : f).ToList();
+			? f with { Imss = f.Imss with { Estado = EstadoMesOpinion.NoEvaluada } } : f).ToList();
 
 		var filtros = new FiltrosDocumentos(Ruta, Anio, EmpresaIds, SoloCon, []);
 		Tarjetas = TarjetasOpiniones.Armar(todas, filtros.UrlSoloCon);
 		// The cards are built from every row before this filter, so their counts ignore SoloCon.
 		Empresas = SoloCon is null ? todas : todas.Where(f => TarjetasOpiniones.Coincide(f, SoloCon)).ToList();
 		// Hay algo en curso si alguna fila tiene una solicitud pendiente.
-		HayEnCurso = Empresas.Any(x => x.Sat.Estado is EstadoMesOpinion.EnviadaPorDescargar
-			or EstadoMesOpinion.YaEnviada
-			|| x.Imss.Estado is EstadoMesOpinion.EnviadaPorDescargar or EstadoMesOpinion.YaEnviada);
+		HayEnCurso = Empresas.Any(x => x.Sat.Estado is EstadoMesOpinion.EnCola
+			or EstadoMesOpinion.EnProceso
+			|| x.Imss.Estado is EstadoMesOpinion.EnCola or EstadoMesOpinion.EnProceso);
 
 		FiltrosResumen = filtros.Resumen(ListaEmpresas,
 			[new ChipFiltro($"Año: {Anio}", null)], TarjetasOpiniones.Claves.GetValueOrDefault(SoloCon ?? ""), Filtrado);
@@ -207,5 +208,5 @@ public class IndexModel : PageModel
 	/// Any value other than Imss maps to the SAT opinion.
 	/// </summary>
 	private static TipoDocumentoPortalSat Tipo(InstitucionOpinion institucion) => institucion == InstitucionOpinion.Imss
-		? TipoDocumentoPortalSat.OpinionImss : TipoDocumentoPortalSat.OpinionPositiva;
+		? TipoDocumentoPortalSat.OpinionImss : TipoDocumentoPortalSat.Opinion;
 }

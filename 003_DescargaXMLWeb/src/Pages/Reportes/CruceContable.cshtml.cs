@@ -287,7 +287,7 @@ public class CruceContableModel : PageModel
 
         // Users with VeTodas may open a company outside the visible list. Others get 404 for it,
         // the same as for an unknown id.
-        if (!Acceso.VeTodas && !Empresas.Any(e => e.Id == empresaId.Value))
+        if (!await Acceso.EsAdministradorAsync(ct) && !Empresas.Any(e => e.Id == empresaId.Value))
             return NotFound();
 
         Empresa = await _db.Empresas.AsNoTracking()
@@ -319,9 +319,9 @@ public class CruceContableModel : PageModel
         // An explicit positive id wins. Users with VeTodas must pick one; other users default to
         // their lowest visible id.
         if (EmpresaId is > 0) return EmpresaId;
-        if (Acceso.VeTodas) return null;
+        if (await Acceso.EsAdministradorAsync(ct)) return null;
 
-        var ids = await Acceso.EmpresasVisiblesIdsAsync(ct);
+        var ids = await Acceso.PermitidasAsync(ct);
         // With no visible company, the choice is left to the user through the filter message.
         return ids.Count == 0 ? null : ids.Min();
     }

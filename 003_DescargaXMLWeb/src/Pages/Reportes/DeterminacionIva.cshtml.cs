@@ -9,6 +9,7 @@ using DescargaXML.Core.Servicios;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.EntityFrameworkCore;
+using LadoIva = DescargaXML.Core.Impuestos.Iva.LadoIva;
 
 namespace DescargaXML.Web.Pages.Reportes;
 
@@ -117,9 +118,9 @@ public class DeterminacionIvaModel(AppDbContext db, ServicioDeterminacionIva det
     /// line never appears in both lists.
     /// </summary>
     public IReadOnlyList<RenglonCalculado> RenglonesDelLado => Resultado is null ? []
-        : [.. Resultado.Renglones.Where(r => r.Renglon.Lado == LadoActual && r.Renglon.Origen == OrigenRenglonIva.Cfdi)];
+        : [.. Resultado.Renglones.Where(r => r.Renglon.Lado == LadoActual && r.Renglon.Origen == OrigenRenglonIva.General)];
 
-    public IReadOnlyList<RenglonCalculado> RenglonesImportacion => Resultado?.Renglones.Where(r => r.Renglon.Origen == OrigenRenglonIva.NotaCaptura).ToList() ?? [];
+    public IReadOnlyList<RenglonCalculado> RenglonesImportacion => Resultado?.Renglones.Where(r => r.Renglon.Origen == OrigenRenglonIva.Importacion).ToList() ?? [];
 
     /// <summary>Los filtros de la pestaña de importación: concepto, si entra, destino, origen y el texto libre.</summary>
     public FiltrosImportacionIva FiltrosImportacion => new(
@@ -175,6 +176,37 @@ public class DeterminacionIvaModel(AppDbContext db, ServicioDeterminacionIva det
         ImporteMin, ImporteMax, Texto);
 
     public bool EsLista => Pestana is PestanaEmitidos or PestanaRecibidos;
+
+    /// <summary>La tabla de CFDI de la pestaña de lista: emitidos o recibidos.</summary>
+    public string Tabla => Pestana == PestanaRecibidos ? "CfdiRecibido" : "CfdiEmitido";
+
+    /// <summary>La lista de la pestaña con los filtros puestos; cuenta los CFDI, no los renglones.</summary>
+    public sealed record ListaDeterminacion(IReadOnlyList<RenglonCalculado> Renglones)
+    {
+        public int TotalResultados => Renglones.Select(r => r.Renglon.CfdiId).Distinct().Count();
+    }
+
+    public Task<ListaDeterminacion> ListaAsync() => Task.FromResult(new ListaDeterminacion(RenglonesFiltrados));
+
+    /// <summary>Las cajas de filtro de la lista: tipo y forma de pago, y después método y etiqueta.</summary>
+    public IReadOnlyList<ListaFiltroModel> Listas()
+    {
+        var f = Filtros;
+        return
+        [
+            new("f-tipo", "Tipo de comprobante", "Tipos", "TiposExcluidos", FiltrosDeterminacionIva.OpcionesTipos,
+                f.Tipos, "Todos", "Ninguno", "seleccionados"),
+            ListaFiltroModel.FormasPago(f.Formas) with { NombreIncluidas = "Formas", NombreExcluidas = "FormasExcluidas" },
+            new("f-metodo", "Método de pago", "Metodos", "MetodosExcluidos", FiltrosDeterminacionIva.OpcionesMetodos,
+                f.Metodos, "Todos", "Ninguno", "seleccionados"),
+            new("f-etiqueta", "Etiqueta", "Etiquetas", "EtiquetasExcluidas", FiltrosDeterminacionIva.OpcionesEtiquetas,
+                f.Etiquetas, "Todas", "Ninguna", "seleccionadas"),
+        ];
+    }
+
+    /// <summary>La caja de contraparte, con las contrapartes del mes para buscarlas en el navegador.</summary>
+    public Task<BuscadorContraparteModel> BuscadorContraparteAsync() =>
+        Task.FromResult(new BuscadorContraparteModel("f-contraparte", Contraparte ?? "", "", "", OpcionesContraparteJson));
 
     /// <summary>
     /// Builds the query string that reproduces the current view. Without conFiltros it keeps only
@@ -428,8 +460,8 @@ public class DeterminacionIvaModel(AppDbContext db, ServicioDeterminacionIva det
                 tratamiento, UsuarioActual.Id(User), ct);
             return r.Estado switch
             {
-                EstadoMasivoIva.SinCambios => "No elegiste ningún cambio.",
-                EstadoMasivoIva.SinDestino => "No hay renglones para cambiar.",
+                EstadoMasivoIva.SinCambioElegido => "No elegiste ningún cambio.",
+                EstadoMasivoIva.SinRenglones => "No hay renglones para cambiar.",
                 _ => r.Cambiados == 0 ? "No se guardó ningún cambio." : $"Se guardaron {r.Cambiados} cambios."
             };
         }, ct);

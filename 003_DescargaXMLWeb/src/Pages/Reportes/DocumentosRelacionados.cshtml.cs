@@ -49,7 +49,7 @@ public class DocumentosRelacionadosModel : PageModel
         var acceso = new AccesoEmpresas(_db, userId);
 
         // The selector lists every visible company, not only those in the active view.
-        var lista = await acceso.EmpresasVisiblesAsync(ct, ignorarVistaActiva: true);
+        var lista = await acceso.EmpresasVisiblesAsync(ct);
         Empresas = lista.OrderBy(e => e.Rfc).ToList();
 
         // An EmpresaId from the query must pass the access check. Without one, the user's default

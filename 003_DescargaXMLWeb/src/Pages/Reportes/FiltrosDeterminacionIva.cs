@@ -61,8 +61,8 @@ public sealed record FiltrosDeterminacionIva(
 
 	public static IReadOnlyList<OpcionLista> OpcionesLados { get; } =
 		[
-			new(Core.Dominio.TipoCfdi.Emitido.ToString().ToUpperInvariant(), "Emitidas", "emitidas"),
-			new(Core.Dominio.TipoCfdi.Recibido.ToString().ToUpperInvariant(), "Recibidas", "recibidas"),
+			new(Core.Impuestos.Iva.LadoIva.Emitido.ToString().ToUpperInvariant(), "Emitidas", "emitidas"),
+			new(Core.Impuestos.Iva.LadoIva.Recibido.ToString().ToUpperInvariant(), "Recibidas", "recibidas"),
 		];
 
 	/// <summary>

@@ -36,7 +36,7 @@ public sealed record FiltrosImportacionIva(
 	public static IReadOnlyList<OpcionLista> OpcionesEntra { get; } = [new("SI", "Sí", "si"), new("NO", "No", "no")];
 
 	public static IReadOnlyList<OpcionLista> OpcionesDestinos { get; } =
-		[.. new[] { DestinoIva.General, DestinoIva.ConstanciaMultianual, DestinoIva.AFavorSat, DestinoIva.MenosImporte }
+		[.. new[] { DestinoIva.Gravado, DestinoIva.Exento, DestinoIva.UsoComun, DestinoIva.Porcentaje }
 			.Select(d => new OpcionLista(d.ToString().ToUpperInvariant(), TextosIva.Destino(d), TextosIva.Destino(d).ToLowerInvariant()))];
 
 	public static IReadOnlyList<OpcionLista> OpcionesOrigenes { get; } =

@@ -210,13 +210,13 @@ public class IngresosDeclaradosModel : PageModel
         var hasta = new DateTime(Ejercicio, mes, DateTime.DaysInMonth(Ejercicio, mes));
         // Limited to issued, valid income invoices ("I") of the same company as the page.
         return LigasTablero.Historial(EmpresaId!.Value, desde, hasta, SentidoFiltro.Emitidas,
-            ["I"], null, null, EstatusCfdiFiltro.Vigente);
+            ["I"], null, null, EstatusCfdiFiltro.Vigentes);
     }
 
     /// <summary>Envía el remanente a su pendiente —no a la consulta de diferencias— para atenderlo o descartarlo.</summary>
     public string UrlPendiente(ResolucionMes x) =>
         x.PendienteId is int id
             ? Core.Avisos.EnlacesAvisos.Atender("", id, EmpresaId!.Value, Ejercicio, x.Mes)
-              + (x.Estado == EstadoResolucionMes.Descartada ? "&VerResueltos=true" : "")
+              + (x.Estado == EstadoResolucionMes.Resuelto ? "&VerResueltos=true" : "")
             : "";
 }

@@ -76,13 +76,13 @@ public class IngresosEgresosModel : PaginaReporteBase
         var seleccion = await _reporte.SeleccionarAsync(Filtro(), ct);
         // Totals here include cancelled invoices and come from Calcular, not from GenerarAsync as
         // on the page and in the PDF, so they may differ.
-        var calculado = ReporteIngresosEgresos.Calcular(seleccion, conCanceladas: true);
+        var calculado = ReporteIngresosEgresos.Calcular(seleccion);
         var subtitulo = await SubtituloPdfAsync(ct);
         var tabla = TablasPdfReportes.IngresosEgresos(calculado, subtitulo);
         var detalle = seleccion
-            .Select(c => DetalleCfdiExcel.Crear(c, flujo: c.FechaFlujo()))
+            .Select(c => DetalleCfdiExcel.Crear(c, fecha: c.FechaFlujo()))
             .ToList();
-        var archivo = GeneradorExcelReporte.Generar(tabla, detalle, incluirDetalle: false);
+        var archivo = GeneradorExcelReporte.Generar(tabla, detalle);
         return ArchivoExcel(archivo,
             $"reporte-ingresos-egresos-{FechaInicio:yyyyMMdd}-{FechaFin:yyyyMMdd}.xlsx");
     }

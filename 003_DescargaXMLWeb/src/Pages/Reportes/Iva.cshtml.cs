@@ -373,14 +373,14 @@ public class IvaModel(
         Core.Impuestos.Iva.CifraIva.IvaNotas => "IVA de notas de crédito",
         Core.Impuestos.Iva.CifraIva.IvaPagos => "IVA de pagos",
         Core.Impuestos.Iva.CifraIva.IvaNeto => "IVA neto",
-        Core.Impuestos.Iva.CifraIva.IepsNeto => "IEPS neto",
-        Core.Impuestos.Iva.CifraIva.Retenido => "IVA retenido",
+        Core.Impuestos.Iva.CifraIva.Ieps => "IEPS neto",
+        Core.Impuestos.Iva.CifraIva.IvaRetenido => "IVA retenido",
         Core.Impuestos.Iva.CifraIva.IsrRetenido => "ISR retenido",
         Core.Impuestos.Iva.CifraIva.Base16 => "Base 16 %",
         Core.Impuestos.Iva.CifraIva.Base8 => "Base 8 %",
         Core.Impuestos.Iva.CifraIva.BaseOtras => "Base otras tasas",
         Core.Impuestos.Iva.CifraIva.Base0 => "Base tasa 0 %",
-        Core.Impuestos.Iva.CifraIva.Exento => "Base exenta",
+        Core.Impuestos.Iva.CifraIva.BaseExenta => "Base exenta",
         Core.Impuestos.Iva.CifraIva.BaseNotas => "Base de notas de crédito",
         Core.Impuestos.Iva.CifraIva.BaseNeta => "Base neta",
         _ => cifra.ToString()
@@ -389,13 +389,13 @@ public class IvaModel(
     /// <summary>Título de la lista: la celda, el lado, el mes y la empresa.</summary>
     public string TituloLista
         => HayListaElegida
-            ? $"{Etiqueta(VerCifra!.Value)} · {(VerLado == Core.Impuestos.Iva.LadoIva.Trasladado ? "Trasladado" : "Acreditable")}"
+            ? $"{Etiqueta(VerCifra!.Value)} · {(VerLado == Core.Impuestos.Iva.LadoIva.Emitido ? "Trasladado" : "Acreditable")}"
               + $" · {Pages.IndexModel.NombreMes(VerMes!.Value).ToLowerInvariant()} {VerAnio} · {RfcLista}"
             : string.Empty;
 
     /// <summary>Si la lista es por comprobante y no por concepto: el IEPS neto y el ISR retenido.</summary>
     public bool ListaPorCfdi
-        => VerCifra is Core.Impuestos.Iva.CifraIva.IepsNeto or Core.Impuestos.Iva.CifraIva.IsrRetenido;
+        => VerCifra is Core.Impuestos.Iva.CifraIva.Ieps or Core.Impuestos.Iva.CifraIva.IsrRetenido;
 
     /// <summary>Si la declaración de la lista se presentó y después le cambiaron algo.</summary>
     public bool ListaConCambios => ListaCerrada && VerMes is { } mes
@@ -442,7 +442,7 @@ public class IvaModel(
     {
         // N2 formats with the current culture.
         var texto = valor.ToString("N2");
-        var lado = trasladado ? Core.Impuestos.Iva.LadoIva.Trasladado : Core.Impuestos.Iva.LadoIva.Recibido;
+        var lado = trasladado ? Core.Impuestos.Iva.LadoIva.Emitido : Core.Impuestos.Iva.LadoIva.Recibido;
         var href = HrefCelda(fila, lado, cifra);
         if (href is null)
         {
@@ -541,7 +541,7 @@ public class IvaModel(
         // was saved.
         return resultado.Estado switch
         {
-            Core.Impuestos.Iva.EstadoMasivoIva.SinCambio => "No elegiste ningún cambio.",
+            Core.Impuestos.Iva.EstadoMasivoIva.SinCambioElegido => "No elegiste ningún cambio.",
             Core.Impuestos.Iva.EstadoMasivoIva.SinRenglones => "No hay renglones para cambiar.",
             _ => resultado.Cambiados == 0 ? "No se guardó ningún cambio." : $"Se guardaron {resultado.Cambiados} cambios."
         };
@@ -637,6 +637,11 @@ public class IvaModel(
     [BindProperty(SupportsGet = true)] public int? VerMes { get; set; }
     [BindProperty(SupportsGet = true)] public Core.Impuestos.Iva.LadoIva? VerLado { get; set; }
     [BindProperty(SupportsGet = true)] public Core.Impuestos.Iva.CifraIva? VerCifra { get; set; }
+
+    /// <summary>Si la URL eligió una celda completa: empresa, año, mes, lado y cifra.</summary>
+    public bool HayListaElegida => VerEmpresa is not null && VerAnio is not null && VerMes is not null
+        && VerLado is not null && VerCifra is not null;
+
     /// <summary>
     /// This is not nullable, so an absent value binds as the default state.
     /// </summary>

@@ -27,7 +27,7 @@ public static class LigasIva
     // 10, the link covers days 10 to 31.
     DateTime desde = ini > fechaInicio.Date ? ini : fechaInicio.Date;
     DateTime hasta = fin < fechaFin.Date ? fin : fechaFin.Date;
-    SentidoFiltro sentido = trasladado ? SentidoFiltro.Emitidos : SentidoFiltro.Recibidos;
+    SentidoFiltro sentido = trasladado ? SentidoFiltro.Emitidas : SentidoFiltro.Recibidas;
 
     List<string> datos = new()
     {

@@ -8,13 +8,13 @@ public static class ListasVacias
   public static ListaVaciaModel Reporte(bool filtrado, string ruta) =>
     !filtrado
       ? new ListaVaciaModel(
-          TitleHtml: "Aún no hay CFDI de este periodo",
+          Titulo: "Aún no hay CFDI de este periodo",
           Texto: "La descarga del SAT corre cada noche; revisa el estado de las descargas.",
-          LigaTexto: "Ver descargas",
-          LigaUrl: "/DescargasSat")
+          BotonTexto: "Ver descargas",
+          BotonUrl: "/DescargasSat")
       : new ListaVaciaModel(
-          TitleHtml: "Ningún dato coincide con estos filtros",
+          Titulo: "Ningún dato coincide con estos filtros",
           Texto: "Quita algún filtro o amplía el periodo.",
-          LigaTexto: "Quitar filtros",
-          LigaUrl: ruta);
+          BotonTexto: "Quitar filtros",
+          BotonUrl: ruta);
 }

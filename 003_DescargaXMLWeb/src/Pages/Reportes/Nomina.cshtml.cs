@@ -223,7 +223,7 @@ public class NominaModel : PageModel
   {
     // EmpresaIds is replaced by what ResolverAsync returns, so everything after this works on the
     // resolved companies, not the raw request.
-    EmpresaIds = await new ServicioEmpresaPredeterminada(_db).ResolverAsync(usuarioId: UsuarioActual.Id(User), pedidas: EmpresaIds, filtrado: Filtrado, ct);
+    EmpresaIds = await new ServicioEmpresaPredeterminada(_db).ResolverAsync(usuarioId: UsuarioActual.Id(User), enviadas: EmpresaIds, filtrado: Filtrado, ct);
 
     List<Empresa> visibles = await Acceso.EmpresasVisiblesAsync(ct, true);
     Empresas = visibles.OrderBy(e => e.Rfc).ToList();

@@ -3,7 +3,6 @@ using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Reportes;
 using DescargaXML.Core.Servicios;
-using DescargaXML.Web.Infraestructura;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -233,8 +232,8 @@ public abstract class PaginaReporteBase(AppDbContext db) : PageModel
             chips.Add(new("Contraparte: " + ContraparteFiltro.Describir(Contraparte, f.Contrapartes), Ida(OmitirFiltro.Contrapartes)));
         if (!f.UsosCfdi.Emitidas.EsTodas) chips.Add(new("Uso (emitidas): " + SeleccionListaWeb.Describir(f.UsosCfdi.Emitidas), Ida(OmitirFiltro.UsosEmitidas)));
         if (!f.UsosCfdi.Recibidas.EsTodas) chips.Add(new("Uso (recibidas): " + SeleccionListaWeb.Describir(f.UsosCfdi.Recibidas), Ida(OmitirFiltro.UsosRecibidas)));
-        if (f.Estatus != EstatusCfdiFiltro.Todos) chips.Add(new(f.Estatus == EstatusCfdiFiltro.Canceladas ? "Cancelados" : "Vigentes y cancelados", Ida(OmitirFiltro.Estatus)));
-        if (f.Contabilizado != ContabilizadoFiltro.Todos) chips.Add(new(f.Contabilizado == ContabilizadoFiltro.Contabilizados ? "Contabilizados" : "Sin contabilizar", Ida(OmitirFiltro.Contabilizado)));
+        if (f.Estatus != EstatusCfdiFiltro.Todos) chips.Add(new(f.Estatus == EstatusCfdiFiltro.Cancelados ? "Cancelados" : "Vigentes y cancelados", Ida(OmitirFiltro.Estatus)));
+        if (f.Contabilizado != ContabilizadoFiltro.Todos) chips.Add(new(f.Contabilizado == ContabilizadoFiltro.Si ? "Contabilizados" : "Sin contabilizar", Ida(OmitirFiltro.Contabilizado)));
         // Los filtros propios van al final.
         foreach (var p in FiltrosPropios)
             if (p.Chip is { } texto) chips.Add(new(texto, Ida(OmitirFiltro.Nada, p)));

@@ -118,6 +118,41 @@ public class IndexModel : PageModel
         return RedirectToPage();
     }
 
+    // Un respaldo exento de la limpieza automática se borra solo con un motivo, que queda escrito en la
+    // bitácora: nadie borra un respaldo que no se puede restaurar sin decir por qué.
+    public async Task<IActionResult> OnPostBorrarForzadoAsync(int id, string? motivo, CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(motivo))
+        {
+            TempData["Mensaje"] = "Escribe el motivo para forzar el borrado de un respaldo exento.";
+            return RedirectToPage();
+        }
+
+        try
+        {
+            bool borrado = await _servicio.BorrarAsync(id, ct);
+            if (borrado)
+            {
+                _db.Logs.Add(new LogEvento
+                {
+                    TimestampUtc = DateTime.UtcNow,
+                    Tipo = TipoEvento.Sistema,
+                    Exito = true,
+                    Mensaje = ServicioIntentosPortalSat.Recortar(
+                        $"Respaldo {id} borrado a la fuerza por {UsuarioSesion()}. Motivo: {motivo.Trim()}")!,
+                });
+                await _db.SaveChangesAsync(ct);
+            }
+            TempData["Mensaje"] = borrado ? "Respaldo borrado." : "Ese respaldo ya no existe.";
+        }
+        catch (InvalidOperationException e)
+        {
+            TempData["Mensaje"] = e.Message;
+        }
+
+        return RedirectToPage();
+    }
+
     public async Task<IActionResult> OnGetDescargarAsync(int id, string archivo)
     {
         // Only a path returned by the service is served. A null path becomes a 404.
@@ -190,8 +225,8 @@ public class IndexModel : PageModel
         // Solo las que NO terminaron: las fallidas y las ya respaldadas que aún
         // esperan el borrado.
         EliminacionesNoTerminadas = await _db.SolicitudesEliminacionEmpresa.AsNoTracking()
-            .Where(s => s.Estado == EstadoSolicitudEliminacionEmpresa.Fallida
-                || s.Estado == EstadoSolicitudEliminacionEmpresa.RespaldadaPendienteBorrado)
+            .Where(s => s.Estado == EstadoEliminacionEmpresa.Fallida
+                || s.Estado == EstadoEliminacionEmpresa.Borrando)
             .OrderByDescending(s => s.Id).Take(10).ToListAsync(ct);
     }
 
@@ -225,7 +260,7 @@ public class IndexModel : PageModel
     public static (string Clase, string Texto) EstadoTexto(EstadoRespaldo estado) =>
         estado switch
         {
-            EstadoRespaldo.Listo => ("dx-estado-ok", "Hecho"),
+            EstadoRespaldo.Hecho => ("dx-estado-ok", "Hecho"),
             EstadoRespaldo.Fallo => ("dx-estado-error", "Falló"),
             EstadoRespaldo.EnCurso => ("dx-estado-proceso", "En curso"),
             _ => ("dx-estado-proceso", "En cola"),

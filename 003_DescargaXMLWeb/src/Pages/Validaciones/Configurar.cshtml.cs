@@ -7,7 +7,6 @@ using DescargaXML.Core.Pendientes;
 using DescargaXML.Core.Reportes.Relacionados;
 using DescargaXML.Core.Validaciones;
 using DescargaXML.Core.Validaciones.Nomina;
-using DescargaXML.Web.Seguridad;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -68,7 +67,7 @@ public class ConfigurarModel : PageModel
 
         // This is queued after both saves so the re-evaluation sees both catalogs' settings. Both
         // sources are listed because either may have changed.
-        _aviso.Reevaluar([empresaId], FuentePendientes.Validacion | FuentePendientes.Nomina);
+        _aviso.Reevaluar([empresaId], FuentePendientes.Validaciones | FuentePendientes.Nomina);
         TempData["Aviso"] = "Validaciones guardadas.";
         // Redirecting after the post keeps a browser refresh from resubmitting the form.
         return Redirect($"/Validaciones?EmpresaId={empresaId}");

@@ -10,7 +10,6 @@ using DescargaXML.Core.Servicios;
 using DescargaXML.Core.Validaciones;
 using DescargaXML.Core.Validaciones.Nomina;
 using DescargaXML.Core.Dominio;
-using DescargaXML.Web.Identidad;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.EntityFrameworkCore;
@@ -51,7 +50,7 @@ public class IndexModel : PageModel
     [BindProperty(SupportsGet = true)] public int? EmpresaId { get; set; }
     [BindProperty(SupportsGet = true)] public int? Ejercicio { get; set; }
     [BindProperty(SupportsGet = true)] public int? Mes { get; set; }
-    [BindProperty(SupportsGet = true)] public LadoCfdi Lado { get; set; } = LadoCfdi.Recibido;
+    [BindProperty(SupportsGet = true)] public LadoCfdi Lado { get; set; } = LadoCfdi.Recibida;
     [BindProperty(SupportsGet = true)] public string? Clave { get; set; }
     [BindProperty(SupportsGet = true)] public AlcanceValidacion Alcance { get; set; }
     [BindProperty(SupportsGet = true)] public bool Revisados { get; set; }
@@ -253,7 +252,7 @@ public class IndexModel : PageModel
         string[] partes = [
             $"{Empresa.RazonSocial} (RFC {Empresa.Rfc})",
             $"Ejercicio {Ejercicio ?? Hoy.Year} completo",
-            Lado == LadoCfdi.Emitido ? "Emitidas" : "Recibidas",
+            Lado == LadoCfdi.Emitida ? "Emitidas" : "Recibidas",
             !string.IsNullOrEmpty(Clave) ? Seleccionada?.Validacion.Nombre ?? Clave : "Todas las validaciones",
             Revisados ? "Revisados" : "Sin revisar",
             "Generado " + HoraMexico.DesdeUtc(_reloj.GetUtcNow().UtcDateTime).ToString("dd/MM/yyyy HH:mm", CultureInfo.GetCultureInfo("es-MX"))
@@ -300,10 +299,10 @@ public class IndexModel : PageModel
     private async Task<IReadOnlyDictionary<(string Clave, int Mes), EstadoPendienteNomina>> PendientesDeNominaAsync(
         int empresaId, int anio, CancellationToken ct)
     {
-        // Reconciled pendings are left out, so they show no follow-up status.
+        // Closed pendings are left out, so they show no follow-up status.
         var rows = await _db.Pendientes.AsNoTracking()
-            .Where(p => p.EmpresaId == empresaId && p.Tipo == TipoPendiente.Nomina
-                && p.Ejercicio == anio && p.Estado != EstadoPendiente.Conciliado)
+            .Where(p => p.EmpresaId == empresaId && p.Tipo == TipoPendiente.NominaConAlertas
+                && p.Ejercicio == anio && p.Estado != EstadoPendiente.Cerrado)
             .Select(p => new { p.Clave, p.Estado, p.ResueltoPorUsuarioId, p.ResueltoUtc })
             .ToListAsync(ct);
         // User names are looked up once for all distinct ids. An id with no matching user gives a
@@ -321,11 +320,11 @@ public class IndexModel : PageModel
             {
                 // Pending keys are matched by the prefix "Nomina-{alert}-{year}-{month}-". For
                 // alert X in March 2024 that is "Nomina-X-2024-03-". The trailing dash stops the
-                // month segment running into more digits. Several rows can share one prefix; a row
-                // in EnProceso wins over the rest.
+                // month segment running into more digits. Several rows can share one prefix; an open row
+                // (Abierto) wins over the rest.
                 var clave = $"Nomina-{alerta.Clave}-{anio:D4}-{mes:D2}-";
                 var f = rows.Where(x => x.Clave.StartsWith(clave, StringComparison.Ordinal))
-                    .OrderBy(x => x.Estado == EstadoPendiente.EnProceso ? 0 : 1).FirstOrDefault();
+                    .OrderBy(x => x.Estado == EstadoPendiente.Abierto ? 0 : 1).FirstOrDefault();
                 if (f is not null)
                     resultado[(alerta.Clave, mes)] = new EstadoPendienteNomina(f.Estado,
                         f.ResueltoPorUsuarioId is int uid && nombres.TryGetValue(uid, out var n) ? n : null,

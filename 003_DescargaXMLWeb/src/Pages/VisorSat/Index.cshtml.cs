@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.EntityFrameworkCore;
 using DescargaXML.Web.Pages.Shared;
+using ResultadoSolicitud = DescargaXML.Core.PortalSat.ResultadoSolicitud;
 
 namespace DescargaXML.Web.Pages.VisorSat;
 
@@ -130,7 +131,7 @@ public class IndexModel : PageModel
         Estado = await _servicio.EstadoAsync(Empresa.Id, Ejercicio, ct);
 
         var tablas = new List<TablaSentidoVisor>();
-        foreach (SentidoVisor sentido in new[] { SentidoVisor.Recibidos, SentidoVisor.Emitidos })
+        foreach (SentidoVisor sentido in new[] { SentidoVisor.Recibidas, SentidoVisor.Emitidas })
         {
             IReadOnlyList<ResumenFacturasMes> resumen = await _servicio.ResumenAsync(Empresa.Id, Ejercicio, sentido, ct);
             IReadOnlyList<VisorFactura> desglose = await _servicio.DesgloseAsync(Empresa.Id, Ejercicio, sentido, ct);
@@ -185,10 +186,10 @@ public class IndexModel : PageModel
         if (Estado is null) return null;
         if (Estado.UltimoEstado is null && Estado.ConsultadoUtc is null)
             return ("Sin consultas todavía", false);
-        if (Estado.UltimoEstado == EstadoIntentoPortalSat.Error)
+        if (Estado.UltimoEstado == EstadoIntentoPortalSat.Fallido)
             return (string.IsNullOrWhiteSpace(Estado.UltimoMensaje) ? "La última consulta falló." : Estado.UltimoMensaje, true);
         // A queued attempt is flagged only when it has a message to show.
-        if (Estado.UltimoEstado == EstadoIntentoPortalSat.EnCola && !string.IsNullOrWhiteSpace(Estado.UltimoMensaje))
+        if (Estado.UltimoEstado == EstadoIntentoPortalSat.Pendiente && !string.IsNullOrWhiteSpace(Estado.UltimoMensaje))
             return (Estado.UltimoMensaje, true);
         return null;
     }

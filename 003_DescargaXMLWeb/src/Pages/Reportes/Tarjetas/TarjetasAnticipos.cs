@@ -11,8 +11,8 @@ public static class TarjetasAnticipos
     /// <summary>Orden fijo de las cinco categorías dentro de la tarjeta "Por estado".</summary>
     private static readonly EstadoAnticipo[] Orden =
     {
-        EstadoAnticipo.SinAplicar, EstadoAnticipo.Aplicado, EstadoAnticipo.Completo,
-        EstadoAnticipo.Desconocido, EstadoAnticipo.Reclasificado
+        EstadoAnticipo.SinAplicar, EstadoAnticipo.FaltaEgreso, EstadoAnticipo.AplicadoParcialmente,
+        EstadoAnticipo.ImportesNoCuadran, EstadoAnticipo.Cerrado
     };
 
     public static IReadOnlyList<TarjetaResumen> Armar(ResultadoAnticipos r)
@@ -50,7 +50,7 @@ public static class TarjetasAnticipos
                         FormatoTarjeta.N(todos.Count(a => a.Saldo > 0m)),
                         "con saldo")
                 ],
-                Detalles: Lado("Emitidos", r.Emitidas).Concat(Lado("Recibidos", r.Recibidas)).ToList()));
+                Detalle: Lado("Emitidos", r.Emitidas).Concat(Lado("Recibidos", r.Recibidas)).ToList()));
 
             // T11.3: conteo total y desglose por estado.
             var porEstado = Orden
@@ -65,7 +65,7 @@ public static class TarjetasAnticipos
             tarjetas.Add(new TarjetaResumen(
                 Titulo: "Por estado",
                 Cifras: [new CifraTarjeta(FormatoTarjeta.N(todos.Count), null)],
-                Detalles: porEstado));
+                Detalle: porEstado));
         }
 
         // T11.5: aviso de anticipos no descargados, con enlace a la tabla de cada lado que tenga dato.
@@ -87,7 +87,7 @@ public static class TarjetasAnticipos
             tarjetas.Add(new TarjetaResumen(
                 Titulo: "Anticipo no descargado",
                 Cifras: [new CifraTarjeta(FormatoTarjeta.N(sinNivelE + sinNivelR), null)],
-                Detalles: ver));
+                Detalle: ver));
         }
 
         return tarjetas;

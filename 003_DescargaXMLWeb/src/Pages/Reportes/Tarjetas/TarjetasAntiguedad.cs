@@ -55,7 +55,7 @@ public static class TarjetasAntiguedad
             new TarjetaResumen(
                 Titulo: "Saldo",
                 Cifras: saldo,
-                Detalles:
+                Detalle:
                 [
                     new DetalleTarjeta(
                         $"{FormatoTarjeta.N(facturas)} {(facturas == 1 ? "factura" : "facturas")}")
@@ -64,7 +64,7 @@ public static class TarjetasAntiguedad
             new TarjetaResumen(
                 Titulo: "Más de 90 días",
                 Cifras: FormatoTarjeta.PorMoneda(resumen.Select(r => (r.Moneda, r.Mas90))),
-                Detalles: detalle),
+                Detalle: detalle),
 
             new TarjetaResumen(
                 Titulo: "Contrapartes",
@@ -72,7 +72,7 @@ public static class TarjetasAntiguedad
                 [
                     new CifraTarjeta(FormatoTarjeta.N(porContraparte), "con saldo")
                 ],
-                Detalles: [])
+                Detalle: [])
         ];
     }
 }

@@ -26,13 +26,13 @@ public static class TarjetasConciliacion
         // Total sums every state present, including states not named below, so cargados,
         // pendientes and conError may add up to less than total.
         int total     = filas.Sum(f => f.ConteoPorEstado.Values.Sum());
-        int cargados  = C(EstadoCfdi.EnviadoSAT);
-        int pendientes = C(EstadoCfdi.Iniciado) + C(EstadoCfdi.EnviarSAT);
-        // Descargado is reported as an error at download and Error as an error at upload. Both add
-        // into "con error", and each gets its own detail line.
-        int conError  = C(EstadoCfdi.Descargado) + C(EstadoCfdi.Error);
-        int conErrorADescarga = C(EstadoCfdi.Descargado);
-        int conErrorAEnvio = C(EstadoCfdi.Error);
+        int cargados  = C(EstadoCfdi.CargadoDalriren);
+        int pendientes = C(EstadoCfdi.Conocido) + C(EstadoCfdi.Descargado);
+        // ErrorDescarga is reported as an error at download and ErrorCargaDalriren as an error at
+        // upload. Both add into "con error", and each gets its own detail line.
+        int conError  = C(EstadoCfdi.ErrorDescarga) + C(EstadoCfdi.ErrorCargaDalriren);
+        int conErrorADescarga = C(EstadoCfdi.ErrorDescarga);
+        int conErrorAEnvio = C(EstadoCfdi.ErrorCargaDalriren);
         bool hayErrores = filas.Any(f => f.Errores.Count > 0);
 
         // T12.4: el detalle de error se desglosa por lado, con un renglón propio por cada caso
@@ -54,7 +54,7 @@ public static class TarjetasConciliacion
                 [
                     new CifraTarjeta(FormatoTarjeta.Porcentaje(cargados, total), "cargado")
                 ],
-                Detalles:
+                Detalle:
                 [
                     new DetalleTarjeta($"{FormatoTarjeta.N(cargados)} cargados"),
                     new DetalleTarjeta($"{FormatoTarjeta.N(pendientes)} pendientes"),
@@ -67,7 +67,7 @@ public static class TarjetasConciliacion
                 [
                     new CifraTarjeta(FormatoTarjeta.N(conError), null)
                 ],
-                Detalles: detalleError)
+                Detalle: detalleError)
         ];
     }
 
@@ -82,13 +82,13 @@ public static class TarjetasConciliacion
         {
             // Uses the same state groupings as Armar, so each table row and the cards agree.
             int total    = f.ConteoPorEstado.Values.Sum();
-            int cargados = Leer(EstadoCfdi.EnviadoSAT);
+            int cargados = Leer(EstadoCfdi.CargadoDalriren);
             return new FilaConciliacionEmpresa(
                 Rfc:               f.EmpresaRfc,
                 PorcentajeCargado: FormatoTarjeta.Porcentaje(cargados, total),
                 Cargados:          FormatoTarjeta.N(cargados),
-                Pendientes:        FormatoTarjeta.N(Leer(EstadoCfdi.Iniciado) + Leer(EstadoCfdi.EnviarSAT)),
-                ConError:          FormatoTarjeta.N(Leer(EstadoCfdi.Descargado) + Leer(EstadoCfdi.Error)));
+                Pendientes:        FormatoTarjeta.N(Leer(EstadoCfdi.Conocido) + Leer(EstadoCfdi.Descargado)),
+                ConError:          FormatoTarjeta.N(Leer(EstadoCfdi.ErrorDescarga) + Leer(EstadoCfdi.ErrorCargaDalriren)));
 
             // Local function declared after the return. C# allows it to be called above its
             // declaration.

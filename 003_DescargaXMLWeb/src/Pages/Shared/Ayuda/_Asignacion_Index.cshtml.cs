@@ -6,10 +6,6 @@ namespace DescargaXML.Web.Pages.Shared.Ayuda
     using DescargaXML.PortalSat;
     using DescargaXML.Dalriren;
     using DescargaXML.Web;
-    using DescargaXML.Web.Data;
-    using DescargaXML.Web.Models;
-    using DescargaXML.Web.Services;
-    using DescargaXML.Web.Utils;
     using Microsoft.AspNetCore.Antiforgery;
     using Microsoft.AspNetCore.Authorization;
     using Microsoft.AspNetCore.Mvc;

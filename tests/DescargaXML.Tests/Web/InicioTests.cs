@@ -1,0 +1,43 @@
+using System.Net;
+using DescargaXML.Core.Acceso;
+using DescargaXML.Core.Security;
+using DescargaXML.Tests.Externos;
+using Hangfire;
+using Hangfire.Storage;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DescargaXML.Tests.Web;
+
+/// <summary>The product's own licence check, with the licence server stand-in refusing, and the Hangfire servers on.</summary>
+public sealed class HostLicenciaReal : HostWeb, IAsyncLifetime
+{
+    public ServidoresDePrueba Servidores { get; } = new();
+    protected override bool LicenciaReal => true;
+    protected override string UrlLicencias => Servidores.Url + "/";
+    protected override bool ProcesarJobs => true;
+
+    public Task InitializeAsync() => Servidores.InitializeAsync();
+    Task IAsyncLifetime.DisposeAsync() => Servidores.DisposeAsync();
+}
+
+[Collection(ColeccionWeb.Nombre)]
+public class InicioTests(HostLicenciaReal host) : IClassFixture<HostLicenciaReal>
+{
+    [Fact]
+    public async Task ElArranqueCompletaSobreSqlite()
+    {
+        using var cliente = host.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        Assert.Equal(HttpStatusCode.OK, (await cliente.GetAsync("/Login")).StatusCode);
+
+        Assert.True(host.Con(db => db.Usuarios.Any(u => u.NombreUsuario == HostWeb.Admin && u.Protegido)));
+        Assert.True(host.Con(db => db.LicenciasInstalacion.Any()));
+        var almacen = host.Services.GetRequiredService<JobStorage>();
+        using (var conexion = almacen.GetConnection())
+            Assert.NotEmpty(conexion.GetRecurringJobs());
+        for (var i = 0; i < 50 && almacen.GetMonitoringApi().Servers().Count < 5; i++)
+            await Task.Delay(100);
+        Assert.Equal(5, almacen.GetMonitoringApi().Servers().Count);
+    }
+}
