@@ -41,3 +41,24 @@ public class InicioTests(HostLicenciaReal host) : IClassFixture<HostLicenciaReal
         Assert.Equal(5, almacen.GetMonitoringApi().Servers().Count);
     }
 }
+
+[Collection(ColeccionWeb.Nombre)]
+public class LicenciaSinRegistroTests(HostLicenciaReal host) : IClassFixture<HostLicenciaReal>
+{
+    [Fact]
+    public async Task SinRegistroElAdministradorVaALicenciaYElServidorRechaza()
+    {
+        using var cliente = await host.ClienteConSesionAsync();
+
+        Assert.Equal("/Licencia", (await cliente.GetAsync("/")).Headers.Location?.OriginalString);
+        Assert.Equal("/Licencia", (await cliente.GetAsync("/Cfdis")).Headers.Location?.OriginalString);
+        Assert.Contains("no está registrada", WebUtility.HtmlDecode(await cliente.GetStringAsync("/Licencia")));
+
+        var registro = await HostWeb.EnviarFormularioAsync(cliente, "/Licencia", [], "/Licencia?handler=Registrar");
+        var pagina = registro.StatusCode == HttpStatusCode.Redirect
+            ? await cliente.GetStringAsync(registro.Headers.Location!.OriginalString)
+            : await registro.Content.ReadAsStringAsync();
+        Assert.Contains("no emite licencias", WebUtility.HtmlDecode(pagina));
+        Assert.Equal("/Licencia", (await cliente.GetAsync("/")).Headers.Location?.OriginalString);
+    }
+}

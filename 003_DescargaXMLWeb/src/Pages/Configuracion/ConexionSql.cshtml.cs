@@ -40,7 +40,7 @@ public class ConexionSqlModel(
     /// <summary>Repetición de la contraseña para cazar errores de dedo.</summary>
     [BindProperty]
     [DataType(DataType.Password)]
-    public string Confirmacion { get; set; }
+    public string? Confirmacion { get; set; }
 
     /// <summary>
     /// Without the installation's configuration there is nothing to edit, so the page does not

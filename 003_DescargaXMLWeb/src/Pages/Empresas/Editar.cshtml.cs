@@ -54,7 +54,7 @@ public partial class EditarModel(AppDbContext db, ServicioEmpresas servicio,
     public string RazonSocial { get; set; } = string.Empty;
 
     [BindProperty]
-    public string GuidEmpresaDalriren { get; set; } = string.Empty;
+    public string? GuidEmpresaDalriren { get; set; } = string.Empty;
 
     [BindProperty]
     [Required(ErrorMessage = "Escribe el tipo de documento del ADD.")]

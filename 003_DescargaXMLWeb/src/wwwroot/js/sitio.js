@@ -49,3 +49,12 @@
         });
     });
 })();
+
+// Botones con data-confirmacion: piden confirmar antes de enviar.
+document.addEventListener('click', function (e) {
+    var boton = e.target.closest && e.target.closest('[data-confirmacion]');
+    if (boton && !window.confirm(boton.getAttribute('data-confirmacion'))) {
+        e.preventDefault();
+        e.stopPropagation();
+    }
+}, true);

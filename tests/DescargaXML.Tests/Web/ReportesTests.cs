@@ -1,0 +1,82 @@
+using System.Net;
+using DescargaXML.Core.Dominio;
+
+namespace DescargaXML.Tests.Web;
+
+[Collection(ColeccionWeb.Nombre)]
+public class ReportesTests(HostWeb host)
+{
+    [Theory]
+    [InlineData("/Reportes")]
+    [InlineData("/Reportes/Anticipos")]
+    [InlineData("/Reportes/AntiguedadSaldos")]
+    [InlineData("/Reportes/Contabilizacion")]
+    [InlineData("/Reportes/CruceContable")]
+    [InlineData("/Reportes/DeterminacionIva")]
+    [InlineData("/Reportes/DocumentosRelacionados")]
+    [InlineData("/Reportes/EstadoCuenta")]
+    [InlineData("/Reportes/IngresosDeclarados")]
+    [InlineData("/Reportes/IngresosEgresos")]
+    [InlineData("/Reportes/Iva")]
+    public async Task LaPaginaAbre(string ruta)
+    {
+        SiembraPaginas.Empresa(host);
+        using var cliente = await host.ClienteConSesionAsync();
+        var respuesta = await cliente.GetAsync(ruta);
+        Assert.Equal(HttpStatusCode.OK, respuesta.StatusCode);
+    }
+
+    [Fact]
+    public async Task EstadoDeCuentaMuestraLaFacturaConSaldo()
+    {
+        var empresa = SiembraPaginas.Empresa(host);
+        var uuid = Guid.NewGuid().ToString().ToUpperInvariant();
+        host.Con(db =>
+        {
+            db.Cfdis.Add(new CfdiDescargado
+            {
+                EmpresaId = empresa.Id, Uuid = uuid, RfcEmisor = empresa.Rfc, RfcReceptor = "XAXX010101000",
+                NombreReceptor = "Cliente a credito", TipoComprobante = "I", MetodoPago = "PPD", FormaPago = "99",
+                Fecha = new DateTime(2025, 3, 10), Subtotal = 100m, Total = 116m, Moneda = "MXN", Estado = EstadoCfdi.Descargado,
+            });
+            return db.SaveChanges();
+        });
+        using var cliente = await host.ClienteConSesionAsync();
+
+        var html = await cliente.GetStringAsync(
+            $"/Reportes/EstadoCuenta?Filtrado=true&EmpresaIds={empresa.Id}&FechaInicio=2025-03-01&FechaFin=2025-03-31");
+        Assert.Contains(uuid, html);
+        Assert.Contains("Cliente a credito", html);
+        Assert.Contains("handler=Excel", html);
+    }
+
+    [Fact]
+    public async Task UnRangoAlReves_SeAvisaYNoSeConsulta()
+    {
+        var empresa = SiembraPaginas.Empresa(host);
+        using var cliente = await host.ClienteConSesionAsync();
+
+        var html = await cliente.GetStringAsync(
+            $"/Reportes/Contabilizacion?Filtrado=true&EmpresaIds={empresa.Id}&FechaInicio=2025-03-31&FechaFin=2025-03-01");
+        Assert.Contains("La fecha inicial no puede ser mayor que la final.", html);
+        var excel = await cliente.GetAsync(
+            $"/Reportes/Contabilizacion?handler=Excel&Filtrado=true&EmpresaIds={empresa.Id}&FechaInicio=2025-03-31&FechaFin=2025-03-01");
+        Assert.Equal(HttpStatusCode.BadRequest, excel.StatusCode);
+    }
+
+    [Fact]
+    public async Task DeterminacionGuardaElMetodoDelEjercicio()
+    {
+        var empresa = SiembraPaginas.Empresa(host);
+        using var cliente = await host.ClienteConSesionAsync();
+        var pagina = $"/Reportes/DeterminacionIva?EmpresaId={empresa.Id}&Anio=2025&Mes=3&Pestana=resumen";
+
+        var respuesta = await HostWeb.EnviarFormularioAsync(cliente, pagina,
+            new() { ["metodo"] = nameof(MetodoIva.ProporcionMensual) }, pagina + "&handler=Metodo");
+
+        Assert.Equal(HttpStatusCode.Redirect, respuesta.StatusCode);
+        Assert.Equal(MetodoIva.ProporcionMensual, host.Con(db =>
+            db.ConfiguracionesIva.Single(c => c.EmpresaId == empresa.Id && c.Ejercicio == 2025).Metodo));
+        Assert.Contains($"EmpresaId={empresa.Id}", respuesta.Headers.Location!.OriginalString);
+    }
+}
