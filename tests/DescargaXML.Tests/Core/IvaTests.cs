@@ -1,3 +1,4 @@
+using DescargaXML.Core.Cfdi;
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Impuestos.Iva;
