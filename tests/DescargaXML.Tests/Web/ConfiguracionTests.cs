@@ -121,6 +121,10 @@ public class ConfiguracionTests(HostWeb host)
         Assert.Equal(HttpStatusCode.OK, respuesta.StatusCode);
         Assert.Contains("La contraseña y su confirmación no coinciden.", await TextoAsync(respuesta));
         Assert.Equal("usuario_sql", ConfiguracionInstalacion.Leer(ruta).Sql.Usuario);
+
+        // The second host set Hangfire's process-wide log provider to its own logger; give it back to the shared host.
+        conArchivo.Dispose();
+        Hangfire.Logging.LogProvider.SetCurrentLogProvider(new Hangfire.AspNetCore.AspNetCoreLogProvider(host.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>()));
     }
 
     [Fact]

@@ -52,6 +52,21 @@ public class RaizTests(HostWeb host)
         Assert.Contains("Sin movimientos", tablero);
         Assert.Contains("Uso del CFDI (recibidas)", tablero);
         Assert.Contains("dx-tablero-datos", tablero);
+
+        host.Con(db =>
+        {
+            db.Cfdis.Add(new CfdiDescargado
+            {
+                EmpresaId = empresa.Id, Uuid = Guid.NewGuid().ToString(), RfcEmisor = empresa.Rfc, RfcReceptor = "CLI010101AB1",
+                NombreReceptor = "Cliente Tablero", TipoComprobante = "I", Fecha = DateTime.Today, MetodoPago = "PUE",
+                Subtotal = 1000m, Total = 1160m, Moneda = "MXN", Estado = EstadoCfdi.Descargado,
+            });
+            return db.SaveChanges();
+        });
+        var emitidos = await TextoAsync(cliente, "/");
+        Assert.Contains("Top 10 clientes", emitidos);
+        Assert.Contains("CLI010101AB1 — Cliente Tablero", emitidos);
+        Assert.Contains("/Cfdis?Filtrado=true&EmpresaIds=" + empresa.Id, emitidos);
     }
 
     [Fact]
@@ -100,7 +115,9 @@ public class RaizTests(HostWeb host)
     public async Task ActualizacionesEnUnaCopiaDePruebaNoAplicaNada()
     {
         using var cliente = await host.ClienteConSesionAsync();
-        Assert.Contains("copia de prueba", await TextoAsync(cliente, "/Actualizaciones"));
+        var pagina = await TextoAsync(cliente, "/Actualizaciones");
+        Assert.Contains("copia de prueba", pagina);
+        Assert.Contains("Muestra las versiones de Control Agent que PELTERIO publicó", pagina);
 
         var sinVersion = await HostWeb.EnviarFormularioAsync(cliente, "/Actualizaciones",
             new() { ["version"] = "" }, "/Actualizaciones?handler=Aplicar");

@@ -79,4 +79,46 @@ public class ReportesTests(HostWeb host)
             db.ConfiguracionesIva.Single(c => c.EmpresaId == empresa.Id && c.Ejercicio == 2025).Metodo));
         Assert.Contains($"EmpresaId={empresa.Id}", respuesta.Headers.Location!.OriginalString);
     }
+
+    [Fact]
+    public async Task IvaGuardaElDestinoDeUnRecibidoDesdeLaLista()
+    {
+        var empresa = SiembraPaginas.Empresa(host);
+        var cfdiId = host.Con(db =>
+        {
+            var cfdi = new CfdiDescargado
+            {
+                EmpresaId = empresa.Id, Uuid = Guid.NewGuid().ToString().ToUpperInvariant(), RfcEmisor = "AAA010101AAA",
+                RfcReceptor = empresa.Rfc, NombreEmisor = "Proveedor", TipoComprobante = "I", MetodoPago = "PUE", FormaPago = "03",
+                Fecha = new DateTime(2025, 3, 12), Subtotal = 50m, Total = 58m, Moneda = "MXN", Estado = EstadoCfdi.Descargado,
+            };
+            db.Cfdis.Add(cfdi);
+            db.SaveChanges();
+            return cfdi.Id;
+        });
+        using var cliente = await host.ClienteConSesionAsync();
+        var lista = $"/Reportes/Iva?Filtrado=true&EmpresaIds={empresa.Id}&Anio=2025&Mes=3"
+            + $"&VerEmpresa={empresa.Id}&VerAnio=2025&VerMes=3&VerLado=Recibido&VerCifra=Iva16";
+
+        var respuesta = await HostWeb.EnviarFormularioAsync(cliente, lista,
+            new() { ["cfdiId"] = cfdiId.ToString(), ["destino"] = nameof(DestinoIva.Exento) }, lista + "&handler=Decision");
+
+        Assert.Equal(HttpStatusCode.Redirect, respuesta.StatusCode);
+        Assert.Equal(DestinoIva.Exento, host.Con(db => db.DecisionesIvaCfdi.Single(d => d.CfdiId == cfdiId).Destino));
+        Assert.Contains("#lista-iva", respuesta.Headers.Location!.OriginalString);
+    }
+
+    [Fact]
+    public async Task IvaSinCeldaElegidaNoGuardaDecisiones()
+    {
+        var empresa = SiembraPaginas.Empresa(host);
+        using var cliente = await host.ClienteConSesionAsync();
+        var pagina = $"/Reportes/Iva?Filtrado=true&EmpresaIds={empresa.Id}&Anio=2025&Mes=3";
+
+        var respuesta = await HostWeb.EnviarFormularioAsync(cliente, pagina,
+            new() { ["cfdiId"] = "1", ["incluir"] = "false" }, pagina + "&handler=Decision");
+
+        Assert.Equal(HttpStatusCode.BadRequest, respuesta.StatusCode);
+        Assert.Equal("Falta la celda de la lista.", await respuesta.Content.ReadAsStringAsync());
+    }
 }
