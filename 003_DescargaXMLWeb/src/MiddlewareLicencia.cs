@@ -45,7 +45,7 @@ public sealed class MiddlewareLicencia
     {
         var ruta = contexto.Request.Path;
         if (MiddlewareEstadoMcp.EsRutaMcp(ruta)) return true;
-        if (SiemprePermitidas.Any(p => ruta.Equals(p, StringComparison.OrdinalIgnoreCase))) return true;
+        if (SiemprePermitidas.Any(p => ruta.StartsWithSegments(p, StringComparison.OrdinalIgnoreCase))) return true;
 
         if (ruta.Equals("/Licencia/Contrato", StringComparison.OrdinalIgnoreCase)) return true;
 
