@@ -60,5 +60,24 @@ public class LicenciaSinRegistroTests(HostLicenciaReal host) : IClassFixture<Hos
             : await registro.Content.ReadAsStringAsync();
         Assert.Contains("no emite licencias", WebUtility.HtmlDecode(pagina));
         Assert.Equal("/Licencia", (await cliente.GetAsync("/")).Headers.Location?.OriginalString);
+
+        // A user with a second factor finishes signing in while the licence is blocked.
+        var secreto = DescargaXML.Core.Security.Totp.GenerarSecreto();
+        var id = host.Con(db =>
+        {
+            var usuario = new DescargaXML.Core.Dominio.Usuario { NombreUsuario = "admin2", Activo = true, Rol = DescargaXML.Core.Dominio.RolUsuario.Administrador };
+            usuario.PasswordHash = new Microsoft.AspNetCore.Identity.PasswordHasher<DescargaXML.Core.Dominio.Usuario>().HashPassword(usuario, "Clave#segura3");
+            db.Usuarios.Add(usuario);
+            db.SaveChanges();
+            return usuario.Id;
+        });
+        using (var alcance = host.Services.CreateScope())
+            Assert.True((await alcance.ServiceProvider.GetRequiredService<DescargaXML.Core.Acceso.ServicioSegundoFactor>()
+                .ActivarAsync(id, secreto, DescargaXML.Core.Security.Totp.Calcular(secreto, DescargaXML.Core.Security.Totp.Paso(DateTimeOffset.UtcNow)), null, default)).Exito);
+        using var conFactor = host.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        await HostWeb.EnviarFormularioAsync(conFactor, "/Login", new() { ["Usuario"] = "admin2", ["Password"] = "Clave#segura3" });
+        var codigo = DescargaXML.Core.Security.Totp.Calcular(secreto, DescargaXML.Core.Security.Totp.Paso(DateTimeOffset.UtcNow) + 1);
+        Assert.Equal(HttpStatusCode.Redirect, (await HostWeb.EnviarFormularioAsync(conFactor, "/Login/Codigo", new() { ["Codigo"] = codigo })).StatusCode);
+        Assert.Equal("/Licencia", (await conFactor.GetAsync("/")).Headers.Location?.OriginalString);
     }
 }
