@@ -72,7 +72,7 @@ public static class CatalogoSat
         ["P"] = "Pago",
     };
 
-    private static readonly IReadOnlyDictionary<string, string> MetodosPago = new Dictionary<string, string>
+    public static IReadOnlyDictionary<string, string> MetodosPago { get; } = new Dictionary<string, string>
     {
         ["PUE"] = "Pago en una sola exhibición",
         ["PPD"] = "Pago en parcialidades o diferido",
