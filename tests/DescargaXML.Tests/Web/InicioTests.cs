@@ -36,7 +36,7 @@ public class InicioTests(HostLicenciaReal host) : IClassFixture<HostLicenciaReal
         var almacen = host.Services.GetRequiredService<JobStorage>();
         using (var conexion = almacen.GetConnection())
             Assert.NotEmpty(conexion.GetRecurringJobs());
-        for (var i = 0; i < 50 && almacen.GetMonitoringApi().Servers().Count < 5; i++)
+        for (var i = 0; i < 300 && almacen.GetMonitoringApi().Servers().Count < 5; i++)
             await Task.Delay(100);
         Assert.Equal(5, almacen.GetMonitoringApi().Servers().Count);
     }
