@@ -85,20 +85,8 @@ public sealed class ContabilidadElectronicaJob
                 : (int?)null, ct);
             if (intentoId is null) continue;
 
-            try
-            {
-                await _portal.EjecutarIntentoAsync(intentoId.Value, ct);
-            }
-            catch (Exception ex) when (!ct.IsCancellationRequested)
-            {
-                await _intentos.MarcarFallidoInesperadoAsync(intentoId.Value, ex, ct);
-            }
-
-            if (await _intentos.DebeCortarTrasAsync(intentoId.Value, corte, ct))
-            {
-                await _intentos.RegistrarCorteAutomaticoAsync(ct);
+            if (await _intentos.CorrerAutomaticoAsync(_portal, intentoId.Value, corte, ct))
                 return;
-            }
         }
     }
 }

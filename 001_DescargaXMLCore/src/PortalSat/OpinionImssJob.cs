@@ -35,20 +35,8 @@ public sealed class OpinionImssJob
                 : (int?)null, ct);
             if (intentoId is null) continue;
 
-            try
-            {
-                await _servicio.EjecutarIntentoAsync(intentoId.Value, ct);
-            }
-            catch (Exception ex) when (!ct.IsCancellationRequested)
-            {
-                await _intentos.MarcarFallidoInesperadoAsync(intentoId.Value, ex, ct);
-            }
-
-            if (await _intentos.DebeCortarTrasAsync(intentoId.Value, corte, ct))
-            {
-                await _intentos.RegistrarCorteAutomaticoAsync(ct);
+            if (await _intentos.CorrerAutomaticoAsync(_servicio, intentoId.Value, corte, ct))
                 return;
-            }
         }
     }
 }

@@ -59,6 +59,27 @@ public class ServicioIntentosPortalSat
     public static bool EsErrorDeEntrada(string? mensaje) => mensaje != null && mensaje.Contains("no se inició sesión", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
+    /// Corre un intento automático de una corrida con el servicio de su documento: un error inesperado deja el
+    /// intento fallido. Devuelve si hay que cortar la corrida, con el corte ya registrado.
+    /// </summary>
+    public async Task<bool> CorrerAutomaticoAsync(IDocumentoPortalSat documento, int intentoId, CorteErroresEntrada corte, CancellationToken ct)
+    {
+        try
+        {
+            await documento.EjecutarIntentoAsync(intentoId, ct);
+        }
+        catch (Exception ex) when (!ct.IsCancellationRequested)
+        {
+            await MarcarFallidoInesperadoAsync(intentoId, ex, ct);
+        }
+
+        if (!await DebeCortarTrasAsync(intentoId, corte, ct))
+            return false;
+        await RegistrarCorteAutomaticoAsync(ct);
+        return true;
+    }
+
+    /// <summary>
     /// Registra en <paramref name="corte"/> el estado y el mensaje del intento, y dice si ya hay que
     /// cortar la corrida por errores de entrada seguidos.
     /// </summary>
