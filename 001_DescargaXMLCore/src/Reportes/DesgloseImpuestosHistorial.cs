@@ -56,12 +56,15 @@ public static class DesgloseImpuestosHistorial
         IEnumerable<CfdiImpuesto> impuestos,
         IEnumerable<ConceptoIepsHistorial> conceptos)
     {
+        // En los pagos las columnas salen de los impuestos del complemento; en los
+        // demás, de los del comprobante.
+        var origen = c.TipoComprobante == "P" ? OrigenImpuesto.Pago : OrigenImpuesto.Comprobante;
         var trasladosIeps = impuestos.Where(f =>
-            f.Origen == OrigenImpuesto.Comprobante
+            f.Origen == origen
             && f.Tipo == TipoImpuesto.Traslado
             && f.Impuesto == Ieps).ToList();
         var retenciones = impuestos.Where(f =>
-            f.Origen == OrigenImpuesto.Comprobante
+            f.Origen == origen
             && f.Tipo == TipoImpuesto.Retencion).ToList();
         var trasladosIvaPago = impuestos.Where(f =>
             f.Origen == OrigenImpuesto.Pago
@@ -88,7 +91,7 @@ public static class DesgloseImpuestosHistorial
         var convertible = true;
         var columnas = new DesgloseImpuestos(
             MxnConvertiblePago(impuestos.Where(f =>
-                f.Origen == OrigenImpuesto.Comprobante
+                f.Origen == origen
                 && f.Tipo == TipoImpuesto.Traslado
                 && f.Impuesto == Iva), ref convertible),
             ImpuestosHistorial.TrasladosIeps(trasladosIeps),
@@ -137,7 +140,7 @@ public static class DesgloseImpuestosHistorial
                 nombres.Add(nombre);
         }
 
-        // Payments are never estimated, and their labels come from the comprobante-level transfers
+        // Payments are never estimated, and their labels come from the complement's transfers
         // only.
         if (c.TipoComprobante == "P")
         {

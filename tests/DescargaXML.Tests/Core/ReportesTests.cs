@@ -1,7 +1,9 @@
 using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Reportes;
+using DescargaXML.Core.Reportes.EstadoCuenta;
 using DescargaXML.Core.Reportes.Ieps;
+using DescargaXML.Core.Servicios;
 using Microsoft.EntityFrameworkCore;
 
 namespace DescargaXML.Tests.Core;
@@ -126,5 +128,41 @@ public class ReportesTests
 
         var porUuid = await reporte.GenerarAsync(mayo with { Uuid = " " + fuera.Uuid.ToLowerInvariant() }, default);
         Assert.Equal([fuera.Uuid], porUuid.Emitidas.Renglones.Select(x => x.Uuid));
+    }
+
+    /// <summary>Sube los XML por la carga manual, que guarda relaciones e impuestos como el programa.</summary>
+    private static async Task<Empresa> CargarAsync(AppDbContext db, params byte[][] xmls)
+    {
+        var (empresa, _) = Sembrar(db);
+        var carpeta = Directory.CreateTempSubdirectory("carga-");
+        var importador = new ImportadorXml(db, new AlmacenArchivosDisco(carpeta.FullName));
+        foreach (var xml in xmls)
+            Assert.True((await importador.ImportarAsync(empresa.Id, "cfdi.xml", xml, default)).Importado);
+        carpeta.Delete(true);
+        return empresa;
+    }
+
+    [Fact]
+    public async Task ElComplementoDePagoBajaElSaldoDeLaFacturaPpd()
+    {
+        using var baseDePrueba = new BaseDePrueba();
+        const string factura = "AB12CD34-0000-4000-8000-000000000001";
+        var empresa = await CargarAsync(baseDePrueba.Crear(), CfdiDePrueba.Xml(factura, metodo: "PPD"),
+            CfdiDePrueba.Pago("AB12CD34-0000-4000-8000-000000000002", factura));
+
+        var r = await new ReporteEstadoCuenta(baseDePrueba.Crear()).GenerarAsync(new ParametrosEstadoCuenta(
+            [empresa.Id], LadoEstadoCuenta.Clientes, new(2025, 3, 31), SeleccionLista.Todas, false, true), default);
+        Assert.Equal(580m, Assert.Single(r.Facturas).Saldo);
+    }
+
+    [Fact]
+    public async Task LasColumnasDeImpuestosDeUnPagoSalenDeSuComplemento()
+    {
+        using var baseDePrueba = new BaseDePrueba();
+        await CargarAsync(baseDePrueba.Crear(), CfdiDePrueba.Pago("AB12CD34-0000-4000-8000-000000000002", "AB12CD34-0000-4000-8000-000000000001"));
+
+        var pago = await baseDePrueba.Crear().Cfdis.Include(c => c.Impuestos).SingleAsync();
+        var d = DesgloseImpuestosHistorial.Calcular(pago, pago.Impuestos);
+        Assert.Equal(((decimal?)80m, (decimal?)50m, (decimal?)53.33m), (d.IvaTrasladadoMxn, d.IsrRetenidoMxn, d.IvaRetenidoMxn));
     }
 }

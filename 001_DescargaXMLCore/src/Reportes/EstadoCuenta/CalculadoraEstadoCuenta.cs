@@ -154,8 +154,8 @@ public static class CalculadoraEstadoCuenta
     {
         foreach (CfdiRelacion r in pago.Relaciones)
         {
-            // Solo las relaciones del propio pago (CfdiRelacionado).
-            if (r.Origen != OrigenRelacion.Relacionado)
+            // Solo los documentos relacionados del complemento de pago (DoctoRelacionado).
+            if (r.Origen != OrigenRelacion.Pago)
                 continue;
 
             // Un pago posterior al corte todavía no existe para este estado.
