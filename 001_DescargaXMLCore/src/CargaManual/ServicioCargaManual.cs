@@ -476,7 +476,7 @@ public sealed class ServicioCargaManual
 
         if (envio is null)
         {
-            var tipoEnvio = string.IsNullOrWhiteSpace(datos.TipoEnvio) ? null : Recortar(datos.TipoEnvio!.Trim(), 1);
+            var tipoEnvio = string.IsNullOrWhiteSpace(datos.TipoEnvio) ? "" : Recortar(datos.TipoEnvio!.Trim(), 1);
 
             envio = new EnvioContabilidad
             {

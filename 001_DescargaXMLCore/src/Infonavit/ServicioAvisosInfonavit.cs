@@ -73,9 +73,12 @@ public sealed class ServicioAvisosInfonavit
             NumeroCredito = a.NumeroCredito,
             Folio = a.Folio,
             Clasificacion = a.Clasificacion,
+            // El tipo de aviso es la clasificación en dos dígitos: 01, 02 o 03.
+            TipoAviso = ((int)a.Clasificacion).ToString("00", CultureInfo.InvariantCulture),
             Motivo = a.Motivo,
             FechaAviso = a.FechaAviso,
-            TipoDescuento = a.TipoDescuento,
+            // Una suspensión no trae tipo de descuento: queda vacío.
+            TipoDescuento = a.TipoDescuento ?? "",
             Valor = a.Valor,
             Origen = OrigenAviso.ReportePdf,
             NombreArchivo = NombreRecortado(nombreArchivo),

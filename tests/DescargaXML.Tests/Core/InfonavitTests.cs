@@ -1,5 +1,7 @@
+using System.Text;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Infonavit;
+using DescargaXML.Core.Servicios;
 
 namespace DescargaXML.Tests.Core;
 
@@ -106,6 +108,49 @@ public class InfonavitTests
             var recibo = Assert.Single(lectura.Recibos);
             Assert.Equal((1, "U1"), (recibo.CfdiId, recibo.Uuid));
             Assert.Equal(3, lectura.LecturasFallidas);
+        }
+        finally
+        {
+            Directory.Delete(raiz, true);
+        }
+    }
+
+    [Fact]
+    public async Task ElReporteDeAvisosGuardaElTipoDeAvisoYLaSuspensionSinTipoDeDescuento()
+    {
+        using var baseDePrueba = new BaseDePrueba();
+        using var db = baseDePrueba.Crear();
+        var empresa = new Empresa { Rfc = "EMP010101AAA", RazonSocial = "Empresa" };
+        db.Empresas.Add(empresa);
+        db.SaveChanges();
+        db.Cfdis.Add(new CfdiDescargado
+        {
+            EmpresaId = empresa.Id, Uuid = "U1", TipoComprobante = "N", RfcEmisor = empresa.Rfc, RfcReceptor = "CLI010101AAA",
+            RutaArchivo = "n/1.xml", Estado = EstadoCfdi.Descargado,
+        });
+        db.SaveChanges();
+        var raiz = Directory.CreateTempSubdirectory("avisos-").FullName;
+        try
+        {
+            var almacen = new AlmacenArchivosDisco(raiz);
+            var nomina = Encoding.UTF8.GetString(CfdiDePrueba.Xml("ab12cd34-0000-4000-8000-000000000001", "N")).Replace("<cfdi:Complemento>",
+                """<cfdi:Complemento><nomina12:Nomina xmlns:nomina12="http://www.sat.gob.mx/nomina12"><nomina12:Emisor RegistroPatronal="A1234567890"/></nomina12:Nomina>""");
+            await almacen.GuardarAsync("n/1.xml", Encoding.UTF8.GetBytes(nomina), default);
+            double[] columnas = [40, 110, 170, 260, 310, 370, 430, 490, 550];
+            IEnumerable<(double, double, string)> Renglon(double y, params string[] celdas) => celdas.Select((c, i) => (columnas[i], y, c));
+            var pdf = PdfDePrueba.Hoja([
+                (40, 40, "Reporte de Avisos de Retencion y Suspension de Descuentos"),
+                (40, 60, "Registro Patronal: A1234567890"), (40, 75, "Total de avisos: 2"),
+                .. Renglon(100, "Numero", "Numero", "Folio", "Nombre", "Tipo", "Motivo", "Fecha", "Descuento", "Tipo"),
+                .. Renglon(140, "12345678901", "1234567890", "R0000000000001", "JUAN", "Retencion", "Alta", "15/01/2025", "1000", "Pesos"),
+                .. Renglon(160, "12345678902", "1234567891", "S0000000000002", "ANA", "Suspension", "Baja", "01/02/2025"),
+            ]);
+
+            var r = await new ServicioAvisosInfonavit(db, almacen, TimeProvider.System).SubirReporteAsync(empresa.Id, "avisos.pdf", pdf, "admin", default);
+
+            Assert.True(r.Exito, r.Mensaje);
+            Assert.Equal([("R0000000000001", "01", "02"), ("S0000000000002", "03", "")],
+                db.AvisosInfonavit.OrderBy(a => a.Folio).AsEnumerable().Select(a => (a.Folio, a.TipoAviso, a.TipoDescuento)));
         }
         finally
         {

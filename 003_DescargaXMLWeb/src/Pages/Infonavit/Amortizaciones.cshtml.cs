@@ -108,7 +108,7 @@ public class AmortizacionesModel : PageModel
             "01" => $"Porcentaje · {v}",
             "02" => $"Cuota fija · {v}",
             "03" => $"Veces UMI/VSM · {v}",
-            null => "—",
+            null or "" => "—",
             _ => $"{tipo} · {v}"
         };
     }
