@@ -6,7 +6,7 @@
 set -euo pipefail
 raiz="$(cd "$(dirname "$0")" && pwd)"
 datos="$raiz/003_DescargaXMLWeb/src/datos-locales"
-mkdir -p "$datos/correos" "$datos/servidores"
+mkdir -p "$datos/correos" "$datos/respaldos" "$datos/servidores"
 
 if [ ! -f "$datos/.entorno" ]; then
   {

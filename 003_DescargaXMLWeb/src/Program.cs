@@ -249,7 +249,11 @@ builder.Services.AddSingleton(sp => new FormatoAnalisisDespacho(
 builder.Services.AddScoped<DocumentosAlmacen>();
 builder.Services.Configure<OpcionesRespaldos>(builder.Configuration.GetSection("Respaldos"));
 builder.Services.AddScoped<ServicioRespaldos>();
-builder.Services.AddScoped<IEjecutorRespaldoSql, EjecutorRespaldoSql>();
+// Con la base local SQLite de prueba, la copia la hace SQLite; con SQL Server, BACKUP DATABASE.
+if (ConfiguracionSqlServer.EsSqlite(builder.Configuration))
+    builder.Services.AddScoped<IEjecutorRespaldoSql, EjecutorRespaldoSqlite>();
+else
+    builder.Services.AddScoped<IEjecutorRespaldoSql, EjecutorRespaldoSql>();
 builder.Services.AddScoped<RespaldoManualJob>();
 // Eliminación asíncrona de empresas (carpetas + filas, por lotes).
 builder.Services.AddScoped<ServicioEliminacionEmpresa>();

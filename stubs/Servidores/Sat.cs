@@ -1,7 +1,8 @@
-// Stand-in for the SAT mass-download web services (CFDI and retenciones use the same paths): authenticate
-// (WS-Security with the e.firma's certificate) -> token; request (by dates and issuer/receiver RFC, or by
-// folio) -> id; verify -> finished, with its package ids; download -> a zip, in base64, of the matching XML
-// files of the folder it is given (a metadata .txt for metadata requests). Requests live in memory.
+// Stand-in for the SAT mass-download web services (CFDI and retenciones use the same paths on hosts of their
+// own, named by the request's Host): authenticate (WS-Security with the e.firma's certificate) -> token;
+// request (by dates and issuer/receiver RFC, or by folio, among the files of the host's kind: Comprobante or
+// Retenciones) -> id; verify -> finished, with its package ids; download -> a zip, in base64, of the matching
+// XML files of the folder it is given (a metadata .txt for metadata requests). Requests live in memory.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.Compression;
@@ -47,9 +48,11 @@ public static class Sat
             var datos = operacion.Elements().First(e => e.Name.LocalName == "solicitud");
             string? Atributo(string nombre) => (string?)datos.Attribute(nombre);
             var nombre = operacion.Name.LocalName;
+            var raiz = solicitud.Host.Host.StartsWith("reten", StringComparison.OrdinalIgnoreCase) ? "Retenciones" : "Comprobante";
 
             var archivos = Directory.GetFiles(carpeta, "*.xml").Where(ruta =>
             {
+                if (XDocument.Load(ruta).Root!.Name.LocalName != raiz) return false;
                 var cfdi = Leido.De(ruta);
                 if (Atributo("Folio") is { } folio)
                     return string.Equals(cfdi.Uuid, folio, StringComparison.OrdinalIgnoreCase);

@@ -1,3 +1,4 @@
+using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Respaldos;
 using DescargaXML.Core.Servicios;
@@ -66,6 +67,25 @@ public sealed class RespaldosTests : IDisposable
         lectura.RespaldosManuales.Single(r => r.ArchivoBase == "dos.bak").ArchivoBase = "../dos.bak";
         lectura.SaveChanges();
         Assert.Null(await servicio.RutaArchivoAsync(lectura.RespaldosManuales.Single(r => r.ArchivoBase == "../dos.bak").Id, "base"));
+    }
+
+    [Fact]
+    public async Task ConSqliteElRespaldoEsUnaCopiaDeLaBaseQueSeAbre()
+    {
+        using var baseDePrueba = new BaseDePrueba();
+        using var db = baseDePrueba.Crear();
+        var pedido = new RespaldoManual { SolicitadoPor = "admin", Estado = EstadoRespaldo.Pendiente };
+        db.RespaldosManuales.Add(pedido);
+        db.SaveChanges();
+
+        await new RespaldoManualJob(db, new EjecutorRespaldoSqlite(db), Options.Create(new OpcionesRespaldos { Carpeta = _carpeta }),
+            new AlmacenArchivosDisco(_almacen), TimeProvider.System).EjecutarAsync(pedido.Id, default);
+
+        var hecho = await db.RespaldosManuales.AsNoTracking().SingleAsync(r => r.Id == pedido.Id);
+        Assert.Equal(EstadoRespaldo.Hecho, hecho.Estado);
+        using var copia = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>()
+            .UseSqlite($"Data Source={Path.Combine(_carpeta, hecho.ArchivoBase!)};Pooling=False").Options);
+        Assert.Equal("admin", copia.RespaldosManuales.Single(r => r.Id == pedido.Id).SolicitadoPor);
     }
 
     [Fact]

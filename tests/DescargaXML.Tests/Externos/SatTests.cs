@@ -78,6 +78,7 @@ public class SatTests(ServidoresDePrueba servidores) : IClassFixture<ServidoresD
         var uuid = Guid.NewGuid().ToString().ToUpperInvariant();
         Guardar("ret-" + uuid + ".xml",
             $"""<retenciones:Retenciones xmlns:retenciones="http://www.sat.gob.mx/esquemas/retencionpago/2" FechaExp="2026-04-02T10:00:00"><retenciones:Emisor RfcE="BBB010101BBB"/><retenciones:Receptor><retenciones:Nacional RfcR="{Rfc}"/></retenciones:Receptor><retenciones:Complemento><tfd:TimbreFiscalDigital xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" UUID="{uuid}"/></retenciones:Complemento></retenciones:Retenciones>""");
+        Guardar("cfdi-" + uuid + ".xml", Cfdi(Guid.NewGuid().ToString(), "BBB010101BBB", Rfc, "2026-04-02T10:00:00"));
         using var servicios = Servicios();
         var cliente = servicios.GetRequiredService<SatRetencionesClient>();
         var efirma = Efirma();

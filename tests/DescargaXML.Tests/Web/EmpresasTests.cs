@@ -2,8 +2,11 @@ using System.Net;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Facilidades;
 using DescargaXML.Core.PortalSat;
+using DescargaXML.Core.Respaldos;
+using DescargaXML.Core.Servicios;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace DescargaXML.Tests.Web;
 
@@ -110,6 +113,28 @@ public class EmpresasTests(HostWeb host)
         Assert.Equal(HttpStatusCode.Redirect, programada.StatusCode);
         Assert.True(host.Con(db => db.PrimerasDescargasPortal.Any(r => r.EmpresaId == empresa.Id && r.TipoDocumento == TipoDocumentoPortalSat.Constancia)));
         Assert.Contains("Constancia de situación fiscal", await TextoAsync(cliente, pagina));
+    }
+
+    [Fact]
+    public async Task EliminarLaEmpresaLaRespaldaYLaBorra()
+    {
+        var empresa = SiembraPaginas.Empresa(host, "Por eliminar V2");
+        Directory.CreateDirectory(host.Services.GetRequiredService<IOptions<OpcionesRespaldos>>().Value.Carpeta);
+        using var cliente = await host.ClienteConSesionAsync();
+        Hangfire.Logging.LogProvider.SetCurrentLogProvider(new Hangfire.AspNetCore.AspNetCoreLogProvider(host.Services.GetRequiredService<ILoggerFactory>()));
+        var pagina = $"/Empresas/Editar?id={empresa.Id}";
+        var pedida = await HostWeb.EnviarFormularioAsync(cliente, pagina, new() { ["rfc"] = empresa.Rfc }, pagina + "&handler=EliminarEmpresa");
+        Assert.Equal(HttpStatusCode.Redirect, pedida.StatusCode);
+
+        // The web tests' host runs no Hangfire server: the job runs here, as the queue would run it.
+        using (var alcance = host.Services.CreateScope())
+            await alcance.ServiceProvider.GetRequiredService<EliminacionEmpresaJob>()
+                .EjecutarAsync(host.Con(db => db.SolicitudesEliminacionEmpresa.Single(s => s.EmpresaId == empresa.Id).Id), default);
+
+        Assert.False(host.Con(db => db.Empresas.Any(e => e.Id == empresa.Id)));
+        var respaldos = await TextoAsync(cliente, "/Respaldos");
+        Assert.Contains("Antes de eliminar " + empresa.Rfc, respaldos);
+        Assert.Contains("Descargar base", respaldos);
     }
 
     [Fact]
