@@ -19,10 +19,10 @@ public static class CalendarioRecurrente
             ? "Elige el día de la semana."
             : null,
         FrecuenciaRecurrente.Quincenal => null,
-        FrecuenciaRecurrente.Mensual => r.Dia is < 1 or > 31 ? "El día debe ser de 1 a 31." : null,
+        FrecuenciaRecurrente.Mensual => r.Dia is not (>= 1 and <= 31) ? "El día debe ser de 1 a 31." : null,
         FrecuenciaRecurrente.Bimestral or FrecuenciaRecurrente.Trimestral or FrecuenciaRecurrente.Anual
-            => r.Dia is < 1 or > 31 ? "El día debe ser de 1 a 31."
-                : r.MesInicio is < 1 or > 12 ? "Elige el mes."
+            => r.Dia is not (>= 1 and <= 31) ? "El día debe ser de 1 a 31."
+                : r.MesInicio is not (>= 1 and <= 12) ? "Elige el mes."
                 : null,
         _ => "Elige la frecuencia.",
     };

@@ -72,7 +72,7 @@ public sealed class ServicioRecurrentes
         r.DiaSemana = d.Frecuencia == FrecuenciaRecurrente.Semanal ? d.DiaSemana : null;
         r.Dia        = d.Frecuencia is FrecuenciaRecurrente.Semanal or FrecuenciaRecurrente.Quincenal
             ? null : d.Dia;
-        r.MesInicio  = d.Frecuencia is FrecuenciaRecurrente.Trimestral or FrecuenciaRecurrente.Semestral
+        r.MesInicio  = d.Frecuencia is FrecuenciaRecurrente.Bimestral or FrecuenciaRecurrente.Trimestral
                        or FrecuenciaRecurrente.Anual
             ? d.MesInicio : null;
         r.DiasAnticipacion = d.DiasAnticipacion;

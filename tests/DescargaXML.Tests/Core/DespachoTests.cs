@@ -54,4 +54,21 @@ public class DespachoTests
         Assert.Equal(0, await job.EjecutarAsync(default));
         Assert.Equal(1, await baseDePrueba.Crear().Pendientes.CountAsync());
     }
+
+    [Fact]
+    public async Task UnBimestralGuardaSuMesDeArranqueYUnMensualSinDiaSeRechaza()
+    {
+        using var baseDePrueba = new BaseDePrueba();
+        using var db = baseDePrueba.Crear();
+        var empresa = new Empresa { Rfc = "REC010101AAA", RazonSocial = "Recurrentes" };
+        db.Empresas.Add(empresa);
+        db.SaveChanges();
+        var servicio = new ServicioRecurrentes(db, new RelojFijo(new DateTimeOffset(2025, 6, 10, 18, 0, 0, TimeSpan.Zero)));
+        Task<ResultadoDespacho> Guardar(FrecuenciaRecurrente f, int? dia) => servicio.GuardarAsync([empresa.Id], null,
+            new(empresa.Id, "Cierre", null, SeveridadPendiente.Media, f, null, dia, 2, 0), new(null, null), default);
+
+        Assert.Equal("El día debe ser de 1 a 31.", (await Guardar(FrecuenciaRecurrente.Mensual, null)).Mensaje);
+        Assert.True((await Guardar(FrecuenciaRecurrente.Bimestral, 5)).Ok);
+        Assert.Equal("Bimestral, día 5 desde febrero", (await servicio.ListarAsync(empresa.Id, default)).Single().Regla);
+    }
 }

@@ -15,14 +15,17 @@ public class ClienteModel : PaginaPendientesModel
     private static readonly string[] Vistas = ["lista", "columnas", "calendario"];
     private readonly ServicioActualizacionPendientes _actualizacion;
     private readonly ServicioExclusiones _exclusiones;
+    private readonly ServicioRecurrentes _recurrentes;
 
     public ClienteModel(ConsultaPendientes consulta, ServicioPendientes servicio, ServicioManuales manuales,
         ServicioHoras horas, ServicioActualizacionPendientes actualizacion, ServicioExclusiones exclusiones,
-        IEmpresasDelUsuario mias, TimeProvider reloj, DetallePendientesLista detalleLista)
+        ServicioRecurrentes recurrentes, IEmpresasDelUsuario mias, TimeProvider reloj,
+        DetallePendientesLista detalleLista)
         : base(consulta, servicio, manuales, horas, mias, reloj, detalleLista)
     {
         _actualizacion = actualizacion;
         _exclusiones = exclusiones;
+        _recurrentes = recurrentes;
     }
 
     [BindProperty(SupportsGet = true)]
@@ -107,6 +110,36 @@ public class ClienteModel : PaginaPendientesModel
     {
         if (!(await MisEmpresasAsync(ct)).Contains(Id)) return NotFound();
         TempData["Aviso"] = _actualizacion.Solicitar([Id]).Mensaje;
+        return RedirectToPage(RutaVolver());
+    }
+
+    /// <summary>Alta o cambio de un recurrente de esta empresa; al guardar crea los periodos que ya tocan.</summary>
+    public Task<IActionResult> OnPostGuardarRecurrenteAsync(int? recurrenteId, string? recTitulo,
+        string? recDescripcion, SeveridadPendiente recSeveridad, FrecuenciaRecurrente recFrecuencia,
+        DayOfWeek? recDiaSemana, int? recDia, int? recMesInicio, int recAnticipacion, CancellationToken ct)
+        => AplicarRecurrenteAsync(permitidas => _recurrentes.GuardarAsync(permitidas, recurrenteId,
+            new DatosRecurrente(Id, recTitulo, recDescripcion, recSeveridad, recFrecuencia, recDiaSemana, recDia,
+                recMesInicio, recAnticipacion), Usuario, ct), ct);
+
+    public Task<IActionResult> OnPostActivarRecurrenteAsync(int recurrenteId, bool activo, CancellationToken ct)
+        => AplicarRecurrenteAsync(permitidas => _recurrentes.CambiarActivoAsync(permitidas, recurrenteId, activo, ct), ct);
+
+    public Task<IActionResult> OnPostBorrarRecurrenteAsync(int recurrenteId, CancellationToken ct)
+        => AplicarRecurrenteAsync(permitidas => _recurrentes.BorrarAsync(permitidas, recurrenteId, ct), ct);
+
+    /// <summary>Corre la acción con las empresas permitidas y deja su mensaje en el aviso.</summary>
+    private async Task<IActionResult> AplicarRecurrenteAsync(
+        Func<IReadOnlyList<int>, Task<ResultadoDespacho>> accion, CancellationToken ct)
+    {
+        try
+        {
+            TempData["Aviso"] = (await accion(await EmpresasPermitidasAsync(ct))).Mensaje;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            RegistrarFalla(ex);
+            TempData["Aviso"] = AvisoFalla;
+        }
         return RedirectToPage(RutaVolver());
     }
 
