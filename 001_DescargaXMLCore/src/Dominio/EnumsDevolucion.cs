@@ -249,8 +249,7 @@ public enum FrecuenciaRecurrente
     Mensual = 3,
     Bimestral = 4,
     Trimestral = 5,
-    Anual = 6,
-    Semestral = 7
+    Anual = 6
 }
 
 /// <summary>Fuentes de la detección de pendientes</summary>
