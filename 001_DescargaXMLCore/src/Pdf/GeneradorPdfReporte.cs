@@ -1,6 +1,8 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using DescargaXML.Core.Pdf.Cfdi;
 using MigraDocCore.DocumentObjectModel;
+using PdfSharpCore.Drawing;
 
 namespace DescargaXML.Core.Pdf;
 
@@ -22,15 +24,18 @@ public static class GeneradorPdfReporte
     private static void Agregar(Document doc, TablaPdf t)
     {
         var columnas = t.Encabezados.Count;
+        var minimos = Minimos(t, columnas);
+        // Sin anchos, cada columna pesa lo que pide su texto.
         var pesos = t.AnchosRelativos is { Count: > 0 } a && a.Count == columnas
             ? a.ToArray()
-            : Enumerable.Repeat(1.0, columnas).ToArray();
-        // Sin rellenar, los anchos van en centímetros; la hoja se acuesta si no caben de pie.
-        var horizontal = !t.RellenarAnchoUtil && pesos.Sum() > AnchoCartaCm - 2 * MargenCm;
-        var util = (horizontal ? AltoCartaCm : AnchoCartaCm) - 2 * MargenCm;
-        var anchos = t.RellenarAnchoUtil
-            ? pesos.Select(p => p * util / pesos.Sum()).ToArray()
-            : pesos;
+            : minimos;
+        // Sin rellenar, los anchos van en centímetros. La hoja se acuesta si la tabla, como la pide
+        // quien la arma, no cabe de pie o deja alguna columna más angosta que su texto.
+        var dePie = AnchoCartaCm - 2 * MargenCm;
+        var ancho = t.RellenarAnchoUtil ? dePie : pesos.Sum();
+        var horizontal = ancho > dePie || pesos.Where((p, c) => p * ancho < minimos[c] * pesos.Sum()).Any();
+        if (horizontal && t.RellenarAnchoUtil) ancho = AltoCartaCm - 2 * MargenCm;
+        var anchos = Repartir(pesos, minimos, ancho);
 
         var s = EstiloCfdi.NuevaSeccion(doc);
         s.PageSetup.Orientation = horizontal ? Orientation.Landscape : Orientation.Portrait;
@@ -62,7 +67,9 @@ public static class GeneradorPdfReporte
             }
         }
 
-        if (t.Totalizable && t.Filas.Count > 0)
+        // La tabla que ya trae su columna «Total» suma ella misma cada renglón: sus renglones son de
+        // distinta clase (importes, diferencias, conteos) y no se suman entre sí.
+        if (t.Totalizable && t.Filas.Count > 0 && t.Encabezados[^1] != "Total")
         {
             var r = EstiloCfdi.FilaDatos(tabla, derecha);
             r.Borders.Top.Width = 0.75;
@@ -83,6 +90,36 @@ public static class GeneradorPdfReporte
             p.Format.Font.Color = EstiloCfdi.Gris;
             p.Format.SpaceBefore = Unit.FromPoint(4);
         }
+    }
+
+    /// <summary>
+    /// Ancho en centímetros de lo más largo que no se parte en cada columna (encabezado y celdas, cada
+    /// uno con su letra), más el relleno de la celda: más angosta, el texto invade la columna vecina.
+    /// Las líneas se parten en los espacios, tras cada guion y cada 30 caracteres (ver EstiloCfdi.Texto).
+    /// </summary>
+    private static double[] Minimos(TablaPdf t, int columnas)
+    {
+        using var g = XGraphics.CreateMeasureContext(new XSize(1000, 1000), XGraphicsUnit.Point, XPageDirection.Downwards);
+        var encabezado = new XFont(EstiloCfdi.FuenteSemibold, 6.8);
+        var celda = new XFont(EstiloCfdi.Fuente, t.TamanoFuente);
+        double Ancho(string texto, XFont f) => texto.Split(' ').SelectMany(p => PdfBase.Trocear(p, 30))
+            .SelectMany(p => Regex.Split(p, "(?<=-)")).Select(p => g.MeasureString(p, f).Width).DefaultIfEmpty().Max();
+        return Enumerable.Range(0, columnas).Select(c => t.Filas.Where(f => c < f.Count)
+            .Select(f => Ancho(f[c].Texto ?? "", celda)).Append(Ancho(t.Encabezados[c].ToUpperInvariant(), encabezado))
+            .Max() + 6).Select(pt => pt * 2.54 / 72).ToArray();
+    }
+
+    /// <summary>
+    /// El ancho en proporción a los pesos, sin dejar columna más angosta que su mínimo: lo que le falta
+    /// a una lo ceden las demás de lo que les sobra sobre el suyo. Si ni los mínimos caben, se encogen parejo.
+    /// </summary>
+    private static double[] Repartir(double[] pesos, double[] minimos, double ancho)
+    {
+        var propios = pesos.Select(p => p * ancho / pesos.Sum()).ToArray();
+        var falta = propios.Zip(minimos, (p, m) => Math.Max(m - p, 0)).Sum();
+        var sobra = propios.Zip(minimos, (p, m) => Math.Max(p - m, 0)).Sum();
+        if (falta > sobra) return minimos.Select(m => m * ancho / minimos.Sum()).ToArray();
+        return propios.Zip(minimos, (p, m) => p < m ? m : p - (p - m) * (falta == 0 ? 0 : falta / sobra)).ToArray();
     }
 
     /// <summary>

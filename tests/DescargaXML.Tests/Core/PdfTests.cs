@@ -1,5 +1,6 @@
 using DescargaXML.Core.Cfdi;
 using DescargaXML.Core.Pdf;
+using DescargaXML.Core.Reportes;
 using UglyToad.PdfPig;
 
 namespace DescargaXML.Tests.Core;
@@ -28,4 +29,26 @@ public class PdfTests
         Assert.Contains("1,160.00", texto);
         Assert.NotEmpty(documento.GetPage(1).GetImages());
     }
+
+    [Fact]
+    public void IngresosDeclaradosNoSumaImportesConConteosEnSuTotal()
+    {
+        using var documento = PdfDocument.Open(IngresosDeclarados());
+        var texto = string.Join(" ", documento.GetPage(1).GetWords().Select(w => w.Text));
+        Assert.Contains("$20,000.00", texto);
+        Assert.DoesNotContain("$20,005.00", texto);
+    }
+
+    [Fact]
+    public void UnaTablaQueDePieNoSeLeeSaleEnHojaHorizontal()
+    {
+        using var documento = PdfDocument.Open(IngresosDeclarados());
+        Assert.True(documento.GetPage(1).Width > documento.GetPage(1).Height);
+    }
+
+    /// <summary>Ingresos declarados de un ejercicio sin declaraciones: marzo con 5 facturas por 20,000 en XML.</summary>
+    private static byte[] IngresosDeclarados() => GeneradorPdfReporte.Generar(TablaIngresosDeclarados.Armar(new ResultadoIngresosDeclarados(
+        1, "EMP010101AB1", "Empresa de prueba", 2025, Enumerable.Range(1, 12).Select(m => new MesIngresos(m, EstadoMesIngresos.SinDeclaracion,
+            null, "", null, new Dictionary<string, decimal>(), new Dictionary<string, decimal>(), null, null,
+            new XmlMes(m == 3 ? 20000m : 0m, m == 3 ? 5 : 0, 0, 0))).ToList(), [], [])));
 }
