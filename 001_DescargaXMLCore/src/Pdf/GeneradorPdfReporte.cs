@@ -32,8 +32,9 @@ public static class GeneradorPdfReporte
         // Sin rellenar, los anchos van en centímetros. La hoja se acuesta si la tabla, como la pide
         // quien la arma, no cabe de pie o deja alguna columna más angosta que su texto.
         var dePie = AnchoCartaCm - 2 * MargenCm;
-        var ancho = t.RellenarAnchoUtil ? dePie : pesos.Sum();
-        var horizontal = ancho > dePie || pesos.Where((p, c) => p * ancho < minimos[c] * pesos.Sum()).Any();
+        var suma = pesos.Sum();
+        var ancho = t.RellenarAnchoUtil ? dePie : suma;
+        var horizontal = ancho > dePie || pesos.Where((p, c) => p * ancho < minimos[c] * suma).Any();
         if (horizontal && t.RellenarAnchoUtil) ancho = AltoCartaCm - 2 * MargenCm;
         var anchos = Repartir(pesos, minimos, ancho);
 
@@ -115,10 +116,15 @@ public static class GeneradorPdfReporte
     /// </summary>
     private static double[] Repartir(double[] pesos, double[] minimos, double ancho)
     {
-        var propios = pesos.Select(p => p * ancho / pesos.Sum()).ToArray();
+        var suma = pesos.Sum();
+        var propios = pesos.Select(p => p * ancho / suma).ToArray();
         var falta = propios.Zip(minimos, (p, m) => Math.Max(m - p, 0)).Sum();
         var sobra = propios.Zip(minimos, (p, m) => Math.Max(p - m, 0)).Sum();
-        if (falta > sobra) return minimos.Select(m => m * ancho / minimos.Sum()).ToArray();
+        if (falta > sobra)
+        {
+            var sumaMinimos = minimos.Sum();
+            return minimos.Select(m => m * ancho / sumaMinimos).ToArray();
+        }
         return propios.Zip(minimos, (p, m) => p < m ? m : p - (p - m) * (falta == 0 ? 0 : falta / sobra)).ToArray();
     }
 
