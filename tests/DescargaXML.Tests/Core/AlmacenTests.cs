@@ -1,9 +1,6 @@
 using DescargaXML.Core.Almacen;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Servicios;
-using Hangfire;
-using Hangfire.Common;
-using Hangfire.States;
 using Microsoft.EntityFrameworkCore;
 
 namespace DescargaXML.Tests.Core;
@@ -13,19 +10,6 @@ public sealed class AlmacenTests : IDisposable
     private readonly string _raiz = Directory.CreateTempSubdirectory("almacen-").FullName;
 
     public void Dispose() => Directory.Delete(_raiz, true);
-
-    private sealed class ColaFalsa : IBackgroundJobClient
-    {
-        public readonly List<Job> Trabajos = [];
-
-        public string Create(Job job, IState state)
-        {
-            Trabajos.Add(job);
-            return Trabajos.Count.ToString();
-        }
-
-        public bool ChangeState(string jobId, IState state, string expectedState) => true;
-    }
 
     private string Escribir(string ruta, string texto, bool viejo = false)
     {

@@ -3,9 +3,6 @@ using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
 using DescargaXML.Core.Security;
 using DescargaXML.Core.Servicios;
-using Hangfire;
-using Hangfire.Common;
-using Hangfire.States;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 
@@ -13,19 +10,6 @@ namespace DescargaXML.Tests.Core;
 
 public class PortalSatTests
 {
-    private sealed class ColaFalsa : IBackgroundJobClient
-    {
-        public readonly List<Job> Trabajos = [];
-
-        public string Create(Job job, IState state)
-        {
-            Trabajos.Add(job);
-            return Trabajos.Count.ToString();
-        }
-
-        public bool ChangeState(string jobId, IState state, string expectedState) => true;
-    }
-
     private sealed class SinEspera : IEsperaPortalSat
     {
         public Task EsperarAsync(TimeSpan duracion, CancellationToken ct) => Task.CompletedTask;

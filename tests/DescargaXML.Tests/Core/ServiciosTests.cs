@@ -1,8 +1,5 @@
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Servicios;
-using Hangfire;
-using Hangfire.Common;
-using Hangfire.States;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 
@@ -10,22 +7,6 @@ namespace DescargaXML.Tests.Core;
 
 public class ServiciosTests
 {
-    /// <summary>Cola de Hangfire que solo anota lo que se le pide, o falla si se le indica.</summary>
-    private sealed class ColaFalsa : IBackgroundJobClient
-    {
-        public readonly List<Job> Trabajos = [];
-        public bool Falla;
-
-        public string Create(Job job, IState state)
-        {
-            if (Falla) throw new InvalidOperationException("Cola caída.");
-            Trabajos.Add(job);
-            return Trabajos.Count.ToString();
-        }
-
-        public bool ChangeState(string jobId, IState state, string expectedState) => true;
-    }
-
     [Fact]
     public async Task LaMetadataCancelaLoConocidoSinDescancelarYCuentaCadaCaso()
     {

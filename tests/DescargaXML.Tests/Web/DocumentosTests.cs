@@ -23,15 +23,7 @@ public class DocumentosTests(HostWeb host)
     public async Task SubirAbreLaRevisionDelLote()
     {
         using var cliente = await host.ClienteConSesionAsync();
-        var html = await SiembraPaginas.LeerAsync(cliente, "/Documentos/Cargar");
-        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-        using var contenido = new MultipartFormDataContent
-        {
-            { new StringContent(WebUtility.HtmlDecode(token)), "__RequestVerificationToken" },
-            { new ByteArrayContent(Encoding.UTF8.GetBytes("no soy un pdf")), "Archivos", "nota-de-prueba.pdf" },
-        };
-
-        var respuesta = await cliente.PostAsync("/Documentos/Cargar?handler=Subir", contenido);
+        var respuesta = await SubirAsync(cliente, (Encoding.UTF8.GetBytes("no soy un pdf"), "nota-de-prueba.pdf"));
         Assert.Equal(HttpStatusCode.Redirect, respuesta.StatusCode);
         var revision = await SiembraPaginas.LeerAsync(cliente, respuesta.Headers.Location!.OriginalString);
         Assert.Contains("nota-de-prueba.pdf", revision);
@@ -43,18 +35,11 @@ public class DocumentosTests(HostWeb host)
     {
         var empresa = SiembraPaginas.Empresa(host);
         using var cliente = await host.ClienteConSesionAsync();
-        var html = await SiembraPaginas.LeerAsync(cliente, "/Documentos/Cargar");
-        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
         byte[] Acuse(string folio, int mes, string recepcion) => PdfDePrueba.Renglones("Acuse de Recibo de Contabilidad Electronica",
             $"Folio: {folio}", $"RFC del Contribuyente: {empresa.Rfc}", $"Periodo: 2026 - {mes}",
             "Tipo de Archivo: Balanza Tipo de Envio: Normal", "Estatus: Recibido", $"Fecha y Hora de Recepcion: {recepcion}");
-        using var contenido = new MultipartFormDataContent
-        {
-            { new StringContent(WebUtility.HtmlDecode(token)), "__RequestVerificationToken" },
-            { new ByteArrayContent(Acuse("1234567891", 9, "2026-10-03 10:00:00")), "Archivos", "septiembre.pdf" },
-            { new ByteArrayContent(Acuse("1234567892", 8, "2026-09-02 17:45:00")), "Archivos", "agosto.pdf" },
-        };
-        var revision = (await cliente.PostAsync("/Documentos/Cargar?handler=Subir", contenido)).Headers.Location!.OriginalString;
+        var revision = (await SubirAsync(cliente, (Acuse("1234567891", 9, "2026-10-03 10:00:00"), "septiembre.pdf"),
+            (Acuse("1234567892", 8, "2026-09-02 17:45:00"), "agosto.pdf"))).Headers.Location!.OriginalString;
 
         // The review form is posted with every field as it shows it.
         var formulario = await SiembraPaginas.LeerAsync(cliente, revision);
@@ -71,5 +56,15 @@ public class DocumentosTests(HostWeb host)
         Assert.Equal([new DateTime(2026, 9, 2, 17, 45, 0), new DateTime(2026, 10, 3, 10, 0, 0)],
             host.Con(db => db.EnviosContabilidad.Where(e => e.EmpresaId == empresa.Id).Select(e => e.FechaRecepcion).OrderBy(f => f).ToList()));
         Assert.Contains("03/10/2026 10:00", await SiembraPaginas.LeerAsync(cliente, $"/ContabilidadElectronica/Detalle?empresaId={empresa.Id}&ejercicio=2026&periodo=9"));
+    }
+
+    /// <summary>Posts the files to the upload form with the page's antiforgery token.</summary>
+    private static async Task<HttpResponseMessage> SubirAsync(HttpClient cliente, params (byte[] Bytes, string Nombre)[] archivos)
+    {
+        var html = await SiembraPaginas.LeerAsync(cliente, "/Documentos/Cargar");
+        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        using var contenido = new MultipartFormDataContent { { new StringContent(token), "__RequestVerificationToken" } };
+        foreach (var (bytes, nombre) in archivos) contenido.Add(new ByteArrayContent(bytes), "Archivos", nombre);
+        return await cliente.PostAsync("/Documentos/Cargar?handler=Subir", contenido);
     }
 }
