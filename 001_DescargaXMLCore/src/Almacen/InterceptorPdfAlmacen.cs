@@ -335,18 +335,22 @@ public sealed class InterceptorPdfAlmacen : SaveChangesInterceptor, IDbTransacti
     }
 
     /// <summary>
-    /// Borra los temporales de los pendientes cuya transaccion ya no es la abierta ahora: el contexto
-    /// no aviso de su confirmacion ni de su reversion.
+    /// Borra los temporales y deshace las asignaciones de los pendientes cuya transaccion ya no es la
+    /// abierta ahora: el contexto no aviso de su confirmacion ni de su reversion.
     /// </summary>
     private async Task DescartarObsoletosAsync(DbContext db, Estado estado, CancellationToken ct)
     {
         var actual = db.Database.CurrentTransaction?.TransactionId;
-        // Only their temporaries are deleted. The entity assignments are not restored, since those
-        // saves already reached the database.
+        // A committed transaction would have taken its items already, so these were rolled back:
+        // their temporaries are deleted and the entity assignments are restored, newest first.
         var viejos = estado.Pendientes.Where(p => p.Transaccion is { } t && t != actual).ToList();
         estado.Pendientes.RemoveAll(p => p.Transaccion is { } t && t != actual);
-        foreach (var v in viejos)
+        foreach (var v in viejos.Reverse<Pendiente>())
+        {
             await BorrarTemporalAsync(v.Temporal, ct);
+            if (v.Undo is { } u)
+                Restaurar(u);
+        }
     }
 
     /// <summary>
