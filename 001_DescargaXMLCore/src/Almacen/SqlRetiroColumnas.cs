@@ -32,8 +32,13 @@ public static class SqlRetiroColumnas
         // well.
         var vacio = c.EsTexto ? $"[{c.Columna}] IS NOT NULL AND [{c.Columna}] <> ''" : $"[{c.Columna}] IS NOT NULL";
         // The column is dropped only when no row matches that condition.
-        var sentencia = $"IF NOT EXISTS (SELECT 1 FROM [dbo].[{c.Tabla}] WHERE {vacio}) " +
-            $"ALTER TABLE [dbo].[{c.Tabla}] DROP COLUMN [{c.Columna}]";
+        // Any default constraint on the column is dropped first, since it would block the column drop.
+        var sentencia = $"IF NOT EXISTS (SELECT 1 FROM [dbo].[{c.Tabla}] WHERE {vacio}) BEGIN " +
+            $"DECLARE @df sysname = (SELECT d.name FROM sys.default_constraints d JOIN sys.columns k " +
+            $"ON k.object_id = d.parent_object_id AND k.column_id = d.parent_column_id " +
+            $"WHERE d.parent_object_id = OBJECT_ID(N'[dbo].[{c.Tabla}]') AND k.name = N'{c.Columna}'); " +
+            $"IF @df IS NOT NULL BEGIN DECLARE @q nvarchar(max) = N'ALTER TABLE [dbo].[{c.Tabla}] DROP CONSTRAINT ' + QUOTENAME(@df); EXEC(@q); END " +
+            $"ALTER TABLE [dbo].[{c.Tabla}] DROP COLUMN [{c.Columna}] END";
         // COL_LENGTH is NULL for a missing column, so running the script again does nothing.
         return $"IF COL_LENGTH(N'[dbo].[{c.Tabla}]', N'{c.Columna}') IS NOT NULL\n" +
             $"EXEC('{Escapar(sentencia)}');";
