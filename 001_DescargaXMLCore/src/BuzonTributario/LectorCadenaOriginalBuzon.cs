@@ -44,7 +44,7 @@ public static class LectorCadenaOriginalBuzon {
         if (campos.Count < 7 || campos[3].ToUpperInvariant() != "AVISO") {
             return null;
         }
-        var folio = campos[0];
+        var folio = campos[2];
         if (string.IsNullOrWhiteSpace(folio)) {
             return null;
         }
