@@ -47,7 +47,7 @@ public sealed class ServicioBuzonTributario : IDocumentoPortalSat
     };
 
     // Empresas activas con Certificado.cer, Llave.key y la contraseña de la llave, sin un intento vivo y sin uno
-    // de este tipo en ese estado creado hoy (hora de México).
+    // de este tipo en proceso o terminado creado hoy (hora de México).
     private IQueryable<Empresa> PorRevisar()
     {
         var (inicio, fin) = DiaMexicoUtc(_intentos.Ahora);
@@ -59,7 +59,8 @@ public sealed class ServicioBuzonTributario : IDocumentoPortalSat
             .Where(e => e.Activa && e.CertificadoCer != null && e.LlavePrivadaKey != null && e.PasswordLlaveCifrada != null)
             .Where(e => !vivos.Any(i => i.EmpresaId == e.Id))
             .Where(e => !_db.IntentosPortalSat.Any(i => i.EmpresaId == e.Id && i.TipoDocumento == tipo
-                                        && i.Estado == EstadoIntentoPortalSat.EnProceso && i.CreadoUtc >= inicio && i.CreadoUtc < fin));
+                                        && (i.Estado == EstadoIntentoPortalSat.EnProceso || i.Estado == EstadoIntentoPortalSat.Exitoso || i.Estado == EstadoIntentoPortalSat.Fallido)
+                                        && i.CreadoUtc >= inicio && i.CreadoUtc < fin));
     }
 
     public async Task<IReadOnlyList<int>> EmpresasPorRevisarAsync(CancellationToken ct)
