@@ -142,12 +142,12 @@ public static class LectorTablaContabilidad
         texto.Length <= max ? texto : texto[..max];
 
     /// <summary>
-    /// Drops tags, decodes entities, removes soft hyphens and collapses whitespace runs to single
+    /// Turns tags into spaces, decodes entities, removes soft hyphens and collapses whitespace runs to single
     /// spaces.
     /// </summary>
     private static string Texto(string fragmento) =>
         Regex.Replace(
-                WebUtility.HtmlDecode(Etiquetas.Replace(fragmento, "")).Replace("\u00AD", ""),
+                WebUtility.HtmlDecode(Etiquetas.Replace(fragmento, " ")).Replace("\u00AD", ""),
                 @"\s+",
                 " ")
             .Trim();
