@@ -188,9 +188,10 @@ public static class ArmadorRecibidos
                     MotivoFormaNota)]);
         }
 
-        // Si el desglose no vino cargado y el total difiere del subtotal,
-        // la póliza saldría sin los importes y se dirá.
-        if (cfdi.Impuestos.Count == 0 && cfdi.Total != cfdi.Subtotal)
+        // Si el desglose no vino cargado y el CFDI sí trae impuestos, la
+        // póliza saldría sin los importes y se dirá.
+        if (cfdi.Impuestos.Count == 0 && cfdi.Total != cfdi.Subtotal
+            && (cfdi.ImpuestosTrasladados is not (null or 0m) || cfdi.ImpuestosRetenidos is not (null or 0m)))
             return new ArmadoComun.Fallo("el CFDI no trae su desglose de impuestos cargado", [new(
                 "desglose de impuestos", "hay que cargar Impuestos (Include) al leer el CFDI")]);
 
