@@ -241,7 +241,7 @@ public static class EscritorTxtPolizasContpaqi
             Texto(i.Referencia, 30),
             Texto(Uuid(i.Uuid), 36),
             Texto(((int)i.Origen).ToString(CultureInfo.InvariantCulture), 1),
-            Texto(Bandera(i.Computable), 36),
+            Texto(Bandera(i.Computable), 1),
             Texto(((int)i.TipoMovimiento).ToString(CultureInfo.InvariantCulture), 1),
             Texto(((int)i.TipoFactor).ToString(CultureInfo.InvariantCulture), 1),
             Texto(((int)i.Impuesto).ToString(CultureInfo.InvariantCulture), 1),
