@@ -80,7 +80,7 @@ public static class LectorIngresosDeclaracion
 
         (int? ingresos, int? isr) = Facturas(lineas, renglon + 1, q1 >= 0 ? q1 : lineas.Count);
 
-        if (nominales < 0)
+        if (nominales < 0 || lineas[nominales].Importe is null)
             return new ResultadoIngresos(
                 EstadoIngresosDeclaracion.NoCuadra, Array.Empty<RenglonIngreso>(),
                 ingresos, isr, "No se encontró el renglón Ingresos nominales.");
@@ -233,7 +233,7 @@ public static class LectorIngresosDeclaracion
         int? ingresos = null, isr = null;
         for (int i = desde; i < hasta && i < lineas.Count; i++)
         {
-            string[] p = lineas[i].Etiqueta.Split(' ');
+            string[] p = Normalizar(string.Join(' ', lineas[i].Palabras.Select(w => w.Texto))).Split(' ');
             // A row needs a month word plus at least two more tokens.
             if (p.Length < 3 || !Meses.Contains(p[0])) continue;
 
