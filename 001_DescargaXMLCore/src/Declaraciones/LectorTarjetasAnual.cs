@@ -153,7 +153,7 @@ public static class LectorTarjetasAnual
 
 					boton.Groups[3].Value,
 
-					Campo("Tipo de Declaración"),
+					Campo("Tipo de Decl. Anual"),
 
 					Vacio(Campo("Tipo de Complementaria")),
 
