@@ -229,10 +229,12 @@ public class ServicioDeclaracionesPortal : IDocumentoPortalSat
                     cambio = true;
                 byte[]? acusePdf = ValidadorPdf.Normalizar(l.PdfAcuse);
                 decimal? importeAcuse = null;
+                bool acuseNuevo = false;
                 if (acusePdf is not null && AgregarDocumento(existente,
                         TipoDocumentoDeclaracion.Acuse, acusePdf, ahora))
                 {
                     cambio = true;
+                    acuseNuevo = true;
                     // El acuse acaba de aparecer: el importe a pagar se lee de él.
                     importeAcuse = LeerImporte(acusePdf);
                     if (importeAcuse.HasValue)
@@ -255,16 +257,17 @@ public class ServicioDeclaracionesPortal : IDocumentoPortalSat
                     // recalcula con él; si el acuse no se pudo leer, queda como está.
                     DocumentoDeclaracion? documento = existente.Documentos
                         .FirstOrDefault(d => d.TipoDocumento == TipoDocumentoDeclaracion.Acuse);
-                    ResultadoLectura? pdfDelAcuse = documento is null
+                    ResultadoLectura? pdfDelAcuse = documento is null || acuseNuevo
                         ? null
                         : await _documentos.LeerAsync(documento.ArchivoId, ct);
-                    // True when there is no stored acuse (null) or it was read fine. Only a failed
-                    // read leaves the state untouched.
-                    if (pdfDelAcuse?.Ok != false)
+                    // True when the acuse just arrived, there is no stored acuse (null) or it was
+                    // read fine. Only a failed read leaves the state untouched.
+                    if (acuseNuevo || pdfDelAcuse?.Ok != false)
                     {
                         // With no stored acuse the amount counts as unreadable, so a capture line
                         // alone can turn a zero-amount declaration into NoPagado.
-                        decimal? importe = pdfDelAcuse is null ? null : LeerImporte(pdfDelAcuse.Contenido);
+                        decimal? importe = acuseNuevo ? importeAcuse
+                            : pdfDelAcuse is null ? null : LeerImporte(pdfDelAcuse.Contenido);
                         if (importe.HasValue && importe.Value != existente.ImporteACargo)
                         {
                             existente.ImporteACargo = importe.Value;
