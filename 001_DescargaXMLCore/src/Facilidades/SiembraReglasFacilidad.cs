@@ -76,8 +76,8 @@ public static class SiembraReglasFacilidad
             Nombre = $"3.13.17 RMF {a}: RESICO sin contabilidad electrónica ni DIOT",
             Obligaciones = ObligacionesRegla.Diot | ObligacionesRegla.ContabilidadElectronica,
             Tope = 35000000m,
-            BaseTope = BaseTope.EjercicioAnterior,
-            Reactivacion = ReactivacionTope.MismoMes,
+            BaseTope = BaseTope.Ambos,
+            Reactivacion = ReactivacionTope.MesSiguiente,
         },
 
         // 3.13.7: persona física en RESICO sin anual.
