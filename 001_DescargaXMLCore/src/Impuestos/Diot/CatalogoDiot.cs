@@ -209,7 +209,7 @@ public static class CatalogoDiot
             ["MAC"] = "Macao", ["MDG"] = "Madagascar", ["MYS"] = "Malasia", ["MWI"] = "Malaui",
             ["MDV"] = "Maldivas", ["MLI"] = "Malí", ["MLT"] = "Malta", ["MAR"] = "Marruecos",
             ["MTQ"] = "Martinica", ["MUS"] = "Mauricio", ["MRT"] = "Mauritania",
-            ["MYT"] = "Mayotte", ["FSM"] = "Micronesia (los Estados Federados de)",
+            ["MYT"] = "Mayotte", ["MEX"] = "México", ["FSM"] = "Micronesia (los Estados Federados de)",
             ["MDA"] = "Moldavia (la República de)", ["MCO"] = "Mónaco", ["MNG"] = "Mongolia",
             ["MNE"] = "Montenegro", ["MSR"] = "Montserrat", ["MOZ"] = "Mozambique",
             ["NAM"] = "Namibia", ["NRU"] = "Nauru", ["NPL"] = "Nepal", ["NIC"] = "Nicaragua",
