@@ -204,7 +204,7 @@ public sealed class TableroEmpresa
             .Select(g => new FilaTop(
                 g.Key.Rfc,
                 g.OrderByDescending(c => c.Fecha).Select(Nombre).FirstOrDefault(n => !string.IsNullOrWhiteSpace(n)) ?? "",
-                g.Sum(c => c.TipoComprobante == "E" ? -importe(c)!.Value : importe(c)!.Value)))
+                g.Sum(c => c.TipoComprobante == "E" ? -(importe(c) ?? 0m) : (importe(c) ?? 0m))))
             .OrderByDescending(f => f.Importe).ThenBy(f => f.Rfc, StringComparer.Ordinal)
             .ToList();
 
