@@ -150,6 +150,7 @@ public sealed partial class RetencionesMensualJob
         _db.LotesRetenciones.AnyAsync(l =>
             l.EmpresaId == empresaId
          && l.Tipo == tipo
+         && l.FiltroEstadoComprobante == EstadoComprobante.Vigente
          && l.FechaInicio <= InicioHistorial
          && (l.Estado == EstadoLote.Solicitado
              || l.Estado == EstadoLote.Listo
