@@ -193,6 +193,15 @@ public sealed class DescargadorPaquete
     }
     catch (Exception ex) when (ex is not OperationCanceledException)
     {
+      // A failed save leaves its changes pending, and saving them again would fail the same way:
+      // they are discarded, keeping only the lot, so the error can be recorded.
+      foreach (var registro in _db.ChangeTracker.Entries().ToList())
+      {
+        if (ex is DbUpdateException && !ReferenceEquals(registro.Entity, lote))
+        {
+          registro.State = registro.State == EntityState.Added ? EntityState.Detached : EntityState.Unchanged;
+        }
+      }
       lote.Estado = EstadoLote.Error;
       lote.UltimoError = Recortar(ex.Message);
       Registrar(lote, false, "Falló la descarga de paquetes: " + ex.Message);
