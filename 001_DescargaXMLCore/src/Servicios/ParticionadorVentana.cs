@@ -25,13 +25,13 @@ public static class ParticionadorVentana
         if (cuantos <= MaximoPorSolicitud || desde.Date == hasta.Date)
             return new[] { new VentanaFecha(desde, hasta) };
 
-        // Mitad por días (no por ticks): los bordes caen al inicio de día y la aritmética es trivial.
+        // Mitad por días (no por ticks): los bordes caen en el cambio de día y la aritmética es trivial.
         int diasTotales = (hasta.Date - desde.Date).Days;
         // Example: day 1 to day 10 gives 9 days and a midpoint of day 5, so the halves are days
         // 1–5 and 6–10.
         var mitad = desde.Date.AddDays(diasTotales / 2);
         var resultado = new List<VentanaFecha>();
-        resultado.AddRange(Particionar(desde, mitad, fechasOrdenables));
+        resultado.AddRange(Particionar(desde, mitad.AddDays(1).AddSeconds(-1), fechasOrdenables));
         resultado.AddRange(Particionar(mitad.AddDays(1), hasta, fechasOrdenables));
         return resultado;
     }
