@@ -83,7 +83,7 @@ public sealed class ProcesadorMetadata
 
         foreach (var registro in registros)
         {
-            if (uuidsYaDescargados.Contains(registro.Uuid))
+            if (!uuidsYaDescargados.Add(registro.Uuid))
                 continue;
 
             // This UUID was already registered from earlier metadata. It still has no XML, so it
