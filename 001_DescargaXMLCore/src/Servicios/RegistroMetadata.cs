@@ -39,12 +39,14 @@ public static class LectorPaqueteMetadata
         var registros = new List<RegistroMetadata>();
         if (lineas.Length == 0) return new ResultadoLecturaMetadata(registros, 0);
 
-        // The first line is always taken as the header, so data rows start at the second line.
-        var columnas = Columnas(lineas[0]);
+        // The first line is taken as the header only when it looks like one; otherwise it is data
+        // and the SAT positional layout applies from the first line.
+        bool conEncabezado = EsEncabezado(lineas[0]);
+        var columnas = conEncabezado ? Columnas(lineas[0]) : PosicionesSat;
         int omitidas = 0;
-        for (int i = 1; i < lineas.Length; i++)
+        for (int i = conEncabezado ? 1 : 0; i < lineas.Length; i++)
         {
-            string linea = lineas[i].TrimEnd('\r');
+            string linea = lineas[i].TrimStart('\uFEFF').TrimEnd('\r');
             if (linea.Length == 0) continue;
             string[] celdas = linea.Split('~');
             try
