@@ -212,8 +212,10 @@ public sealed class ServicioEmpresas(
         {
             empresa = await _db.Empresas.FirstOrDefaultAsync(e => e.Id == datos.Id, ct)
                 ?? throw new InvalidOperationException("No se encontró la empresa a editar.");
-            // In an edit the e.firma is validated only when a .cer or .key arrives.
-            var cerambio = datos.Cer is { Length: > 0 } || datos.Key is { Length: > 0 };
+            // In an edit the e.firma is validated when a .cer, .key or password arrives or the RFC changes.
+            var cerambio = datos.Cer is { Length: > 0 } || datos.Key is { Length: > 0 }
+                || !string.IsNullOrEmpty(datos.PasswordLlave)
+                || !string.Equals(empresa.Rfc, rfc, StringComparison.Ordinal);
             if (cerambio)
             {
                 ValidarEfirma(datos, empresa, rfc);
@@ -256,8 +258,9 @@ public sealed class ServicioEmpresas(
             empresa.PasswordLlaveCifrada = _protector.Protect(datos.PasswordLlave!);
         }
 
-        // For an edit, zero rows written counts as a failure. For a new company it does not.
-        if (await _db.SaveChangesAsync(ct) == 0 && datos.Id is not null)
+        // For an edit with pending changes, zero rows written counts as a failure. For a new company it does not.
+        var huboCambios = _db.ChangeTracker.HasChanges();
+        if (await _db.SaveChangesAsync(ct) == 0 && datos.Id is not null && huboCambios)
         {
             throw new InvalidOperationException("La empresa no se pudo actualizar en la base; reintenta.");
         }
