@@ -41,6 +41,7 @@ public sealed class SolicitudManualTodasJob
         // Una empresa que falla se registra sin afectar a las demás.
         foreach (var empresaId in ids)
         {
+            ct.ThrowIfCancellationRequested();
             try
             {
                 // An id missing from the dictionary has no row and is logged like an inactive
