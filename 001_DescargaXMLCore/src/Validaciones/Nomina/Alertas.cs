@@ -310,7 +310,7 @@ public sealed class AlertaAjusteNeto : IAlertaNomina
             // count together.
             var ajuste = recibo.Nomina.Deducciones.Where(d => ReglasNomina.EsAjusteAlNeto(d.Concepto)).Sum(d => d.Importe)
                 + recibo.Nomina.OtrosPagos.Where(o => ReglasNomina.EsAjusteAlNeto(o.Concepto)).Sum(o => o.Importe);
-            if (ajuste > 0.01m)
+            if (ajuste > 1.00m)
                 hallazgos.Add(ReglasNomina.Hallazgo(Clave, recibo, $"Ajuste al neto de {ReglasNomina.Pesos(ajuste)}", new Dictionary<string, decimal> { ["Ajuste"] = ajuste }));
         }
         return new ResultadoAlertaNomina(hallazgos);
