@@ -49,7 +49,7 @@ public sealed class LectorEmpresasDalriren : ILectorEmpresasDalriren
             // Format "D" gives the hyphenated lowercase form, so GUIDs compare as strings no
             // matter how the database or caller wrote them.
             var guid = lector.GetGuid(0).ToString("D", CultureInfo.InvariantCulture);
-            var nombre = lector.GetString(1).Trim();
+            var nombre = lector.IsDBNull(1) ? "" : lector.GetString(1).Trim();
             // A null RFC becomes an empty string. Invariant upper-casing keeps the value
             // independent of the current culture.
             var rfc = lector.IsDBNull(2) ? "" : lector.GetString(2).Trim().ToUpperInvariant();
