@@ -228,9 +228,9 @@ public sealed class HerramientasCfdiMcp
     }
 
     /// <summary>
-    /// Unlike the other links, this enlace is a relative path, not passed through enlaces.Absoluto.
+    /// Like the other links, this enlace is passed through enlaces.Absoluto.
     /// </summary>
-    private static object Ficha(CfdiMcp c, int empresa) => new
+    private object Ficha(CfdiMcp c, int empresa) => new
     {
         uuid = c.Uuid,
         sentido = c.Sentido,
@@ -251,7 +251,7 @@ public sealed class HerramientasCfdiMcp
         usoCfdi = c.UsoCfdi,
         cancelado = c.Cancelado,
         aviso = c.Aviso,
-        enlace = LigaCfdi(empresa, c.Uuid),
+        enlace = this.enlaces.Absoluto(LigaCfdi(empresa, c.Uuid)),
     };
 
     /// <summary>
