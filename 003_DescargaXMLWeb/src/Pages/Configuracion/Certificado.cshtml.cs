@@ -225,6 +225,12 @@ public class CertificadoModel : PageModel
     private async Task<IActionResult> RecargarAsync(CancellationToken ct)
     {
         await CargarAsync(ct);
+
+        // Fields the request did not send show the saved values; sent ones keep what was typed.
+        ICollection<string> campos = Request.HasFormContentType ? Request.Form.Keys : Array.Empty<string>();
+        if (!campos.Contains("dominio")) { FormDominio = Config.Dominio; }
+        if (!campos.Contains("puerto")) { FormPuerto = Config.Puerto; }
+        if (!campos.Contains("correo")) { FormCorreo = Config.Correo; }
         return Page();
     }
 
