@@ -217,6 +217,11 @@ public class IndexModel : PageModel
         // redirecting.
         if (!ModelState.IsValid)
         {
+            var intervalo = IntervaloHoras;
+            var ventana = VentanaDias;
+            await OnGetAsync(ct);
+            IntervaloHoras = intervalo;
+            VentanaDias = ventana;
             return Page();
         }
 
