@@ -254,7 +254,7 @@ public class ObligacionesModel(
         }
 
         // Los topes de las reglas usadas: los ingresos del ejercicio a la fecha y los del anterior.
-        var reglasConTope = exclusiones.Select(e => e.Regla).Where(r => r is not null).DistinctBy(r => r!.Id).ToList();
+        var reglasConTope = exclusiones.Select(e => e.Regla).Where(r => r?.Tope is not null).DistinctBy(r => r!.Id).ToList();
         if (reglasConTope.Count > 0)
         {
             // Income is computed once for both years and shared by every rule below.
