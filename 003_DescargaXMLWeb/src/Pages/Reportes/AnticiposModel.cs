@@ -85,6 +85,7 @@ public class AnticiposModel(AppDbContext db, ReporteAnticipos reporte) : PaginaR
 
     public async Task<IActionResult> OnGetExcelAsync(CancellationToken ct)
     {
+        AplicarInicioPorOmision();
         if (!FiltrosValidos())
         {
             return FiltrosInvalidos();
@@ -110,6 +111,7 @@ public class AnticiposModel(AppDbContext db, ReporteAnticipos reporte) : PaginaR
 
     public async Task<IActionResult> OnGetPdfAsync(CancellationToken ct)
     {
+        AplicarInicioPorOmision();
         if (!FiltrosValidos())
         {
             return FiltrosInvalidos();
