@@ -17,7 +17,7 @@ public static class RecorteEmpresas
     {
         // Opening means a GET with no named handler; when HandlerMethod is null this is false and
         // the ids are restricted.
-        var esApertura = context.HandlerMethod?.HttpMethod == "GET"
+        var esApertura = string.Equals(context.HandlerMethod?.HttpMethod, "GET", StringComparison.OrdinalIgnoreCase)
             && string.IsNullOrEmpty(context.HandlerMethod?.Name);
         if (empresaIds.Count > 0 || filtrado || !esApertura)
             return await acceso.RestringirAsync(empresaIds, ct);
