@@ -116,7 +116,7 @@ public sealed class IndexModel(
         if (archivo != "almacen" && opciones.BloquearDescargaBase)
             return StatusCode(StatusCodes.Status403Forbidden, new { error = "La descarga de la base de datos completa está bloqueada." });
 
-        return PhysicalFile(Path.Combine(respaldador.CarpetaAlmacen.Ruta, nombre), TipoContenido(archivo), Path.GetFileName(nombre));
+        return PhysicalFile(Path.Combine(respaldador.InspeccionarCarpeta().Ruta, nombre), TipoContenido(archivo), Path.GetFileName(nombre));
     }
 
     public async Task<IActionResult> OnPostVerLlaveAsync(string? password)
