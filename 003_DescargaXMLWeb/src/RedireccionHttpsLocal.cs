@@ -56,9 +56,9 @@ public sealed class RedireccionHttpsLocal
 
         if (adonde is not null)
         {
-            // A permanent redirect is a 301, which browsers may cache, so clients that already
-            // followed it can keep using the old domain or port after the setting changes.
-            contexto.Response.Redirect(adonde, permanent: true);
+            // A temporary redirect is a 302, which browsers do not keep, so clients that already
+            // followed it pick up a new domain or port after the setting changes.
+            contexto.Response.Redirect(adonde, permanent: false);
             return;
         }
 
