@@ -35,7 +35,7 @@ public static class EntradaDesinstalacion
 
     /// <summary>El comando que da la tarjeta Programas y características.</summary>
     public static string LineaDesinstalar(string carpetaInstalador, string sitio) =>
-        $@"""{Path.Combine(carpetaInstalador, NombreEjecutable)}"" --desinstalar --sitio {sitio}";
+        $@"""{Path.Combine(carpetaInstalador, NombreEjecutable)}"" --desinstalar --sitio ""{sitio}""";
 
     /// <summary>
     /// Escribe o actualiza la tarjeta. Conserva el InstallDate de una entrada
