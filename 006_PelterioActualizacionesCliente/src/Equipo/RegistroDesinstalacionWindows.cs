@@ -31,7 +31,8 @@ public sealed class RegistroDesinstalacionWindows : IRegistroDesinstalacion
         using var baseKey = Base();
         using var key = baseKey.CreateSubKey($@"{Ruta}\{clave}", true);
         foreach (var (k, v) in valores)
-            key.SetValue(k, v, v is int ? RegistryValueKind.DWord : RegistryValueKind.String);
+            if (v is null) key.DeleteValue(k, false);
+            else key.SetValue(k, v, v is int ? RegistryValueKind.DWord : RegistryValueKind.String);
     }
 
     public void Borrar(string clave)
