@@ -156,8 +156,8 @@ public sealed class ClienteActualizaciones
             using (respuesta)
             {
                 var fecha = respuesta.Headers.Date;
-                // The try also covers the error path, so a malformed error body is reported as
-                // unreadable rather than thrown.
+                // A malformed error body is reported as unreadable by ErrorDeRespuestaAsync; the try
+                // guards the success body.
                 try
                 {
                     if (!respuesta.IsSuccessStatusCode)
@@ -211,7 +211,15 @@ public sealed class ClienteActualizaciones
         where T : class
     {
         var fecha = respuesta.Headers.Date;
-        var error = await LeerErrorAsync(respuesta, ct);
+        ErrorApi? error;
+        try
+        {
+            error = await LeerErrorAsync(respuesta, ct);
+        }
+        catch (JsonException)
+        {
+            return new ResultadoServidor<T>(null, null, "Respuesta ilegible del servidor de actualizaciones.", fecha);
+        }
         return error is not null
             ? new ResultadoServidor<T>(null, error, null, fecha)
             : new ResultadoServidor<T>(
