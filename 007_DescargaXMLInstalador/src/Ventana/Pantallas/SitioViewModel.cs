@@ -109,6 +109,8 @@ public sealed class SitioViewModel : PantallaBase
                 // the folder as hand-edited and stop it from following the name.
                 _carpeta = ValidacionInstalacion.CarpetaPorDefecto(value);
                 _carpetaConArchivos = null;
+                _instalarConArchivos = false;
+                Avisar(nameof(InstalarConArchivos));
                 _errorCarpetaListo = false;
                 Cambio(nameof(Carpeta));
                 Avisar(nameof(ErrorCarpeta));
