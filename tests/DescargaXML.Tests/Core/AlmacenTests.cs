@@ -1,6 +1,8 @@
 using DescargaXML.Core.Almacen;
+using DescargaXML.Core.Datos;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Servicios;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
 namespace DescargaXML.Tests.Core;
@@ -101,5 +103,31 @@ public sealed class AlmacenTests : IDisposable
         using var lectura = baseDePrueba.Crear();
         Assert.Equal((empresa.Id, 1), lectura.FaltantesAlmacenEmpresa.Select(f => new { f.EmpresaId, f.Faltantes }).AsEnumerable().Select(f => (f.EmpresaId, f.Faltantes)).Single());
         Assert.Equal(2, lectura.EstadosMigracionAlmacen.Single().FaltantesRevision);
+    }
+
+    [Fact]
+    public async Task UnaTransaccionDesechadaSinConfirmarDevuelveElPdfAlSiguienteGuardado()
+    {
+        using var conexion = new SqliteConnection("Data Source=:memory:");
+        conexion.Open();
+        var almacen = new AlmacenArchivosDisco(_raiz);
+        using var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseSqlite(conexion)
+            .AddInterceptors(new InterceptorPdfAlmacen(almacen, TimeProvider.System)).Options);
+        db.Database.EnsureCreated();
+        var opinion = new OpinionCumplimiento { Empresa = new Empresa { Rfc = "EMP010101AAA", RazonSocial = "Empresa" }, Mes = 202503 };
+        db.OpinionesCumplimiento.Add(opinion);
+        db.SaveChanges();
+
+        // La transacción se desecha sin confirmar: se revierte sin aviso al interceptor.
+        await using (await db.Database.BeginTransactionAsync())
+        {
+            opinion.PdfPorGuardar = [1, 2, 3];
+            await db.SaveChangesAsync();
+        }
+        await db.SaveChangesAsync();
+
+        var archivo = await db.ArchivosAlmacen.AsNoTracking().SingleAsync();
+        Assert.Equal(archivo.Id, await db.OpinionesCumplimiento.AsNoTracking().Select(o => o.ArchivoId).SingleAsync());
+        Assert.Equal([1, 2, 3], await almacen.LeerAsync(archivo.RutaRelativa, default));
     }
 }
