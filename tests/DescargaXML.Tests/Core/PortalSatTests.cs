@@ -1,3 +1,4 @@
+using DescargaXML.Core.BuzonTributario;
 using DescargaXML.Core.Declaraciones;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
@@ -112,5 +113,22 @@ public class PortalSatTests
         Assert.Equal([EstadoIntentoPortalSat.Exitoso, EstadoIntentoPortalSat.Fallido], hechos.Select(i => i.Estado));
         Assert.Equal(OrigenLote.Manual, hechos[0].Origen);
         Assert.Contains("No hay descarga registrada", hechos[1].Mensaje);
+    }
+
+    [Fact]
+    public async Task ElBuzonNoVuelveARevisarHoyLaEmpresaConUnIntentoTerminado()
+    {
+        using var baseDePrueba = new BaseDePrueba();
+        using var db = baseDePrueba.Crear();
+        var empresa = new Empresa { Rfc = "UNO010101AAA", RazonSocial = "Uno", CertificadoCer = [1], LlavePrivadaKey = [2], PasswordLlaveCifrada = "cifrado:x" };
+        db.IntentosPortalSat.Add(new IntentoPortalSat
+        {
+            Empresa = empresa, TipoDocumento = TipoDocumentoPortalSat.BuzonTributario, Estado = EstadoIntentoPortalSat.Exitoso, CreadoUtc = DateTime.UtcNow,
+        });
+        db.SaveChanges();
+        var intentos = new ServicioIntentosPortalSat(db, new ColaFalsa(), TimeProvider.System, new SinEspera(),
+            Options.Create(new OpcionesIntentosPortalSat()), new ProtectorFalso());
+
+        Assert.Empty(await new ServicioBuzonTributario(db, null!, intentos).EmpresasPorRevisarAsync(default));
     }
 }
