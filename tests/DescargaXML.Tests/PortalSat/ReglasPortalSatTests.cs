@@ -1,4 +1,6 @@
 using System.Text;
+using DescargaXML.Core.BuzonTributario;
+using DescargaXML.Core.ContabilidadElectronica;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.PortalSat;
 using DescargaXML.PortalSat;
@@ -119,6 +121,24 @@ public class ReglasPortalSatTests
         Assert.Equal((false, 0), FlujoBuzonTributario.ClicsPaginador(3, 3));
         Assert.Equal((true, 1), FlujoBuzonTributario.ClicsPaginador(4, 2));
         Assert.Equal((true, 0), FlujoBuzonTributario.ClicsPaginador(5, 1));
+    }
+
+    [Fact]
+    public void ElAvisoDelBuzonDaElFolioDelAvisoYNoLaVersion()
+    {
+        var aviso = LectorCadenaOriginalBuzon.LeerAviso("Cadena Original: ||1.0|V01|AV2026000123|AVISO|01|4567|05/03/2026 10:30||");
+        Assert.Equal(new CadenaAvisoBuzon("AV2026000123", new DateTime(2026, 3, 5, 10, 30, 0)), aviso);
+    }
+
+    [Fact]
+    public void LaTablaDeContabilidadLeeEncabezadosYFechasPartidosPorBr()
+    {
+        const string html = """
+            <table><tr><th>Folio</th><th>Periodo</th><th>Fecha de<br>Recepción</th></tr>
+            <tr><td>12345678</td><td>2024-06</td><td>01/07/2024<br>10:11:12</td></tr></table>
+            """;
+        var fila = Assert.Single(LectorTablaContabilidad.Leer(html));
+        Assert.Equal(("12345678", 2024, 6, new DateTime(2024, 7, 1, 10, 11, 12)), (fila.Folio, fila.Ejercicio, fila.Periodo, fila.FechaRecepcion));
     }
 
     [Fact]
