@@ -70,4 +70,19 @@ public class DeclaracionesTests
             Directory.Delete(raiz, true);
         }
     }
+
+    [Fact]
+    public void LosRenglonesDeFacturasCuentanSuUltimaCifraYSinImporteDeNominalesNoCuadra()
+    {
+        PalabraPdf[] palabras =
+        [
+            new("INGRESOS", 10, 100, 1), new("NOMINALES", 60, 100, 1), new("FACTURADOS", 120, 100, 1), new("5,000", 400, 100, 1),
+            new("ENERO", 10, 120, 1), new("200", 300, 120, 1), new("5,000", 400, 120, 1),
+            new("INGRESOS", 10, 140, 1), new("NOMINALES", 60, 140, 1), new("5,000", 400, 140, 1),
+        ];
+
+        var leido = LectorIngresosDeclaracion.Leer(palabras, TipoPersona.Moral);
+        Assert.Equal((EstadoIngresosDeclaracion.Leidos, (int?)5000, (int?)200), (leido.Estado, leido.FacturasVigentes, leido.FacturasCanceladas));
+        Assert.Equal(EstadoIngresosDeclaracion.NoCuadra, LectorIngresosDeclaracion.Leer(palabras[..^1], TipoPersona.Moral).Estado);
+    }
 }
