@@ -85,4 +85,19 @@ public class DeclaracionesTests
         Assert.Equal((EstadoIngresosDeclaracion.Leidos, (int?)5000, (int?)200), (leido.Estado, leido.FacturasVigentes, leido.FacturasCanceladas));
         Assert.Equal(EstadoIngresosDeclaracion.NoCuadra, LectorIngresosDeclaracion.Leer(palabras[..^1], TipoPersona.Moral).Estado);
     }
+
+    [Fact]
+    public void LaTarjetaAnualTraeSuTipoDeDeclaracion()
+    {
+        const string html = """
+            <div class="panel panel-default">
+              <label class="control-label">No. de Operación:</label> <div class="form-control">12345678</div>
+              <label class="control-label">Tipo de Decl. Anual:</label> <div class="form-control">DECLARACION ORDINARIA</div>
+              <label class="control-label">Fecha de Presentación:</label> <div class="form-control">30/03/2025</div>
+              <a onclick="generaArchivo(2024, 1, 'https://sat.example/file.pdf?id=1')">PDF</a>
+            </div>
+            """;
+
+        Assert.Equal("DECLARACION ORDINARIA", Assert.Single(LectorTarjetasAnual.Leer(html)).TipoDeclaracion);
+    }
 }
