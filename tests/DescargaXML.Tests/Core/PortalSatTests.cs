@@ -26,6 +26,7 @@ public class PortalSatTests
     private sealed class PortalFalso(params string[] conConstancia) : IClientePortalSat
     {
         public readonly List<(string Rfc, string Password)> Pedidos = [];
+        public ResultadoDeclaraciones? Declaraciones;
 
         public Task<ResultadoConstancia> DescargarConstanciaAsync(CredencialesEfirma credenciales, string rfc, CancellationToken ct)
         {
@@ -36,7 +37,7 @@ public class PortalSatTests
         }
 
         public Task<ResultadoOpinion> DescargarOpinionAsync(CredencialesEfirma c, string rfc, CancellationToken ct) => throw new NotSupportedException();
-        public Task<ResultadoDeclaraciones> ConsultarDeclaracionesAsync(CredencialesEfirma c, string rfc, ConsultaDeclaraciones consulta, CancellationToken ct) => throw new NotSupportedException();
+        public Task<ResultadoDeclaraciones> ConsultarDeclaracionesAsync(CredencialesEfirma c, string rfc, ConsultaDeclaraciones consulta, CancellationToken ct) => Task.FromResult(Declaraciones ?? throw new NotSupportedException());
         public Task<ResultadoContabilidad> ConsultarContabilidadAsync(CredencialesEfirma c, string rfc, ConsultaContabilidad consulta, CancellationToken ct) => throw new NotSupportedException();
         public Task<ResultadoVisor> ConsultarVisorAsync(CredencialesEfirma c, string rfc, ConsultaVisor consulta, CancellationToken ct) => throw new NotSupportedException();
     }
@@ -130,5 +131,33 @@ public class PortalSatTests
             Options.Create(new OpcionesIntentosPortalSat()), new ProtectorFalso());
 
         Assert.Empty(await new ServicioBuzonTributario(db, null!, intentos).EmpresasPorRevisarAsync(default));
+    }
+
+    [Fact]
+    public async Task ElAcuseQueLlegaConImporteDejaPorPagarLaDeclaracionGuardada()
+    {
+        using var baseDePrueba = new BaseDePrueba();
+        using var db = baseDePrueba.Crear();
+        var empresa = new Empresa { Rfc = "UNO010101AAA", RazonSocial = "Uno", CertificadoCer = [1], LlavePrivadaKey = [2], PasswordLlaveCifrada = "cifrado:x" };
+        db.Empresas.Add(empresa);
+        db.SaveChanges();
+        db.DeclaracionesSat.Add(new DeclaracionSat
+        {
+            EmpresaId = empresa.Id, Familia = FamiliaDeclaracion.Mensual, NumeroOperacion = "123", Ejercicio = 2025, Periodo = 3,
+            LineaCaptura = "0425ABC", EstadoPago = EstadoPagoDeclaracion.NoAplica,
+        });
+        db.SaveChanges();
+        var fila = new FilaConsultaDeclaracion("123", "Normal", null, "0425ABC", new DateTime(2025, 4, 17), "Mensual", "Marzo");
+        var acuse = PdfDePrueba.Renglones("Importe total a pagar: $1,500");
+        var portal = new PortalFalso { Declaraciones = new([new DeclaracionLeida(3, fila, false, null, acuse, null)], [3], null, null) };
+        var intentos = new ServicioIntentosPortalSat(db, new ColaFalsa(), TimeProvider.System, new SinEspera(),
+            Options.Create(new OpcionesIntentosPortalSat { PausaEntreEmpresasSegundos = 0 }), new ProtectorFalso());
+        var solicitud = await intentos.SolicitarAsync(empresa.Id, TipoDocumentoPortalSat.DeclaracionMensual, default, 2025, 3, 3);
+
+        await new ServicioDeclaracionesPortal(db, portal, intentos).EjecutarIntentoAsync(solicitud.IntentoId!.Value, default);
+
+        using var lectura = baseDePrueba.Crear();
+        var guardada = await lectura.DeclaracionesSat.SingleAsync();
+        Assert.Equal((1500m, EstadoPagoDeclaracion.NoPagado), (guardada.ImporteACargo, guardada.EstadoPago));
     }
 }
