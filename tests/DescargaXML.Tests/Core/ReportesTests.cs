@@ -165,4 +165,27 @@ public class ReportesTests
         var d = DesgloseImpuestosHistorial.Calcular(pago, pago.Impuestos);
         Assert.Equal(((decimal?)80m, (decimal?)50m, (decimal?)53.33m), (d.IvaTrasladadoMxn, d.IsrRetenidoMxn, d.IvaRetenidoMxn));
     }
+
+    [Fact]
+    public async Task ElTableroCuentaAparteLaFacturaSinEquivalenciaEnPesos()
+    {
+        using var baseDePrueba = new BaseDePrueba();
+        using var db = baseDePrueba.Crear();
+        var empresa = new Empresa { Rfc = "EMP010101AAA", RazonSocial = "Empresa" };
+        db.Empresas.Add(empresa);
+        db.SaveChanges();
+        db.Cfdis.Add(new CfdiDescargado
+        {
+            EmpresaId = empresa.Id, Uuid = "AB12CD34-0000-4000-8000-0000000000BB", RfcEmisor = empresa.Rfc, RfcReceptor = "CLI010101AAA",
+            NombreReceptor = "Cliente", TipoComprobante = "I", Fecha = new(2025, 3, 4), MetodoPago = "PUE", Total = 100m, Moneda = "USD",
+            Estado = EstadoCfdi.Descargado,
+        });
+        db.SaveChanges();
+
+        var datos = await new TableroEmpresa(db, new ReporteIngresosEgresos(db), new ReporteIvaPorPeriodo(db))
+            .GenerarAsync(empresa.Id, 2025, 3, new DateTime(2025, 3, 31), default);
+
+        Assert.Equal(1, datos.SinTipoCambio);
+        Assert.Equal((0, 1), (datos.Clientes.Filas.Count, datos.Clientes.OtrosCantidad));
+    }
 }
