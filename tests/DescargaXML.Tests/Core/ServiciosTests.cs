@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Servicios;
 using Microsoft.AspNetCore.Identity;
@@ -170,8 +171,20 @@ public class ServiciosTests
             => throw new NotSupportedException();
         public Task<ResultadoVerificacion> VerificarSolicitudAsync(CredencialesEfirma credenciales, string rfc, string idSolicitud, CancellationToken ct)
             => throw new NotSupportedException();
+        public byte[] Paquete = [];
         public Task<byte[]> DescargarPaqueteAsync(CredencialesEfirma credenciales, string rfc, string idPaquete, CancellationToken ct)
-            => throw new NotSupportedException();
+            => Task.FromResult(Paquete);
+    }
+
+    /// <summary>Un almacén en el que, al guardar un XML, corre a la vez otra descarga.</summary>
+    private sealed class AlmacenConOtraDescarga(Action otraDescarga) : IAlmacenArchivos
+    {
+        public Task<byte[]> LeerAsync(string rutaRelativa, CancellationToken ct) => throw new NotSupportedException();
+        public Task<string> GuardarAsync(string rutaRelativa, byte[] contenido, CancellationToken ct)
+        {
+            otraDescarga();
+            return Task.FromResult(rutaRelativa);
+        }
     }
 
     private sealed class ProtectorFalso : DescargaXML.Core.Security.ISecretProtector
@@ -249,5 +262,34 @@ public class ServiciosTests
 
         Assert.False((await servicio.GuardarAsync(Datos(" "), default)).VinculadaAlAdd);
         Assert.Equal("", (await baseDePrueba.Crear().Empresas.SingleAsync()).GuidEmpresaDalriren);
+    }
+
+    [Fact]
+    public async Task SiElGuardadoDeLosCfdiFallaElLoteQuedaEnError()
+    {
+        using var baseDePrueba = new BaseDePrueba();
+        using var db = baseDePrueba.Crear();
+        var empresa = new Empresa { Rfc = "EMP010101AAA", RazonSocial = "Empresa", CertificadoCer = [1], LlavePrivadaKey = [2], PasswordLlaveCifrada = "x" };
+        db.Empresas.Add(empresa);
+        db.SaveChanges();
+        var lote = new LoteDescarga { EmpresaId = empresa.Id, Estado = EstadoLote.Listo, IdsPaquetesSat = "P1" };
+        db.Lotes.Add(lote);
+        db.SaveChanges();
+        const string uuid = "AB12CD34-0000-4000-8000-0000000000AA";
+        using var zip = new MemoryStream();
+        using (var archivo = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        using (var entrada = archivo.CreateEntry(uuid + ".xml").Open())
+            entrada.Write(CfdiDePrueba.Xml(uuid));
+        // Otra descarga guarda el mismo CFDI mientras esta escribe el XML, así que el guardado final choca.
+        var almacen = new AlmacenConOtraDescarga(() =>
+        {
+            using var otra = baseDePrueba.Crear();
+            otra.Cfdis.Add(new CfdiDescargado { EmpresaId = empresa.Id, Uuid = uuid, TipoComprobante = "I", RfcEmisor = empresa.Rfc, RfcReceptor = "CLI010101AAA", Estado = EstadoCfdi.Descargado });
+            otra.SaveChanges();
+        });
+
+        await Assert.ThrowsAsync<DbUpdateException>(() => new DescargadorPaquete(baseDePrueba.Crear(), new SatFalso { Paquete = zip.ToArray() }, almacen, new ProtectorFalso()).DescargarAsync(lote.Id, default));
+
+        Assert.Equal(EstadoLote.Error, (await baseDePrueba.Crear().Lotes.SingleAsync()).Estado);
     }
 }
