@@ -292,4 +292,16 @@ public class ServiciosTests
 
         Assert.Equal(EstadoLote.Error, (await baseDePrueba.Crear().Lotes.SingleAsync()).Estado);
     }
+
+    [Fact]
+    public void LaVentanaPartidaConservaElDiaDeEnMedio()
+    {
+        var fechas = Enumerable.Repeat(new DateTime(2025, 3, 1, 10, 0, 0), 1500)
+            .Concat(Enumerable.Repeat(new DateTime(2025, 3, 2, 10, 0, 0), 1500)).ToList();
+
+        var ventanas = ParticionadorVentana.Particionar(new(2025, 3, 1), new(2025, 3, 3, 23, 59, 59), fechas);
+
+        VentanaFecha Dia(int dia) => new(new(2025, 3, dia), new(2025, 3, dia, 23, 59, 59));
+        Assert.Equal([Dia(1), Dia(2), Dia(3)], ventanas);
+    }
 }
