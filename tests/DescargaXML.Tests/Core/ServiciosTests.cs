@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.IO.Compression;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Servicios;
@@ -48,6 +50,28 @@ public class ServiciosTests
         Assert.NotNull(cfdis[0].FechaDeteccionCancelacionUtc);
         Assert.Equal(new DateTime(2025, 2, 3), cfdis[0].FechaCancelacionSat);
         Assert.Equal(new DateTime(2025, 1, 5), cfdis[2].FechaCancelacionSat);
+    }
+
+    [Fact]
+    public async Task LaMetadataSinEncabezadoSeLeeDesdeSuPrimeraFilaYUnUuidRepetidoSeRegistraUnaVez()
+    {
+        using var baseDePrueba = new BaseDePrueba();
+        using var db = baseDePrueba.Crear();
+        var empresa = new Empresa { Rfc = "EMP010101AAA", RazonSocial = "Empresa" };
+        db.Empresas.Add(empresa);
+        db.SaveChanges();
+        var lote = new LoteDescarga { EmpresaId = empresa.Id };
+        db.Lotes.Add(lote);
+        db.SaveChanges();
+        const string uuid = "EEEEEEEE-0000-0000-0000-000000000001";
+        const string fila = uuid + "~PRO010101AAA~Proveedor~EMP010101AAA~Empresa~PAC010101AAA~2025-01-01T10:00:00~2025-01-01T10:01:00~100.00~I~1~";
+
+        var lectura = LectorPaqueteMetadata.Leer(fila + "\n" + fila + "\n");
+        Assert.Equal((2, 0), (lectura.Registros.Count, lectura.FilasOmitidas));
+
+        var resultado = await new ProcesadorMetadata(db).ProcesarAsync(empresa.Id, lote.Id, lectura.Registros, default);
+        Assert.Equal([uuid], resultado.UuidsFaltantes);
+        Assert.Equal(1, await baseDePrueba.Crear().Cfdis.CountAsync());
     }
 
     private sealed class AvisoFalso : DescargaXML.Core.Pendientes.IAvisoPendientes
@@ -262,6 +286,27 @@ public class ServiciosTests
 
         Assert.False((await servicio.GuardarAsync(Datos(" "), default)).VinculadaAlAdd);
         Assert.Equal("", (await baseDePrueba.Crear().Empresas.SingleAsync()).GuidEmpresaDalriren);
+    }
+
+    [Fact]
+    public async Task EditarSinCambiosGuardaYUnaContrasenaSolaSeRevisaContraLaLlaveGuardada()
+    {
+        using var baseDePrueba = new BaseDePrueba();
+        using var db = baseDePrueba.Crear();
+        using var rsa = RSA.Create(2048);
+        var cer = new CertificateRequest("CN=Empresa", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1)).RawData;
+        var key = rsa.ExportEncryptedPkcs8PrivateKey("buena", new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 1000));
+        var empresa = new Empresa { Rfc = "EMP010101AAA", RazonSocial = "Empresa", CertificadoCer = cer, LlavePrivadaKey = key, PasswordLlaveCifrada = "buena" };
+        db.Empresas.Add(empresa);
+        db.SaveChanges();
+        var servicio = new ServicioEmpresas(db, new ProtectorFalso());
+        DatosEmpresa Datos(string? password) => new(empresa.Id, "EMP010101AAA", "", null, null, true, null, null, password);
+
+        Assert.Equal(empresa.Id, (await servicio.GuardarAsync(Datos(null), default)).Id);
+        Assert.Equal("La contraseña de la llave privada es incorrecta.",
+            (await Assert.ThrowsAsync<ArgumentException>(() => servicio.GuardarAsync(Datos("mala"), default))).Message);
+        Assert.Equal("buena", (await baseDePrueba.Crear().Empresas.SingleAsync()).PasswordLlaveCifrada);
     }
 
     [Fact]
