@@ -84,6 +84,25 @@ public class EmpresasTests(HostWeb host)
     }
 
     [Fact]
+    public async Task LasObligacionesAbrenConUnaReglaSinTope()
+    {
+        var empresa = SiembraPaginas.Empresa(host, "Regla sin tope V2");
+        var usuario = SiembraPaginas.UsuarioId(host);
+        host.Con(db =>
+        {
+            var regla = new ReglaFacilidad { Clave = "SIN-TOPE-V2", Nombre = "Sin tope V2", Ejercicio = 2020, Persona = PersonaRegla.Moral, Obligaciones = ObligacionesRegla.Diot };
+            db.ExclusionesObligacion.Add(new ExclusionObligacion
+            {
+                EmpresaId = empresa.Id, Ejercicio = 2020, Obligacion = ObligacionEvaluada.Diot, Regla = regla, CreadoPorId = usuario, CreadoUtc = DateTime.UtcNow,
+            });
+            return db.SaveChanges();
+        });
+        using var cliente = await host.ClienteConSesionAsync();
+
+        Assert.Contains("No se evalúa", await SiembraPaginas.LeerAsync(cliente, $"/Empresas/Obligaciones?id={empresa.Id}&ejercicio=2020"));
+    }
+
+    [Fact]
     public async Task LaPrimeraDescargaPideUnDocumentoYProgramaElPlan()
     {
         var empresa = SiembraPaginas.Empresa(host, "Primera descarga V2");
