@@ -1,5 +1,7 @@
 using System.Net;
 using DescargaXML.Core.Dominio;
+using DescargaXML.Core.Servicios;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DescargaXML.Tests.Web;
 
@@ -24,6 +26,32 @@ public class ReportesTests(HostWeb host)
         using var cliente = await host.ClienteConSesionAsync();
         var respuesta = await cliente.GetAsync(ruta);
         Assert.Equal(HttpStatusCode.OK, respuesta.StatusCode);
+    }
+
+    [Fact]
+    public async Task UnReporteAbreConLaEmpresaPredeterminadaDelUsuario()
+    {
+        const string clave = "Clave-reportes-2026";
+        using (var alcance = host.Services.CreateScope())
+        {
+            var resultado = await alcance.ServiceProvider.GetRequiredService<ServicioUsuarios>().CrearAsync("reportes-v2", clave, clave,
+                new DatosUsuario("Reportes", "De Prueba", null, null, null, RolUsuario.Contador, null), SiembraPaginas.UsuarioId(host), CancellationToken.None);
+            Assert.True(resultado.Exito, resultado.Error);
+        }
+        var usuario = SiembraPaginas.UsuarioId(host, "reportes-v2");
+        var otra = SiembraPaginas.Empresa(host);
+        var predeterminada = SiembraPaginas.Empresa(host);
+        host.Con(db =>
+        {
+            foreach (var e in db.Empresas.Where(e => e.Id == otra.Id || e.Id == predeterminada.Id))
+                e.ResponsableId = usuario;
+            db.Usuarios.Single(u => u.Id == usuario).EmpresaPredeterminadaId = predeterminada.Id;
+            return db.SaveChanges();
+        });
+        using var cliente = await host.ClienteConSesionAsync("reportes-v2", clave);
+
+        var html = WebUtility.HtmlDecode(await cliente.GetStringAsync("/Reportes/Anticipos"));
+        Assert.Contains($"handler=Excel&Filtrado=true&EmpresaIds={predeterminada.Id}&FechaInicio=", html);
     }
 
     [Fact]
