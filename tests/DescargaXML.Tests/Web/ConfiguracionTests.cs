@@ -28,7 +28,10 @@ public class ConfiguracionTests(HostWeb host)
 
         var malo = await HostWeb.EnviarFormularioAsync(cliente, "/Configuracion", new() { ["IntervaloHoras"] = "0", ["VentanaDias"] = "2" });
         Assert.Equal(HttpStatusCode.OK, malo.StatusCode);
-        Assert.Contains("El intervalo debe ser entre 1 y 24 horas.", await TextoAsync(malo));
+        var rechazado = await TextoAsync(malo);
+        Assert.Contains("El intervalo debe ser entre 1 y 24 horas.", rechazado);
+        // The other forms on the page show the saved settings, not blanks a later save would store.
+        Assert.Contains($"value=\"{ConfiguracionJob.UrlListaEfosPorOmision}\"", rechazado);
 
         var bueno = await HostWeb.EnviarFormularioAsync(cliente, "/Configuracion", new() { ["IntervaloHoras"] = "6", ["VentanaDias"] = "3" });
         Assert.Equal(HttpStatusCode.Redirect, bueno.StatusCode);
