@@ -75,6 +75,10 @@ public class ConfiguracionTests(HostWeb host)
             new() { ["dominio"] = "v2.ejemplo.mx", ["puerto"] = "8443" }, "/Configuracion/Certificado?handler=Datos");
         Assert.Equal(HttpStatusCode.Redirect, bueno.StatusCode);
         Assert.True(host.Con(db => db.ConfiguracionesHttps.Any(c => c.Dominio == "v2.ejemplo.mx" && c.Puerto == 8443)));
+
+        // A refused request from another form shows the saved domain, not an empty field.
+        var quitar = await HostWeb.EnviarFormularioAsync(cliente, "/Configuracion/Certificado", new(), "/Configuracion/Certificado?handler=Quitar");
+        Assert.Contains("value=\"v2.ejemplo.mx\"", await TextoAsync(quitar));
     }
 
     [Fact]
