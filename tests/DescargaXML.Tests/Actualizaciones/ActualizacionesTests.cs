@@ -130,4 +130,17 @@ public class ActualizacionesTests
         Assert.Equal($"/api/v1/actualizaciones/archivos/{Sha("contenido")}", manejador.Recibidas[2].Ruta);
         Assert.All(manejador.Recibidas, r => Assert.Equal("Bearer cred", r.Autorizacion));
     }
+
+    [Fact]
+    public async Task UnErrorIlegibleAlReportarVuelveComoFalloIgualQueEnLasConsultas()
+    {
+        var manejador = new ManejadorPrueba(_ => ManejadorPrueba.Json(HttpStatusCode.InternalServerError, "<html/>"));
+        var cliente = new ClienteActualizaciones(manejador.Cliente());
+
+        var reporte = await cliente.ReportarAsync("cred", "2.1.0", new SolicitudReporte(EstadoReporte.Fallida, null));
+        var consulta = await cliente.ConsultarAsync("cred", VersionProducto.Parse("2.0.0"));
+
+        Assert.Equal("Respuesta ilegible del servidor de actualizaciones.", reporte.ErrorRed);
+        Assert.Equal(reporte.ErrorRed, consulta.ErrorRed);
+    }
 }
