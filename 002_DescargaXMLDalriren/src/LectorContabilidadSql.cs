@@ -172,7 +172,7 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
         _logger = logger;
     }
 
-#if false // repetición de ObtenerMapaAsync (.5.cs), que es la que se usa
+#if false // repetición de ObtenerMapaAsync (LectorContabilidadSql.Mapa.cs), que es la que se usa
     /// <summary>Mapa GuidDSL → alias, sondeado una vez y reutilizado por todos los lectores de la contabilidad.</summary>
     private async Task<MapaContable> MapaAsync(CancellationToken ct)
         => await _cache.GetOrCreateAsync(ClaveCache, async entrada =>
