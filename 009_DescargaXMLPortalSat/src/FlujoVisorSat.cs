@@ -3,14 +3,6 @@ using System.Text.RegularExpressions;
 using DescargaXML.Core.PortalSat;
 using DescargaXML.Core.VisorSat;
 using Microsoft.Playwright;
-using PwCheckOptions = Microsoft.Playwright.LocatorCheckOptions;
-using PwClickOptions = Microsoft.Playwright.LocatorClickOptions;
-using PwEvaluateOptions = Microsoft.Playwright.LocatorEvaluateOptions;
-using PwInnerTextOptions = Microsoft.Playwright.LocatorInnerTextOptions;
-using PwSelectOptionOptions = Microsoft.Playwright.LocatorSelectOptionOptions;
-using PwWaitForFunctionOptions = Microsoft.Playwright.PageWaitForFunctionOptions;
-using PwWaitForLocatorOptions = Microsoft.Playwright.LocatorWaitForOptions;
-using PwWaitForLoadStateOptions = Microsoft.Playwright.PageWaitForLoadStateOptions;
 
 namespace DescargaXML.PortalSat;
 
@@ -92,7 +84,7 @@ internal static partial class FlujoVisorSat
         // From here on, work continues in the first page that is on the visor host, not in the
         // page that was passed in.
         pagina = contexto.Pages.First(p => AyudasVisorSat.EsHostVisor(p.Url));
-        try { await pagina.WaitForLoadStateAsync(LoadState.Load, new PwWaitForLoadStateOptions { Timeout = 20_000 }); }
+        try { await pagina.WaitForLoadStateAsync(LoadState.Load, new PageWaitForLoadStateOptions { Timeout = 20_000 }); }
         catch (TimeoutException) { /* se sigue: cada parte tiene sus propias esperas */ }
 
         // La pantalla del visor ya existe: a partir de aquí las partes (facturas y nómina) no
@@ -282,7 +274,7 @@ internal static partial class FlujoVisorSat
             try
             {
                 await selectorEjercicio.SelectOptionAsync(grupo.Key.ToString(),
-                    new PwSelectOptionOptions { Timeout = 15_000 });
+                    new LocatorSelectOptionOptions { Timeout = 15_000 });
             }
             catch (Exception ex) when (EsFalloDeParte(ex, ct))
             {
@@ -422,7 +414,7 @@ internal static partial class FlujoVisorSat
         var radio = pagina.Locator($"input[type=radio][name=\"{nombre}\"][value=\"{valor}\"]").First;
         try
         {
-            await radio.CheckAsync(new PwCheckOptions { Timeout = 15_000 });
+            await radio.CheckAsync(new LocatorCheckOptions { Timeout = 15_000 });
         }
         catch (Exception ex) when (ex is PlaywrightException or TimeoutException)
         {
@@ -653,9 +645,9 @@ internal static partial class FlujoVisorSat
             throw new ClientePortalSat.PasoFallo(
                 $"el visor de nómina no mostró la consulta (TipoConsulta) en {esperaMs / 1000} s (página: {Url(pagina)}).");
         }
-        await radioGlobal.CheckAsync(new PwCheckOptions { Timeout = 15_000 });
+        await radioGlobal.CheckAsync(new LocatorCheckOptions { Timeout = 15_000 });
         await pagina.Locator("#Ejercicio").SelectOptionAsync(ejercicio.ToString(),
-            new PwSelectOptionOptions { Timeout = 15_000 });
+            new LocatorSelectOptionOptions { Timeout = 15_000 });
         await Task.Delay(1_000, ct);   // se da tiempo a que el visor reaccione al cambio de ejercicio
 
         var consultar = Boton(pagina, "consultar");
@@ -774,7 +766,7 @@ internal static partial class FlujoVisorSat
             // dropping the empty ones, so icon-only controls are checked by their alt or title.
             string json = await elemento.EvaluateAsync<string>(
                 "e => JSON.stringify({ t: [e.innerText, e.value, e.getAttribute('title'), e.getAttribute('aria-label'), e.getAttribute('alt')].filter(x => x).join(' '), h: e.getAttribute('href') || '', o: e.getAttribute('onclick') || '' })",
-                null, new PwEvaluateOptions { Timeout = 10_000 });
+                null, new LocatorEvaluateOptions { Timeout = 10_000 });
             using var doc = JsonDocument.Parse(json);
             texto = doc.RootElement.GetProperty("t").GetString() ?? "";
             href = doc.RootElement.GetProperty("h").GetString() ?? "";
@@ -791,7 +783,7 @@ internal static partial class FlujoVisorSat
         if (AyudasVisorSat.Vetado(texto, href, onclick))
             throw new ClientePortalSat.PasoFallo(
                 $"{que}: el elemento dice \"{Recortar(texto.Replace("\n", " ").Trim())}\" y está vetado; no se pulsa.");
-        await elemento.ClickAsync(new PwClickOptions { Timeout = 15_000 });
+        await elemento.ClickAsync(new LocatorClickOptions { Timeout = 15_000 });
     }
 
     /// <summary>
@@ -820,10 +812,10 @@ internal static partial class FlujoVisorSat
                     for (int i = 0; i < n; i++)
                     {
                         var control = controles.Nth(i);
-                        string texto = ((await control.InnerTextAsync(new PwInnerTextOptions { Timeout = 3_000 })) ?? "").Trim();
+                        string texto = ((await control.InnerTextAsync(new LocatorInnerTextOptions { Timeout = 3_000 })) ?? "").Trim();
                         bool esCierre = await control.EvaluateAsync<bool>(
                             "e => e.classList.contains('close') || e.getAttribute('data-dismiss') === 'modal'",
-                            null, new PwEvaluateOptions { Timeout = 3_000 });
+                            null, new LocatorEvaluateOptions { Timeout = 3_000 });
                         lista.Add((texto, esCierre));
                     }
                     // A negative index means the modal has no control accepted as a close; it is
@@ -833,7 +825,7 @@ internal static partial class FlujoVisorSat
                     {
                         // The modal's text is read before the click, because it is gone once the
                         // modal closes.
-                        ultimo = ((await modal.InnerTextAsync(new PwInnerTextOptions { Timeout = 3_000 })) ?? "").Replace("\n", " ").Trim();
+                        ultimo = ((await modal.InnerTextAsync(new LocatorInnerTextOptions { Timeout = 3_000 })) ?? "").Replace("\n", " ").Trim();
                         await ClicVetadoAsync(controles.Nth(elegido), $"el modal informativo (botón \"{lista[elegido].Texto}\")");
                         cerrado = true;
                         await Task.Delay(800, ct);
@@ -854,7 +846,7 @@ internal static partial class FlujoVisorSat
             // Waits up to 4 s for the body to lose 'modal-open', so the backdrop no longer covers
             // the controls; a timeout is ignored.
             await pagina.WaitForFunctionAsync("() => !document.body.classList.contains('modal-open')",
-                null, new PwWaitForFunctionOptions { Timeout = 4_000 });
+                null, new PageWaitForFunctionOptions { Timeout = 4_000 });
         }
         catch (Exception ex) when (ex is PlaywrightException or TimeoutException) { }
         return ultimo;
@@ -893,7 +885,7 @@ internal static partial class FlujoVisorSat
         // If nothing changed within the limit, the original page is returned as if it were the
         // destination.
         destino ??= origen;
-        try { await destino.WaitForLoadStateAsync(LoadState.DOMContentLoaded, new PwWaitForLoadStateOptions { Timeout = EsperaCapturasMs }); }
+        try { await destino.WaitForLoadStateAsync(LoadState.DOMContentLoaded, new PageWaitForLoadStateOptions { Timeout = EsperaCapturasMs }); }
         catch (Exception ex) when (ex is PlaywrightException or TimeoutException) { }
         await EsperarReposoAsync(destino, ct);
         return destino;
@@ -922,7 +914,7 @@ internal static partial class FlujoVisorSat
 
     static async Task EsperarReposoAsync(IPage pagina, CancellationToken ct)
     {
-        try { await pagina.WaitForLoadStateAsync(LoadState.NetworkIdle, new PwWaitForLoadStateOptions { Timeout = 20_000 }); }
+        try { await pagina.WaitForLoadStateAsync(LoadState.NetworkIdle, new PageWaitForLoadStateOptions { Timeout = 20_000 }); }
         catch (Exception ex) when (ex is PlaywrightException or TimeoutException) { }
         // This fixed 3 s pause follows even a quick network idle, so every call costs at least 3
         // s.
@@ -956,7 +948,7 @@ internal static partial class FlujoVisorSat
         {
             // Attached, not visible, is enough, so hidden inputs such as the styled radios count
             // as present.
-            await locator.First.WaitForAsync(new PwWaitForLocatorOptions { Timeout = ms, State = WaitForSelectorState.Attached });
+            await locator.First.WaitForAsync(new LocatorWaitForOptions { Timeout = ms, State = WaitForSelectorState.Attached });
             return true;
         }
         catch (Exception ex) when (ex is PlaywrightException or TimeoutException) { return false; }
