@@ -289,7 +289,7 @@ internal static partial class FlujoVisorSat
                 ct.ThrowIfCancellationRequested();
                 // primera is shared across all groups, so the 2 s pause goes between consultas and
                 // never before the first. Five consultas cost four pauses, 8 s in total.
-                if (!primera) await Task.Delay(2000, ct);
+                if (!primera) await Task.Delay(AyudasVisorSat.PausaEntreConsultasMs, ct);
                 primera = false;
                 try
                 {
