@@ -65,7 +65,7 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
 
         // Distinct avoids repeating parameters when the caller passes the same year more than
         // once.
-        var (quitarAnios, pao) = ClausulaIn("y", anios.Distinct().ToList(), SqlDbType.Int, 0);
+        var (marcadoresAnios, parametrosAnios) = ClausulaIn("y", anios.Distinct().ToList(), SqlDbType.Int, 0);
 
         await using var comando = new SqlCommand
         {
@@ -74,12 +74,12 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
             CommandText = $"""
                 SELECT p.Ejercicio, p.Periodo, COUNT(*)
                 FROM dbo.Polizas p
-                WHERE p.Clase = 1 AND p.Ejercicio IN ({quitarAnios})
+                WHERE p.Clase = 1 AND p.Ejercicio IN ({marcadoresAnios})
                 GROUP BY p.Ejercicio, p.Periodo
                 ORDER BY p.Ejercicio, p.Periodo
                 """
         };
-        comando.Parameters.AddRange(pao.ToArray());
+        comando.Parameters.AddRange(parametrosAnios.ToArray());
         await using var lector = await comando.ExecuteReaderAsync(ct);
         while (await lector.ReadAsync(ct))
         {
