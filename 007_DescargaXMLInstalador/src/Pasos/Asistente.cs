@@ -89,11 +89,11 @@ public sealed class Asistente
       bool iisEncendido = _s.IisActivo();
       // A restart is only needed when the key changes while IIS is already running. A service
       // started later reads the new variable on its own.
-      bool hayQueReinciar = cambiaraLlave && iisEncendido;
+      bool hayQueReiniciar = cambiaraLlave && iisEncendido;
       // The confirmation is asked only when a restart is needed. Otherwise the short-circuit
       // passes true without prompting.
       ReinicioIis reinicio = EjecucionInstalacion.DecidirReinicio(cambiaraLlave, iisEncendido,
-         !hayQueReinciar || _c.Confirmar("IIS ya estaba encendido: para que Control Agent vea la llave maestra hay que reiniciar " +
+         !hayQueReiniciar || _c.Confirmar("IIS ya estaba encendido: para que Control Agent vea la llave maestra hay que reiniciar " +
             "los servicios de IIS, lo que detiene unos segundos los otros sitios de este servidor. ¿Hacerlo ahora?", true));
 
       ResultadoCorreccionLlave resultado = await ejecucion.EjecutarAsync(plan, llaveOriginal, reinicio, new ProgresoConsola(_c));
