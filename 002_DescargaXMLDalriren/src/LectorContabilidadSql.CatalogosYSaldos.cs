@@ -265,7 +265,7 @@ public sealed partial class LectorContabilidadSql : ILectorContabilidad
         // a command at 2100 parameters.
         var lotes = idsCuenta is null
             ? new List<IReadOnlyList<int>?> { null }
-            : (IReadOnlyList<IReadOnlyList<int>?>)Particionar(idsCuenta.Distinct().ToList(), TamanoLote)
+            : Particionar(idsCuenta.Distinct().ToList(), TamanoLote)
                 .Select(l => (IReadOnlyList<int>?)l).ToList();
 
         foreach (var lote in lotes)
