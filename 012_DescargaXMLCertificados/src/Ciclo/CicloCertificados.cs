@@ -536,13 +536,13 @@ public sealed class CicloCertificados
 
     private void DetectarPuerto80(ConfiguracionHttps config)
     {
-        var pid = _sistema.PidEscuchando(80);
+        var pid = _sistema.PidEscuchando(ConstantesCertificados.PuertoLetsEncrypt);
         // A listening process counts as a blocker only when EstadoPuerto80.Ocupado says so.
         // Otherwise port 80 is treated as free, or as shared through HTTP.sys.
         if (EstadoPuerto80.Ocupado(pid))
         {
             config.Puerto80Libre = false;
-            config.Puerto80Ocupado = Acotar(_sistema.QuienUsaPuerto(80) ?? "otro programa", 200);
+            config.Puerto80Ocupado = Acotar(_sistema.QuienUsaPuerto(ConstantesCertificados.PuertoLetsEncrypt) ?? "otro programa", 200);
             _informar($"Puerto 80: ocupado por {config.Puerto80Ocupado}.");
             return;
         }
@@ -554,7 +554,7 @@ public sealed class CicloCertificados
             _informar("Puerto 80: libre.");
             return;
         }
-        var quien = _sistema.QuienUsaPuerto(80) ?? "HTTP.sys";
+        var quien = _sistema.QuienUsaPuerto(ConstantesCertificados.PuertoLetsEncrypt) ?? "HTTP.sys";
         _informar(quien == "HTTP.sys"
             ? "Puerto 80: libre (lo atiende HTTP.sys)."
             : $"Puerto 80: compartido con {quien} por HTTP.sys; Let's Encrypt puede validar.");
@@ -563,10 +563,10 @@ public sealed class CicloCertificados
     /// <summary>Qué tendría que desalojar Let's Encrypt del puerto 80; null si libre o compartido con IIS.</summary>
     private string? QuienOcupaPuerto80()
     {
-        var pid = _sistema.PidEscuchando(80);
+        var pid = _sistema.PidEscuchando(ConstantesCertificados.PuertoLetsEncrypt);
         if (!EstadoPuerto80.Ocupado(pid))
             return null;
-        return Acotar(_sistema.QuienUsaPuerto(80) ?? "otro programa", 200);
+        return Acotar(_sistema.QuienUsaPuerto(ConstantesCertificados.PuertoLetsEncrypt) ?? "otro programa", 200);
     }
 
     /// <summary>Puertos que ocupan otros: los que escuchan y los de los sitios, menos los propios.</summary>

@@ -206,7 +206,7 @@ public sealed class SistemaCertificadosWindows : ISistemaCertificados
         // PID 4 is the Windows System process, which owns HTTP.sys listeners, so its name is not
         // looked up. A process that exits after netstat throws ArgumentException and leaves the
         // name null.
-        if (pid is not null and not 4)
+        if (pid is not null and not ConstantesCertificados.PidHttpSys)
         {
             try { proceso = Process.GetProcessById(pid.Value).ProcessName; }
             catch (ArgumentException) { }
