@@ -85,18 +85,18 @@ public sealed partial class RecuperacionPdf
             var renglones = RepartoRecuperacion.Calcular(revision.Grupos, _primera.Hoy, 3);
             // The two sets are disjoint: every missing file is either released for fetching again
             // or marked unavailable.
-            var sueltar = detalle.Where(d => d.Recuperable).Select(d => d.ArchivoId).ToHashSet();
+            var aSoltar = detalle.Where(d => d.Recuperable).Select(d => d.ArchivoId).ToHashSet();
             var noRecuperables = detalle.Where(d => !d.Recuperable).Select(d => d.ArchivoId).ToHashSet();
 
             // Links to the files are released and saved before the file rows are removed, so no
             // record still points at a deleted file row.
-            await SoltarAsync(empresaId, sueltar, ct);
+            await SoltarAsync(empresaId, aSoltar, ct);
             // Uses the same filter as DetalleAsync, so files already deleted by the retention
             // period or marked unavailable are left untouched.
             foreach (var r in await _db.ArchivosAlmacen.Where(a =>
                          a.EmpresaId == empresaId && a.BorradoPorPlazoUtc == null && a.NoDisponibleUtc == null)
                      .ToListAsync(ct))
-                if (sueltar.Contains(r.Id))
+                if (aSoltar.Contains(r.Id))
                     _db.ArchivosAlmacen.Remove(r);
                 else if (noRecuperables.Contains(r.Id))
                     r.NoDisponibleUtc = ahora;
@@ -279,10 +279,10 @@ public sealed partial class RecuperacionPdf
     /// Quita los registros que apuntan a los archivos que se van a volver a pedir: los documentos de
     /// declaración y los acuses de contabilidad se borran; en el resto sólo se suelta la referencia.
     /// </summary>
-    private async Task SoltarAsync(int empresaId, HashSet<int> sueltar, CancellationToken ct)
+    private async Task SoltarAsync(int empresaId, HashSet<int> aSoltar, CancellationToken ct)
     {
         // With nothing to release, nothing is queried or saved.
-        if (sueltar.Count == 0)
+        if (aSoltar.Count == 0)
             return;
 
         // Declaration documents and accounting acknowledgments are deleted. The remaining sources
@@ -290,25 +290,25 @@ public sealed partial class RecuperacionPdf
         foreach (var x in await _db.DocumentosDeclaracion
                      .Where(x => x.ArchivoId != null && x.DeclaracionSat!.EmpresaId == empresaId)
                      .ToListAsync(ct))
-            if (sueltar.Contains(x.ArchivoId!.Value))
+            if (aSoltar.Contains(x.ArchivoId!.Value))
                 _db.DocumentosDeclaracion.Remove(x);
 
         foreach (var x in await _db.AcusesContabilidad
                      .Where(x => x.ArchivoId != null && x.Envio!.EmpresaId == empresaId)
                      .ToListAsync(ct))
-            if (sueltar.Contains(x.ArchivoId!.Value))
+            if (aSoltar.Contains(x.ArchivoId!.Value))
                 _db.AcusesContabilidad.Remove(x);
 
         foreach (var x in await _db.OpinionesCumplimiento
                      .Where(x => x.EmpresaId == empresaId && x.ArchivoId != null)
                      .ToListAsync(ct))
-            if (sueltar.Contains(x.ArchivoId!.Value))
+            if (aSoltar.Contains(x.ArchivoId!.Value))
                 x.ArchivoId = null;
 
         foreach (var x in await _db.ConstanciasFiscales
                      .Where(x => x.EmpresaId == empresaId && x.ArchivoId != null)
                      .ToListAsync(ct))
-            if (sueltar.Contains(x.ArchivoId!.Value))
+            if (aSoltar.Contains(x.ArchivoId!.Value))
                 x.ArchivoId = null;
 
         foreach (var x in await _db.NotificacionesBuzon
@@ -316,18 +316,18 @@ public sealed partial class RecuperacionPdf
                                  && (x.ArchivoAvisoId != null || x.ArchivoActoId != null || x.ArchivoAcuseId != null))
                      .ToListAsync(ct))
         {
-            if (x.ArchivoAvisoId is int aviso && sueltar.Contains(aviso))
+            if (x.ArchivoAvisoId is int aviso && aSoltar.Contains(aviso))
                 x.ArchivoAvisoId = null;
-            if (x.ArchivoActoId is int acto && sueltar.Contains(acto))
+            if (x.ArchivoActoId is int acto && aSoltar.Contains(acto))
                 x.ArchivoActoId = null;
-            if (x.ArchivoAcuseId is int acuse && sueltar.Contains(acuse))
+            if (x.ArchivoAcuseId is int acuse && aSoltar.Contains(acuse))
                 x.ArchivoAcuseId = null;
         }
 
         foreach (var x in await _db.VisorNominaAnual
                      .Where(x => x.EmpresaId == empresaId && x.ArchivoDetalleMensualId != null)
                      .ToListAsync(ct))
-            if (sueltar.Contains(x.ArchivoDetalleMensualId!.Value))
+            if (aSoltar.Contains(x.ArchivoDetalleMensualId!.Value))
                 x.ArchivoDetalleMensualId = null;
 
         await _db.SaveChangesAsync(ct);
