@@ -395,11 +395,11 @@ public static class CalculadoraAnticipos
             .ToList();
 
         // Al buscar por UUID no se listan las facturas sin anticipo.
-        var sinAticipoVisible = string.IsNullOrWhiteSpace(p.Uuid)
+        var sinAnticipoVisible = string.IsNullOrWhiteSpace(p.Uuid)
             ? sinAnticipo.Where(s => p.Contrapartes.Coincide(s.RfcContraparte) && s.Fecha.Date >= p.Desde.Date).ToList()
             : new List<AplicacionSinAnticipo>();
 
-        return new SeccionAnticipos(lista, totales, sinAticipoVisible);
+        return new SeccionAnticipos(lista, totales, sinAnticipoVisible);
     }
 
     // ------------------------------------------------------------------ helpers
