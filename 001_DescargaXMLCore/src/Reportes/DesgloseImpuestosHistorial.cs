@@ -403,9 +403,9 @@ public static class DesgloseImpuestosHistorial
     {
         // The first match wins. For example, 0.04 is labelled fletes even for a lease. A null rate
         // skips both ranges.
-        if (tasa is > 0m and <= 0.045m)
+        if (tasa is > 0m and <= TasaFletesMax)
             return "fletes";
-        if (tasa is > 0.045m and < 0.08m)
+        if (tasa is > TasaFletesMax and < TasaEspecializadosMax)
             return "servicios especializados";
         if (EsArrendamiento(c))
             return "arrendamiento";
