@@ -19,10 +19,9 @@ public class ConfiguracionHttps
     // Lo que se pidió, para poder reanudar y para mostrarlo en la ficha.
     public string? Dominio { get; set; }
     /// <summary>
-    /// This starts at 8443, the same value as PuertoPorOmision, so the literal has to change
-    /// together with the constant.
+    /// This starts at PuertoPorOmision.
     /// </summary>
-    public int Puerto { get; set; } = 8443;
+    public int Puerto { get; set; } = PuertoPorOmision;
     public string? Correo { get; set; }
     public DateTime ModificadoUtc { get; set; }
 
