@@ -121,6 +121,6 @@ public sealed class FuenteAnticipos : IFuentePendientes
         // The whole reason is cut to 500 characters.
         return TextoPendiente.Recortar(
             $"Anticipo {factura} de {contraparte}, {a.Total.ToString("N2", CultureInfo.InvariantCulture)} {a.Moneda}: {queFalta}",
-            500);
+            ReconciliadorPendientes.MaxMotivo);
     }
 }

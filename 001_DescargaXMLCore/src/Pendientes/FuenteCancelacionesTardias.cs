@@ -56,7 +56,7 @@ public sealed class FuenteCancelacionesTardias(AppDbContext db) : IFuentePendien
             var nombre = (emitido ? c.NombreReceptor : c.NombreEmisor) ?? rfcContraparte;
             var periodo = new DateTime(flujo.Year, flujo.Month, 1).ToString("MMMM yyyy", EsMx);
             var motivo = TextoPendiente.Recortar(string.Create(CultureInfo.InvariantCulture,
-                $"CFDI {(emitido ? "emitido a" : "recibido de")} {nombre} cancelado el {cancelacion:dd/MM/yyyy}, después de presentar la declaración de {periodo}."), 500);
+                $"CFDI {(emitido ? "emitido a" : "recibido de")} {nombre} cancelado el {cancelacion:dd/MM/yyyy}, después de presentar la declaración de {periodo}."), ReconciliadorPendientes.MaxMotivo);
             // Issued CFDIs rate Media, received ones Baja.
             detectados.Add(new PendienteDetectado(
                 TipoPendiente.CancelacionTardia, c.Uuid.ToUpperInvariant(), flujo.Year, flujo.Month,

@@ -85,6 +85,6 @@ public sealed class FuenteIeps : IFuentePendientes
         string diferencia = f.DiferenciaIvaMxn is decimal d ? ", diferencia de IVA " + d.ToString("N2", System.Globalization.CultureInfo.InvariantCulture) + " MXN" : "";
         string motivo = $"CFDI {cfdi} de {contraparte}: {NombresRevisionIeps.Estado(f.Estado)}{diferencia}";
         // The reason is cut to 500 characters.
-        return TextoPendiente.Recortar(motivo, 500);
+        return TextoPendiente.Recortar(motivo, ReconciliadorPendientes.MaxMotivo);
     }
 }

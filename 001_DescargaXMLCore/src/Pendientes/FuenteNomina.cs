@@ -61,7 +61,7 @@ public sealed class FuenteNomina : IFuentePendientes
             Periodo: mes,
             Severidad(alerta.Clave),
             Motivo: TextoPendiente.Recortar(
-                $"{alerta.Nombre}: {total} {unidad} en {VentanaPendientes.NombreMes(mes)} {anio}", 500),
+                $"{alerta.Nombre}: {total} {unidad} en {VentanaPendientes.NombreMes(mes)} {anio}", ReconciliadorPendientes.MaxMotivo),
             Enlace: $"/Validaciones?EmpresaId={empresaId}&Ejercicio={anio}&Mes={mes}"
                   + $"&Seccion=Nomina&Clave={Uri.EscapeDataString(alerta.Clave)}",
             Vencimiento: VentanaPendientes.Dia17DelMesSiguiente(new DateOnly(anio, mes, 1)));

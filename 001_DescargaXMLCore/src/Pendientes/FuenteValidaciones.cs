@@ -54,7 +54,7 @@ public sealed class FuenteValidaciones : IFuentePendientes
             Periodo: mes,
             validacion.Aviso == AvisoValidacion.Error ? SeveridadPendiente.Alta : SeveridadPendiente.Media,
             Motivo: TextoPendiente.Recortar(
-                $"{validacion.Nombre}: {total} CFDI {sentido} sin revisar en {VentanaPendientes.NombreMes(mes)} {anio}", 500),
+                $"{validacion.Nombre}: {total} CFDI {sentido} sin revisar en {VentanaPendientes.NombreMes(mes)} {anio}", ReconciliadorPendientes.MaxMotivo),
             Enlace: $"/Validaciones?EmpresaId={empresaId}&Ejercicio={anio}&Mes={mes}"
                   + $"&Lado={lado}&Clave={Uri.EscapeDataString(validacion.Clave)}",
             Vencimiento: VentanaPendientes.Dia17DelMesSiguiente(new DateOnly(anio, mes, 1)));

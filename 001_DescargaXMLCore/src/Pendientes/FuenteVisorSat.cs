@@ -45,6 +45,6 @@ public sealed class FuenteVisorSat : IFuentePendientes
         return TextoPendiente.Recortar(
             $"ISR de nómina de {VentanaPendientes.NombreMes(m.Mes.Mes)} {ejercicio} sin enterar: retenido "
             + $"{m.Mes.IsrRetenido.ToString("N2", ci)}, enterado {enterado.ToString("N2", ci)}, "
-            + $"diferencia {m.Diferencia.ToString("N2", ci)} MXN", 500);
+            + $"diferencia {m.Diferencia.ToString("N2", ci)} MXN", ReconciliadorPendientes.MaxMotivo);
     }
 }

@@ -50,8 +50,8 @@ public sealed class ServicioPendientesInstalacion
         foreach (var d in detectados.GroupBy(d => (d.Tipo, d.Clave)).Select(g => g.OrderByDescending(x => x.Severidad).First()))
         {
             vistos.Add((d.Tipo, d.Clave));
-            var motivo = TextoPendiente.Recortar(d.Motivo, 500);
-            var enlace = TextoPendiente.Recortar(d.Enlace, 400);
+            var motivo = TextoPendiente.Recortar(d.Motivo, ReconciliadorPendientes.MaxMotivo);
+            var enlace = TextoPendiente.Recortar(d.Enlace, ReconciliadorPendientes.MaxEnlace);
             if (existentes.TryGetValue((d.Tipo, d.Clave), out var p))
             {
                 p.Motivo = motivo; p.Enlace = enlace; p.Severidad = d.Severidad; p.ActualizadoUtc = ahora;
