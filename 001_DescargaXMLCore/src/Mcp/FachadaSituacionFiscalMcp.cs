@@ -304,7 +304,7 @@ public sealed class FachadaSituacionFiscalMcp
         // An opinion downloaded 35 days before today still counts as current, while one from 36
         // days ago does not. A download date later than today gives a negative count, which also
         // counts as current.
-        bool vigente = dias <= 35;
+        bool vigente = dias <= FuenteDocumentosVigentes.DiasOpinionVigente;
         string nota = vigente
             ? $"Opinión del {institucion} del {fecha:dd/MM/yyyy}, vigente."
             : $"La última opinión del {institucion} es del {fecha:dd/MM/yyyy} (hace {dias} días) y ya no está vigente. " +
