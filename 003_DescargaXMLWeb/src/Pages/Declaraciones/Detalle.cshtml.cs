@@ -138,7 +138,7 @@ public class DetalleModel(
             TempData["Aviso"] = "La nueva DIOT empieza en julio de 2025.";
             return destino;
         }
-        if (ejercicio < 2022)
+        if (ejercicio < IndexModel.PrimerEjercicioPortal)
         {
             TempData["Aviso"] = "El portal del SAT solo consulta desde 2022.";
             return destino;
@@ -193,7 +193,7 @@ public class DetalleModel(
             periodo = 0,
         });
 
-        if (ejercicio < 2022)
+        if (ejercicio < IndexModel.PrimerEjercicioPortal)
         {
             TempData["Aviso"] = "El portal del SAT solo consulta desde 2022.";
             return destino;
