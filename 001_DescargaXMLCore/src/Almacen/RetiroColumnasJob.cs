@@ -464,7 +464,7 @@ public sealed class RetiroColumnasJob(AppDbContext db, IAlmacenArchivosEscritura
     /// </summary>
     private readonly record struct Resultado(string? Motivo)
     {
-        public static Resultado Vaciado => new((string?)null);
+        public static Resultado Vaciado => new(null);
         public static Resultado Falla(string motivo) => new(motivo);
     }
 }

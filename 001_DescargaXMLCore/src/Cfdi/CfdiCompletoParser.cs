@@ -59,9 +59,9 @@ public static class CfdiCompletoParser
         var nodoImpuestos = root.Element(cfdi + "Impuestos");
         foreach (var t in nodoImpuestos?.Element(cfdi + "Traslados")?.Elements(cfdi + "Traslado") ?? Enumerable.Empty<XElement>())
             impuestos.Add(new ImpuestoCfdi("Traslado", Req(t, "Impuesto"), Opt(t, "TipoFactor"),
-                DecOpt(t, "TasaOCuota"), (decimal)(DecOpt(t, "Importe") ?? 0)));
+                DecOpt(t, "TasaOCuota"), DecOpt(t, "Importe") ?? 0));
         foreach (var r in nodoImpuestos?.Element(cfdi + "Retenciones")?.Elements(cfdi + "Retencion") ?? Enumerable.Empty<XElement>())
-            impuestos.Add(new ImpuestoCfdi("Retención", Req(r, "Impuesto"), null, null, (decimal)(DecOpt(r, "Importe") ?? 0)));
+            impuestos.Add(new ImpuestoCfdi("Retención", Req(r, "Impuesto"), null, null, DecOpt(r, "Importe") ?? 0));
 
         // This is case-sensitive, so only exactly "I" reads fuel data.
         string tipoComprobante = Req(root, "TipoDeComprobante");
