@@ -46,8 +46,7 @@ public static class ClasificadorCarga
         {
             // An InvalidDataException raised midway, even after some entries were read, discards
             // the partial list and returns the package whole.
-            var separados = DeZip(nombre, contenido, maximoEntrada, maximoTotal, maximoEntradas);
-            return separados;
+            return DeZip(nombre, contenido, maximoEntrada, maximoTotal, maximoEntradas);
         }
         catch (InvalidDataException)
         {
