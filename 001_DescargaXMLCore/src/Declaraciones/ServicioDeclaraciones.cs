@@ -253,7 +253,7 @@ public class ServicioDeclaraciones
         var finPeriodo = familia == Dominio.FamiliaDeclaracion.Anual
             ? new DateOnly(ejercicio, 12, 31)
             : new DateOnly(ejercicio, periodo, DateTime.DaysInMonth(ejercicio, periodo));
-        var declaraciones2 = entrada.Declaraciones.Select(r =>
+        var detalles = entrada.Declaraciones.Select(r =>
         {
             // Each declaration's documents are listed by type and then Id.
             var documentosDeclaracion = documentos
@@ -265,7 +265,7 @@ public class ServicioDeclaraciones
         }).ToList();
 
         return new DetalleCelda(e.Id, e.Rfc, e.RazonSocial, familia, ejercicio, periodo, evaluacion,
-            declaraciones2,
+            detalles,
             vigentes.Where(o => !o.FechaInicio.HasValue || o.FechaInicio.Value <= finPeriodo)
                 .Select(o => o.Descripcion).ToList());
     }

@@ -174,17 +174,17 @@ public static class GeneradorExcelReporte
             var acumulado = new decimal[12];
             foreach (var d in detalle)
             {
-                var fila2 = Montos(d).ToArray();
-                for (var m = 0; m < fila2.Length; m++)
+                var montos = Montos(d).ToArray();
+                for (var m = 0; m < montos.Length; m++)
                 {
-                    var esTotal = m == fila2.Length - 1;
+                    var esTotal = m == montos.Length - 1;
                     // Only the last amount, TotalMxn, takes a sign. Credit notes (E) subtract,
                     // payments (P) add nothing, and every other type adds. The other eleven
                     // columns always add. An invoice and a credit note with subtotals and totals
                     // of 100 and 30 give a total of 70, while Subtotal MXN shows 130.
                     var signo = esTotal && d.Tipo == "E" ? -1 : esTotal && d.Tipo == "P" ? 0 : 1;
                     // A missing amount counts as zero.
-                    acumulado[m] += signo * (fila2[m] ?? 0);
+                    acumulado[m] += signo * (montos[m] ?? 0);
                 }
             }
 

@@ -88,10 +88,10 @@ public sealed class ImportadorXml
             return new ResultadoImportacion(false, datos.Uuid, $"El UUID {datos.Uuid} ya estaba registrado para esta empresa.");
         }
 
-        var ruta2 = RutasAlmacen.Xml(empresa.Rfc, datos.RfcEmisor, datos.Fecha, datos.Uuid);
+        var rutaXml = RutasAlmacen.Xml(empresa.Rfc, datos.RfcEmisor, datos.Fecha, datos.Uuid);
         // The file is written before the row is added, so RutaArchivo always names a path that was
         // already written.
-        await _almacen.GuardarAsync(ruta2, contenido, ct);
+        await _almacen.GuardarAsync(rutaXml, contenido, ct);
 
         var cfdi = new CfdiDescargado
         {
@@ -102,7 +102,7 @@ public sealed class ImportadorXml
             Fecha = datos.Fecha,
             Total = datos.Total,
             TipoComprobante = datos.TipoComprobante,
-            RutaArchivo = ruta2,
+            RutaArchivo = rutaXml,
             Estado = EstadoCfdi.Descargado,
             CreadoUtc = DateTime.UtcNow
         };

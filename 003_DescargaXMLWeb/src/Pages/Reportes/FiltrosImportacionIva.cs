@@ -73,8 +73,8 @@ public sealed record FiltrosImportacionIva(
 			}
 
 			var texto = Texto.Trim();
-			var iva2 = r.Iva16.ToString("0.00"); // el IVA sin separador de miles
-			var iva3 = r.Iva16.ToString("N2");   // y con él, como se muestra
-			return new[] { r.Uuid, r.Pedimento, iva2, iva3 }.Any(x => x?.Contains(texto, StringComparison.OrdinalIgnoreCase) == true);
+			var ivaSinMiles = r.Iva16.ToString("0.00"); // el IVA sin separador de miles
+			var ivaConMiles = r.Iva16.ToString("N2");   // y con él, como se muestra
+			return new[] { r.Uuid, r.Pedimento, ivaSinMiles, ivaConMiles }.Any(x => x?.Contains(texto, StringComparison.OrdinalIgnoreCase) == true);
 		});
 }
