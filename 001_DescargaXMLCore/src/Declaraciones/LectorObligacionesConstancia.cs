@@ -65,7 +65,7 @@ public static class LectorObligacionesConstancia
         // palabra más a la izquierda entre el encabezado de vencimiento (con
         // margen) y la columna de inicio. De esas X, se usa la que comparten más
         // filas (a igualdad, la mayor); si ninguna se repite, la del encabezado.
-        double xEncabezadoVencimiento3 = filas
+        double xBordeVencimiento = filas
             .Select(l => l.Where(p => p.X >= xEncabezadoVencimiento - 40 && p.X < xInicio - 5)
                   .Select(p => (double?)p.X).Min())
             .Where(x => x.HasValue)
@@ -88,7 +88,7 @@ public static class LectorObligacionesConstancia
                 // Words left of the border, less 1 unit of slack, are description text. Only
                 // dd/MM/yyyy words in the start column count as dates. The pattern checks shape
                 // only, so an impossible date such as 31/02/2024 throws.
-                if (p.X < xEncabezadoVencimiento3 - 1) caracteristicas.Add(p.Texto);
+                if (p.X < xBordeVencimiento - 1) caracteristicas.Add(p.Texto);
                 else if (p.X >= xInicio - 5 && p.X < xFin - 5 && Fecha.IsMatch(p.Texto))
                     fechasInicio.Add(DateOnly.ParseExact(p.Texto, "dd/MM/yyyy", CultureInfo.InvariantCulture));
             }
