@@ -3,8 +3,7 @@ using DescargaXML.Core.Mcp;
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// Un movimiento en las encendidas/apagadas del MCP de una plataforma (Decisión 7,
-/// §6.8.7).
+/// Un movimiento en las encendidas/apagadas del MCP de una plataforma.
 /// </summary>
 public class AvisoPlataformaMcp
 {

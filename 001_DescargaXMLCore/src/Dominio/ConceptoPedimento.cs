@@ -2,7 +2,7 @@ using DescargaXML.Core.Cfdi;
 
 namespace DescargaXML.Core.Dominio;
 
-/// <summary>Uno de los pedimentos de la importación de un CFDI (Decisión 16, §6.6.9.5).</summary>
+/// <summary>Uno de los pedimentos de la importación de un CFDI.</summary>
 public class ConceptoPedimento
 {
     public int Id { get; set; }

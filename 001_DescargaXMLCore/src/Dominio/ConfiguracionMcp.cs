@@ -3,7 +3,7 @@ using DescargaXML.Core.Mcp;
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// La configuración del MCP en la instalación (Decisión 7, §6.8.1).
+/// La configuración del MCP en la instalación.
 /// </summary>
 /// <remarks>
 /// Una fila con id fijo.
@@ -34,7 +34,7 @@ public class ConfiguracionMcp
     public PlataformasMcpPermitidas PlataformasPermitidas { get; set; }
 
     /// <summary>
-    /// Las llaves de firma de los tokens OAuth, cifradas (Decisión 7, §6.8.4).
+    /// Las llaves de firma de los tokens OAuth, cifradas.
     /// </summary>
     public string? LlavesOAuthCifradas { get; set; }
 

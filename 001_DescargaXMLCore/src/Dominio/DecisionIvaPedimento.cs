@@ -3,8 +3,8 @@ using DescargaXML.Core.Cfdi;
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// La decisión de un CFDI de importación —sus pedimentos y su destino de IVA (Decisión 16,
-/// §6.6.9). Una fila por CFDI; el alcance con que se aplica el destino va en
+/// La decisión de un CFDI de importación —sus pedimentos y su destino de IVA.
+/// Una fila por CFDI; el alcance con que se aplica el destino va en
 /// <see cref="AnioAplicacion"/> y <see cref="MesAplicacion"/>.
 /// </summary>
 public class DecisionIvaPedimento

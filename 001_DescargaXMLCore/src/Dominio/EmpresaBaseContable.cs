@@ -2,7 +2,7 @@ namespace DescargaXML.Core.Dominio;
 
 /// <summary>
 /// Una base contable ligada a una empresa: el vínculo entre el despacho y ésa base
-/// del cliente (Decisión 5, §6.6.4).
+/// del cliente.
 /// </summary>
 public class EmpresaBaseContable
 {

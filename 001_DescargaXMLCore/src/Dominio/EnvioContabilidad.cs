@@ -58,7 +58,7 @@ public class EnvioContabilidad
     public OrigenLote Origen { get; set; } = OrigenLote.Automatico;
 
     /// <summary>Nombre del archivo que se envió. Alimenta el triple filtro del
-    /// emparejamiento automático de un acuse del SAT con su lote (Decisión 6, §6.6.8 paso 2).</summary>
+    /// emparejamiento automático de un acuse del SAT con su lote.</summary>
     public string NombreArchivo { get; set; } = "";
 
     /// <summary>La primera vez que el lote se conoció (UTC).</summary>

@@ -2,7 +2,7 @@ namespace DescargaXML.Core.Dominio;
 
 /// <summary>
 /// El formato único de nombrar una empresa: <b>Razón social — RFC</b>, con un guion largo
-/// entre espacios (Decisión 8, §6.6.7).
+/// entre espacios.
 /// </summary>
 public static class EtiquetaEmpresa
 {

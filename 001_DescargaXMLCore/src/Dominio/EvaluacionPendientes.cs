@@ -1,7 +1,7 @@
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// La última evaluación de los pendientes de la empresa (Decisión 10, §6.10.3).
+/// La última evaluación de los pendientes de la empresa.
 /// </summary>
 public class EvaluacionPendientes
 {

@@ -1,7 +1,7 @@
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// Un intento de bajar un documento del portal del SAT (Decisión 3, §6.9.5). Único tanto
+/// Un intento de bajar un documento del portal del SAT. Único tanto
 /// para la constancia como para la opinión: es la misma bitácora con qué empresa, por qué
 /// medio, y cómo terminó.
 /// </summary>

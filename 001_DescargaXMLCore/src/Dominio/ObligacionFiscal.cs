@@ -1,7 +1,7 @@
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// Una obligación fiscal que el SAT declara en la constancia (Decisión 13).
+/// Una obligación fiscal que el SAT declara en la constancia.
 /// </summary>
 public class ObligacionFiscal
 {

@@ -1,8 +1,7 @@
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// La opinión de cumplimiento de obligaciones de una empresa, del SAT o del INFONAVIT (Decisión
-/// 2, §6.9.4).
+/// La opinión de cumplimiento de obligaciones de una empresa, del SAT o del INFONAVIT.
 /// </summary>
 public class OpinionCumplimiento
 {

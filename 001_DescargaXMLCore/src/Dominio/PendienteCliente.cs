@@ -1,7 +1,7 @@
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// Un pendiente que el despacho le estima al cliente (Decisión 10, §6.10.2). Su dueño es la
+/// Un pendiente que el despacho le estima al cliente. Su dueño es la
 /// <b>EMPRESA</b>, no el usuario en sesión — otros usuarios ven los mismos pendientes y el
 /// mismo estado. Resuelto no se borra en silencio: se muestra como <i>Hecho</i>.
 /// </summary>
@@ -29,7 +29,7 @@ public class PendienteCliente
     public int? Periodo { get; set; }
 
     /// <summary>
-    /// El motivo del pendiente (Decisión 10, §6.10.3). Se actualiza al re-evaluar.
+    /// El motivo del pendiente. Se actualiza al re-evaluar.
     /// </summary>
     public string Motivo { get; set; } = "";
 
@@ -79,7 +79,7 @@ public class PendienteCliente
     public RecurrenteDespacho? Recurrente { get; set; }
 
     /// <summary>
-    /// Quién lo atiende, a nivel de pendiente (§6.10.3) — el default de la
+    /// Quién lo atiende, a nivel de pendiente — el default de la
     /// empresa es <see cref="Empresa.ResponsableId"/>.
     /// </summary>
     public int? ResponsableId { get; set; }

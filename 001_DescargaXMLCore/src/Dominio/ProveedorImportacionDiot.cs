@@ -2,7 +2,7 @@ namespace DescargaXML.Core.Dominio;
 
 /// <summary>
 /// Un proveedor del extranjero de la empresa para la DIOT — País y Jurisdicción por
-/// <see cref="NumIdFiscal"/> (Decisión 17, §6.6.11).
+/// <see cref="NumIdFiscal"/>.
 /// </summary>
 public class ProveedorImportacionDiot
 {

@@ -3,7 +3,7 @@ using DescargaXML.Core.Mcp;
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// Un registro de la bitácora propia del MCP (Decisión 7, §6.8.6).
+/// Un registro de la bitácora propia del MCP.
 /// </summary>
 /// <remarks>
 /// Guarda qué pregunta cada quien y cuándo: sólo el nombre de la <c>Herramienta</c>, no el contenido.

@@ -2,7 +2,7 @@ namespace DescargaXML.Core.Dominio;
 
 /// <summary>
 /// El reparto del «IVA efectivamente pagado en la importación» del mes entre los códigos
-/// de la DIOT, por base contable (Decisión 17, §6.6.11.4).
+/// de la DIOT, por base contable.
 /// </summary>
 public class RepartoImportacionDiot
 {

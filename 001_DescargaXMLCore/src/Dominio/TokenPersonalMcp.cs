@@ -1,7 +1,7 @@
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// Un token personal de un usuario para los clientes donde no cabe OAuth (Decisión 7, §6.8.3 y §6.8.4).
+/// Un token personal de un usuario para los clientes donde no cabe OAuth.
 /// </summary>
 public class TokenPersonalMcp
 {

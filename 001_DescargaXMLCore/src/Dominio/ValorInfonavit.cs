@@ -1,7 +1,7 @@
 namespace DescargaXML.Core.Dominio;
 
 /// <summary>
-/// El valor de un concepto del INFONAVIT (Decisión 11, §6.7.4). Un valor sin <see cref="Hasta"/>
+/// El valor de un concepto del INFONAVIT. Un valor sin <see cref="Hasta"/>
 /// es el vigente.
 /// </summary>
 public class ValorInfonavit
