@@ -4,8 +4,8 @@ using System.Linq;
 namespace DescargaXML.Core.Almacen;
 
 /// <summary>
-/// Acceso puro a base de las columnas PDF declaradas en <see cref="SqlRetiroColumnas"/>
-/// (<c>docs/retiro_pdf_sql.md §2</c>). Es el único sitio que menciona nombres
+/// Acceso puro a base de las columnas PDF declaradas en <see cref="SqlRetiroColumnas"/>.
+/// Es el único sitio que menciona nombres
 /// de tabla y columna como string: el resto del programa direcciona la
 /// columna por la terna de constantes del catálogo, de modo que renombrarla
 /// equivale a editar una sola línea. Todo es SQL nativo sobre el propio

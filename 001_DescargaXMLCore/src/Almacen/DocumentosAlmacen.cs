@@ -9,7 +9,7 @@ namespace DescargaXML.Core.Almacen;
 
 /// <summary>
 /// Lectura de los documentos PDF del almacén a partir del FK en la fila de
-/// negocio (<c>docs/retiro_pdf_sql.md §9.2</c>). Resultados posibles: los
+/// negocio. Resultados posibles: los
 /// bytes; "no disponible"; "borrado por plazo" con los meses de conservación
 /// vigentes; y "faltante" igual que una lectura que falla.
 /// </summary>

@@ -4,7 +4,7 @@ namespace DescargaXML.Core.Avisos;
 
 /// <summary>
 /// La campana es un ESCAPARATE, no un flujo de trabajo: cada aviso se muestra «
-/// hasta que desaparezca el hallazgo» (PL-4.2). De ahí que <c>Vencido</c> no sea un
+/// hasta que desaparezca el hallazgo». De ahí que <c>Vencido</c> no sea un
 /// estado que se guarda: se calcula al leer, comparando contra hoy.
 /// </summary>
 public sealed record AvisoCampana(

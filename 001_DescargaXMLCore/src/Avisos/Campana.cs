@@ -7,7 +7,7 @@ namespace DescargaXML.Core.Avisos;
 /// </summary>
 public sealed record Campana(int Total, IReadOnlyList<AvisoCampana> Avisos)
 {
-    // Las instalaciones van SEPARADAS (PL-1.6): jamás se mezclan en la cuenta ni en
-    // `Avisos` — son reinstalaciones, MAESTROS no «pendientes» (PL-§6.3 · ARCH-1).
+    // Las instalaciones van SEPARADAS: jamás se mezclan en la cuenta ni en
+    // `Avisos` — son reinstalaciones, MAESTROS no «pendientes».
     public IReadOnlyList<AvisoInstalacion> Instalacion { get; init; } = Array.Empty<AvisoInstalacion>();
 }

@@ -8,11 +8,11 @@ namespace DescargaXML.Core.Avisos;
 
 /// <summary>
 /// El cálculo pesado de la campana: los pendientes del usuario con su severidad,
-/// vivas SOLO para él y filtradas por su umbral (PL-4.3). Va en CORE (RN-454):
+/// vivas SOLO para él y filtradas por su umbral. Va en CORE:
 /// sin Identity ni HTTP — el router pasa solo `usuarioId`.
 ///
 /// La lista va ordenada Alta→Media→Baja y cortada en <see cref="Maximo"/>; la cuenta
-/// se calcula antes del corte (RN-452).
+/// se calcula antes del corte.
 /// </summary>
 public sealed class ServicioCampana
 {
@@ -37,7 +37,7 @@ public sealed class ServicioCampana
 
     /// <summary>
     /// La lista de campana de <paramref name="usuarioId"/> (clave en CACHÉ, vigencia
-    /// acotada — RN-454). Ya llega filtrada por su umbral, así que `Total` es la cuenta
+    /// acotada). Ya llega filtrada por su umbral, así que `Total` es la cuenta
     /// que muestra la campana.
     /// </summary>
     public async Task<Campana> ObtenerAsync(int usuarioId, CancellationToken ct)
@@ -61,7 +61,7 @@ public sealed class ServicioCampana
     }
 
     /// <summary>
-    /// Sella `AvisosVistosUtc` del usuario (PL-4.3) y tira la clave de caché, de modo
+    /// Sella `AvisosVistosUtc` del usuario y tira la clave de caché, de modo
     /// que la consulta siguiente vuelva a calcular.
     /// </summary>
     public async Task MarcarVistosAsync(int usuarioId, CancellationToken ct)
@@ -116,7 +116,7 @@ public sealed class ServicioCampana
 
         var esAdmin = rol == RolUsuario.Administrador;
 
-        // EL UMBRAL del usuario (PL-4.3) — acota la CUENTA y la LISTA por igual.
+        // EL UMBRAL del usuario — acota la CUENTA y la LISTA por igual.
         bool CuentaUmbral(Fila f) => f.Severidad switch
         {
             SeveridadPendiente.Alta => true,                                  // obligatoria
@@ -125,11 +125,11 @@ public sealed class ServicioCampana
             _ => false,
         };
 
-        // Un antes-de-hoy está vencido; el reloj se inyecta (RN-437).
+        // Un antes-de-hoy está vencido; el reloj se inyecta.
         bool Vencido(Fila f) => f.Vencimiento is { } d && d < hoy;
 
         // Lo suyo, según su umbral. Sin responsable: si él es admin, lo ve cuando pasa
-        // el umbral o ya venció; si no, nadie (RN-455). Lo de su equipo, solo lo vencido
+        // el umbral o ya venció; si no, nadie. Lo de su equipo, solo lo vencido
         // o de severidad alta.
         bool Visible(Fila f)
         {

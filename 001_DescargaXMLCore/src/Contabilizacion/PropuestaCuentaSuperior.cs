@@ -4,7 +4,7 @@ namespace DescargaXML.Core.Contabilizacion;
 
 /// <summary>
 /// Qué cuenta de última capa propone el puente de alta al crear un tercero
-/// nuevo (paso 2 de <c>spec/FLUJO_CONTABLE.md</c>). Es pura: el invocador
+/// nuevo. Es pura: el invocador
 /// resuelve antes el papel del tercero, el sistema de cuentas de su moneda,
 /// la moneda SAT y el código parecido del clon sugerido, y le pasa el catálogo
 /// de su cliente. Así el comportamiento (los defaults se proponen pero no se

@@ -3,12 +3,12 @@ using DescargaXML.Core.Dominio;
 namespace DescargaXML.Core.Correo;
 
 /// <summary>
-/// Lo mínimo para sacar un correo. El servidor SMTP es global (PL-3.13): uno solo,
-/// con sus secretos cifrados, y de él sale lo de todos (PL-3.14). La dirección del
-/// destinatario es POR USUARIO — vive en Usuario.Email (PL-4.2).
+/// Lo mínimo para sacar un correo. El servidor SMTP es global: uno solo,
+/// con sus secretos cifrados, y de él sale lo de todos. La dirección del
+/// destinatario es POR USUARIO — vive en Usuario.Email.
 /// </summary>
 /// <param name="UrlPublica">
-/// La URL pública del panel (PL-6.7). Se pasa entera en vez de componer aquí: todos
+/// La URL pública del panel. Se pasa entera en vez de componer aquí: todos
 /// los remitentes salen del thread pool, fuera del contexto HTTP, y no hay de dónde
 /// leer el esquema y el host que usó el usuario para llegar.
 /// </param>

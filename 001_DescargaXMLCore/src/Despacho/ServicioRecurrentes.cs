@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace DescargaXML.Core.Despacho;
 
 /// <summary>
-/// Motor de los recurrentes (Fase 11). Guarda la definición y genera los
+/// Motor de los recurrentes. Guarda la definición y genera los
 /// pendientes que están dentro de la anticipación.
 /// No hay tarea de fondo — corre después de que alguien entra al panel,
 /// que es cuando más sentido tiene tener al día la lista de pendientes.

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace DescargaXML.Core.Mcp;
 
-/// <summary>Lectura y cambios de la conexión con IA (<see cref="ConfiguracionMcp"/>): encendido, dirección pública y las plataformas permitidas (spec/16-mcp.md).</summary>
+/// <summary>Lectura y cambios de la conexión con IA (<see cref="ConfiguracionMcp"/>): encendido, dirección pública y las plataformas permitidas.</summary>
 public sealed class ServicioConfiguracionMcp
 {
     /// <summary>El tope de largo de la dirección pública.</summary>

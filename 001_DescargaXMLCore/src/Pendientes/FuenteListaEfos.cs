@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace DescargaXML.Core.Pendientes;
 
 /// <summary>
-/// EFOS 69-B del SAT (ADR 0034): la lista desactualizada no aparecía en ninguna sección.
+/// EFOS 69-B del SAT: la lista desactualizada no aparecía en ninguna sección.
 ///
 /// Se apoya en el último intento exitoso, no en el más reciente: un día en que falle la red
 /// no debe apagar una alerta que ya estaba encendida.

@@ -4,7 +4,7 @@ using DescargaXML.Core.Validaciones.Nomina;
 namespace DescargaXML.Core.Pendientes;
 
 /// <summary>
-/// Alertas de nómina con hallazgos, en el mes corriente y el que cierra (ADR 0034). El conteo
+/// Alertas de nómina con hallazgos, en el mes corriente y el que cierra. El conteo
 /// y el de Validaciones salen de la misma fuente: son idénticas por construcción, no por
 /// coincidencia.
 /// </summary>

@@ -4,7 +4,7 @@ using DescargaXML.Core.Dominio;
 namespace DescargaXML.Core.Pendientes;
 
 /// <summary>
-/// El servicio del Actualizador detenido (instalador, ADR 0036 § 6): el mismo evento que ya
+/// El servicio del Actualizador detenido (instalador): el mismo evento que ya
 /// se anuncia en /Actualizaciones, ahora también en la cabecera, que es por donde entra el
 /// contador.
 ///

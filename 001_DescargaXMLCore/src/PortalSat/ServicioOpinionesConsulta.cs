@@ -9,7 +9,7 @@ namespace DescargaXML.Core.PortalSat;
 /// </summary>
 /// <param name="Id">Id de la opinión (para abrir el PDF: /opiniones/{Id}/pdf).</param>
 /// <param name="Sentido">Positiva o negativa.</param>
-/// <param name="ValorSat">El valor verbatim del portal (POSITIVO / NEGATIVO, ddjj.md 3.5a); de él se calcula el sentido.</param>
+/// <param name="ValorSat">El valor verbatim del portal (POSITIVO / NEGATIVO); de él se calcula el sentido.</param>
 /// <param name="Folio">Folio de la opinión en el portal, si se leyó.</param>
 /// <param name="DescargadaUtc">Cuándo se descargó.</param>
 /// <param name="Origen">Con qué se obtuvo el PDF (programada, forzada por el operador o entregada por Claude).</param>
@@ -26,12 +26,12 @@ public sealed record OpinionListada(
     string? PedidoPor = null);
 
 /// <summary>
-/// El historial de opiniones de un mes: si hubo opinión, su sentido y el PDF; si no, la razón (CU-29).
+/// El historial de opiniones de un mes: si hubo opinión, su sentido y el PDF; si no, la razón.
 /// </summary>
 /// <param name="Mes">Año y mes del periodo (la opinión es mensual).</param>
 /// <param name="Opiniones">
 /// La o las opiniones del mes, de la más reciente a la más antigua. Normalmente una; puede haber más si el
-/// operador forzó una antes de que pasara el margen de refresco (ddjj.md 6).
+/// operador forzó una antes de que pasara el margen de refresco.
 /// </param>
 public sealed record MesOpiniones(int Mes, IReadOnlyList<OpinionListada> Opiniones);
 
@@ -49,7 +49,7 @@ public sealed record MesOpiniones(int Mes, IReadOnlyList<OpinionListada> Opinion
 /// <param name="Historial">Meses anteriores con opinión, del más reciente al más antiguo.</param>
 /// <param name="ViaClaudeActual">
 /// <c>true</c> si la opinión del mes en curso se descargó por un encargo de Claude (lote <see cref="OrigenLote.Forzada"/>
-/// con usuario); la UI lo avisa y respeta el valor que dejó Claude. False en programada/manual/por defecto (CU-29).
+/// con usuario); la UI lo avisa y respeta el valor que dejó Claude. False en programada/manual/por defecto.
 /// </param>
 /// <param name="PedidoPorActual">El usuario que encargó el lote de Claude del mes en curso; <c>null</c> si no fue de Claude.</param>
 public sealed record EstadoOpinionEmpresa(

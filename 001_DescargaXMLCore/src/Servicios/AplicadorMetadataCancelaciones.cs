@@ -23,7 +23,7 @@ public sealed record ResumenMetadata(
 
 /// <summary>
 /// Aplica los renglones de una Metadata de Control Agent a los CFDI ya guardados
-/// de una empresa, y deja pendiente de reevaluación lo que se tocó (spec §10.9.2).
+/// de una empresa, y deja pendiente de reevaluación lo que se tocó.
 /// </summary>
 public sealed class AplicadorMetadataCancelaciones
 {
@@ -43,7 +43,7 @@ public sealed class AplicadorMetadataCancelaciones
     }
 
     /// <summary>
-    /// Qué fuentes conviene reevaluar tras aplicar una Metadata (spec §10.9.2):
+    /// Qué fuentes conviene reevaluar tras aplicar una Metadata:
     /// <list type="bullet">
     /// <item>
     /// <description>Si entró algún CANCELADO nuevo, las fuentes que dependen de la cancelación: las

@@ -1,7 +1,7 @@
 namespace DescargaXML.Core.Servicios;
 
 /// <summary>
-/// Opciones de la consulta de estatus del SAT por UUID (AOF-08). Cada consulta es un solo UUID.
+/// Opciones de la consulta de estatus del SAT por UUID. Cada consulta es un solo UUID.
 ///
 /// El tope es obligatorio: la cuenta que consulta es la misma de la e.firma y el SAT puede
 /// bloquearla por exceso de solicitudes. Se limita el número de UUIDs por corrida y se hace una

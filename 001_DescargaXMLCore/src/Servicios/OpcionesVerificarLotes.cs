@@ -1,7 +1,7 @@
 namespace DescargaXML.Core.Servicios;
 
 /// <summary>
-/// Opciones de la revisión de solicitudes al SAT que se quedaron sin lote de descarga (AOF-08).
+/// Opciones de la revisión de solicitudes al SAT que se quedaron sin lote de descarga.
 /// </summary>
 public sealed class OpcionesVerificarLotes
 {

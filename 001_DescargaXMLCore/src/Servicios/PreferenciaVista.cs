@@ -1,7 +1,7 @@
 namespace DescargaXML.Core.Servicios;
 
 /// <summary>
-/// La vista de una tabla con sus columnas extra, sus columnas ocultas y su orden (AOF-10).
+/// La vista de una tabla con sus columnas extra, sus columnas ocultas y su orden.
 /// </summary>
 public sealed record PreferenciaVista(
     string Vista,

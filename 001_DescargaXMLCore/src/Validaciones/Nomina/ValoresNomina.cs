@@ -1,7 +1,7 @@
 namespace DescargaXML.Core.Validaciones.Nomina;
 
 /// <summary>
-/// El uso de los valores de nómina (spec §6.1.1): UMA, salario mínimo general o
+/// El uso de los valores de nómina: UMA, salario mínimo general o
 /// de zona fronteriza y límite de ingresos para el subsidio al empleo, según la
 /// fecha del comprobante.
 ///
