@@ -23,19 +23,19 @@ public sealed class ServicioArmadoPolizas
     /// <summary>Máximo de pólizas por llamada de la herramienta. Un alcance acotado: al rebasarlo se rechaza todo.</summary>
     public const int MaximoPolizas = 200;
 
-    /// <summary>La base pedida no se resolvió: sin ella no hay póliza posible (§6).</summary>
+    /// <summary>La base pedida no se resolvió: sin ella no hay póliza posible.</summary>
     public const string MotivoBaseNoVigente = "la base no es una contabilidad vigente de la empresa";
 
     /// <summary>El XML no está o no se pudo leer.</summary>
     public const string MotivoSinXml = "no se pudo leer el XML";
 
-    /// <summary>No se pudo decidir la forma de contabilizar (§6).</summary>
+    /// <summary>No se pudo decidir la forma de contabilizar.</summary>
     public const string MotivoSinForma = "falta la forma de contabilizar";
 
-    /// <summary>Los traslados no llevan pólizas (§10).</summary>
+    /// <summary>Los traslados no llevan pólizas.</summary>
     public const string MotivoTraslado = "los traslados (T) no se contabilizan";
 
-    /// <summary>Una póliza sin CFDI no se arma: UUID siempre (§14).</summary>
+    /// <summary>Una póliza sin CFDI no se arma: UUID siempre.</summary>
     public const string MotivoSinUuid = "la póliza no trae CFDI";
 
     /// <summary>La póliza agrupada no cuadra: cargos y abonos difieren.</summary>
@@ -54,7 +54,7 @@ public sealed class ServicioArmadoPolizas
     /// <summary>RFC genéricos de público en general y del extranjero.</summary>
     private static readonly string[] RfcGenericos = ["XAXX010101000", "XEXX010101000"];
 
-    /// <summary>Tamaño del lote de la consulta por UUID: más grande la sentencia revienta contra el límite de parámetros (§6).</summary>
+    /// <summary>Tamaño del lote de la consulta por UUID: más grande la sentencia revienta contra el límite de parámetros.</summary>
     private const int TamanoLoteConsulta = 500;
 
     private readonly AppDbContext _db;
@@ -152,7 +152,7 @@ public sealed class ServicioArmadoPolizas
             // fails later.
             rechazos.AddRange(r.Rechazadas);
 
-            // Una provisión y un pago del mismo CFDI se rechazan juntos (§16.3): sin la otra
+            // Una provisión y un pago del mismo CFDI se rechazan juntos: sin la otra
             // póliza de ese CFDI, esta entraría sola. Así, si una falla, las dos salen
             // rechazadas con la misma causa.
             if (EsParejaProvisionYPago(plan, r))
@@ -208,7 +208,7 @@ public sealed class ServicioArmadoPolizas
 
     /// <summary>
     /// Una provisión y un pago del mismo CFDI: dos pólizas sueltas. Son las únicas que se
-    /// rechazan juntas — su cuadre entre sí depende de la otra (§16.3).
+    /// rechazan juntas — su cuadre entre sí depende de la otra.
     /// </summary>
     private static bool EsParejaProvisionYPago(Plan plan, ResultadoArmado armado) =>
         !plan.Nomina &&
@@ -219,7 +219,7 @@ public sealed class ServicioArmadoPolizas
     /// Valida cada unidad de pólizas armada y conserva las que cumplen. Las validaciones
     /// son puras y corren sobre lo que se va a escribir, no sobre la base después de
     /// escribir — así una falla no deja nada adentro y la regla de todo o nada se cumple
-    /// sin transacción (§6, §15.2).
+    /// sin transacción.
     /// </summary>
     /// <remarks>
     /// <para>
@@ -228,7 +228,7 @@ public sealed class ServicioArmadoPolizas
     /// agrupar, cuando se sabe lo que se va a escribir.
     /// </para>
     /// <para>
-    /// Si una pareja no cumple, se rechazan las dos, como el armado (§16.3): la que aprueba
+    /// Si una pareja no cumple, se rechazan las dos, como el armado: la que aprueba
     /// las reglas no se escribe, y dejar la otra no ayudaría en nada.
     /// </para>
     /// </remarks>
@@ -430,7 +430,7 @@ public sealed class ServicioArmadoPolizas
         CancellationToken ct)
     {
         // Los CFDI de la petición llevan póliza propia salvo que un pago la comparta:
-        // entonces la tienen los dos y el segundo es de lectura (§16.9).
+        // entonces la tienen los dos y el segundo es de lectura.
         var principales = planes.SelectMany(pl => pl.Cfdis).Select(c => Norm(c.Uuid)).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // These are invoices settled by payment plans that are not planned themselves. Their
@@ -508,11 +508,11 @@ public sealed class ServicioArmadoPolizas
         public required IReadOnlyList<DocumentoBancarioMuestra> Muestras { get; init; }
         public required IReadOnlyList<SegmentoNegocioContable> Segmentos { get; init; }
         public required IReadOnlyList<PolizaCfdiConId> Existentes { get; init; }
-        /// <summary>UUIDs que van juntos como copia y no tienen CFDI propio en la petición (§16.9).</summary>
+        /// <summary>UUIDs que van juntos como copia y no tienen CFDI propio en la petición.</summary>
         public required HashSet<string> DocumentosSolo { get; init; }
 
         /// <summary>
-        /// Precedente contable de cada CFDI principal (§16.1).
+        /// Precedente contable de cada CFDI principal.
         /// </summary>
         public required IReadOnlyDictionary<string, PrecedenteCfdi> Precedentes { get; init; }
 
@@ -522,7 +522,7 @@ public sealed class ServicioArmadoPolizas
 
         /// <summary>
         /// Clave del proveedor. Con RFC genérico no hay proveedor que buscar: se toma la
-        /// clave que trae la petición (§14).
+        /// clave que trae la petición.
         /// </summary>
         public string? ProveedorPara(CfdiDescargado cfdi, PeticionPoliza p)
         {
@@ -776,7 +776,7 @@ public sealed class ServicioArmadoPolizas
     /// Cruza los nodos de pago con los CFDI de la relación: cada nodo trae sus documentos
     /// (UUID e importe) y la relación aporta el factor. Un nodo que no se puede casar queda
     /// con su motivo; un documento de la relación que no aparece en ningún nodo rechaza el
-    /// complemento entero (§6).
+    /// complemento entero.
     /// </summary>
     /// <remarks>
     /// Los UUIDs repetidos entre nodos se asignan por importe; si los importes se repiten o

@@ -22,7 +22,7 @@ public static class EvaluadorDeclaraciones
         System.Globalization.CultureInfo.GetCultureInfo("es-MX");
 
     /// <summary>
-    /// Último día en que puede declararse el periodo (spec §3). Mensual: día 17 del mes siguiente.
+    /// Último día en que puede declararse el periodo. Mensual: día 17 del mes siguiente.
     /// DIOT: último día del mes siguiente. Personas morales: 31 de marzo del ejercicio siguiente.
     /// Físicas: 30 de abril del ejercicio siguiente.
     /// </summary>
@@ -47,7 +47,7 @@ public static class EvaluadorDeclaraciones
             // Anual and any other family fall here and ignore periodo. Only a 12-character RFC
             // gets 31 March.
             default:
-                // El ejercicio en curso no vence: es justo lo que permite el "Aún no vence" de §4.
+                // El ejercicio en curso no vence: es justo lo que permite el "Aún no vence".
                 return rfc.Length == 12
                     ? new DateOnly(ejercicio + 1, 3, 31)
                     : new DateOnly(ejercicio + 1, 4, 30);
@@ -104,16 +104,16 @@ public static class EvaluadorDeclaraciones
     public static ObligacionEvaluada Obligacion(FamiliaDeclaracion f) => (ObligacionEvaluada)f;
 
     /// <summary>
-    /// Evalúa el estado de una celda. Orden de precedencia del spec: estados positivos primero, luego
+    /// Evalúa el estado de una celda. Orden de precedencia: estados positivos primero, luego
     /// faltantes.
     /// </summary>
     public static ResultadoCelda Evaluar(EntradaCelda e, DateOnly hoyMexico)
     {
-        // §6: la DIOT no existía antes de julio de 2025; no es "sin revisar" sino "no aplica".
+        // La DIOT no existía antes de julio de 2025; no es "sin revisar" sino "no aplica".
         if (e.Familia == FamiliaDeclaracion.Diot && !EnCoberturaDiot(e.Ejercicio, e.Periodo))
             return new ResultadoCelda(EstadoCelda.NoAplica, "No aplica", null);
 
-        // Precedencia §4: sin declaraciones, la exclusión toma el control del estado de la celda.
+        // Precedencia: sin declaraciones, la exclusión toma el control del estado de la celda.
         var exclusion = e.Exclusion;
         // The exclusion wins only while there are no declarations. Once one exists, the exclusion
         // is ignored.
@@ -209,7 +209,7 @@ public static class EvaluadorDeclaraciones
         return new ResultadoCelda(EstadoCelda.EnOrden, "En orden", null);
     }
 
-    /// <summary>Enlace profundo de la celda al detalle (spec §7).</summary>
+    /// <summary>Enlace profundo de la celda al detalle.</summary>
     public static string Enlace(int empresaId, FamiliaDeclaracion familia, int ejercicio, int periodo) =>
         $"/Declaraciones/Detalle?empresaId={empresaId}&familia={(int)familia}&ejercicio={ejercicio}&periodo={periodo}";
 }

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace DescargaXML.Core.Servicios;
 
 /// <summary>
-/// Equipos del despacho (Δ40.3.4). Un equipo tiene exactamente un supervisor
+/// Equipos del despacho. Un equipo tiene exactamente un supervisor
 /// y unos miembros. El supervisor TAMBIEN está en la membresía, y SupervisorId
 /// no admite null: por esta vía no hay forma de dejar un equipo sin supervisor.
 /// </summary>
@@ -117,7 +117,7 @@ public sealed class ServicioEquipos
         equipo.Nombre = nombre;
         Registrar(true, $"Equipo '{anterior}' renombrado a '{nombre}' por '{await NombreAsync(actorId, ct)}'.");
 
-        // El índice ÚNICO filtrado manda (Δ.fk2).
+        // El índice ÚNICO filtrado manda.
         try
         {
             await _db.SaveChangesAsync(ct);
@@ -159,7 +159,7 @@ public sealed class ServicioEquipos
         supervisor.EquipoId = equipo.Id;
         Registrar(true, $"Supervisor del equipo '{equipo.Nombre}' cambiado a '{supervisor.NombreUsuario}' por '{await NombreAsync(actorId, ct)}'.");
 
-        // El índice ÚNICO filtrado manda (Δ.fk2).
+        // El índice ÚNICO filtrado manda.
         try
         {
             await _db.SaveChangesAsync(ct);
@@ -209,7 +209,7 @@ public sealed class ServicioEquipos
                 return ResultadoUsuario.Falla($"«{u.NombreUsuario}» supervisa «{supervisa.Nombre}» y no puede cambiar de equipo.");
         }
 
-        // Cambios de membresía y su bitácora en la MISMA transacción (H40.3).
+        // Cambios de membresía y su bitácora en la MISMA transacción.
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
         try
         {
@@ -250,12 +250,12 @@ public sealed class ServicioEquipos
     }
 
     /// <summary>
-    /// Miembros y supervisor quedan sin equipo. Δ40.3.7 (TERCER-3): sin esto,
+    /// Miembros y supervisor quedan sin equipo: sin esto,
     /// eliminar un equipo ocupado fallaba por FK (SupervisorId no tiene borrado
     /// en cascada) y la bitácora no registraba nada.
     /// </summary>
     /// <remarks>
-    /// Δ40.3.9 (SEG-08): borrado atómico, como GuardarMiembrosAsync.
+    /// Borrado atómico, como GuardarMiembrosAsync.
     /// </remarks>
     public async Task<ResultadoUsuario> EliminarAsync(int equipoId, int actorId, CancellationToken ct)
     {
@@ -334,7 +334,7 @@ public sealed class ServicioEquipos
     }
 
     /// <summary>
-    /// Δ40.3.7 (NUEVO-3): la falla de BASE se registra con el CONTEXTO LIMPIO,
+    /// La falla de BASE se registra con el CONTEXTO LIMPIO,
     /// atrapando el fallo del log —el guardado principal ya falló y no debe
     /// enmascararse con un segundo error.
     /// </summary>

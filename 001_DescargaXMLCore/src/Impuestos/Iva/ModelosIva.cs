@@ -8,7 +8,7 @@ namespace DescargaXML.Core.Impuestos.Iva;
 // ============================================================================
 
 /// <summary>
-/// Resultado completo de una determinación con uno de los dos métodos (Capítulo 2 §6 y §9).
+/// Resultado completo de una determinación con uno de los dos métodos.
 /// Es la única salida del motor y la que consumen reportes, PDF, Mantra y Dashboard. Por ser
 /// un solo tipo, la presentación no puede mezclar cifras de un método y del otro: cuando la
 /// proporcionalidad no aplica, <see cref="Factor"/> es 1, <see cref="AcreditableProporcional"/>
@@ -22,12 +22,12 @@ public sealed record ResultadoDeterminacion
     /// <summary>Mes calendario del periodo, 1 a 12.</summary>
     public required int Mes { get; init; }
 
-    /// <summary>Método aplicado (Capítulo 2 §2).</summary>
+    /// <summary>Método aplicado.</summary>
     public required MetodoIva Metodo { get; init; }
 
     /// <summary>
     /// Factor de proporcionalidad que se aplicó (cifra 139). 1 cuando se acreditó el 16 %
-    /// completo, por tope o por no proporcionalidad (Capítulo 2 §8.2 y §8.3).
+    /// completo, por tope o por no proporcionalidad.
     /// </summary>
     public decimal Factor { get; init; }
 
@@ -71,9 +71,9 @@ public sealed record ResultadoDeterminacion
     public decimal RetencionesEfectuadas { get; init; }
 
     /// <summary>
-    /// Acreditable del periodo y del diferido que llega (Capítulo 2 §9.5). En el método
+    /// Acreditable del periodo y del diferido que llega. En el método
     /// definitivo no incluye el proporcionalmente acreditable, que pertenece al método
-    /// normal del cálculo (Capítulo 2 §8 paso 4).
+    /// normal del cálculo.
     /// </summary>
     public decimal AcreditableTotal { get; init; }
 
@@ -92,26 +92,26 @@ public sealed record ResultadoDeterminacion
     /// <summary>
     /// Resultado final del periodo, cifra 208: impuesto a cargo si es positivo, saldo a
     /// favor si es negativo. No es el total a pagar; para eso están
-    /// <see cref="TotalAPagar"/> y <see cref="SaldoRemanente"/> (Capítulo 2 §12.5).
+    /// <see cref="TotalAPagar"/> y <see cref="SaldoRemanente"/>.
     /// </summary>
     public decimal Resultado { get; init; }
 
     /// <summary>
-    /// Saldo a favor que permanece, cifras 210 y 225, sea de periodo o definitivo
-    /// (Capítulo 2 §12.5). Nunca es negativo.
+    /// Saldo a favor que permanece, cifras 210 y 225, sea de periodo o definitivo.
+    /// Nunca es negativo.
     /// </summary>
     public decimal SaldoRemanente { get; init; }
 
     /// <summary>
-    /// Total a pagar del periodo: impuesto a cargo más retenciones efectuadas (Capítulo 2
-    /// §12.1 anexo). Sí incluye las retenciones, a diferencia de
+    /// Total a pagar del periodo: impuesto a cargo más retenciones efectuadas.
+    /// Sí incluye las retenciones, a diferencia de
     /// <see cref="ResultadoDeterminacion.Resultado"/>. Es el monto que el pagador lleva al
     /// banco y el que valida GAF801 contra PAGO10.
     /// </summary>
     public decimal TotalAPagar =>
         (Resultado > 0 ? Resultado : 0m) + RetencionesEfectuadas;
 
-    /// <summary>Renglones calculados que sustentan la determinación (Capítulo 2 §9.2 y §9.3).</summary>
+    /// <summary>Renglones calculados que sustentan la determinación.</summary>
     public IReadOnlyList<RenglonCalculado> Renglones { get; init; } = Array.Empty<RenglonCalculado>();
 
     /// <summary>Advertencias de limitación o de uso de un dato no persistido.</summary>
@@ -121,7 +121,7 @@ public sealed record ResultadoDeterminacion
 /// <summary>
 /// Un CFDI del periodo más los datos del formato que el motor necesita de él. Las cifras
 /// provienen del propio comprobante y del complemento de pagos, no del renglón capturado a
-/// mano (Capítulo 2 §4.1).
+/// mano.
 /// </summary>
 /// <param name="Renglon">Renglón de IVA ya conformado.</param>
 /// <param name="UsoCfdi">Uso de CFDI del comprobante, campo UsoCFDI=; "" si no figura.</param>
