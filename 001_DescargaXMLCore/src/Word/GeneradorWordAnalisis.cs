@@ -48,14 +48,14 @@ public static partial class GeneradorWordAnalisis
         string Title, string Heading1, string Heading2, string Normal, string Tabla,
         bool TablaSinBordes);
 
-    /// <summary>Genera el documento .docx con el formato de despacho descargado (15.9b/9c).</summary>
+    /// <summary>Genera el documento .docx con el formato de despacho descargado.</summary>
     /// <param name="formato">El .docx cargado dentro de la app, si lo hay.</param>
     public static byte[] Generar(DatosAnalisisWord datos, Stream formato) =>
         Generar(datos, formato == null ? null : LeerTodo(formato));
 
     /// <param name="formato">
     /// El .docx cargado dentro de la app, si lo hay. Sus encabezados, pie de página y
-    /// estilos se conservan (15.9b/9c).
+    /// estilos se conservan.
     /// </param>
     public static byte[] Generar(DatosAnalisisWord datos, byte[] formato = null)
     {
@@ -74,7 +74,7 @@ public static partial class GeneradorWordAnalisis
         salida.Position = 0;
 
         // Escribir el mismo MemoryStream que entró abre un contenedor no conforme con el
-        // estándar ECMA-376; OpenXML SDK 3.x lo rechaza al guardar (15.9b).
+        // estándar ECMA-376; OpenXML SDK 3.x lo rechaza al guardar.
         using (var doc = conFormato
                    ? WordprocessingDocument.Open(salida, true,
                        FormatoAnalisisDespacho.OpcionesApertura())
@@ -94,7 +94,7 @@ public static partial class GeneradorWordAnalisis
             body.RemoveAllChildren();
 
             // Los hipervínculos del cuerpo quedaron en el paquete con relaciones externas;
-            // los de los encabezados y el pie se conservan (15.9b/12).
+            // los de los encabezados y el pie se conservan.
             foreach (var rel in main.HyperlinkRelationships.ToList())
             {
                 main.DeleteReferenceRelationship(rel.Id);
@@ -169,7 +169,7 @@ public static partial class GeneradorWordAnalisis
 
     // Estilos con un nombre conocido gana el del documento: así el formato queda
     // aplicado. Donde falta uno se crea con ese mismo nombre y un id que no choque con
-    // los que vienen del despacho (15.9b/10).
+    // los que vienen del despacho.
     private static Estilos AsegurarEstilos(MainDocumentPart main, bool nuevo)
     {
         var part = main.StyleDefinitionsPart ?? main.AddNewPart<StyleDefinitionsPart>();
@@ -397,7 +397,7 @@ public static partial class GeneradorWordAnalisis
         return r.ToString("#,##0.00", Cultura);
     }
 
-    /// <summary>Un motivo guardado como texto técnico, traducido a lenguaje legible (15.11 decisión 9).</summary>
+    /// <summary>Un motivo guardado como texto técnico, traducido a lenguaje legible.</summary>
     public static string MotivoLegible(string motivo)
     {
         // Null or blank input becomes "" and is returned as "". A reason that matches no technical
@@ -415,7 +415,7 @@ public static partial class GeneradorWordAnalisis
     }
 
     /// <summary>
-    /// Si un pendiente entra en el rango elegido (15.5 #2). Un pendiente sin ejercicio cae
+    /// Si un pendiente entra en el rango elegido. Un pendiente sin ejercicio cae
     /// siempre dentro; uno sin periodo, anual o de ajuste (0 o 13) se compara por año.
     /// </summary>
     public static bool PendienteDelRango(RangoMeses r, int? ejercicio, int? periodo)
@@ -450,8 +450,8 @@ public static partial class GeneradorWordAnalisis
                 : NombresPendiente.Periodo(ejercicio, periodo);
 
     /// <summary>
-    /// Periodo de una declaración como "año-mes": 13 es el ajuste al cierre y 0 el anual
-    /// (15.7). Lo demás se deja tal cual.
+    /// Periodo de una declaración como "año-mes": 13 es el ajuste al cierre y 0 el anual.
+    /// Lo demás se deja tal cual.
     /// </summary>
     public static string PeriodoDeclaracion(string periodo)
     {
@@ -529,7 +529,7 @@ public static partial class GeneradorWordAnalisis
         return sb.ToString().Trim();
     }
 
-    // Cuenta del hallazgo "por qué": código, nombre o la cuenta de cuadre (15.6 #5).
+    // Cuenta del hallazgo "por qué": código, nombre o la cuenta de cuadre.
     private static string CuentaHallazgo(HallazgoContable h)
     {
         // A null code gives an empty cell. "_CUADRE" shows the name or a fixed label, never the
@@ -722,7 +722,7 @@ public static partial class GeneradorWordAnalisis
                 _c.Add(Fuente("Fuente: lista 69-B del SAT cruzada con los XML recibidos."));
             }
 
-            // Los pendientes abiertos, con tipo, severidad, periodo y motivo (15.9b/13).
+            // Los pendientes abiertos, con tipo, severidad, periodo y motivo.
             // Decisión: se tabulan los del rango y los sin periodo; si en otros periodos hay
             // más, se cuentan aparte para no llenar el Word.
             var delRango = sf.Pendientes
@@ -876,8 +876,8 @@ public static partial class GeneradorWordAnalisis
             };
         }
 
-        // §9: lo que el contador no ha registrado, y las notas que dejó, nunca entran a los
-        // estados financieros; van aquí, separados por clave (15.11 §5).
+        // Lo que el contador no ha registrado, y las notas que dejó, nunca entran a los
+        // estados financieros; van aquí, separados por clave.
         private void Ajustes()
         {
             _c.Add(Parrafo(e.Heading1, TituloAjustes));
@@ -974,7 +974,7 @@ public static partial class GeneradorWordAnalisis
             }
         }
 
-        // Decisión 13: las preguntas van como lista numerada, nunca tabulares (15.9c).
+        // Las preguntas van como lista numerada, nunca tabulares.
         private void Preguntas()
         {
             _c.Add(Parrafo(e.Heading1, TituloPreguntas));
@@ -1145,7 +1145,7 @@ public static partial class GeneradorWordAnalisis
                     new ParagraphProperties(
                         // Word no siempre hereda el estilo Normal en celdas
                         // nuevas y queda toda la tabla a Calibri: forzarlo
-                        // por celda hace la tipografía determinista (15.9c).
+                        // por celda hace la tipografía determinista.
                         new ParagraphStyleId { Val = this.e.Normal },
                         new SpacingBetweenLines { Before = "0", After = "0" },
                         col.Derecha ? new Justification { Val = JustificationValues.Right } : null!),

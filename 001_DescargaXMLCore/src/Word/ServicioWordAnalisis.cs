@@ -10,7 +10,7 @@ namespace DescargaXML.Core.Word;
 /// El Word es la última milla del análisis: el contador ya ve los números, los ajustes y
 /// conversa, y esto convierte TODO a un entregable institucional que queda adjunto en el
 /// expediente. Armarlo vuelve a leer la contabilidad en vez de confiar en un JSON que viaja
-/// por el navegador (§5.1): si las cifras de la base cambiaron desde el análisis, el
+/// por el navegador: si las cifras de la base cambiaron desde el análisis, el
 /// documento lo dice y trae las frescas. No inventa niveles ni precisiones: usa los mismos
 /// motores que ya dicen la verdad del SAT.
 /// </summary>
@@ -19,10 +19,10 @@ public sealed class ServicioWordAnalisis
     /// <summary>Aviso exacto cuando la contabilidad cambió entre el análisis y la descarga.</summary>
     public const string AvisoCifrasCambiadas = "Las cifras de la contabilidad cambiaron desde que la IA escribió el análisis. Este documento trae las cifras actuales; los textos pueden no coincidir con ellas y conviene revisarlos.";
 
-    /// <summary>Tope de caracteres por texto libre (§9); la IA redacta solo unos pocos miles.</summary>
+    /// <summary>Tope de caracteres por texto libre; la IA redacta solo unos pocos miles.</summary>
     public const int MaximoTexto = 20_000;
 
-    /// <summary>Tope agregado de todos los textos juntos (§9).</summary>
+    /// <summary>Tope agregado de todos los textos juntos.</summary>
     public const int MaximoTextoTotal = 200_000;
 
     /// <summary>Vigencia del enlace de descarga; coincide con el botón mientras se conversa.</summary>
@@ -273,7 +273,7 @@ public sealed class ServicioWordAnalisis
             EmpresaNombre = empresa.RazonSocial,
             EmpresaRfc = empresa.Rfc,
             Rango = p.Rango,
-            BaseContable = estados.BaseUsada, // la base REAL leída, no la del parámetro (§5.1)
+            BaseContable = estados.BaseUsada, // la base REAL leída, no la del parámetro
             Situacion = situacion,
             Estados = estados,
             Revision = rev.Revisada ? rev : null,
