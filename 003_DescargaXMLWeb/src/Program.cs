@@ -193,9 +193,9 @@ builder.Services.AddScoped<ServicioCierreIva>();
 builder.Services.AddScoped<ServicioFactorAnualIva>();
 builder.Services.AddScoped<ServicioDecisionesIva>();
 builder.Services.AddScoped<ServicioPedimentosIva>();
-// Cruce DALRIREN + DIOT (CRUCE-DIOT/00-OVERVIEW): padrón de calificación, la DIOT federal
-// por firma (CRUCE-DIOT/04) y el reparto mensual de la prorrata CFDI de importación entre los
-// PDFs de Despacho (CRUCE-DIOT/05, rango 2026+). Sin flujo desde terceros.
+// Cruce DALRIREN + DIOT: padrón de calificación, la DIOT federal
+// por firma y el reparto mensual de la prorrata CFDI de importación entre los
+// PDFs de Despacho. Sin flujo desde terceros.
 builder.Services.AddScoped<ServicioTercerosDiot>();
 builder.Services.AddScoped<ServicioDiot>();
 builder.Services.AddScoped<ServicioRepartoImportacion>();
@@ -203,21 +203,21 @@ builder.Services.AddScoped<ServicioRepartoImportacion>();
 builder.Services.AddScoped<ServicioListaEfos>();
 // Actualización programada y manual de la lista EFOS (captura directa del SAT).
 builder.Services.AddScoped<ActualizacionEfosJob>();
-// Catálogo/migración/revisión/respaldo de columnas del almacén (CATALOGO-ALMACEN).
+// Catálogo/migración/revisión/respaldo de columnas del almacén.
 builder.Services.AddScoped<MigracionAlmacenJob>();
-// Plazo del catálogo y retiro de documentos VIGENTES sin estatus (CATALOGO-PLAZO.md).
+// Plazo del catálogo y retiro de documentos VIGENTES sin estatus.
 builder.Services.AddScoped<PlazoDocumentosJob>();
-// Purga de la bitácora diaria por plazo del catálogo (PLAZO-BITACORA.md, rango 2026+).
+// Purga de la bitácora diaria por plazo del catálogo.
 builder.Services.AddScoped<PlazoLogsJob>();
-// Etapa de revisión (Seccion 13) y etapa de vaciado (Seccion 14): planificación
-// diaria, lote continuo de la pasada nocturna y respaldo de columnas (admision B61).
+// Etapa de revisión y etapa de vaciado: planificación
+// diaria, lote continuo de la pasada nocturna y respaldo de columnas.
 builder.Services.AddScoped<RevisionAlmacenJob>();
 builder.Services.AddScoped<VaciadoAlmacenJob>();
 builder.Services.AddScoped<RetiroColumnasJob>();
 // Caché compartida: DALRIREN (60 s) y RFC de sucursal por venta (60 s).
 builder.Services.AddMemoryCache();
 builder.Services.AddSingleton<ISondaConexionSql, SondaConexionSql>();
-// Avisos de instalación: lector local del log del servicio actualizador (disco; B26).
+// Avisos de instalación: lector local del log del servicio actualizador (disco).
 builder.Services.AddSingleton<ILectorServicioActualizador, LectorServicioActualizador>();
 builder.Services.AddSingleton<IReiniciadorApp, ReiniciadorApp>();
 builder.Services.AddSingleton<ILectorAdd, LectorAddSql>();
@@ -245,7 +245,7 @@ builder.Services.AddSingleton<IAlmacenArchivosEscritura>(sp => sp.GetRequiredSer
 // Takes Raiz from the same store instance, so both always point at the same folder.
 builder.Services.AddSingleton(sp => new FormatoAnalisisDespacho(
     sp.GetRequiredService<AlmacenArchivosDisco>().Raiz));
-// Respaldo de archivos del almacén, escribe directo a la carpeta UNC (ALMACEN-RESPALDO.md, rango 2026+).
+// Respaldo de archivos del almacén, escribe directo a la carpeta UNC.
 builder.Services.AddScoped<DocumentosAlmacen>();
 builder.Services.Configure<OpcionesRespaldos>(builder.Configuration.GetSection("Respaldos"));
 builder.Services.AddScoped<ServicioRespaldos>();
@@ -285,15 +285,15 @@ builder.Services.AddScoped<LimpiadorExportacionesJob>();
 builder.Services.AddScoped<ServicioEmpresas>();
 builder.Services.AddScoped<ImportadorXml>();
 builder.Services.AddScoped<DescargaXML.Core.Servicios.ConfiguracionJobService>();
-// Resumen del almacén y descarga de faltantes (ALMACEN-DESCARGA.md, rango 2026+).
+// Resumen del almacén y descarga de faltantes.
 builder.Services.AddScoped<ResumenAlmacen>();
 builder.Services.AddScoped<FaltantesPdf>();
-// Recuperación de PDFs por vuelta manual (ALMACEN-PDF-RECUPERACION.md, rango 2026+).
+// Recuperación de PDFs por vuelta manual.
 builder.Services.AddScoped<RecuperacionPdf>();
-// Descarga SAT: solicitud por Web Service (SOLICITUD-WEB.md).
+// Descarga SAT: solicitud por Web Service.
 builder.Services.AddScoped<DescargaXML.Core.Servicios.SincronizacionSatJob>();
 
-// Refresco de la tabla maestra de lotes (VERIFICAR-LOTES.md, rango 2026+).
+// Refresco de la tabla maestra de lotes.
 builder.Services.AddScoped<VerificarLotesEnProcesoJob>();
 builder.Services.AddScoped<CargaAlVincularAddJob>();
 builder.Services.AddScoped<RevalidacionContableJob>();
@@ -303,7 +303,7 @@ builder.Services.AddScoped<ReprocesoFiscalV18Job>();
 builder.Services.AddScoped<ServicioObligaciones>();
 builder.Services.AddScoped<ServicioCargaManual>();
 builder.Services.AddScoped<LecturaObligacionesJob>();
-// Regímenes fiscales (forma 69 CONFIGURACION Y CATALOGOS, rango 2026+).
+// Regímenes fiscales.
 builder.Services.AddScoped<ServicioRegimenes>();
 builder.Services.AddScoped<LecturaRegimenesJob>();
 builder.Services.AddScoped<ServicioIngresosDeclaracion>();
@@ -312,19 +312,19 @@ builder.Services.AddScoped<ServicioAvisosInfonavit>();
 builder.Services.AddScoped<ServicioValoresInfonavit>();
 builder.Services.AddScoped<ValidadorAmortizaciones>();
 builder.Services.AddScoped<ServicioValidaciones>();
-// Portal SAT: constancia de situación fiscal (AUTENTICACION-PORTAL.md).
+// Portal SAT: constancia de situación fiscal.
 builder.Services.AddSingleton<ClientePortalSat>();
 // The three portal interfaces resolve to this one singleton, so they share its state.
 builder.Services.AddSingleton<IClientePortalSat>(sp => sp.GetRequiredService<ClientePortalSat>());
 builder.Services.AddSingleton<IClienteBuzonImss>(sp => sp.GetRequiredService<ClientePortalSat>());
 builder.Services.AddSingleton<IClienteBuzonTributario>(sp => sp.GetRequiredService<ClientePortalSat>());
-// Intentos de acceso programados: reintento de captura fallida a media noche (INTENTOS-ACCESO.md).
+// Intentos de acceso programados: reintento de captura fallida a media noche.
 builder.Services.Configure<OpcionesIntentosPortalSat>(builder.Configuration.GetSection("PortalSat"));
 builder.Services.AddSingleton<IEsperaPortalSat, EsperaPortalSat>();
 builder.Services.AddScoped<ServicioIntentosPortalSat>();
 builder.Services.AddScoped<ConsultaBitacoraPortal>();
 builder.Services.AddScoped<ServicioPrimeraDescarga>();
-// Últimos movimientos de cada empresa sin flujo aún (ULTIMOS-MOVIMIENTOS.md).
+// Últimos movimientos de cada empresa sin flujo aún.
 builder.Services.AddSingleton<RegistroActualizacionesPendientes>();
 builder.Services.AddSingleton<RegistroReevaluacionesProgramadas>();
 builder.Services.AddScoped<IAvisoPendientes, AvisoPendientesHangfire>();
@@ -343,14 +343,14 @@ builder.Services.AddScoped<IFuenteInstalacion, FuenteActualizaciones>();
 builder.Services.AddScoped<IFuenteInstalacion, FuenteAlmacen>();
 builder.Services.AddScoped<IFuenteInstalacion, FuenteCorreo>();
 builder.Services.AddScoped<IFuenteInstalacion, FuenteServicioActualizador>();
-// CERTIFICADO-HTTPS.md (rango 2026+): certificado del host + requisito de instalación.
+// Certificado HTTPS: certificado del host + requisito de instalación.
 builder.Services.AddScoped<ServicioCertificadoHttps>();
 builder.Services.AddScoped<IFuenteInstalacion, FuenteCertificadoHttps>();
-// Conector Claude (MCP-CLAUDE.md, rango 2026+): consumidores, tokens de larga vida y bitácora.
+// Conector Claude: consumidores, tokens de larga vida y bitácora.
 builder.Services.AddScoped<ServicioConfiguracionMcp>();
 builder.Services.AddScoped<ServicioTokensPersonalesMcp>();
 builder.Services.AddScoped<ServicioBitacoraMcp>();
-// Fase B (rango 3.6.0): empresas conectadas vía OAuth entran al mismo cupo,
+// Empresas conectadas vía OAuth entran al mismo cupo,
 // lista y revocación que los tokens personales.
 builder.Services.AddScoped<GestorConexionesMcp>();
 // Resolves to the same scoped GestorConexionesMcp instance, so OAuth connections and personal
@@ -376,7 +376,7 @@ builder.Services.AddScoped<IFuentePendientes, FuenteValidaciones>();
 builder.Services.AddScoped<IFuentePendientes, FuenteIeps>();
 builder.Services.AddScoped<IFuentePendientes, FuenteNomina>();
 builder.Services.AddScoped<ServicioValidacionesNomina>();
-// Informe de despacho: entregables del mes (COMO-CONTINUAR-V17.md §5.1.1).
+// Informe de despacho: entregables del mes.
 builder.Services.AddScoped<ServicioManuales>();
 builder.Services.AddScoped<ServicioRecurrentes>();
 builder.Services.AddScoped<ServicioHoras>();
@@ -417,7 +417,7 @@ builder.Services.AddScoped<ServicioCampana>();
 builder.Services.AddSingleton<IEnviadorCorreo>(EnviadorCorreoSeleccion.Crear(
     builder.Configuration["Avisos:CarpetaCorreos"],
     builder.Configuration.GetValue("Hangfire:ProcesarJobs", defaultValue: true)));
-// Licenciamiento (CONTROL-AGENT-LICENCIAS.md): firma offline Ed25519 (clave pública en
+// Licenciamiento: firma offline Ed25519 (clave pública en
 // el verificador) + las variantes "servidor de licencias" y huella de máquina.
 builder.Services.Configure<OpcionesLicenciamiento>(builder.Configuration.GetSection("Licenciamiento"));
 var urlLicencias = builder.Configuration["Licenciamiento:UrlServidor"]
@@ -432,7 +432,7 @@ builder.Services.AddSingleton(VerificadorLicencias.Produccion());
 // Huella hasheada y fija por máquina (una sola vez): no cambia con trabajo masivo.
 builder.Services.AddSingleton<IProveedorHuella, ProveedorHuellaUnaVez>();
 builder.Services.AddSingleton<CacheLicencia>();
-// Candado del agente (rango 3.6.5): copia persistente del último token válido;
+// Candado del agente: copia persistente del último token válido;
 // contador local de arranques mientras no se activa el licenciamiento.
 builder.Services.AddSingleton<ContadorFuncionamiento>();
 builder.Services.AddSingleton<CandadoLicencia>();
@@ -442,8 +442,8 @@ builder.Services.AddScoped<ServicioLicencia>();
 builder.Services.AddScoped<IEstadoLicencia>(sp => sp.GetRequiredService<ServicioLicencia>());
 builder.Services.AddScoped<AvisosLicencia>();
 builder.Services.AddScoped<RenovacionLicenciaJob>();
-// Parámetros globales centralizados por el servidor (CONFIGURACION-GLOBAL.md,
-// B65): consulta y aviso de versiones mínimas; sin service key degrada solo la red.
+// Parámetros globales centralizados por el servidor:
+// consulta y aviso de versiones mínimas; sin service key degrada solo la red.
 builder.Services.AddHttpClient<ClienteActualizaciones>(c =>
 {
     // Uses the same normalized base URL as the licence client, trailing slash included.
@@ -456,7 +456,7 @@ builder.Services.AddScoped<IConsultaActualizaciones>(sp
     => new ServicioActualizacionesAgente(
         ct => sp.GetRequiredService<ServicioLicencia>().LeerCredencialAsync(ct),
         sp.GetRequiredService<ClienteActualizaciones>()));
-// Registro remoto de solicitudes de actualización (201 del servidor, rango 3.1).
+// Registro remoto de solicitudes de actualización (201 del servidor).
 builder.Services.AddScoped<SolicitudesActualizacion>();
 builder.Services.AddScoped<IRegistroSolicitud>(sp =>
     sp.GetRequiredService<SolicitudesActualizacion>());
@@ -522,13 +522,13 @@ builder.Services.AddScoped<BancosEmpresa>();
 builder.Services.AddScoped<ServicioPorContabilizar>();
 builder.Services.AddScoped<ServicioConciliacionBancaria>();
 builder.Services.AddScoped<FachadaContabilizacionMcp>();
-// Cruce contable DALRIREN ⟷ portal SAT (rango 3.6.0).
+// Cruce contable DALRIREN ⟷ portal SAT.
 builder.Services.AddScoped<CruceContable>();
-// Estados financieros desde DALRIREN: balanza + mayor para Analisis.docx
-// (rango 4.1): base del periodo 0 sin flujo, mes del ano de embarque con fallback.
+// Estados financieros desde DALRIREN: balanza + mayor para Analisis.docx:
+// base del periodo 0 sin flujo, mes del ano de embarque con fallback.
 builder.Services.AddScoped<EstadosFinancieros>();
-// Fase 8: revisión contable estructurada para el agente IA (continuidad y
-// saldos finales e iniciales, rango 3.6.0).
+// Revisión contable estructurada para el agente IA (continuidad y
+// saldos finales e iniciales).
 builder.Services.AddScoped<RevisionContable>();
 builder.Services.AddScoped<ReporteIngresosDeclarados>();
 builder.Services.AddScoped<ReporteEstadoCuenta>();
@@ -570,7 +570,7 @@ builder.Services.AddAntiforgery(o =>
 
 builder.Services.AddHttpContextAccessor();
 // Seguridad por rol, hibrida: roles del principal (JWT o cookie) o, en
-// navegador sin roles, lectura DALRIREN en vivo (2026-05-14). Las API usan
+// navegador sin roles, lectura DALRIREN en vivo. Las API usan
 // `RequireAuthorization("Administradores")` directamente.
 builder.Services.AddSingleton<IAuthorizationHandler, ManejadorAdministrador>();
 builder.Services.AddAuthorization(Politicas.Configurar);
@@ -611,8 +611,8 @@ using (var alcance = app.Services.CreateScope())
         db.Database.SetCommandTimeout(null);
     }
 
-    // Catálogo de duplicados mercantiles (rango 3.1): antes de que el constraint
-    // único quite igualdad a esta empresa (ticket 2025-12-08).
+    // Catálogo de duplicados mercantiles: antes de que el constraint
+    // único quite igualdad a esta empresa.
     await IndiceEmpresasAdd.RegistrarDuplicadosAsync(
         db,
         alcance.ServiceProvider.GetRequiredService<ILoggerFactory>().CreateLogger("Arranque"));
@@ -679,18 +679,18 @@ using (var alcance = app.Services.CreateScope())
             OrigenActualizacionEfos.Manual, CancellationToken.None));
     }
     // Reglas de facilidad administrativa: siembra si falta cualquier regla
-    // del catálogo y las desactiva si caducaron (FACILIDADES.md, rango 2026+).
+    // del catálogo y las desactiva si caducaron.
     await SiembraReglasFacilidad.AplicarAsync(db, CancellationToken.None);
-    // Catálogo del INFONAVIT (INFONAVIT.md, rango 2026+): siembra si faltan valores.
+    // Catálogo del INFONAVIT: siembra si faltan valores.
     await SiembraValoresInfonavit.AplicarAsync(db, CancellationToken.None);
-    // Re-evaluación programada (ULTIMOS-MOVIMIENTOS.md): excluir nóminas y
+    // Re-evaluación programada: excluir nóminas y
     // Excel del semanal, en su propia revisión y de una sola vez al arranque.
     var fuentesEvaluadas = await db.EvaluacionesPendientes.Select(x => x.Fuente).Distinct().ToListAsync();
     // Un comprobante genérico TIPO N nunca identifica una nómina: el detector
     // queda activo aunque ya exista el registro de revisión de nóminas.
     var lecturaV9Pendiente = await db.Cfdis.AnyAsync(c => c.RutaArchivo != null
         && ((!c.LecturaFiscalV9 && c.TipoComprobante == "I") || !c.LecturaFiscalV8));
-    // Fase 2: existencia de XML base RFC + recibo de pago (rango 2026+). Los
+    // Existencia de XML base RFC + recibo de pago. Los
     // PDFs de comprobar salen del XML, no de la cola junior.
     var lecturaV18Pendiente = await db.Cfdis.AnyAsync(c => c.RutaArchivo != null && !c.LecturaFiscalV18);
     // Only CFDIs with a RutaArchivo count toward the V9 and V18 flags. V9 considers only type "I"
