@@ -11,8 +11,8 @@ using Microsoft.EntityFrameworkCore;
 namespace DescargaXML.Web.Pages.DescargasSat;
 
 /// <summary>
-/// Bitácora y control de las descargas por rango de fechas (H8). Cada paso es manual y repetible,
-/// con un botón por estado; cada fallo queda registrado en la fila (H9).
+/// Bitácora y control de las descargas por rango de fechas. Cada paso es manual y repetible,
+/// con un botón por estado; cada fallo queda registrado en la fila.
 /// </summary>
 public class IndexModel : PageModel
 {
@@ -30,7 +30,7 @@ public class IndexModel : PageModel
     /// <summary>Filas unificadas de la bitácora: CFDI (Recibidos/Emitidos) y Retenciones e Información de Pagos (XML).</summary>
     public IList<FilaLote> Lotes { get; private set; } = new List<FilaLote>();
 
-    /// <summary>Fila de la bitácora unificada: un lote CFDI o uno de retenciones/IP, ya narrado (H8).</summary>
+    /// <summary>Fila de la bitácora unificada: un lote CFDI o uno de retenciones/IP, ya narrado.</summary>
     public sealed record FilaLote(
         ServicioDescarga Servicio,
         int Id,
@@ -108,8 +108,8 @@ public class IndexModel : PageModel
         return empresaId;
     }
 
-    /// <summary>Punto 14 RF-21 — filtro por empresa en la URL (desde /empresas/{id}/descargas). El TIPO
-    /// (recibidas/emitidas) ya no se filtra aquí (v3.5): la bitácora muestra ambos y destaca el del filtro.</summary>
+    /// <summary>Filtro por empresa en la URL (desde /empresas/{id}/descargas). El TIPO
+    /// (recibidas/emitidas) ya no se filtra aquí: la bitácora muestra ambos y destaca el del filtro.</summary>
     [BindProperty(SupportsGet = true)]
     public bool Filtrado { get; set; }
 
@@ -128,7 +128,7 @@ public class IndexModel : PageModel
 
     public async Task OnGetAsync(CancellationToken ct) => await ConsultarAsync(ct);
 
-    /// <summary>Consulta el estado en el SAT y actualiza la fila (H10). RF-09/RF-22: empresa inexistente o fuera
+    /// <summary>Consulta el estado en el SAT y actualiza la fila. Empresa inexistente o fuera
     /// del alcance de la sesión → 404, sin echo de la empresa.</summary>
     public async Task<IActionResult> OnPostVerificarAsync(int id, CancellationToken ct)
     {
@@ -150,8 +150,8 @@ public class IndexModel : PageModel
         return RedirectToPage(new { EmpresaId, Modalidad });
     }
 
-    /// <summary>Descarga los paquetes de un lote ya verificado (H11) y lo cierra (H12).
-    /// RF-09/RF-22: empresa inexistente o fuera del alcance de la sesión → 404.</summary>
+    /// <summary>Descarga los paquetes de un lote ya verificado y lo cierra.
+    /// Empresa inexistente o fuera del alcance de la sesión → 404.</summary>
     public async Task<IActionResult> OnPostDescargarAsync(int id, CancellationToken ct)
     {
         if (await ExigirEmpresaDelLoteAsync(id, ct) is null)
@@ -174,9 +174,9 @@ public class IndexModel : PageModel
         return RedirectToPage(new { EmpresaId, Modalidad });
     }
 
-    /// <summary>Corrige como reintento lo que quedó en error (H9): reintenta la solicitud, la verificación o la
+    /// <summary>Corrige como reintento lo que quedó en error: reintenta la solicitud, la verificación o la
     /// descarga según hasta dónde llegó el lote sin empezar de cero.
-    /// RF-09/RF-22: empresa inexistente o fuera del alcance de la sesión → 404.</summary>
+    /// Empresa inexistente o fuera del alcance de la sesión → 404.</summary>
     public async Task<IActionResult> OnPostReintentarAsync(int id, CancellationToken ct)
     {
         if (await ExigirEmpresaDelLoteAsync(id, ct) is null)
@@ -224,7 +224,7 @@ public class IndexModel : PageModel
     }
 
     /// <summary>Consulta el estado de una solicitud de retenciones/IP en el SAT y actualiza la fila.
-    /// RF-09/RF-22: empresa inexistente o fuera del alcance de la sesión → 404, sin echo de la empresa.</summary>
+    /// Empresa inexistente o fuera del alcance de la sesión → 404, sin echo de la empresa.</summary>
     public async Task<IActionResult> OnPostVerificarRetencionesAsync(int id, CancellationToken ct)
     {
         if (await ExigirEmpresaDeLoteRetencionesAsync(id, ct) is null)
@@ -244,7 +244,7 @@ public class IndexModel : PageModel
     }
 
     /// <summary>Descarga los paquetes de un lote de retenciones/IP ya verificado y lo lleva hasta Descargado.
-    /// RF-09/RF-22: empresa inexistente o fuera del alcance de la sesión → 404.</summary>
+    /// Empresa inexistente o fuera del alcance de la sesión → 404.</summary>
     public async Task<IActionResult> OnPostDescargarRetencionesAsync(int id, CancellationToken ct)
     {
         if (await ExigirEmpresaDeLoteRetencionesAsync(id, ct) is null)
@@ -268,7 +268,7 @@ public class IndexModel : PageModel
 
     /// <summary>Corrige como reintento un lote de retenciones/IP que quedó en error (o que se quedó Terminado sin
     /// haberse descargado) reintentando el paso según hasta dónde llegó, sin empezar de cero.
-    /// RF-09/RF-22: empresa inexistente o fuera del alcance de la sesión → 404.</summary>
+    /// Empresa inexistente o fuera del alcance de la sesión → 404.</summary>
     public async Task<IActionResult> OnPostReintentarRetencionesAsync(int id, CancellationToken ct)
     {
         if (await ExigirEmpresaDeLoteRetencionesAsync(id, ct) is null)
