@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace DescargaXML.Web.Pages.BuzonTributario;
 
-// `--RF-COMUNICADO-ENLACE--`: estrictamente https y dominio sat.gob.mx: el contrato no se convierte en un conductor de
+// Estrictamente https y dominio sat.gob.mx: el contrato no se convierte en un conductor de
 // sitios externos.
 public static class FormatoComunicado
 {

@@ -19,7 +19,7 @@ namespace DescargaXML.Web.Pages.BuzonTributario;
 
 /// <summary>
 /// Buzón tributario de una empresa: notificaciones por abrir, notificados, solicitudes y comunicados del SAT
-/// en el periodo elegido. Solo se ven las empresas propias (RF-AUTH-EMPRESAS-ASIGNADAS).
+/// en el periodo elegido. Solo se ven las empresas propias.
 /// </summary>
 public class IndexModel : PageModel
 {
@@ -62,7 +62,7 @@ public class IndexModel : PageModel
     public IReadOnlyList<NotificacionListada> Notificados { get; private set; } = Array.Empty<NotificacionListada>();
     public IReadOnlyList<SolicitudVista> Solicitudes { get; private set; } = Array.Empty<SolicitudVista>();
 
-    // `--RF-BUZON-COMUNICADOS--`: la vitrina del Buzón Tributario junto a las notificaciones.
+    // La vitrina del Buzón Tributario junto a las notificaciones.
     public IReadOnlyList<ComunicadoBuzon> Comunicados { get; private set; } = Array.Empty<ComunicadoBuzon>();
 
     public FiltrosResumenModel FiltrosResumen { get; private set; } =
@@ -160,7 +160,7 @@ public class IndexModel : PageModel
     }
 
     /// <summary>
-    /// `--RF-AUTH-EMPRESAS-ASIGNADAS--`: la empresa pedida se exige al usuario; sin empresa en la petición vale
+    /// La empresa pedida se exige al usuario; sin empresa en la petición vale
     /// la predeterminada del usuario, salvo que la vista ya venga filtrada.
     /// </summary>
     private async Task<int?> ResolverEmpresaAsync(CancellationToken ct)

@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 namespace DescargaXML.Web.Pages.Cuenta;
 
 /// <summary>
-/// Administra el segundo factor del usuario (ADR-0047): ver si está activo,
+/// Administra el segundo factor del usuario: ver si está activo,
 /// darlo de alta —con un código de prueba de su app de códigos— y desactivarlo
 /// con su contraseña. Sin restablecimiento en lote: yo no tengo su contraseña.
 /// </summary>
@@ -29,7 +29,7 @@ public class SegundoFactorModel(
     public string? Password { get; set; }
 
     /// <summary>
-    /// Lo exige un administrador (ADR-0050). Una sola regla para que
+    /// Lo exige un administrador. Una sola regla para que
     /// las vistas y el POST no se contradigan.
     /// </summary>
     public bool Exigido => cuenta.Resolver(User)?.SegundoFactorRequerido == true;
@@ -99,7 +99,7 @@ public class SegundoFactorModel(
         }
 
         // Recién confirmado el alta: la conexión también cuenta como segundo factor,
-        // y admite refrescos que pidan placa (PENDIENTE #77, ADR-0042).
+        // y admite refrescos que pidan placa.
         Response.Cookies.Append(
             SegundoFactorService.CookieFrescos,
             "1",

@@ -189,7 +189,7 @@ public class AmortizacionesModel : PageModel
             .ToListAsync(ct);
     }
 
-    /// <summary>Carga el PDF del reporte del Infonavit (ADR-008): interpreta, registra el lote
+    /// <summary>Carga el PDF del reporte del Infonavit: interpreta, registra el lote
     /// y deja los avisos listos para cuadrar el bimestre.</summary>
     public async Task<IActionResult> OnPostSubirAsync(int empresaId, IFormFile? archivo, CancellationToken ct)
     {
