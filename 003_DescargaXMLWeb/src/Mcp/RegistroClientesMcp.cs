@@ -32,34 +32,34 @@ namespace DescargaXML.Web.Mcp;
 /// </remarks>
 public static class RegistroClientesMcp
 {
-    /// <summary>Registros admitidos por origen y hora (documento 15 §6.3).</summary>
+    /// <summary>Registros admitidos por origen y hora.</summary>
     public const int RegistrosPorHoraPorOmision = 30;
 
     /// <summary>
-    /// Clientes registrados que se admiten a la vez (documento 15 §4.5).
+    /// Clientes registrados que se admiten a la vez.
     /// </summary>
     public const int MaximoClientes = 1000;
 
     /// <summary>
-    /// Días sin uso para borrar un cliente (documento 15 §4.5).
+    /// Días sin uso para borrar un cliente.
     /// </summary>
     public const int DiasSinUso = 30;
 
     /// <summary>
     /// Horas tras el registro en que se borra un cliente que nunca llegó a
-    /// autorizarse ni a usar un token (documento 15 §4.5).
+    /// autorizarse ni a usar un token.
     /// </summary>
     public const int HorasSinAutorizar = 24;
 
     /// <summary>
     /// Propiedad con la que cada cliente guarda el instante en que se
-    /// registró (documento 15 §4.5). Solo se limpian los clientes que la
+    /// registró. Solo se limpian los clientes que la
     /// llevan, es decir, los que registró esta ruta.
     /// </summary>
     public const string PropiedadCreado = "creado_utc";
 
     /// <summary>
-    /// Redirecciones que admite un registro (documento 15 §4.5).
+    /// Redirecciones que admite un registro.
     /// </summary>
     public const int TopeRedirecciones = 10;
 
@@ -68,7 +68,7 @@ public static class RegistroClientesMcp
         EstadoDireccionMcp estado, IEstadoLicencia licencia, TimeProvider reloj,
         ServicioConfiguracionMcp configuracion)
     {
-        // La función debe estar en pie (documento 15 §6.8). La ruta queda
+        // La función debe estar en pie. La ruta queda
         // fuera de RequireMcp -un cliente que registra no trae token- de
         // modo que aquí ha de aplicarse a mano, con la misma forma de
         // denegación: la respuesta es la de un destino sin función, sin
@@ -76,8 +76,8 @@ public static class RegistroClientesMcp
         var direccion = estado.Actual;
         if (!direccion.TieneDireccion)
             return Results.NotFound();
-        // Y la conexión con IA ha de estar disponible o en prueba (documento 28
-        // §3.3); si no, access_denied.
+        // Y la conexión con IA ha de estar disponible o en prueba;
+        // si no, access_denied.
         if (await AutorizacionMcp.MotivoNoDisponibleAsync(estado, licencia,
             ctx.RequestAborted) is not null)
             return Results.Json(new
@@ -116,7 +116,7 @@ public static class RegistroClientesMcp
         if (raiz.ValueKind != JsonValueKind.Object)
             return ErrorRegistro("invalid_client_metadata", "Se esperaba un objeto JSON.");
 
-        // Documento 15 §6.2: cada redirección ha de ser de una plataforma
+        // Cada redirección ha de ser de una plataforma
         // reconocida; redirecciones de varias plataformas son
         // invalid_redirect_uri.
         var redirecciones = Lista(raiz, "redirect_uris");
@@ -175,7 +175,7 @@ public static class RegistroClientesMcp
                 "Solo se admiten clientes públicos (none).");
 
         // Del nombre se quitan los caracteres de control y se recorta; solo
-        // cuando no queda nada se le pone uno (documento 15 §6.2).
+        // cuando no queda nada se le pone uno.
         var nombre = raiz.TryGetProperty("client_name", out var n) && n.ValueKind == JsonValueKind.String
             ? n.GetString() ?? "" : "";
         // Control characters are removed before trimming, so a name made only of them becomes
@@ -186,7 +186,7 @@ public static class RegistroClientesMcp
         // The default applies only when nothing is left after cleaning and trimming.
         if (nombre.Length == 0) nombre = "Cliente MCP";
 
-        // Documento 15 §6.8: la plataforma del cliente ha de estar permitida.
+        // La plataforma del cliente ha de estar permitida.
         if (!await configuracion.PlataformaPermitidaAsync(plataforma, ctx.RequestAborted))
         {
             await RegistrarRechazoPlataformaAsync(db, reloj, plataforma, nombre,
@@ -205,7 +205,7 @@ public static class RegistroClientesMcp
         // It scans every application on each registration.
         await LimpiarSinUsoAsync(db, apps, ahora, ctx.RequestAborted);
 
-        // Tope de clientes registrados a la vez (documento 15 §4.5).
+        // Tope de clientes registrados a la vez.
         if (await apps.CountAsync(ctx.RequestAborted) >= MaximoClientes)
             return Results.Json(new
             {
@@ -268,7 +268,7 @@ public static class RegistroClientesMcp
 
     /// <summary>
     /// Anota en el registro el rechazo de un cliente cuya plataforma no está
-    /// permitida (documento 15 §6.8), con su nombre y la IP de origen.
+    /// permitida, con su nombre y la IP de origen.
     /// </summary>
     private static async Task RegistrarRechazoPlataformaAsync(
         AppDbContext db, TimeProvider reloj, Plataforma plataforma, string nombre,
@@ -290,7 +290,7 @@ public static class RegistroClientesMcp
 
     /// <summary>
     /// Anota en el registro el rechazo de una redirección al registrar un
-    /// cliente (documento 15 §6.2), con el motivo y la IP de origen.
+    /// cliente, con el motivo y la IP de origen.
     /// </summary>
     private static async Task RegistrarRechazoRedireccionAsync(
         AppDbContext db, TimeProvider reloj, string motivo, System.Net.IPAddress? ip, CancellationToken ct)
@@ -344,7 +344,7 @@ public static class RegistroClientesMcp
 
     /// <summary>
     /// Da de baja los clientes que no se usan y los que nunca llegaron a
-    /// autorizarse (documento 15 §4.5).
+    /// autorizarse.
     /// </summary>
     /// <remarks>
     /// Un cliente registrado hace más de <see cref="HorasSinAutorizar"/> horas
@@ -389,7 +389,7 @@ public static class RegistroClientesMcp
     }
 
     /// <summary>
-    /// Cuándo se registró un cliente, donde lo guardó el registro (documento 15 §4.5).
+    /// Cuándo se registró un cliente, donde lo guardó el registro.
     /// </summary>
     private static DateTime? CreadoUtc(string? propiedades)
     {
