@@ -7,7 +7,7 @@ using System.Globalization;
 namespace DescargaXML.Core.Pendientes;
 
 /// <summary>
-/// Fuente Pendientes · Anticipos (v3.6.0). Encuentra los anticipos mal aplicados o sin terminar
+/// Fuente Pendientes · Anticipos. Encuentra los anticipos mal aplicados o sin terminar
 /// con el mismo motor del reporte Anticipos (<see cref="ReporteAnticipos"/>) y crea un pendiente
 /// por cada anticipo que NO queda Cerrado.
 ///

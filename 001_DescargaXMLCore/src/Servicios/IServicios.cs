@@ -3,7 +3,7 @@ using DescargaXML.Core.Dominio;
 namespace DescargaXML.Core.Servicios
 {
     /// <summary>La base de retenciones del ADD no existe o no se ha descargado para esta empresa
-    /// → el caller marca "Base ADD no disponible" en vez de tirar un error genérico (v3.29).</summary>
+    /// → el caller marca "Base ADD no disponible" en vez de tirar un error genérico.</summary>
     public sealed class BaseAddNoDisponibleException : Exception
     {
         /// <summary>
@@ -29,7 +29,7 @@ namespace DescargaXML.Core.Servicios
             => Task.FromResult<DocumentoAdd?>(null);
 
         /// <summary>Verifica si la base del ADD existe en el servidor: permite
-        /// distinguir "UUID no está en la base" de "base no existe" (v3.29).</summary>
+        /// distinguir "UUID no está en la base" de "base no existe".</summary>
         Task<bool> ExisteAddAsync(string guidEmpresa, CancellationToken ct) => Task.FromResult(false);
 
         /// <summary>Búsqueda de varios UUIDs. Devuelve solo los UUIDs encontrados, con la clave

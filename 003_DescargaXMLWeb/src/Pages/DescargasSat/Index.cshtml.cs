@@ -113,7 +113,7 @@ public class IndexModel : PageModel
     [BindProperty(SupportsGet = true)]
     public bool Filtrado { get; set; }
 
-    /// <summary>Filtro de empresa enviado por la URL (punto 14); al ejecutar una acción se reenvía para no perder el filtro.</summary>
+    /// <summary>Filtro de empresa enviado por la URL; al ejecutar una acción se reenvía para no perder el filtro.</summary>
     [BindProperty(SupportsGet = true)]
     public int? EmpresaId { get; set; }
 
@@ -383,7 +383,7 @@ public class IndexModel : PageModel
         List<int> alcance = EmpresaId is int ef ? new List<int> { ef } : await Acceso.RestringirAsync(null, ct);
         EmpresaFiltrada = EmpresaId is int id ? await _db.Empresas.AsNoTracking().FirstOrDefaultAsync(e => e.Id == id, ct) : null;
 
-        // v3.5: la bitácora ya no se filtra por tipo recibidas/emitidas — muestra ambos a la vez (con la modalidad y folio/UUID), destacando el del filtro.
+        // La bitácora ya no se filtra por tipo recibidas/emitidas — muestra ambos a la vez (con la modalidad y folio/UUID), destacando el del filtro.
         var cfdis = await _db.Lotes.Include(l => l.Empresa)
             .Where(l => alcance.Count == 0 || alcance.Contains(l.EmpresaId))
             .Where(l => Modalidad == null || l.Modalidad == Modalidad)
