@@ -19,7 +19,7 @@ namespace DescargaXML.Core.PortalSat;
 /// </param>
 /// <param name="BuzonSinActivar">
 /// <c>true</c> cuando el login IDC fracasó porque el buzón del SAT aún
-/// no está activado (SAT-904). Permite que el orquestador distinga ese
+/// no está activado. Permite que el orquestador distinga ese
 /// caso —en el que es razonable caer a la ruta web de rastreo IMSS— de
 /// un fallo de paso 2 cualquiera o de un captcha inválido, donde no
 /// tendría sentido.

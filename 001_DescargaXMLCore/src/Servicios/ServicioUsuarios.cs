@@ -228,7 +228,7 @@ public sealed class ServicioUsuarios
         return await GuardarCorreoUnicoAsync(ct);
     }
 
-    // Solo un administrador activo lo da o lo quita, sobre la ficha del usuario (PLAN-023). Defensa en
+    // Solo un administrador activo lo da o lo quita, sobre la ficha del usuario. Defensa en
     // el servicio, no solo en la pantalla.
     public async Task<ResultadoUsuario> EstablecerPuedeConectarIaAsync(int usuarioId, bool permitido,
         int actorId, CancellationToken ct)
@@ -287,7 +287,7 @@ public sealed class ServicioUsuarios
         return ResultadoUsuario.Ok();
     }
 
-    // La ficha de la gestión (PLAN-022): cuánta carga pesa sobre un usuario antes de tenerlo delante.
+    // La ficha de la gestión: cuánta carga pesa sobre un usuario antes de tenerlo delante.
     public async Task<CargaUsuario> CargaDeAsync(int usuarioId, CancellationToken ct)
     {
         // The team name is null when the user supervises no team. Closed tasks are not counted.
@@ -445,8 +445,8 @@ public sealed class ServicioUsuarios
             var reasignados = 0;
             if (pedidos.Count > 0)
             {
-                // El traspaso es una operación DEL USUARIO, con id y no «operación del sistema»
-                // (PLAN-026): el historial del pendiente debe decir por quién se movió. La visibilidad
+                // El traspaso es una operación DEL USUARIO, con id y no «operación del sistema»:
+                // el historial del pendiente debe decir por quién se movió. La visibilidad
                 // se resuelve POR EMPRESA.
                 var accion = new UsuarioAccion(actorId, actorNombre);
                 // Visibility is only computed when a destination was given. A null here sends
@@ -628,7 +628,7 @@ public sealed class ServicioUsuarios
         return true;
     }
 
-    // Los dos ajustes del aviso que el propio usuario decide (PLAN-016). null si quedó aplicado; el
+    // Los dos ajustes del aviso que el propio usuario decide. null si quedó aplicado; el
     // texto del motivo si no, para la página.
     public async Task<string?> GuardarAvisosAsync(int usuarioId, FrecuenciaAvisos frecuencia,
         bool baja, bool media, CancellationToken ct)

@@ -45,7 +45,7 @@ internal static class PaginasOAuthMcp
         ocultos.Append($"<input type=\"hidden\" name=\"{Codificador.Encode(campoAntiforgery)}\"" +
             $" value=\"{Codificador.Encode(tokenAntiforgery)}\" />");
 
-        // Lo que el visitante declara como cliente no vale para atribuir nada (ADM-05).
+        // Lo que el visitante declara como cliente no vale para atribuir nada.
         var cliente = plataforma == Plataforma.Local;
         // For a local client the label is fixed text. The name the client declares appears only as
         // a declaration and never picks the platform.

@@ -52,7 +52,7 @@ public static class PlataformasMcp
     /// <summary>Clasifica una redirección por su patrón, nunca por lo que el cliente diga de sí
     /// mismo. La URI debe ser canónica (la forma ya decodificada, sin % ni segmentos ni hosts que
     /// el cliente ligero trata distinto que el servidor), usar https sin usuario ni consulta en el
-    /// puerto por defecto; las loopback, sin excepciones, las comparte Codex (MCP-03).</summary>
+    /// puerto por defecto; las loopback, sin excepciones, las comparte Codex.</summary>
     public static Plataforma? Clasificar(string uri)
     {
         // A backslash is rejected because some parsers treat it as a slash.
@@ -85,11 +85,11 @@ public static class PlataformasMcp
         return null;
     }
 
-    /// <summary>Que la uri no pueda decir una cosa al servidor y otra a quien la abra (MCP-03).</summary>
+    /// <summary>Que la uri no pueda decir una cosa al servidor y otra a quien la abra.</summary>
     private static bool EsCanonica(string uri, Uri u) => string.Equals(uri, u.AbsoluteUri, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Plataforma común a todas las redirecciones de un cliente; si alguna no se reconoce
-    /// o apuntan a plataformas distintas, no hay plataforma (MCP-03).</summary>
+    /// o apuntan a plataformas distintas, no hay plataforma.</summary>
     public static Plataforma? DeRedirecciones(IEnumerable<string> redirecciones)
     {
         // An empty list yields null.

@@ -7,7 +7,7 @@ using ModelContextProtocol.Server;
 namespace DescargaXML.Web.Mcp;
 
 /// <summary>
-/// Prompt de la contabilización: siembra el contexto y señala el método en vez de copiarlo (SPEC-08/E-18).
+/// Prompt de la contabilización: siembra el contexto y señala el método en vez de copiarlo.
 /// </summary>
 [McpServerPromptType]
 public sealed class PromptsContabilizacionMcp

@@ -5,7 +5,7 @@ namespace DescargaXML.Core.Reportes.Relacionados;
 /// <summary>
 /// Liga de la cadena a sus documentos visibles. En la raíz las ligas son las
 /// del propio CFDI (n:N, sin marca de B); para un relacionado implícito se
-/// arman del otro lado con la dirección invertida. SME-1161.
+/// arman del otro lado con la dirección invertida.
 /// Origen tiene su valor por defecto para que las referencias que no exponen
 /// el origen sigan compilando sin cambio.
 /// </summary>

@@ -4,7 +4,6 @@ namespace DescargaXML.Core.Reportes.Relacionados;
 
 /// <summary>
 /// Fila cruda de la tabla CFDI_Relacion.
-/// SME-1161.
 /// </summary>
 public sealed record LigaCruda(
     int RelacionId,

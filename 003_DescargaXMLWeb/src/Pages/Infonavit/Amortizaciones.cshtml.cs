@@ -123,7 +123,7 @@ public class AmortizacionesModel : PageModel
         // When the filter was submitted with no company chosen, the user's default is not
         // substituted and the page stays empty.
         if (Filtrado) return null;
-        // Sin empresa elegida y sin atravesar nada: la predeterminada del usuario (ADM-1.7).
+        // Sin empresa elegida y sin atravesar nada: la predeterminada del usuario.
         var ids = await new ServicioEmpresaPredeterminada(_db)
             .ResolverAsync(UsuarioActual.Id(User), [], filtrado: false, ct);
         // The first non-zero id wins. An empty list or a list of only zeros yields null, so no

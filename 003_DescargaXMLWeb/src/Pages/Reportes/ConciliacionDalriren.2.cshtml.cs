@@ -48,7 +48,7 @@ public class ConciliacionDalrirenModel : ReporteDalrirenPaginaBase
         // Sólo el primer filtro lleva valor por omisión. El otro empieza vacío: fijarle
         // también un valor lo dejaría activo aunque el usuario no lo haya tocado, y en una
         // página abierta por primera vez con carga encima ("cargar → explorar") elegirlos
-        // enlazados además impediría escoger motivos de más de un documento (ADDE-94).
+        // enlazados además impediría escoger motivos de más de un documento.
         if (CargarPagina() && FiltrosVacios())
         {
             // Clearing the company makes the default view span every company, with only the motive
@@ -60,7 +60,7 @@ public class ConciliacionDalrirenModel : ReporteDalrirenPaginaBase
 
     /// <summary>
     /// Resuelve las preferencias de este usuario. Opera sobre la cuenta, que es la huella
-    /// del sobre de sesión (ADDE-93).
+    /// del sobre de sesión.
     /// </summary>
     protected override PreferenciasReporteConciliacion ResolverPreferencias(ClaimsPrincipal usuario)
     {
