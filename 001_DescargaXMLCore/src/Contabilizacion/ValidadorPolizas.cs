@@ -7,7 +7,7 @@ namespace DescargaXML.Core.Contabilizacion;
 /// <summary>
 /// El paso 1.5: comprueba cada póliza armada con lo que hay en la base destino elegida y separa
 /// las que pasan de las rechazadas. Puro — sin EF ni SQL; recibe el catálogo, los proveedores, los
-/// segmentos y los CFDI ya consultados. La capa de aplicación (Tarea 11) llena los datos y escribe
+/// segmentos y los CFDI ya consultados. La capa de aplicación llena los datos y escribe
 /// el resultado.
 ///
 /// <para>Qué revisa (orden fijado en el plan):</para>
