@@ -93,7 +93,6 @@ public sealed class AplicadorMetadataCancelaciones
                 && r.FechaCancelacion is not null)
             .GroupBy(r => r.Uuid, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key.ToUpperInvariant(), g => g.Max(r => r.FechaCancelacion!.Value));
-        var reloj = _reloj;
 
         var canceladosEnApp = 0;
         var fechasGuardadas = 0;
@@ -137,7 +136,7 @@ public sealed class AplicadorMetadataCancelaciones
                 if (!cfdi.EsCancelado)
                 {
                     cfdi.EsCancelado = true;
-                    cfdi.FechaDeteccionCancelacionUtc = reloj.GetUtcNow().UtcDateTime;
+                    cfdi.FechaDeteccionCancelacionUtc = _reloj.GetUtcNow().UtcDateTime;
                     canceladosEnApp++;
                 }
 
