@@ -147,7 +147,7 @@ public sealed class ServicioVisorSatPortal : IDocumentoPortalSat
         var avisos = new List<string>();
         var huboIlegible = false;       // respuestas del SAT que no se pudieron leer
         var filas = 0;
-        var algo = false;
+        var algoGuardado = false;
 
         // Facturas: por cada ejercicio, las combinaciones válidas se borran y rellenan juntas.
         foreach (var grupo in r.Facturas.GroupBy(f => f.Ejercicio).OrderBy(g => g.Key))
@@ -209,7 +209,7 @@ public sealed class ServicioVisorSatPortal : IDocumentoPortalSat
                 }
                 // Only committed rows are counted. A year whose save failed adds nothing.
                 filas += nuevas.Count;
-                algo = true;
+                algoGuardado = true;
             }
         }
 
@@ -235,11 +235,11 @@ public sealed class ServicioVisorSatPortal : IDocumentoPortalSat
             try
             {
                 // Each year commits in its own transaction. If a later year fails, the earlier
-                // year stays marked, but noAplica and algo stay false.
+                // year stays marked, but noAplica and algoGuardado stay false.
                 foreach (var ejercicio in ejercicios)
                     await MarcarNominaNoAplicaAsync(empresaId, ejercicio, ahora, ct);
                 noAplica = true;
-                algo = true;
+                algoGuardado = true;
             }
             catch (DbUpdateException ex)
             {
@@ -291,11 +291,11 @@ public sealed class ServicioVisorSatPortal : IDocumentoPortalSat
                 // Counts only months actually written. A year saved without detail adds zero
                 // months but still counts as saved.
                 meses += detalle?.Count ?? 0;
-                algo = true;
+                algoGuardado = true;
             }
         }
 
-        return new Guardado(filas, meses, noAplica, algo, avisos, huboIlegible);
+        return new Guardado(filas, meses, noAplica, algoGuardado, avisos, huboIlegible);
     }
 
     private static VisorFactura NuevaFactura(int empresaId, RespuestaFacturasVisor resp,
