@@ -44,7 +44,7 @@ public class IndexModel(
     public IReadOnlyList<FilaDeclaraciones> Filas { get; private set; } = [];
     public IReadOnlyList<TarjetaResumen> Tarjetas { get; private set; } = [];
     public FiltrosResumenModel FiltrosResumen { get; private set; } =
-        new FiltrosResumenModel(Array.Empty<ChipFiltro>(), "dx-filtros", 0, false, "/Declaraciones");
+        new FiltrosResumenModel(Array.Empty<ChipFiltro>(), "dx-filtros", 0, false, Ruta);
     public ListaVaciaModel? ListaVacia { get; private set; }
     public string? Aviso { get; private set; }
 

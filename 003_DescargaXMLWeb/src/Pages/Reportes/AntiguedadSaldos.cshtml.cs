@@ -99,7 +99,7 @@ public class AntiguedadSaldosModel : PageModel
     public IReadOnlyList<TarjetaResumen> Tarjetas { get; private set; } = [];
 
     public FiltrosResumenModel FiltrosResumen { get; private set; } = new(
-        Array.Empty<ChipFiltro>(), "dx-filtros", 0, false, "/Reportes/AntiguedadSaldos");
+        Array.Empty<ChipFiltro>(), "dx-filtros", 0, false, Ruta);
 
     public ListaVaciaModel? ListaVacia { get; private set; }
 

@@ -28,10 +28,10 @@ public sealed record FiltrosImportacionIva(
 	public const string ClaveTraido = "TRAIDO";
 
 	/// <summary>
-	/// These keys must match ClaveIva and ClaveIvaPrev, which Concepto returns.
+	/// These keys are ClaveIva and ClaveIvaPrev, which Concepto returns.
 	/// </summary>
 	public static IReadOnlyList<OpcionLista> OpcionesConceptos { get; } =
-		[new("IVA", "IVA", "iva"), new("IVAPREV", "IVA PREV", "iva prev prevalidacion")];
+		[new(ClaveIva, "IVA", "iva"), new(ClaveIvaPrev, "IVA PREV", "iva prev prevalidacion")];
 
 	public static IReadOnlyList<OpcionLista> OpcionesEntra { get; } = [new("SI", "Sí", "si"), new("NO", "No", "no")];
 
@@ -40,7 +40,7 @@ public sealed record FiltrosImportacionIva(
 			.Select(d => new OpcionLista(d.ToString().ToUpperInvariant(), TextosIva.Destino(d), TextosIva.Destino(d).ToLowerInvariant()))];
 
 	public static IReadOnlyList<OpcionLista> OpcionesOrigenes { get; } =
-		[new("MES", "Del mes", "del mes"), new("TRAIDO", "Traído de otro mes", "traido de otro mes")];
+		[new(ClaveDelMes, "Del mes", "del mes"), new(ClaveTraido, "Traído de otro mes", "traido de otro mes")];
 
 	/// <summary>
 	/// Only this exact label counts as IVA PREV. Any other row, whatever its label, is IVA.
