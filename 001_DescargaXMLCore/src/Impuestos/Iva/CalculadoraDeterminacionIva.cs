@@ -37,22 +37,22 @@ public static class CalculadoraDeterminacionIva
 
         // Emitidas incluidas (sin tipo de cambio faltante ni equivalencia inválida).
         var recibidas = e.Renglones
-            .Where(r => r.Lado == LadoIva.Emitido && KPI_Incluido(r))
+            .Where(r => r.Lado == LadoIva.Emitido && Incluido(r))
             .ToList();
 
         // Cifras separadas: traslado por tasa y retención al contribuyente.
-        var traslado16 = recibidas.Sum(r => r.Iva16 * KPI_Fraccion(r));
-        var traslado8 = recibidas.Sum(r => r.Iva8 * KPI_Fraccion(r));
-        var trasladoOtras = recibidas.Sum(r => r.IvaOtras * KPI_Fraccion(r));
-        var retenidoContribuyente = recibidas.Sum(r => r.IvaRetenido * KPI_Fraccion(r));
+        var traslado16 = recibidas.Sum(r => r.Iva16 * FraccionConSigno(r));
+        var traslado8 = recibidas.Sum(r => r.Iva8 * FraccionConSigno(r));
+        var trasladoOtras = recibidas.Sum(r => r.IvaOtras * FraccionConSigno(r));
+        var retenidoContribuyente = recibidas.Sum(r => r.IvaRetenido * FraccionConSigno(r));
 
         // Proporción: bases gravadas (incluida tasa 0) entre bases gravadas,
         // exentas y sin objeto; los renglones fuera del factor no cuentan.
         var pivote = recibidas.Where(r => !r.FueraDelFactor).ToList();
         // Example: Base16 800 and Base0 200, plus 250 exempt, give 1000 / 1250 = 0.8.
-        var baseTotalPivote = pivote.Sum(r => (r.Base16 + r.Base8 + r.BaseOtras + r.Base0) * KPI_Fraccion(r));
+        var baseTotalPivote = pivote.Sum(r => (r.Base16 + r.Base8 + r.BaseOtras + r.Base0) * FraccionConSigno(r));
         var denominadorFactor = baseTotalPivote
-                                + pivote.Sum(r => (r.BaseExenta + r.BaseNoObjeto) * KPI_Fraccion(r));
+                                + pivote.Sum(r => (r.BaseExenta + r.BaseNoObjeto) * FraccionConSigno(r));
 
         // Factor de acreditamiento.
         decimal factor;
@@ -104,8 +104,8 @@ public static class CalculadoraDeterminacionIva
 
         foreach (var r in e.Renglones)
         {
-            var incluido = KPI_Incluido(r);
-            var traslado = incluido ? r.IvaTrasladado * KPI_Fraccion(r) : 0m;
+            var incluido = Incluido(r);
+            var traslado = incluido ? r.IvaTrasladado * FraccionConSigno(r) : 0m;
 
             // Emitted rows keep their signed transfer in the detail but add nothing to the
             // creditable totals. Excluded rows carry 0.
@@ -144,7 +144,7 @@ public static class CalculadoraDeterminacionIva
             noAcreditable += noAcreditableRenglon;
 
             // Retención a la misma fracción; nunca mayor que el traslado.
-            var retencion = r.IvaRetenido * KPI_Fraccion(r);
+            var retencion = r.IvaRetenido * FraccionConSigno(r);
             // The retention is capped at the size of the transfer, takes the transfer's sign and
             // uses the same fraction. Example: transfer 160, retention 200 and fraction 0.5 give
             // 80. A zero transfer gives 0.
@@ -218,12 +218,12 @@ public static class CalculadoraDeterminacionIva
     }
 
     // No incluido, sin tipo de cambio o con equivalencia inválida queda fuera.
-    internal static bool KPI_Incluido(RenglonIva r) =>
+    internal static bool Incluido(RenglonIva r) =>
         r.Incluir && !r.SinTipoCambio && !r.EquivalenciaInvalida;
 
     /// <summary>
     /// This is the row's signed share. Example: Signo -1 and Fraccion 0.5 give -0.5, so those
     /// amounts subtract.
     /// </summary>
-    internal static decimal KPI_Fraccion(RenglonIva r) => r.Signo * r.Fraccion;
+    internal static decimal FraccionConSigno(RenglonIva r) => r.Signo * r.Fraccion;
 }
