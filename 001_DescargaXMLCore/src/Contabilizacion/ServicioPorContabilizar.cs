@@ -132,7 +132,7 @@ public sealed class ServicioPorContabilizar
     private async Task<List<CfdiDescargado>> CandidatosAsync(Empresa empresa, DateOnly desde, DateOnly hasta, CancellationToken ct)
     {
         DateTime inicio = desde.ToDateTime(TimeOnly.MinValue);
-        DateTime finExclusivo = hasta.ToDateTime(TimeOnly.MinValue);
+        DateTime finInclusivo = hasta.ToDateTime(TimeOnly.MinValue);
         // The in-memory order below must stay fixed so that Skip/Take returns the same pages
         // between calls. The UUID breaks ties between CFDIs with the same flow date.
         List<CfdiDescargado> encontrados = await _db.Cfdis.AsNoTracking()
@@ -141,7 +141,7 @@ public sealed class ServicioPorContabilizar
                     || c.TipoComprobante == "E"
                     || c.TipoComprobante == "P"
                     || c.TipoComprobante == "N"))
-            .PorPeriodoFlujo(inicio, finExclusivo)
+            .PorPeriodoFlujo(inicio, finInclusivo)
             .ToListAsync(ct);
         // Orden fijo: fecha de flujo y, para desempatar, el UUID.
         return encontrados

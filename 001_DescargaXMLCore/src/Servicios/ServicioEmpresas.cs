@@ -213,10 +213,10 @@ public sealed class ServicioEmpresas(
             empresa = await _db.Empresas.FirstOrDefaultAsync(e => e.Id == datos.Id, ct)
                 ?? throw new InvalidOperationException("No se encontró la empresa a editar.");
             // In an edit the e.firma is validated when a .cer, .key or password arrives or the RFC changes.
-            var cerambio = datos.Cer is { Length: > 0 } || datos.Key is { Length: > 0 }
+            var cambioEfirma = datos.Cer is { Length: > 0 } || datos.Key is { Length: > 0 }
                 || !string.IsNullOrEmpty(datos.PasswordLlave)
                 || !string.Equals(empresa.Rfc, rfc, StringComparison.Ordinal);
-            if (cerambio)
+            if (cambioEfirma)
             {
                 ValidarEfirma(datos, empresa, rfc);
             }

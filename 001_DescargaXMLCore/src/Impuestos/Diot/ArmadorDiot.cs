@@ -377,9 +377,9 @@ public static class ArmadorDiot
             avisos.Add(new AvisoDiot(TipoAvisoDiot.FueraDelArchivo, TextosDiot.Fuera(f), f.Rfc));
 
         // Residuo del redondeo a pesos del IVA acreditable de los renglones del archivo.
-        var ivaTutti = llevan.Sum(d => d.Rubros.Values.Sum(m =>
+        var ivaEnPesos = llevan.Sum(d => d.Rubros.Values.Sum(m =>
             Pesos(m.AcreditableGravadas) + Pesos(m.AcreditableProporcion)));
-        var residuoIva = ivaTutti - cuadre.AcreditableDiot;
+        var residuoIva = ivaEnPesos - cuadre.AcreditableDiot;
 
         return new ResultadoDiot(det.Anio, det.Mes, e.Cerrado, llevan, fuera, cuadre, avisos, sinRevisar, residuoIva);
     }
@@ -506,11 +506,11 @@ public static class ArmadorDiot
             return nc.O == 0 ? null : (r.BaseOtras * s, 0m, 0m, nc.O);
         }
         var ac = Partir(x.Acreditable + x.Diferido, r);
-        var nc2 = Partir(x.NoAcreditable, r);
+        var noAcreditable = Partir(x.NoAcreditable, r);
         var destino = destinoEfectivo(r.Destino);
-        Repartir(d.Rubros[RubroDiot.Tasa16], destino, ac.G, nc2.G);
-        Repartir(d.Rubros[rubro8], destino, ac.S, nc2.S);
-        return ac.O == 0 && nc2.O == 0 ? null : (r.BaseOtras * s, ac.O, nc2.O, 0m);
+        Repartir(d.Rubros[RubroDiot.Tasa16], destino, ac.G, noAcreditable.G);
+        Repartir(d.Rubros[rubro8], destino, ac.S, noAcreditable.S);
+        return ac.O == 0 && noAcreditable.O == 0 ? null : (r.BaseOtras * s, ac.O, noAcreditable.O, 0m);
     }
 
     static void Base(MontosRubroDiot rubro, decimal v)
