@@ -76,7 +76,7 @@ public sealed class RedireccionHttpsLocal
 
         // Port 443 is the HTTPS default and is left out of the URL; port 8443, for example, adds
         // ":8443" right after the domain.
-        string puerto = configuracion.Puerto == 443 ? "" : $":{configuracion.Puerto}";
+        string puerto = configuracion.Puerto == ReglasCertificadoHttps.PuertoHttpsEstandar ? "" : $":{configuracion.Puerto}";
         // The path base, path and query are appended as received; the query is empty or starts
         // with "?", so no separator is added.
         return $"https://{configuracion.Dominio}{puerto}{pathBase}{path}{query}";

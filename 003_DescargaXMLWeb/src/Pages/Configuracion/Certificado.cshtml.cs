@@ -36,7 +36,7 @@ public class CertificadoModel : PageModel
         _logger = logger;
         Config = new ConfiguracionHttps();
         // Shown only until OnGetAsync loads the saved port.
-        FormPuerto = 8443;
+        FormPuerto = ConfiguracionHttps.PuertoPorOmision;
     }
 
     public ConfiguracionHttps Config { get; private set; }
