@@ -44,7 +44,7 @@ public static class RutasAlmacen
     public static string Pdf(string rfc, string carpeta, TipoArchivoAlmacen tipo, string nombreArchivo) =>
         $"{Raiz}/{Limpiar(rfc)}/{carpeta}/{CarpetaTipo(tipo)}/{Limpiar(nombreArchivo)}";
 
-    /// <summary>Sustituye la extension por <c>_n</c> + extension para el plan A de colision (22.B3).</summary>
+    /// <summary>Sustituye la extension por <c>_n</c> + extension para el plan A de colision.</summary>
     public static string ConSufijo(string ruta, int n)
     {
         // Only a dot after the last slash counts as an extension. With n = 2,
@@ -79,10 +79,10 @@ public static class RutasAlmacen
         return limpio.Length == 0 ? "_" : limpio;
     }
 
-    /// <summary>Filas ya migradas a esta ruta no se vuelven a mover (22.B5).</summary>
+    /// <summary>Filas ya migradas a esta ruta no se vuelven a mover.</summary>
     public static bool EsRutaNueva(string? ruta) => ruta?.StartsWith(Raiz + "/", StringComparison.Ordinal) == true;
 
-    /// <summary>Mes de la carpeta, hasta con el plan A (<c>_1</c>) y tolerando el periodo anual del IVA (22.B3.3).</summary>
+    /// <summary>Mes de la carpeta, hasta con el plan A (<c>_1</c>) y tolerando el periodo anual del IVA.</summary>
     public static DateOnly MesDeCarpeta(string carpeta) =>
         carpeta.EndsWith(SufijoAnual, StringComparison.Ordinal)
             ? new DateOnly(int.Parse(carpeta[..4]), 12, 1)

@@ -1,7 +1,7 @@
 namespace DescargaXML.Core.Almacen;
 
 /// <summary>
-/// Columnas <c>byte[]</c> que la conversion del almacen de archivos deja sin uso (22.E.7). El script SQL que las
+/// Columnas <c>byte[]</c> que la conversion del almacen de archivos deja sin uso. El script SQL que las
 /// retira en el cliente se genera de esta misma lista, asi la migracion y el guion nunca se desalinean.
 ///
 /// Cada sentencia va dentro de <c>EXEC</c>, de modo que el lote compila aunque la columna ya no exista.

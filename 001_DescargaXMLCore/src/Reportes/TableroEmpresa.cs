@@ -180,14 +180,14 @@ public sealed class TableroEmpresa
 
     private static TopContrapartes Top(IReadOnlyList<CfdiDescargado> cfdis, string rfc, bool clientes, bool conImpuestos)
     {
-        // La contraparte es del otro lado, y una operación consigo misma no es venta ni compra
-        // (§9). Sin nombre del contacto, el RFC agrupa — salvo el genérico, que no identifica
-        // a nadie (§2.7): entonces cada alta se cuenta aparte.
+        // La contraparte es del otro lado, y una operación consigo misma no es venta ni compra.
+        // Sin nombre del contacto, el RFC agrupa — salvo el genérico, que no identifica
+        // a nadie: entonces cada alta se cuenta aparte.
         string Rfc(CfdiDescargado c) => clientes ? c.RfcReceptor : c.RfcEmisor;
         string? Nombre(CfdiDescargado c) => clientes ? c.NombreReceptor : c.NombreEmisor;
 
         var importe = ImporteIe(conImpuestos);
-        // Lo cobrado se suma restando las notas de crédito (§5.11).
+        // Lo cobrado se suma restando las notas de crédito.
         var todos = cfdis
             .Where(c => EsDe(clientes ? c.RfcEmisor : c.RfcReceptor, rfc) && !EsDe(Rfc(c), rfc))
             .GroupBy(c =>
@@ -218,7 +218,7 @@ public sealed class TableroEmpresa
 
     /// <summary>
     /// Traslados del periodo filtrados al RFC de la empresa: los que emitió cuentan como
-    /// transportista, y con el RFC de la empresa como receptor, también como cliente (§9).
+    /// transportista, y con el RFC de la empresa como receptor, también como cliente.
     /// Respetan los usos elegidos y los estatus vigentes, igual que el resto del tablero: un traslado
     /// oculto o el que el SAT ya no tiene vigente no es el servicio "hecho o recibido".
     /// </summary>

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace DescargaXML.Core.Servicios;
 
-/// <summary>Una fila del paquete de metadatos del SAT (layout §2.1.3 del PRD).</summary>
+/// <summary>Una fila del paquete de metadatos del SAT.</summary>
 public sealed record RegistroMetadata(
     string Uuid, string RfcEmisor, string RfcReceptor, DateTime FechaEmision, decimal Monto,
     Dominio.EstadoComprobante Estatus, DateTime? FechaCancelacion = null, string? EfectoComprobante = null);
@@ -15,7 +15,7 @@ public sealed record ResultadoLecturaMetadata(IReadOnlyList<RegistroMetadata> Re
 ///
 /// Los archivos de metadatos llevan encabezado, así que se leen por NOMBRE de columna y no por
 /// posición: da lo mismo que el SAT cambie el orden o anexe columnas más adelante. Si faltan las
-/// columnas obligatorias, se usa el layout posicional oficial del SAT (PRD §2.1.3).
+/// columnas obligatorias, se usa el layout posicional oficial del SAT.
 /// </summary>
 public static class LectorPaqueteMetadata
 {
