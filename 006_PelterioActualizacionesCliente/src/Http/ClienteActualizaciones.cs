@@ -9,7 +9,7 @@ using Pelterio.Actualizaciones.Cliente.Contrato;
 namespace Pelterio.Actualizaciones.Cliente.Http;
 
 /// <summary>
-/// Cliente HTTP del servidor de actualizaciones (spec §6): las llamadas v1 bajo api/v1 con
+/// Cliente HTTP del servidor de actualizaciones: las llamadas v1 bajo api/v1 con
 /// la credencial del canal en el encabezado Authorization.
 /// Cada llamada devuelve el resultado del servidor; los fallos de conexión no lanzan — vuelven en el resultado.
 /// </summary>
@@ -28,7 +28,7 @@ public sealed class ClienteActualizaciones
         _http = http;
     }
 
-    /// <summary>Consulta versiones respecto de <paramref name="instalada"/> (spec §6.2).</summary>
+    /// <summary>Consulta versiones respecto de <paramref name="instalada"/>.</summary>
     public Task<ResultadoServidor<RespuestaConsulta>> ConsultarAsync(
         string credencial, VersionProducto instalada, CancellationToken ct = default)
     {
@@ -112,7 +112,7 @@ public sealed class ClienteActualizaciones
     internal const string MensajeHashNoCoincide =
         "El archivo descargado no coincide con su SHA-256.";
 
-    /// <summary>Aprueba la actualización a <paramref name="version"/> (spec §6.3).</summary>
+    /// <summary>Aprueba la actualización a <paramref name="version"/>.</summary>
     public Task<ResultadoServidor<RespuestaAprobacion>> AprobarAsync(
         string credencial, string version, CancellationToken ct = default)
     {
@@ -121,7 +121,7 @@ public sealed class ClienteActualizaciones
         return EnviarJsonAsync<RespuestaAprobacion>(mensaje, ct);
     }
 
-    /// <summary>Reporta cómo terminó la instalación (spec §6.4).</summary>
+    /// <summary>Reporta cómo terminó la instalación.</summary>
     public async Task<ResultadoServidor<Recibido>> ReportarAsync(
         string credencial, string version, SolicitudReporte solicitud, CancellationToken ct = default)
     {
@@ -202,7 +202,7 @@ public sealed class ClienteActualizaciones
     }
 
     /// <summary>
-    /// Traduce una respuesta no exitosa (error unificado del spec §6.1) a <see cref="ResultadoServidor{T}"/>:
+    /// Traduce una respuesta no exitosa (error unificado) a <see cref="ResultadoServidor{T}"/>:
     /// si el cuerpo trae el sobre de error (content-type JSON), el error; si no (p. ej. un 403 o 404 que
     /// no cumple el contrato), un fallo por código de estado.
     /// </summary>

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace Pelterio.Actualizaciones.Cliente.Instalacion;
 
-/// <summary>instalacion.json (spec §5.5): lo que dejó el instalador.</summary>
+/// <summary>instalacion.json: lo que dejó el instalador.</summary>
 public sealed record ConfiguracionAgente(
     string? Version,
     DateTimeOffset? InstaladoEl,
