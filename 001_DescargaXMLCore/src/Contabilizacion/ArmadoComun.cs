@@ -375,6 +375,14 @@ internal static class ArmadoComun
     internal static string Tipo(CfdiDescargado cfdi) => (cfdi.TipoComprobante ?? "").Trim().ToUpperInvariant();
 
     /// <summary>
+    /// The CFDI carries taxes but its breakdown (Impuestos) was not loaded, so the entry would lack
+    /// their amounts.
+    /// </summary>
+    internal static bool SinDesgloseCargado(CfdiDescargado cfdi) =>
+        cfdi.Impuestos.Count == 0 && cfdi.Total != cfdi.Subtotal
+        && (cfdi.ImpuestosTrasladados is not (null or 0m) || cfdi.ImpuestosRetenidos is not (null or 0m));
+
+    /// <summary>
     /// The text is cut at the field length with no marker.
     /// </summary>
     internal static string Recortar(string valor, int longitud) => valor.Length <= longitud ? valor : valor[..longitud];

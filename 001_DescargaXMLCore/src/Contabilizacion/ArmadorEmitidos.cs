@@ -166,8 +166,7 @@ public static class ArmadorEmitidos
                 [new("forma de la nota de crédito", MotivoFormaNota)]);
 
         // Sin el desglose cargado no hay IVA ni tasa de IVA a la que mapearlo.
-        if (cfdi.Impuestos.Count == 0 && cfdi.Total != cfdi.Subtotal
-            && (cfdi.ImpuestosTrasladados is not (null or 0m) || cfdi.ImpuestosRetenidos is not (null or 0m)))
+        if (ArmadoComun.SinDesgloseCargado(cfdi))
         {
             return new ArmadoComun.Fallo(
                 "el CFDI no trae su desglose de impuestos cargado",

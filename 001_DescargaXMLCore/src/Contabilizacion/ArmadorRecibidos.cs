@@ -190,8 +190,7 @@ public static class ArmadorRecibidos
 
         // Si el desglose no vino cargado y el CFDI sí trae impuestos, la
         // póliza saldría sin los importes y se dirá.
-        if (cfdi.Impuestos.Count == 0 && cfdi.Total != cfdi.Subtotal
-            && (cfdi.ImpuestosTrasladados is not (null or 0m) || cfdi.ImpuestosRetenidos is not (null or 0m)))
+        if (ArmadoComun.SinDesgloseCargado(cfdi))
             return new ArmadoComun.Fallo("el CFDI no trae su desglose de impuestos cargado", [new(
                 "desglose de impuestos", "hay que cargar Impuestos (Include) al leer el CFDI")]);
 
