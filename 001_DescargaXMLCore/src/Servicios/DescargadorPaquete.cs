@@ -195,9 +195,9 @@ public sealed class DescargadorPaquete
     {
       // A failed save leaves its changes pending, and saving them again would fail the same way:
       // they are discarded, keeping only the lot, so the error can be recorded.
-      foreach (var registro in _db.ChangeTracker.Entries().ToList())
+      if (ex is DbUpdateException)
       {
-        if (ex is DbUpdateException && !ReferenceEquals(registro.Entity, lote))
+        foreach (var registro in _db.ChangeTracker.Entries().Where(r => !ReferenceEquals(r.Entity, lote)).ToList())
         {
           registro.State = registro.State == EntityState.Added ? EntityState.Detached : EntityState.Unchanged;
         }
