@@ -59,7 +59,7 @@ public sealed class ServicioBuzonTributario : IDocumentoPortalSat
             .Where(e => e.Activa && e.CertificadoCer != null && e.LlavePrivadaKey != null && e.PasswordLlaveCifrada != null)
             .Where(e => !vivos.Any(i => i.EmpresaId == e.Id))
             .Where(e => !_db.IntentosPortalSat.Any(i => i.EmpresaId == e.Id && i.TipoDocumento == tipo
-                                        && (i.Estado == EstadoIntentoPortalSat.EnProceso || i.Estado == EstadoIntentoPortalSat.Exitoso || i.Estado == EstadoIntentoPortalSat.Fallido)
+                                        && i.Estado != EstadoIntentoPortalSat.Pendiente
                                         && i.CreadoUtc >= inicio && i.CreadoUtc < fin));
     }
 
