@@ -16,6 +16,7 @@ namespace Pelterio.Actualizaciones.Cliente.Http;
 public sealed class ClienteActualizaciones
 {
     private static readonly JsonSerializerOptions Opciones = SerializacionActualizaciones.Opciones;
+    private const string RespuestaIlegible = "Respuesta ilegible del servidor de actualizaciones.";
 
     private readonly HttpClient _http;
 
@@ -171,7 +172,7 @@ public sealed class ClienteActualizaciones
                 }
                 catch (JsonException)
                 {
-                    return new ResultadoServidor<T>(null, null, "Respuesta ilegible del servidor de actualizaciones.", fecha);
+                    return new ResultadoServidor<T>(null, null, RespuestaIlegible, fecha);
                 }
             }
         }
@@ -218,7 +219,7 @@ public sealed class ClienteActualizaciones
         }
         catch (JsonException)
         {
-            return new ResultadoServidor<T>(null, null, "Respuesta ilegible del servidor de actualizaciones.", fecha);
+            return new ResultadoServidor<T>(null, null, RespuestaIlegible, fecha);
         }
         return error is not null
             ? new ResultadoServidor<T>(null, error, null, fecha)
