@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.IO.Compression;
 using DescargaXML.Core.Dominio;
 using DescargaXML.Core.Servicios;
@@ -293,11 +291,8 @@ public class ServiciosTests
     {
         using var baseDePrueba = new BaseDePrueba();
         using var db = baseDePrueba.Crear();
-        using var rsa = RSA.Create(2048);
-        var cer = new CertificateRequest("CN=Empresa", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1)).RawData;
-        var key = rsa.ExportEncryptedPkcs8PrivateKey("buena", new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 1000));
-        var empresa = new Empresa { Rfc = "EMP010101AAA", RazonSocial = "Empresa", CertificadoCer = cer, LlavePrivadaKey = key, PasswordLlaveCifrada = "buena" };
+        var efirma = Externos.SatTests.Efirma();
+        var empresa = new Empresa { Rfc = "EMP010101AAA", RazonSocial = "Empresa", CertificadoCer = efirma.Cer, LlavePrivadaKey = efirma.Key, PasswordLlaveCifrada = efirma.Password };
         db.Empresas.Add(empresa);
         db.SaveChanges();
         var servicio = new ServicioEmpresas(db, new ProtectorFalso());
@@ -306,7 +301,7 @@ public class ServiciosTests
         Assert.Equal(empresa.Id, (await servicio.GuardarAsync(Datos(null), default)).Id);
         Assert.Equal("La contraseña de la llave privada es incorrecta.",
             (await Assert.ThrowsAsync<ArgumentException>(() => servicio.GuardarAsync(Datos("mala"), default))).Message);
-        Assert.Equal("buena", (await baseDePrueba.Crear().Empresas.SingleAsync()).PasswordLlaveCifrada);
+        Assert.Equal(efirma.Password, (await baseDePrueba.Crear().Empresas.SingleAsync()).PasswordLlaveCifrada);
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public class SatTests(ServidoresDePrueba servidores) : IClassFixture<ServidoresD
     private const string Rfc = "AAA010101AAA";
 
     // A self-signed e.firma the test makes: DER certificate and encrypted PKCS#8 key, as the SAT issues them.
-    private static CredencialesEfirma Efirma()
+    internal static CredencialesEfirma Efirma()
     {
         using var rsa = RSA.Create(2048);
         var solicitud = new CertificateRequest($"CN=Prueba, OID.2.5.4.45={Rfc}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
