@@ -148,9 +148,9 @@ public sealed class ValidadorAmortizaciones
         {
             // Recibos con descuento y ningún aviso: no hay crédito contra el cual calcular.
             if (Math.Abs(timbrado) <= Tolerancia) return null;
-            // Positive withholding with no credit means a retention without a discount; a net
-            // negative means a refund.
-            var estatus = timbrado > 0 ? EstatusAmortizacion.RetencionSinDescuento : EstatusAmortizacion.ReembolsoSinAviso;
+            // Positive withholding with no notice is a discount without a notice; a net negative
+            // means a refund.
+            var estatus = timbrado > 0 ? EstatusAmortizacion.SinAviso : EstatusAmortizacion.ReembolsoSinAviso;
             return new RenglonAmortizacion(r0.Nrp, r0.Nss, nombre, ejercicio, bimestre, timbrado, 0m, 0m, estatus, [.. recibos.Select(r => new ReciboValidado(r.CfdiId, r.Uuid, r.Inicio, r.Fin, r.Timbrado, r.Claves, 0m, [], r.Extraordinaria))], folios);
         }
         // Each credit number is computed separately against each receipt, and the results are
