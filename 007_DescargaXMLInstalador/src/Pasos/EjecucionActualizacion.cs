@@ -57,15 +57,12 @@ public sealed class EjecucionActualizacion(ISistema sistema, IIis iis, ISqlAdmin
       p.Report(AvanceInstalacion.Inicio(0));
       Requisitos.Asegurar(p, sistema, paquete);
 
-      // El servicio se detiene antes de respaldar la base.
-      actualizador.DetenerSiExiste(p, carpeta, config.ProcesarJobs);
-
       p.Report(AvanceInstalacion.Info("Respaldando la base…", 1));
       string rutaRespaldo;
       try
       {
-         // If the backup fails, the run stops before the app pool is stopped or any file is
-         // copied.
+         // If the backup fails, the run stops before the update service or the app pool is
+         // stopped or any file is copied.
          rutaRespaldo = await sql.RespaldarAsync(Cadenas.MasterDesde(plan.Conexiones.AppDb), config.Sql.Base, "antes_" + paquete.VersionTexto);
       }
       catch (Exception e)
@@ -74,6 +71,9 @@ public sealed class EjecucionActualizacion(ISistema sistema, IIis iis, ISqlAdmin
       }
 
       p.Report(AvanceInstalacion.Info($"Respaldo: {rutaRespaldo}"));
+
+      // El servicio se detiene ya respaldada la base, así un respaldo fallido lo deja corriendo.
+      actualizador.DetenerSiExiste(p, carpeta, config.ProcesarJobs);
 
       p.Report(AvanceInstalacion.Info("Deteniendo Control Agent…", 2));
       iis.DetenerAppPool(config.AppPool);
