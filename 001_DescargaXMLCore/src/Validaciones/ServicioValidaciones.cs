@@ -184,7 +184,7 @@ public sealed partial class ServicioValidaciones
                 EmpresaId = empresaId,
                 Clave = clave,
                 CfdiDescargadoId = cfdiId,
-                Usuario = usuario.Length > 256 ? usuario[..256] : usuario,
+                Usuario = usuario is { Length: > 256 } ? usuario[..256] : usuario ?? "",
                 RevisadoUtc = ahoraUtc,
                 Comentario = texto,
             });
